@@ -1,0 +1,43 @@
+using Symero.Apart.Domain.Base;
+using Symero.Apart.Domain.Building;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using System;
+using System.Collections.Generic;
+
+namespace Symero.Apart.Domain.Charge;
+
+/// <summary>
+/// A recurring charge defined for a building, optionally narrowed to one unit when UnitId is set.
+/// </summary>
+public class BuildingChargeInfo : BaseEntity<Guid>, ICreateAndUpdateDateTime, ISoftDelete
+{
+    public string Title { get; set; }
+    public Guid BuildingId { get; set; }
+    public Domain.Building.Building Building { get; set; }
+    public decimal Amount { get; set; }
+    public DateTime DeadlineAtUtc { get; set; }
+    public DateTime MonthlyPaymentAtUtc { get; set; }
+    public int periodOfTime {  get; set; }
+    public DateTime? periodOfTimeAtUtc { get; set; }
+    public string ChargeShareType { get; set; }
+    public DateTime CreatedAtUtc { get; set; }
+    public DateTime? UpdatedAtUtc { get; set; }
+    public bool IsDeleted { get; set; }
+    public DateTime? DeletedAtUtc { get; set; }
+    /// <summary>
+    /// Plain nullable id with no navigation, so no relation to Unit is configured here.
+    /// </summary>
+    public Guid? UnitId { get; set; }
+    public List<CostTypeBuildingCharge>? CostTypeBuildingCharge { get; set; }
+}
+/// <summary>
+/// Despite its name this configures BuildingChargeInfo, not users.
+/// </summary>
+public class UserConfiguration : IEntityTypeConfiguration<BuildingChargeInfo>
+{
+    public void Configure(EntityTypeBuilder<BuildingChargeInfo> builder)
+    {
+        builder.HasQueryFilter(p => !p.IsDeleted);
+    }
+}

@@ -1,0 +1,508 @@
+using Asp.Versioning;
+using Common;
+using Common.Exceptions;
+using Data.Repositories;
+using Entities;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Symero.Apart.Domain.Building;
+using Symero.Apart.Domain.Charge;
+using Symero.Apart.Domain.Payments;
+using Symero.Apart.Domain.Translation;
+using Symero.Apart.Presentation.Models.ChargeInfo;
+using Symero.Apart.WebInfra.CustomConverterFactory;
+using WebFramework.Api;
+
+namespace Symero.Apart.Presentation.Controllers.v1;
+
+/// <summary>
+/// All routes here belong to API version 1.
+/// </summary>
+[ApiVersion("1")]
+public class ChargeInfoController : BaseController
+{
+    #region ctor
+
+    private readonly TimeZoneInfo _iranTimeZone;
+    private readonly IRepository<BuildingChargeInfo> _buildingChargeInfoRepository;
+    private readonly IRepository<CustomBuildingUnitsChargeInfo> _customBuildingUnitsChargeInfoRepository;
+    private readonly IRepository<CostTypeBuildingCharge> _costTypeBuildingChargeRepository;
+    private readonly IRepository<CostType> _costTypeRepository;
+    private readonly IRepository<User> _userRepository;
+    private readonly IRepository<Building> _buildingRepository;
+    private readonly IRepository<UserPayment> _userPaymentRepository;
+
+    public ChargeInfoController(IRepository<BuildingChargeInfo> buildingChargeInfoRepository,
+        IRepository<CustomBuildingUnitsChargeInfo> customBuildingUnitsChargeInfoRepository,
+        IRepository<CostTypeBuildingCharge> CostTypeBuildingChargeRepository,
+        IRepository<CostType> costTypeRepository,
+        IRepository<User> userRepository,
+        IRepository<Building> buildingRepository,
+        IRepository<UserPayment> userPaymentRepository)
+    {
+        _buildingChargeInfoRepository = buildingChargeInfoRepository;
+        _customBuildingUnitsChargeInfoRepository = customBuildingUnitsChargeInfoRepository;
+        _costTypeBuildingChargeRepository = CostTypeBuildingChargeRepository;
+        _costTypeRepository = costTypeRepository;
+        _userRepository = userRepository;
+        _buildingRepository = buildingRepository;
+        _userPaymentRepository = userPaymentRepository;
+
+        // "Asia/Tehran" is an IANA id. Whether it resolves depends on the host's time zone data,
+        // and FindSystemTimeZoneById throws TimeZoneNotFoundException when it does not, which
+        // fails construction of the controller.
+        _iranTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran");
+    }
+
+    #endregion
+
+    [HttpPost]
+    public async Task<IActionResult> CreateAsync(ChargeInfoCreateApiRequestModel model,
+        CancellationToken cancellationToken)
+    {
+        var userId = User.Identity.GetUserId();
+        // FirstAsync throws if the token's user id has no matching row. Ids are compared as
+        // strings, so the format of GetUserId must match Guid.ToString().
+        var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
+        // The building must exist and the caller must be one of its managers. Otherwise, or if the
+        // building is not found, the request fails with invalid_building, so non-managers cannot
+        // tell whether a building exists.
+        var building = (await _buildingRepository.Table
+                .Include(p => p.Managers)
+                .Include(p => p.Units)
+                .FirstOrDefaultAsync(
+                    p => p.Id == model.BuildingId &&
+                         p.Managers.Any(p => p.UserId.ToString() == userId),
+                    cancellationToken))
+            ?? throw new BadRequestException(Translate.invalid_building);
+
+        // At least one cost type id is required, but the ids are not checked until the loop below.
+        if (model.CostTypes.Count == 0)
+            throw new BadRequestException(Translate.reason_for_register_sharje);
+
+        string? deadlineAtUtc = null;
+        string? monthlyPaymentAtUtc = null;
+
+        // Only the deadline string is checked for the Persian calendar, and the answer then
+        // applies to both dates. A Persian deadline paired with a Gregorian payment date would
+        // send a Gregorian string to the Persian converter.
+        var isPerisan = GregorianDateConvert.IsPersianDate(model.DeadlineAtUtc.ToString());
+
+
+
+        // The flag is a string compared to the exact literal "perisan". Any other value, including
+        // a different spelling, falls through to the Gregorian branch.
+        if (isPerisan == "perisan")
+        {
+            deadlineAtUtc = GregorianDateConvert.ToGregorianDateString(model.DeadlineAtUtc.ToString());
+            monthlyPaymentAtUtc = GregorianDateConvert.ToGregorianDateString(model.MonthlyPaymentAtUtc.ToString());
+
+        }
+        else
+        {
+            deadlineAtUtc = model.DeadlineAtUtc.ToString();
+            monthlyPaymentAtUtc = model.MonthlyPaymentAtUtc.ToString();
+
+        }
+
+        // DateTime.Parse uses the server's current culture and throws FormatException on text it
+        // cannot read, so a bad date fails the request rather than returning a validation error.
+        var deadlineAt = DateTime.Parse(deadlineAtUtc);
+        var monthlyPaymentAt = DateTime.Parse(monthlyPaymentAtUtc);
+        var nowTime = DateTime.UtcNow;
+
+        // Only whole dates are compared, so times of day are ignored. For example, a deadline of
+        // 2024-03-20 and a payment date of 2024-03-05 give 15. A deadline before the payment date
+        // gives a negative number, which is stored as is.
+        TimeSpan differenceOfTime = deadlineAt.Date - monthlyPaymentAt.Date;
+        int differenceOfTimeDay = differenceOfTime.Days;
+        var buildingChargeInfo = new BuildingChargeInfo
+        {
+            Title = model.Title,
+            Amount = model.Amount,
+            BuildingId = building.Id,
+            MonthlyPaymentAtUtc = DateTime.Parse(monthlyPaymentAtUtc),
+            periodOfTime = model.periodOfTime,
+            periodOfTimeAtUtc = model.MonthlyPaymentAtUtc,
+            ChargeShareType = model.ChargeShareType,
+            DeadlineAtUtc = DateTime.Parse(deadlineAtUtc),
+            differentOfTimeDay = differenceOfTimeDay,
+
+        };
+        buildingChargeInfo.CostTypeBuildingCharge = new List<CostTypeBuildingCharge>();
+
+        // Ids with no matching cost type are skipped. If every id is unknown, the charge is still
+        // saved with no cost types, even though an empty list was rejected earlier. A repeated id
+        // adds the same cost type twice.
+        foreach (var costType in model.CostTypes)
+        {
+            var costTyeBuildingCharge = await _costTypeRepository.Table
+                .FirstOrDefaultAsync(p => p.Id == costType);
+            if (costTyeBuildingCharge != null)
+            {
+                buildingChargeInfo.CostTypeBuildingCharge.Add(new()
+                {
+                    CostType = costTyeBuildingCharge,
+                });
+            }
+                
+        }
+        // The charge and its cost-type links are saved together in one add, through the navigation
+        // collection.
+        await _buildingChargeInfoRepository.AddAsync(buildingChargeInfo);
+
+        return Ok(new ChargeInfoCreateApiResponseModel
+        {
+            InsertedId = buildingChargeInfo.Id
+        });
+    }
+
+    [HttpPut("{id}")]
+    public async Task<IActionResult> UpdateAsync([FromRoute] Guid id, ChargeInfoCreateApiRequestModel model,
+        CancellationToken cancellationToken)
+    {
+        var userId = User.Identity.GetUserId();
+        var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
+        // The route id is compared with the building id here, not with a charge id. The body then
+        // builds and adds a new BuildingChargeInfo, so the response carries a newly inserted id.
+        var building = (await _buildingRepository.Table
+                .Include(p => p.Managers)
+                .FirstOrDefaultAsync(
+                    p => p.Id == id &&
+                         p.Managers.Any(p => p.UserId.ToString() == userId),
+                    cancellationToken))
+            ?? throw new BadRequestException(Translate.invalid_building);
+
+        if (model.CostTypes.Count == 0)
+            throw new BadRequestException(Translate.reason_for_register_sharje);
+
+        string? deadlineAtUtc = null;
+        string? monthlyPaymentAtUtc = null;
+
+        var isPerisan = GregorianDateConvert.IsPersianDate(model.DeadlineAtUtc.ToString());
+
+
+
+        if (isPerisan == "perisan")
+        {
+            deadlineAtUtc = GregorianDateConvert.ToGregorianDateString(model.DeadlineAtUtc.ToString());
+            monthlyPaymentAtUtc = GregorianDateConvert.ToGregorianDateString(model.MonthlyPaymentAtUtc.ToString());
+
+        }
+        else
+        {
+            deadlineAtUtc = model.DeadlineAtUtc.ToString();
+            monthlyPaymentAtUtc = model.MonthlyPaymentAtUtc.ToString();
+
+        }
+
+        var deadlineAt = DateTime.Parse(deadlineAtUtc);
+        var monthlyPaymentAt = DateTime.Parse(monthlyPaymentAtUtc);
+        var nowTime = DateTime.UtcNow;
+
+        TimeSpan differenceOfTime = deadlineAt.Date - monthlyPaymentAt.Date;
+        int differenceOfTimeDay = differenceOfTime.Days;
+        var buildingChargeInfo = new BuildingChargeInfo
+        {
+            Title = model.Title,
+            Amount = model.Amount,
+            BuildingId = building.Id,
+            MonthlyPaymentAtUtc = DateTime.Parse(monthlyPaymentAtUtc),
+            periodOfTime = model.periodOfTime,
+            periodOfTimeAtUtc = model.MonthlyPaymentAtUtc,
+            ChargeShareType = model.ChargeShareType,
+            DeadlineAtUtc = DateTime.Parse(deadlineAtUtc),
+            differentOfTimeDay = differenceOfTimeDay,
+
+        };
+        buildingChargeInfo.CostTypeBuildingCharge = new List<CostTypeBuildingCharge>();
+
+        foreach (var costType in model.CostTypes)
+        {
+            var costTyeBuildingCharge = await _costTypeRepository.Table
+                .FirstOrDefaultAsync(p => p.Id == costType);
+            if (costTyeBuildingCharge != null)
+            {
+                buildingChargeInfo.CostTypeBuildingCharge.Add(new()
+                {
+                    CostType = costTyeBuildingCharge,
+                });
+            }
+                
+        }
+        await _buildingChargeInfoRepository.AddAsync(buildingChargeInfo);
+        return Ok(new ChargeInfoCreateApiResponseModel
+        {
+            InsertedId = buildingChargeInfo.Id
+        });
+    }
+
+    [HttpPost("CustomCharge")]
+    public async Task<IActionResult> CreateCustomChargeAsync(ChargeInfoCreateCustomChargeApiRequestModel model,
+        CancellationToken cancellationToken)
+    {
+        var userId = User.Identity.GetUserId();
+        var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
+        var building = (await _buildingRepository.Table
+                .Include(p => p.Managers)
+                .Include(p => p.Units)
+                .FirstOrDefaultAsync(
+                    p => p.Id == model.BuildingId &&
+                         p.Managers.Any(p => p.UserId.ToString() == userId),
+                    cancellationToken))
+            ?? throw new BadRequestException(Translate.invalid_building);
+
+        // Every unit in the request must belong to this building. The first foreign unit ends the
+        // request with a bare 400 before anything is written.
+        foreach (var modelUnit in model.Units)
+            if (!building.Units.Any(p => p.Id == modelUnit.UnitId))
+                return BadRequest();
+
+
+        string? deadlineAtUtc = null;
+        string? monthlyPaymentAtUtc = null;
+
+        var isPerisan = GregorianDateConvert.IsPersianDate(model.DeadlineAtUtc.ToString());
+
+
+
+        if (isPerisan == "perisan")
+        {
+            deadlineAtUtc = GregorianDateConvert.ToGregorianDateString(model.DeadlineAtUtc.ToString());
+            monthlyPaymentAtUtc = GregorianDateConvert.ToGregorianDateString(model.MonthlyPaymentAtUtc.ToString());
+
+        }
+        else
+        {
+            deadlineAtUtc = model.DeadlineAtUtc.ToString();
+            monthlyPaymentAtUtc = model.MonthlyPaymentAtUtc.ToString();
+
+        }
+
+        var deadlineAt = DateTime.Parse(deadlineAtUtc);
+        var monthlyPaymentAt = DateTime.Parse(monthlyPaymentAtUtc);
+        var nowTime = DateTime.UtcNow;
+
+        TimeSpan differenceOfTime = deadlineAt.Date - monthlyPaymentAt.Date;
+        int differenceOfTimeDay = differenceOfTime.Days;
+        // Amount is cast to double for the entity. Any fractional precision beyond what double
+        // holds is lost.
+        var buildingChargeInfo = new BuildingChargeInfo
+        {
+            Title = model.Title,
+            Amount = (double)model.Amount,
+            BuildingId = building.Id,
+            MonthlyPaymentAtUtc = DateTime.Parse(monthlyPaymentAtUtc),
+            periodOfTime = model.periodOfTime,
+            periodOfTimeAtUtc = model.MonthlyPaymentAtUtc,
+            ChargeShareType = model.ChargeShareType,
+            DeadlineAtUtc = DateTime.Parse(deadlineAtUtc),
+            differentOfTimeDay = differenceOfTimeDay,
+
+        };
+        buildingChargeInfo.CostTypeBuildingCharge = new List<CostTypeBuildingCharge>();
+
+        foreach (var costType in model.CostTypes)
+        {
+            var costTyeBuildingCharge = await _costTypeRepository.Table
+                .FirstOrDefaultAsync(p => p.Id == costType);
+            if (costTyeBuildingCharge != null)
+            {
+                buildingChargeInfo.CostTypeBuildingCharge.Add(new()
+                {
+                    CostType = costTyeBuildingCharge,
+                });
+            }
+                
+        }
+        // The shared charge is saved before the per-unit rows. If one of the later adds fails, the
+        // charge row stays without its full set of unit rows.
+        await _buildingChargeInfoRepository.AddAsync(buildingChargeInfo);
+
+        foreach (var modelUnit in model.Units)
+        {
+            // The per-unit rows are linked to the charge only by BuildingId and the raw
+            // MonthlyPaymentAtUtc. The delete path looks them up by that same pair, so these two
+            // values must stay in step with the charge.
+            await _customBuildingUnitsChargeInfoRepository.AddAsync(new()
+            {
+                BuildingId = building.Id,
+
+                UnitId = modelUnit.UnitId,
+                Amount = modelUnit.Amount,
+                MonthlyPaymentAtUtc = model.MonthlyPaymentAtUtc
+            }, cancellationToken);
+        }
+        return Ok();
+    }
+
+
+    [HttpPut("CustomCharge/{id}")]
+    public async Task<IActionResult> UpdateCustomChargeAsync([FromRoute] Guid id, ChargeInfoCreateCustomChargeApiRequestModel model,
+        CancellationToken cancellationToken)
+    {
+        var userId = User.Identity.GetUserId();
+        var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
+        // The building comes from the request body, and the route id is never read in this action.
+        var building = (await _buildingRepository.Table
+                .Include(p => p.Managers)
+                .Include(p => p.Units)
+                .FirstOrDefaultAsync(
+                    p => p.Id == model.BuildingId &&
+                         p.Managers.Any(p => p.UserId.ToString() == userId),
+                    cancellationToken))
+            ?? throw new BadRequestException(Translate.invalid_building);
+
+        // As on create, every listed unit must belong to the building, or the request returns a
+        // bare 400.
+        foreach (var modelUnit in model.Units)
+            if (!building.Units.Any(p => p.Id == modelUnit.UnitId))
+                return BadRequest();
+
+
+        string? deadlineAtUtc = null;
+        string? monthlyPaymentAtUtc = null;
+
+        var isPerisan = GregorianDateConvert.IsPersianDate(model.DeadlineAtUtc.ToString());
+
+
+
+        if (isPerisan == "perisan")
+        {
+            deadlineAtUtc = GregorianDateConvert.ToGregorianDateString(model.DeadlineAtUtc.ToString());
+            monthlyPaymentAtUtc = GregorianDateConvert.ToGregorianDateString(model.MonthlyPaymentAtUtc.ToString());
+
+        }
+        else
+        {
+            deadlineAtUtc = model.DeadlineAtUtc.ToString();
+            monthlyPaymentAtUtc = model.MonthlyPaymentAtUtc.ToString();
+
+        }
+
+        var deadlineAt = DateTime.Parse(deadlineAtUtc);
+        var monthlyPaymentAt = DateTime.Parse(monthlyPaymentAtUtc);
+        var nowTime = DateTime.UtcNow;
+
+        TimeSpan differenceOfTime = deadlineAt.Date - monthlyPaymentAt.Date;
+        int differenceOfTimeDay = differenceOfTime.Days;
+        var buildingChargeInfo = new BuildingChargeInfo
+        {
+            Title = model.Title,
+            Amount = (double)model.Amount,
+            BuildingId = building.Id,
+            MonthlyPaymentAtUtc = DateTime.Parse(monthlyPaymentAtUtc),
+            periodOfTime = model.periodOfTime,
+            periodOfTimeAtUtc = model.MonthlyPaymentAtUtc,
+            ChargeShareType = model.ChargeShareType,
+            DeadlineAtUtc = DateTime.Parse(deadlineAtUtc),
+            differentOfTimeDay = differenceOfTimeDay,
+
+        };
+        buildingChargeInfo.CostTypeBuildingCharge = new List<CostTypeBuildingCharge>();
+
+        foreach (var costType in model.CostTypes)
+        {
+            var costTyeBuildingCharge = await _costTypeRepository.Table
+                .FirstOrDefaultAsync(p => p.Id == costType);
+            if (costTyeBuildingCharge != null)
+            {
+                buildingChargeInfo.CostTypeBuildingCharge.Add(new()
+                {
+                    CostType = costTyeBuildingCharge,
+                });
+            }
+
+        }
+        await _buildingChargeInfoRepository.AddAsync(buildingChargeInfo);
+
+        foreach (var modelUnit in model.Units)
+        {
+            await _customBuildingUnitsChargeInfoRepository.AddAsync(new()
+            {
+                BuildingId = building.Id,
+
+                UnitId = modelUnit.UnitId,
+                Amount = modelUnit.Amount,
+                MonthlyPaymentAtUtc = model.MonthlyPaymentAtUtc
+            }, cancellationToken);
+        }
+        return Ok();
+    }
+
+    [HttpGet("CostType")]
+    public async Task<IActionResult> GetAllCostTypesAsyncAsync(
+     CancellationToken cancellationToken)
+    {
+        // All cost types are listed without tracking and without a building or user filter, and
+        // the cancellation token is not passed on.
+        var costTypes = await _costTypeRepository
+            .TableNoTracking.ToListAsync();
+
+        return Ok(costTypes);
+    }
+
+    [HttpDelete("{id}")]
+    public async Task<IActionResult> DeleteAsync(
+        [FromRoute] Guid id,
+        CancellationToken cancellationToken)
+    {
+        var userId = User.Identity.GetUserId();
+        var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
+
+        // The charge is found only when the caller manages its building. Cost types are loaded so
+        // they are tracked together with the charge for the delete.
+        var chargeInfo = await _buildingChargeInfoRepository.Table
+            .Include(p => p.Building)
+            .ThenInclude(p => p.Managers)
+            .Include(p => p.CostTypeBuildingCharge)
+            .ThenInclude(p => p.CostType)
+            .FirstOrDefaultAsync(p => p.Id == id &&
+                                      p.Building.Managers.Any(
+                                          p => p.User.Id.ToString() == userId), cancellationToken);
+        // An unknown id and a charge owned by another building give the same error.
+        if (chargeInfo == null)
+        {
+            throw new BadRequestException(Translate.invalid_charge_data);
+        }
+
+        // Unit-based charges have no foreign key to their per-unit rows, so those rows are matched
+        // by building and by an exact MonthlyPaymentAtUtc value. Two unit-based charges in one
+        // building with the same payment date would match the same rows.
+        if (chargeInfo.ChargeShareType == ChargeShareType.UnitBasedCharge)
+        {
+            var customChargeInfo = await _customBuildingUnitsChargeInfoRepository.Table
+            .Include(p => p.Unit)
+            .Include(p => p.Building)
+                       .Where(p => p.BuildingId == chargeInfo.BuildingId &&
+                                    p.MonthlyPaymentAtUtc == chargeInfo.MonthlyPaymentAtUtc)
+                       .ToListAsync(cancellationToken);
+            foreach (var custom in customChargeInfo)
+            {
+                await _customBuildingUnitsChargeInfoRepository.DeleteAsync(custom, cancellationToken);
+            }
+        }
+
+        // Any payment row marked as paid blocks the delete with exist_payment. If none is paid,
+        // every unpaid row for this charge is removed before the charge itself.
+        var userCharges = await _userPaymentRepository.Table
+            .Where(p => p.ChargeInfoId == id)
+            .ToListAsync(cancellationToken);
+        if (userCharges.Any(p => p.IsPayed == true))
+        {
+            throw new BadRequestException(Translate.exist_payment);
+        }
+        else
+        {
+            foreach (var userCharge in userCharges)
+            {
+                await _userPaymentRepository.DeleteAsync(userCharge);
+            }
+        }
+
+        await _buildingChargeInfoRepository.DeleteAsync(chargeInfo);
+        return Ok();
+    }
+}

@@ -1,0 +1,392 @@
+using Asp.Versioning;
+using Common.Exceptions;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Swashbuckle.AspNetCore.Annotations;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Data.Repositories;
+using Symero.Apart.Domain.Account.Users;
+using Symero.Apart.Domain.Payments;
+using Symero.Apart.Domain.services;
+using Symero.Apart.Domain.Slider;
+using Symero.Apart.Domain.Testimonials;
+using Symero.Apart.Domain.Translation;
+using Symero.Apart.Presentation.EndUser.Services.CurrentUser;
+using Symero.Apart.Presentation.EndUser.Services.Notification;
+using Symero.Apart.Presentation.EndUser.Services.Weather;
+using Symero.Apart.Presentation.Models.Account.Admin;
+using Symero.Apart.Presentation.Models.Account.Admin.Role;
+using Symero.Apart.Presentation.Models.Account.Admin.User;
+using Symero.Apart.Presentation.Models.Account.Site;
+using Symero.Apart.Presentation.Models.Account.Site.initialRegistration;
+using Symero.Apart.Presentation.Models.Services;
+using Symero.Apart.Presentation.Models.Weather;
+using Symero.Apart.Services.Location;
+using Symero.Apart.Services.PushNotification;
+using Symero.Apart.Services.Services.Account.Email;
+using Symero.Apart.Services.Services.Account.Sms;
+using Symero.Apart.Services.Services.ExternalAPI.Weather;
+using Symero.Apart.Services.Services.ExternalAPI.Weather.Enums;
+using Symero.Apart.Services.Services.ExternalAPI.Weather.Utilities;
+using Symero.Apart.Services.Services.HttpClientService;
+using Symero.Apart.Services.Services.ShortMessageService;
+using Symero.Apart.Services.ShortLink;
+using WebFramework.Api;
+using WebFramework.Filters;
+using Entities;
+using Symero.Apart.Domain.Worker;
+using System.Linq.Expressions;
+using Common;
+using Common.Utilities;
+using Symero.Apart.Domain.Services.SearchHistory;
+using Symero.Apart.Domain.Location;
+using NetTopologySuite.Geometries;
+
+
+namespace Symero.Apart.Presentation.Controllers.v1
+{
+    public partial class ServiceFactorController : BaseController
+    {
+        [HttpPost("User/AcceptOneOFWorkerFromUser")]
+        [SwaggerOperation(Summary = "تایید یکی از متخصص ها توسط کاربر - 3")]
+        public async Task AcceptWorkerByUserAsync(AcceptOneOfWorkerFromUser data, CancellationToken cancellationToken)
+        {
+            try
+            {
+                var userId = HttpContext.User.Identity.GetUserId();
+            var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(usr => usr.Id.ToString() == userId, cancellationToken);
+            if (user == null) throw new BadRequestException(Translate.user_restrictions);
+            
+
+                // یافتن وضعیت فاکتور بر اساس فاکتور و شماره کارگر
+                var factorStatus = await _serviceFactorStatusRepository.Table.Include(f => f.Worker).Where(f => f.FactorId == data.factorId && f.Worker.Id == data.workerId && f.Status == "2").FirstOrDefaultAsync(cancellationToken);
+
+                // اگر فاکتور وجود دارد، آن را به روز کنید
+                if (factorStatus == null) throw new BadRequestException(Translate.invalid_factor_status);
+
+                factorStatus.IsTheLast = false;
+                await _serviceFactorStatusRepository.UpdateAsync(factorStatus, cancellationToken, true);
+
+                var factor = await _serviceFactorRepository.Table
+                    .Include(f => f.Category).Where(f => f.Id == data.factorId).OrderByDescending(f => f.UpdatedAtUtc).FirstOrDefaultAsync(cancellationToken);
+
+
+                if (factor != null && factorStatus != null)
+                {
+                    factorStatus.Status = "3";
+                    factorStatus.Id = Guid.Empty;
+                    factorStatus.IsTheLast = true;
+                    await _serviceFactorStatusRepository.AddAsync(factorStatus, cancellationToken, true);
+
+                    factor.Status = "3"; // تغییر وضعیت فاکتور
+                    await _serviceFactorRepository.UpdateAsync(factor, cancellationToken, true);
+
+                    var by = factor.User.FirstName + " " + factor.User.LastName;
+                    var text_user = $" فاکتور شما در زمینه {factor.Category.Name} توسط کارفرما {by} قبول شد .";
+                    var title_user = "قبول درخواست توسط کارفرما";
+
+                    await _pushNotificationService.SendNotificationToUserAsync(factorStatus.Worker.UserId, title_user, text_user);
+
+                    await _notificationService.CreateNotificationAsync(factorStatus.Worker.UserId, title_user, text_user);
+                    return;
+                }
+                else
+                {
+                    throw new BadRequestException(Translate.invalid_factor_id);
+                }
+            }
+            catch (Exception ex)
+            {
+                await _notificationService.CreateNotificationAsync(2959, "خطا", ex.ToString());
+            }
+        }
+
+
+        [HttpPost("Worker/ClosedFactor")]
+        [SwaggerOperation(Summary = "بستن فاکتور و ارسال پیامک پرداخت برای کاربر - 4")]
+        public async Task<IActionResult> AcceptWorkerFactorByUserAsync(CloseFactorFromWorker data, CancellationToken cancellationToken)
+        {
+            try
+            {
+                var userId = HttpContext.User.Identity.GetUserId();
+                var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(usr => usr.Id.ToString() == userId, cancellationToken);
+                if (user == null) throw new BadRequestException(Translate.user_restrictions);
+
+
+                var factor = await _serviceFactorRepository.Table
+                    .Include(p => p.Category)
+                    .Include(p => p.User)
+                    .Where(f => f.Id == data.factorId).FirstOrDefaultAsync(cancellationToken);
+
+                if (factor.TotalFinal == 0 && factor.TotalOriginal == 0)
+                    throw new BadRequestException("امکان بستن فاکتور نیست ، مبلغ نهایی صفر است");
+
+
+                // یافتن وضعیت فاکتور بر اساس فاکتور و شماره کارگر
+                var factorStatus = await _serviceFactorStatusRepository.Table
+                    .Include(p => p.Worker)
+                    .Include(p => p.Worker.User)
+                    .Where(f => f.FactorId == data.factorId && f.Worker.UserId == user.Id && f.Status == "3").FirstOrDefaultAsync(cancellationToken);
+
+                if (factorStatus == null) throw new BadRequestException(Translate.invalid_factor_status);
+
+                factorStatus.IsTheLast = false;
+                await _serviceFactorStatusRepository.UpdateAsync(factorStatus, cancellationToken, true);
+
+                // اگر فاکتور وجود دارد، آن را به روز کنید
+                if (factor != null && factorStatus != null)
+                {
+                    factorStatus.Status = "4";
+                    factorStatus.Id = Guid.Empty;
+                    factorStatus.IsTheLast = true;
+                    await _serviceFactorStatusRepository.AddAsync(factorStatus, cancellationToken, true);
+
+                    factor.Status = "4";
+                    await _serviceFactorRepository.UpdateAsync(factor, cancellationToken, true);
+
+
+                    // زمان ایران
+                    DateTime iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
+
+
+                    var id = await _userPaymentRepository.Table.Where(p => p.UserId == factor.UserId && p.FactorId == data.factorId).CountAsync();
+                    if (id > 0)
+                        throw new BadRequestException("مبلغ فاکتور برای کاربر ثبت شده است");
+
+                    long displayID = 0;
+                    var addUserPayment = await _userPaymentRepository.AddAsync(new UserPayment
+                    {
+                        FactorId = data.factorId,
+                        IsPaid = false,
+                        UserId = factor.UserId,
+                        Amount = factor.TotalFinal,
+                        UserPaymentSource = UserPaymentSource.ServicePayment,
+                        PayBy = PayBy.City,
+                        CreatedAtUtc = iranTime
+
+                    }, CancellationToken.None, true);
+
+                    
+                    displayID = addUserPayment.DisplayId;
+
+                    Guid? id1 = null;                                         
+                            
+                    if (factor.AddressId != null)
+                        id1 = factor.AddressId;
+                    else if (factor.BuildingId != null)  
+                        id1 = factor.BuildingId;
+                        
+                    string text = $"یک صورتحساب جدید به مبلغ {(int)factor.TotalFinal} با عنوان هزینه خدمات ثبت شده است .\n{_shortLinkService.getShortLinkFromUserPayment(displayID)}";
+                    await _smsSender.SendAsync(factor.UserId, "ServiceFactor", factor.User.UserName, text, id1.ToString());
+
+
+                    var text_expert = $"یک صورتحساب جدید به مبلغ {(int)factor.TotalFinal} با عنوان هزینه خدمات در زمینه {factor.Category.Name} ثبت شده است ";
+                    var title_expert = "پرداخت هزینه";
+                    
+                    
+                    await _pushNotificationService.SendNotificationToUserAsync(factor.UserId, title_expert, text_expert);
+                    await _notificationService.CreateNotificationAsync(factor.UserId, title_expert, text_expert);
+                    
+
+                    return Ok();
+                }
+                else
+                {
+                    throw new BadRequestException(Translate.invalid_factor_id);
+                }
+            }
+            catch (Exception ex)
+            {
+                await _notificationService.CreateNotificationAsync(2959, "خطا", ex.ToString());
+                return BadRequest(ex.Message);
+            }
+        }
+
+
+
+        [HttpPost("Worker/RejectFactorFromWorker")]
+        [SwaggerOperation(Summary = "رد کردن درخواست از طرف متخصص - 0")]
+        public async Task RejectWorkByWorkerAsync(Guid factorId, CancellationToken cancellationToken)
+        {
+            try
+            {
+                var userId = HttpContext.User.Identity.GetUserId();
+                var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(usr => usr.Id.ToString() == userId, cancellationToken);
+                if (user == null) throw new BadRequestException(Translate.user_restrictions);
+
+
+                // یافتن آخرین وضعیت فاکتور
+                var factorStatus = await _serviceFactorStatusRepository.Table
+                    .Where(f => f.FactorId == factorId).OrderByDescending(f => f.CreatedAtUtc).FirstOrDefaultAsync(cancellationToken);
+
+                if (factorStatus.Status != "3") throw new BadRequestException(Translate.invalid_factor_status);
+
+                factorStatus.IsTheLast = false;
+                await _serviceFactorStatusRepository.UpdateAsync(factorStatus, cancellationToken, true);
+
+                var factor = await _serviceFactorRepository.Table.Where(f => f.Id == factorId).OrderByDescending(f => f.UpdatedAtUtc)
+                    .FirstOrDefaultAsync(cancellationToken);
+
+                // اگر فاکتور وجود دارد، آن را به روز کنید
+                if (factor != null && factorStatus != null)
+                {
+                    factorStatus.Status = "0";
+                    factorStatus.Id = Guid.Empty;
+                    factorStatus.IsTheLast = true;
+                    await _serviceFactorStatusRepository.AddAsync(factorStatus, cancellationToken, true);
+
+                    factor.Status = "0"; // تغییر وضعیت فاکتور
+                    await _serviceFactorRepository.UpdateAsync(factor, cancellationToken, true);
+
+                    return;
+                }
+                else
+                {
+                    throw new BadRequestException(Translate.invalid_factor_id);
+                }
+            }
+            catch (Exception ex)
+            {
+                await _notificationService.CreateNotificationAsync(2959, "خطا", ex.ToString());
+            }
+        }
+
+
+
+        [HttpGet("User/ListAcceptedFromWorker/{factorId}")]
+        [SwaggerOperation(Summary = "مشاهده تمامی متخصصانی که این فاکتور ها یا درخواست را قبول کرده اند ")]
+        public async Task<IActionResult> GetAllRequestsByWorkId([FromRoute] Guid factorId, CancellationToken cancellationToken)
+        {
+            try
+            {
+                var userId = HttpContext.User.Identity.GetUserId();
+                var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(usr => usr.Id.ToString() == userId, cancellationToken);
+                if (user == null) throw new BadRequestException(Translate.user_restrictions);
+
+
+                var LastFactorStatus = await _serviceFactorStatusRepository.Table
+                    .Where(s => s.FactorId == factorId && s.IsTheLast == true)
+                    .OrderByDescending(w => w.CreatedAtUtc).FirstOrDefaultAsync();
+
+
+                if (LastFactorStatus != null)
+                {
+                    var data = await _serviceFactorStatusRepository.Table.Include(p => p.Worker)
+                        .Include(p => p.Worker.User)
+                        .Where(s => s.FactorId == factorId && s.Status == LastFactorStatus.Status && s.IsTheLast == true).ToListAsync();
+
+                    return base.Ok(data);
+                }
+                else
+                {
+                    return base.Ok(new List<ServiceFactorStatus>());
+                }
+
+            }
+            catch (Exception exp)
+            {
+                await _notificationService.CreateNotificationAsync(2959, "خطا", exp.ToString());
+                return BadRequest(exp.Message);
+            }
+        }
+
+        [HttpGet("Worker/Request/All")]
+        [SwaggerOperation(Summary = "1 - مشاهده لیست تمامی درخواست هایی که براساس تخصص متخصص نمایش داده می شود")]
+        public async Task<IActionResult> GetAllCurrentWorksByWorkerId(CancellationToken cancellationToken)
+        {
+            try
+            {
+                var userId = HttpContext.User.Identity.GetUserId();
+                var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(usr => usr.Id.ToString() == userId, cancellationToken);
+                if (user == null) throw new BadRequestException(Translate.user_restrictions);
+
+                return base.Ok("data");
+            }
+            catch (Exception exp)
+            {
+                await _notificationService.CreateNotificationAsync(2959, "خطا", exp.ToString());
+                return BadRequest(exp.Message);
+            }
+        }
+        
+        [HttpGet("User/Request/Payment/{factorId}")]
+        [SwaggerOperation(Summary = "نمایش جزییات پرداخت برای کاربر و متخصص")]
+        public async Task<IActionResult> GetPaymentLinkForUser(Guid factorId,CancellationToken cancellationToken)
+        {
+            try
+            {
+                var userId = HttpContext.User.Identity.GetUserId();
+                var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(usr => usr.Id.ToString() == userId, cancellationToken);
+
+
+                var factor = await _serviceFactorRepository.Table.Where(p=>p.Id == factorId).FirstOrDefaultAsync();
+
+                if (int.Parse(factor.Status) != 4)
+                    throw new BadRequestException("فاکتور باید از سمت کارفرما بسته شود");
+
+                var payment = await _userPaymentRepository.TableNoTracking.Where(p=>p.UserId == user.Id && p.FactorId == factorId).FirstOrDefaultAsync();
+
+                var data = _shortLinkService.getShortLinkFromUserPayment(payment.DisplayId);
+                return base.Ok(data);
+            }
+            catch (Exception exp)
+            {
+                await _notificationService.CreateNotificationAsync(2959, "خطا", exp.ToString());
+                return BadRequest(exp.Message);
+            }
+        }
+        
+        [HttpGet("Request/Payment/{factorId}")]
+        [SwaggerOperation(Summary = "نمایش لینک پرداخت برای کاربر")]
+        public async Task<IActionResult> StatusFactorForPayment(Guid factorId,CancellationToken cancellationToken)
+        {
+            try
+            {
+                var userId = HttpContext.User.Identity.GetUserId();
+                var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(usr => usr.Id.ToString() == userId, cancellationToken);
+
+                var data = await _userPaymentRepository.TableNoTracking.Include(p=>p.Factor).FirstOrDefaultAsync(p => p.FactorId == factorId);
+                if(data != null)
+                    return base.Ok(data);
+                else
+                    return BadRequest("فاکتوری ایجاد نشده");
+            }
+            catch (Exception exp)
+            {
+                await _notificationService.CreateNotificationAsync(2959, "خطا", exp.ToString());
+                return BadRequest(exp.Message);
+            }
+        }
+
+
+        [HttpGet("Worker/Request/All/StatusOne")]
+        [SwaggerOperation(Summary = "گرفتن لیست درخواست هایی که وضعیتشون 1 است")]
+        public async Task<IActionResult> GetAllRequestStatusOne(CancellationToken cancellationToken)
+        {
+            try
+            {
+                var userId = HttpContext.User.Identity.GetUserId();
+                var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(usr => usr.Id.ToString() == userId, cancellationToken);
+                if (user == null) throw new BadRequestException(Translate.user_restrictions);
+
+                return base.Ok();
+            }
+            catch (Exception exp)
+            {
+                await _notificationService.CreateNotificationAsync(2959, "خطا", exp.ToString());
+                return BadRequest(exp.Message);
+            }
+        }
+
+    }
+
+
+}

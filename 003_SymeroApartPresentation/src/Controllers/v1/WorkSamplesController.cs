@@ -1,0 +1,388 @@
+using System.Drawing;
+using System.Linq.Expressions;
+using System.Reflection;
+using Microsoft.EntityFrameworkCore;
+using Symero.Apart.Presentation.Models.Worker;
+using Symero.Apart.Utilities;
+
+namespace Symero.Apart.Presentation.Controllers.v1
+{
+    [ApiVersion("1")]
+    public class WorkSamplesController :
+        BaseController
+    {
+        private readonly TimeZoneInfo _iranTimeZone;
+        private readonly IRepository<WorkSample> _workSample;
+        private readonly IRepository<User> _userRepository;
+        private readonly IRepository<ServiceFactor> _workRepository;
+
+        public WorkSamplesController(IRepository<WorkSample> workSample, IRepository<User> userRepository, IRepository<ServiceFactor> workRepository)
+        {
+            _workSample = workSample;
+            _userRepository = userRepository;
+            _workRepository = workRepository;
+            _iranTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran");
+        }
+
+        [HttpGet("Status")]
+        public async Task<IActionResult> ChangeStatus([FromQuery] Guid id, [FromQuery] short status)
+        {
+            var userId = HttpContext.User.Identity.GetUserId();
+            var userAccount = await _userRepository.TableNoTracking.FirstOrDefaultAsync(u => u.Id.ToString() == userId);
+            if (userAccount is null)
+                throw new BadRequestException(Translate.invalid_user_name);
+
+            WorkSample workSample;
+            try
+            {
+                workSample = await _workSample.Table
+                    .Include(t => t.User)
+                    .Include(t => t.Work)
+                    .FirstOrDefaultAsync(t => t.Id == id);
+            }
+            catch (DbUpdateException e)
+            {
+                var innerExceptionMessage = e.InnerException?.Message;
+                return BadRequest(innerExceptionMessage);
+            }
+            if (workSample == null) throw new BadRequestException(Translate.invalid_work_sample);
+
+            workSample.Status = status;
+            await _workSample.UpdateAsync(workSample);
+
+            return Ok(workSample);
+        }
+
+        [HttpGet("{id}")]
+        public async Task<IActionResult> GetWorkSampleById([FromRoute] Guid id)
+        {
+            var userId = HttpContext.User.Identity.GetUserId();
+            var userAccount = await _userRepository.TableNoTracking.FirstOrDefaultAsync(u => u.Id.ToString() == userId);
+            if (userAccount is null)
+                throw new BadRequestException(Translate.invalid_user_name);
+
+            var result = await _workSample.TableNoTracking
+                .Include(t => t.User)
+                .Include(t => t.Work)
+                .Where(t => t.Id == id)
+                .ToListAsync();
+            if (result is null)
+                throw new BadRequestException(Translate.invalid_work_sample);
+
+            result.ForEach(header =>
+            {
+                if (!string.IsNullOrEmpty(header.Picture1))
+                    header.Picture1 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture1}";
+
+                if (!string.IsNullOrEmpty(header.Picture2))
+                    header.Picture2 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture2}";
+
+                if (!string.IsNullOrEmpty(header.Picture3))
+                    header.Picture3 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture3}";
+
+                if (!string.IsNullOrEmpty(header.Picture4))
+                    header.Picture4 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture4}";
+
+                if (!string.IsNullOrEmpty(header.Picture5))
+                    header.Picture5 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture5}";
+
+                if (!string.IsNullOrEmpty(header.Picture6))
+                    header.Picture6 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture6}";
+
+                if (!string.IsNullOrEmpty(header.Picture7))
+                    header.Picture7 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture7}";
+
+                if (!string.IsNullOrEmpty(header.Picture8))
+                    header.Picture8 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture8}";
+
+                if (!string.IsNullOrEmpty(header.Picture9))
+                    header.Picture9 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture9}";
+
+                if (!string.IsNullOrEmpty(header.Picture10))
+                    header.Picture10 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture10}";
+
+            });
+            return Ok(result);
+        }
+
+        [HttpGet("GetAll/{id}")]
+        public async Task<IActionResult> GetAllWorkSampleByUserId([FromRoute] int id)
+        {
+            var userId = HttpContext.User.Identity.GetUserId();
+            var userAccount = await _userRepository.TableNoTracking.FirstOrDefaultAsync(u => u.Id.ToString() == userId);
+            if (userAccount is null)
+                throw new BadRequestException(Translate.invalid_user_name);
+
+            var userAccountExpert = await _userRepository.TableNoTracking.FirstOrDefaultAsync(u => u.Id == id);
+            if (userAccountExpert is null)
+                throw new BadRequestException(Translate.invalid_expert_id);
+
+
+            var result = await _workSample.TableNoTracking.Where(t => t.UserId == id).ToListAsync();
+            if (result is null)
+                throw new BadRequestException(Translate.invalid_work_sample);
+
+            result.ForEach(header =>
+            {
+                if (!string.IsNullOrEmpty(header.Picture1))
+                    header.Picture1 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture1}";
+
+                if (!string.IsNullOrEmpty(header.Picture2))
+                    header.Picture2 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture2}";
+
+                if (!string.IsNullOrEmpty(header.Picture3))
+                    header.Picture3 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture3}";
+
+                if (!string.IsNullOrEmpty(header.Picture4))
+                    header.Picture4 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture4}";
+
+                if (!string.IsNullOrEmpty(header.Picture5))
+                    header.Picture5 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture5}";
+
+                if (!string.IsNullOrEmpty(header.Picture6))
+                    header.Picture6 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture6}";
+
+                if (!string.IsNullOrEmpty(header.Picture7))
+                    header.Picture7 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture7}";
+
+                if (!string.IsNullOrEmpty(header.Picture8))
+                    header.Picture8 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture8}";
+
+                if (!string.IsNullOrEmpty(header.Picture9))
+                    header.Picture9 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture9}";
+
+                if (!string.IsNullOrEmpty(header.Picture10))
+                    header.Picture10 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture10}";
+            });
+            return Ok(result);
+        }
+        
+        
+        [HttpPost]
+        [Consumes("multipart/form-data")]
+        public async Task<IActionResult> CreateWorkSample([FromForm] WorkSampleModel workSampleModel, CancellationToken cancellationToken)
+        {
+            var userId = HttpContext.User.Identity.GetUserId();
+            var userAccount = await _userRepository.TableNoTracking.FirstOrDefaultAsync(u => u.Id.ToString() == userId);
+            if (userAccount is null)
+                throw new BadRequestException(Translate.invalid_user_name);
+
+            var work = await _workRepository.TableNoTracking.FirstOrDefaultAsync(w => w.Id == workSampleModel.WorkId);
+            var iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
+            var sampleWork = new WorkSample
+            {
+                UserId = userAccount.Id,
+                WorkId = work?.Id ?? Guid.Empty,
+                Description = workSampleModel.Description,
+                CreatedAtUtc = iranTime,
+                DeletedAtUtc = null,
+                IsDeleted = false,
+                Status = 0
+            };
+            try
+            {
+                var uploads = Path.Combine(@"\BmsStorage", "Content", "WorkSample", userId);
+                if (!Directory.Exists(uploads))
+                {
+                    Directory.CreateDirectory(uploads);
+                }
+                if (workSampleModel.files == null)
+                {
+                    return BadRequest(Translate.invalid_file);
+                }
+    
+                string[] allowedImageExtensions = { ".jpeg", ".jpg", ".png" };
+                string[] allowedVideoExtensions = { ".mp4" };
+    
+                int pictureIndex = 0;
+                int videoIndex = 0;
+    
+                foreach (var item in workSampleModel.files)
+                {
+                    var ext = Path.GetExtension(item.FileName)?.ToLower();
+                    if (item.Length > 0)
+                    {
+                        string fileName =
+                            $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Utilities.Utilities.RandomGenerator.Generate(1000000, 9999999)}{ext}";
+                        string filePath = Path.Combine(uploads, fileName);
+    
+                        if (allowedImageExtensions.Contains(ext))
+                        {
+                            if (pictureIndex >= 10)
+                            {
+                                return BadRequest(Translate.invalid_picture_numbers);
+                            }
+    
+                            await Upload(item, uploads, true, fileName, cancellationToken);
+                            SetPictureProperty(sampleWork, pictureIndex + 1, fileName);
+                            pictureIndex++;
+                        }
+                        else if (allowedVideoExtensions.Contains(ext))
+                        {
+                            if (videoIndex >= 5)
+                            {
+                                return BadRequest(Translate.invalid_video_numbers);
+                            }
+    
+                            await Upload(item, uploads, false, fileName, cancellationToken);
+                            SetVideoProperty(sampleWork, videoIndex + 1, fileName);
+                            videoIndex++;
+                        }
+                        else
+                        {
+                            throw new BadRequestException(Translate.invalid_file_format);
+                        }
+                    }
+                }
+    
+                var result = await _workSample.AddAsync(sampleWork);
+                return Ok(result);
+            }
+            catch (Exception e)
+            {
+                return BadRequest(Translate.invalid_file);
+            }
+        }
+
+        [HttpPut]
+        public async Task<IActionResult> UpdateWorkSample([FromForm] WorkSampleUpdateModel workSampleModel , CancellationToken cancellationToken)
+        {
+            var iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
+            var userId = HttpContext.User.Identity.GetUserId();
+            var userAccount = await _userRepository.TableNoTracking.FirstOrDefaultAsync(u => u.Id.ToString() == userId);
+            if (userAccount is null)
+                throw new BadRequestException(Translate.invalid_user_name);
+            
+            var work = await _workRepository.TableNoTracking.FirstOrDefaultAsync(w => w.Id == workSampleModel.WorkId);
+            var currentSample = await _workSample.Table.FirstOrDefaultAsync(t => t.Id == workSampleModel.Id);
+
+            if (currentSample == null)
+                throw new BadRequestException(Translate.invalid_work_sample);
+
+            currentSample.Description = workSampleModel.Description;
+            currentSample.UpdatedAtUtc = iranTime;
+            try
+            {
+                var uploads = Path.Combine(@"\BmsStorage", "Content", "WorkSample", userId);
+                if (!Directory.Exists(uploads))
+                {
+                    Directory.CreateDirectory(uploads);
+                }
+                if (workSampleModel.file == null)
+                {
+                    return BadRequest(Translate.invalid_file);
+                }
+
+                string[] allowedImageExtensions = { ".jpeg", ".jpg", ".png" };
+                string[] allowedVideoExtensions = { ".mp4" };
+
+                var ext = Path.GetExtension(workSampleModel.file.FileName)?.ToLower();
+
+                if (workSampleModel.file.Length > 0)
+                {
+                    string fileName =
+                        $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Utilities.Utilities.RandomGenerator.Generate(1000000, 9999999)}{ext}";
+                    string filePath = Path.Combine(uploads, fileName);
+
+                    if (allowedImageExtensions.Contains(ext))
+                    { 
+                        await Upload(workSampleModel.file, uploads, true, fileName, cancellationToken);
+                        SetPictureProperty(currentSample, workSampleModel.picPosition ?? -1 , fileName);
+                    }
+                    else if (allowedVideoExtensions.Contains(ext))
+                    {
+                        await Upload(workSampleModel.file, uploads, false, fileName, cancellationToken);
+                        SetVideoProperty(currentSample, workSampleModel.videoPosition ?? -1, fileName);
+                    }
+                }
+                
+                await _workSample.UpdateAsync(currentSample);
+                return Ok();
+            }
+            catch (Exception e)
+            {
+                return BadRequest(Translate.invalid_file);
+            }
+        }
+
+        [HttpDelete("{id}")]
+        public async Task<IActionResult> DeleteWorkSample([FromRoute] Guid id)
+        {
+            var workSampleModel = await _workSample.TableNoTracking.FirstOrDefaultAsync(t => t.Id == id);
+
+            if (workSampleModel == null)
+                throw new BadRequestException(Translate.invalid_work_sample);
+
+            await _workSample.DeleteAsync(workSampleModel);
+
+            return Ok(id);
+        }
+        private async Task Upload(IFormFile file, string uploads, bool isImage, string fileName, CancellationToken cancellationToken)
+        {
+            if (file.Length > 0)
+            {
+                string filePath = Path.Combine(uploads, fileName);
+
+                if (isImage)
+                {
+                    using (var stream = new MemoryStream())
+                    {
+                        await file.CopyToAsync(stream);
+                        stream.Position = 0;
+                        using (Image image = Image.FromStream(stream))
+                        {
+                            using (Image resizedImage = ResizeImage(image, 800, 600))
+                            {
+                                resizedImage.Save(filePath, System.Drawing.Imaging.ImageFormat.Jpeg); // Save in JPEG format
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    // For non-image files, save them directly
+                    using (var fileStream = new FileStream(filePath, FileMode.Create))
+                    {
+                        await file.CopyToAsync(fileStream);
+                    }
+                }
+            }
+        }
+
+        private Image ResizeImage(Image img, int maxWidth, int maxHeight)
+        {
+            if (img.Height < maxHeight && img.Width < maxWidth) return img;
+
+            var imgRatio = (double)img.Width / maxWidth;
+            var scaleRatio = (double)img.Height / maxHeight;
+            var scaleDownRatio = Math.Max(imgRatio, scaleRatio);
+
+            var newWidth = (int)Math.Floor(img.Width / scaleDownRatio);
+            var newHeight = (int)Math.Floor(img.Height / scaleDownRatio);
+
+            var bitmap = new Bitmap( newWidth, newHeight , System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+            using (var graphics = Graphics.FromImage(bitmap))
+            {
+                graphics.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
+                graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
+                graphics.DrawImage(img, new Rectangle(0, 0, newWidth, newHeight), new Rectangle(0, 0, img.Width, img.Height), GraphicsUnit.Pixel);
+            }
+            return bitmap;
+        }
+
+        private void SetPictureProperty(WorkSample sample, int position, string path)
+        {
+            var propertyName = $"Picture{position}";
+            PropertyInfo prop = typeof(WorkSample).GetProperty(propertyName);
+            prop?.SetValue(sample, path);
+        }
+
+        private void SetVideoProperty(WorkSample sample, int position, string path)
+        {
+            var propertyName = $"Video{position}";
+            PropertyInfo prop = typeof(WorkSample).GetProperty(propertyName);
+            prop?.SetValue(sample, path);
+        }
+    }
+}

@@ -1,0 +1,19 @@
+namespace Symero.Apart.Presentation.Models.Building
+{
+    /// <summary>
+    /// Row for the admin charge list; Mobile is explicitly initialised to null.
+    /// </summary>
+    public class AdminListChargeInfo
+    {
+        public string Title { get; set; }
+
+        public string BuildingName { get; set; }
+        public decimal Amount { get; set; }
+        public string Mobile { get; set; } = null;
+        public string ChargeShareType { get; set; }
+
+        public string? FullName { get; set; }
+
+        public DateTime CreatedAtUtc { get; set; }
+    }
+}

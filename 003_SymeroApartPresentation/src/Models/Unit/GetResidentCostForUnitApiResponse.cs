@@ -1,0 +1,18 @@
+namespace Symero.Apart.Presentation.Models.Unit;
+
+/// <summary>
+/// Cost assigned to a resident of a unit, including any attachment address.
+/// </summary>
+public class GetResidentCostForUnitApiResponse
+{
+    public Guid Id { get; set; }
+    public Guid UnitId { get; set; }
+    public int UserId { get; set; }
+    public decimal Price { get; set; }
+    public DateTime DeadlineAtUtc { get; set; }
+    public DateTime PaymentAtUtc { get; set; }
+    public Guid CostTypeId { get; set; }
+    public string Description { get; set; }
+    public string AttachmentAddress { get; set; }
+    
+}

@@ -1,0 +1,13 @@
+using Services.Common;
+
+namespace Services.DataInitializer
+{
+  
+    /// <summary>
+    /// Seeders implement a single parameterless InitializeData. The interface itself extends
+    /// ITransientDependency.
+    /// </summary>
+    public interface IDataInitializer: ITransientDependency {
+        Task InitializeData();
+    }
+}

@@ -1,0 +1,92 @@
+using Common;
+using Data.Repositories;
+using Entities;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json.Linq;
+using Services.Common;
+using System.Net.Http;
+
+namespace Services.DataInitializer
+{
+    /// <summary>
+    /// Seeds provinces and their cities from a remote JSON list, only when the province table is
+    /// empty.
+    /// </summary>
+    public class ProvinceDataInitializer : IDataInitializer, ITransientDependency
+    {
+        private readonly IRepository<Province> _provinceRepository;
+        private readonly IRepository<City> _cityRepository;
+
+        public ProvinceDataInitializer(IRepository<Province> provinceRepository, IRepository<City> cityRepository)
+        {
+            _provinceRepository = provinceRepository;
+            _cityRepository = cityRepository;
+        }
+
+        public async Task InitializeData()
+        {
+            await ProviceSeedTask();
+        }
+
+        private async Task ProviceSeedTask()
+        {
+            // Any existing province skips the whole seed, cities included, so provinces and cities
+            // are only ever inserted together.
+            if (await _provinceRepository.TableNoTracking.AnyAsync())
+                return;
+
+            using var client = new HttpClient();
+
+            await _provinceRepository.TableNoTracking.ToListAsync();
+            var json = await client.GetStringAsync("http://cities.example/city.json");
+            // Each element must have id, name and a cities array whose items have id and name, or
+            // the dynamic access fails at runtime.
+            dynamic provinces = JArray.Parse(json);
+
+            var insertionProvince = new List<Province>();
+            foreach (var province in provinces)
+            {
+                insertionProvince.Add(new Province()
+                {
+                    Code = (string)province.id,
+                    Name = (string)province.name
+                });
+            }
+
+            // Provinces are added before any city so that the lookup below can find each one by
+            // Code.
+            await _provinceRepository.AddRangeAsync(insertionProvince);
+            List<City> insertionCurrentProvinceCities = new List<City>();
+
+            // This counter only feeds console output. For example, two provinces with three cities
+            // each print 0 to 5, yet 8 City rows are inserted.
+            var cityCount = 0;
+            foreach (var province in provinces)
+            {
+
+                string provinceCode = province.id;
+                // If two provinces share a code, both get their cities attached to the first
+                // match.
+                var currentProvince = await _provinceRepository.Table.FirstOrDefaultAsync(p => p.Code == provinceCode);
+                foreach (var city in province.cities)
+                {
+                    string cityCode = city.id;
+                    string cityName = city.name;
+
+                    insertionCurrentProvinceCities.Add(new City() { Province = currentProvince, Code = cityCode, Name = cityName });
+                    Console.WriteLine("------------ Seed City:" + cityCount++);
+                }
+
+                // Every province gets one extra city with a fixed code and name, so no province is
+                // left without a city, even one with an empty list.
+                insertionCurrentProvinceCities.Add(new City() { Province = currentProvince, Code = "سایر", Name = "سایر" });
+            }
+
+            // All cities are added in one batch after every province has been processed.
+            await _cityRepository.AddRangeAsync(insertionCurrentProvinceCities);
+
+        }
+
+
+    }
+}

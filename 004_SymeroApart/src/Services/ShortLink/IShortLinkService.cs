@@ -1,0 +1,13 @@
+using Symero.Apart.Domain.Order;
+using Symero.Apart.Services.ShortLink.Models;
+
+namespace Symero.Apart.Services.ShortLink
+{
+   public interface IShortLinkService
+    {
+       /// <summary>
+       /// Builds the link from the payment's numeric display id.
+       /// </summary>
+       string getShortLinkFromUserPayment(long userPaymentdisplayId );
+    }
+}

@@ -1,0 +1,3 @@
+global using System.Security.Claims;
+global using Symero.Apart.Data.Repositories;
+global using Symero.Apart.Domain.Ticket;
