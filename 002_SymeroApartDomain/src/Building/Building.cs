@@ -61,11 +61,10 @@ public class BuildingConfiguration : IEntityTypeConfiguration<Building>
         // them.
         builder.HasQueryFilter(p => !p.IsDeleted);
         builder.HasIndex(x => x.DisplayId).IsUnique();
-        // SQL Server identity seeded at 1000000, so the first building shows 1000000, the next
+        // Identity column starting at 1000000, so the first building shows 1000000, the next
         // 1000001, and so on.
-        builder.Property(x => x.DisplayId).UseIdentityColumn(1000000);
-        // After insert, EF ignores changes to DisplayId because SQL Server rejects updates to an
-        // identity column.
+        builder.Property(x => x.DisplayId).UseIdentityByDefaultColumn().HasIdentityOptions(startValue: 1000000);
+        // After insert, EF ignores changes to DisplayId, so a building keeps the number it got.
         builder.Property(u => u.DisplayId).Metadata.SetAfterSaveBehavior(PropertySaveBehavior.Ignore);
         // Stored as geography so distance queries use earth coordinates, which expect
         // longitude/latitude with an SRID.

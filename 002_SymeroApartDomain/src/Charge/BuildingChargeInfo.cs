@@ -21,6 +21,11 @@ public class BuildingChargeInfo : BaseEntity<Guid>, ICreateAndUpdateDateTime, IS
     public int periodOfTime {  get; set; }
     public DateTime? periodOfTimeAtUtc { get; set; }
     public string ChargeShareType { get; set; }
+    /// <summary>
+    /// Days from the payment date to the deadline, taken when the charge is created; each bill
+    /// the schedule raises is due this many days after it is raised.
+    /// </summary>
+    public int differentOfTimeDay { get; set; }
     public DateTime CreatedAtUtc { get; set; }
     public DateTime? UpdatedAtUtc { get; set; }
     public bool IsDeleted { get; set; }

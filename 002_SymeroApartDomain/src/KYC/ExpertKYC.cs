@@ -45,9 +45,9 @@ public class ExpertKYC : BaseEntity<Guid>, ICreateAndUpdateDateTime, ISoftDelete
     public string Address { get; set; }
     public DateTime? BirthDate { get; set; }
     public Guid? BirthCityId { get; set; }
-    public Domain.Entities.City? BirthCity { get; set; }
+    public City? BirthCity { get; set; }
     public Guid? BirthProvinceId { get; set; }
-    public Domain.Entities.Province? BirthProvince { get; set; }
+    public Province? BirthProvince { get; set; }
     public ExpertKycMarriageStatus MarriageStatus { get; set; }
     public Gender Gender { get; set; }
     public string? PersonalImageUrl { get; set; }
@@ -75,12 +75,12 @@ public class ExpertKYCConfiguration : IEntityTypeConfiguration<ExpertKYC>
         builder.HasQueryFilter(p => !p.IsDeleted);
         builder.HasIndex(e => e.KycId);
         // Unique only among live rows, so a user may hold many deleted expert records but at most
-        // one with IsDeleted = 0.
+        // one with IsDeleted = false.
         builder.HasIndex(k => new
         {
             k.UserId,
 
-        }).HasFilter("[IsDeleted] = 0").IsUnique();
+        }).HasFilter("\"IsDeleted\" = false").IsUnique();
         // Composite index serves lookups by city, or by city and province together, not by
         // province alone.
         builder.HasIndex(e => new { e.CityId, e.ProvinceId });

@@ -40,7 +40,7 @@ public class KYCConfiguration : IEntityTypeConfiguration<KYC>
         // At most one live request per user and type; soft-deleting the old row frees the pair for
         // a new request.
         builder.HasIndex(k => new { k.UserId, k.Type }).IsUnique()
-    .HasFilter("[IsDeleted] = 0");
+    .HasFilter("\"IsDeleted\" = false");
         // ClientNoAction: EF leaves this key untouched on delete, so removing a user with KYC rows
         // is refused by the database.
         builder.HasOne(k => k.User)

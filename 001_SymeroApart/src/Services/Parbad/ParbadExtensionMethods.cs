@@ -40,7 +40,7 @@ public static class ParbadExtensionMethods
                 // AutofacConfigurationExtensions, not in Parbad's own assembly.
                 string assemblyName = typeof(AutofacConfigurationExtensions).Assembly.GetName().Name!;
                 options.ConfigureDbContext = db => db
-                    .UseSqlServer(parbadSettings.ParbadConnectionString, sql =>
+                    .UseNpgsql(parbadSettings.ParbadConnectionString, sql =>
                     {
                         _ = sql.MigrationsAssembly(assemblyName);
                         // A separate history table name keeps these migrations apart from any
@@ -71,7 +71,7 @@ public static class ParbadExtensionMethods
                 {
                     string assemblyName = typeof(AutofacConfigurationExtensions).Assembly.GetName().Name!;
                     options.ConfigureDbContext = db => db
-                        .UseSqlServer(parbadSettings.ParbadConnectionString, sql =>
+                        .UseNpgsql(parbadSettings.ParbadConnectionString, sql =>
                         {
                             _ = sql.MigrationsAssembly(assemblyName);
                             _ = sql.MigrationsHistoryTable("MigrationsHistory");

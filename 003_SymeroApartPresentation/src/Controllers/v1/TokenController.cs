@@ -2,7 +2,6 @@ using Symero.Apart.Domain.Translation;
 using Symero.Apart.Utilities.Utilities;
 using Symero.Apart.Services.Services.ShortMessageService;
 using Asp.Versioning;
-using AutoMapper;
 using Common;
 using Common.Exceptions;
 using Entities;

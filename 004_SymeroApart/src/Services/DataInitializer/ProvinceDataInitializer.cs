@@ -3,6 +3,7 @@ using Data.Repositories;
 using Entities;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
+using Microsoft.Extensions.Configuration;
 using Services.Common;
 using System.Net.Http;
 
@@ -16,11 +17,13 @@ namespace Services.DataInitializer
     {
         private readonly IRepository<Province> _provinceRepository;
         private readonly IRepository<City> _cityRepository;
+        private readonly string _cityListUrl;
 
-        public ProvinceDataInitializer(IRepository<Province> provinceRepository, IRepository<City> cityRepository)
+        public ProvinceDataInitializer(IRepository<Province> provinceRepository, IRepository<City> cityRepository, IConfiguration configuration)
         {
             _provinceRepository = provinceRepository;
             _cityRepository = cityRepository;
+            _cityListUrl = configuration["CityListUrl"];
         }
 
         public async Task InitializeData()
@@ -38,7 +41,7 @@ namespace Services.DataInitializer
             using var client = new HttpClient();
 
             await _provinceRepository.TableNoTracking.ToListAsync();
-            var json = await client.GetStringAsync("http://cities.example/city.json");
+            var json = await client.GetStringAsync(_cityListUrl);
             // Each element must have id, name and a cities array whose items have id and name, or
             // the dynamic access fails at runtime.
             dynamic provinces = JArray.Parse(json);

@@ -21,7 +21,7 @@ namespace Symero.Apart.Services.Services.ShortMessageService;
 /// <summary>
 /// Sends texts and keeps a per-building quota of message purchases.
 /// </summary>
-public class KavehNegarSmsSenderService : ISmsSender, ISingletonDependency
+public class KavehNegarSmsSenderService : ISmsSender, IScopedDependency
 {
     private readonly IRepository<SendSms> _sendSmsRepository;
     string _apiKey = "YOUR_KAVENEGAR_API_KEY";

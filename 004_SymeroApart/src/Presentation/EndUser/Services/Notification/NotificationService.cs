@@ -1,6 +1,6 @@
 using Symero.Apart.Data.Repositories;
 using Symero.Apart.Domain.Notification;
-using Symero.Apart.Presentation.EndUser.Common;
+using Common;
 
 namespace Symero.Apart.Presentation.EndUser.Services.Notification;
 
@@ -31,6 +31,6 @@ public class NotificationService : INotificationService, IScopedDependency
             BuildingId=buildingId,
             UnitId = unitId,
             IsActive = true
-        },cancellationToken,save:true);
+        },cancellationToken,saveNow:true);
     }
 }

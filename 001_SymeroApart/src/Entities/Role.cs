@@ -1,0 +1,7 @@
+using Microsoft.AspNetCore.Identity;
+
+namespace Entities;
+
+public class Role : IdentityRole<int>
+{
+}

@@ -1,0 +1,6 @@
+namespace Symero.Apart.Domain.Base;
+
+public abstract class BaseEntity<TKey>
+{
+    public TKey Id { get; set; }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Symero.Apart.Domain.Base;
+
+public interface ICreateAndUpdateDateTime
+{
+    DateTime CreatedAtUtc { get; set; }
+    DateTime? UpdatedAtUtc { get; set; }
+}

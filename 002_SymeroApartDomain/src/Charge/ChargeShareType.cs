@@ -1,0 +1,6 @@
+namespace Symero.Apart.Domain.Charge;
+
+public enum ChargeShareType
+{
+    UnitBasedCharge = 0
+}

@@ -1,0 +1,24 @@
+namespace Symero.Apart.Domain.KYC;
+
+// The KYC tables come from the expert flow before Workers; no code sets or reads these values
+// yet, so the enums have no named members.
+
+public enum KycType
+{
+}
+
+public enum KycStatus
+{
+}
+
+public enum ExpertKycType
+{
+}
+
+public enum ExpertKycMarriageStatus
+{
+}
+
+public enum Gender
+{
+}

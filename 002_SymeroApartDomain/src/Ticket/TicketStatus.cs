@@ -1,0 +1,6 @@
+namespace Symero.Apart.Domain.Ticket;
+
+public enum TicketStatus
+{
+    Opened = 0
+}

@@ -1,0 +1,6 @@
+namespace Symero.Apart.Presentation.Models.Kyc;
+
+public class UploadResponseModel
+{
+    public string fileName { get; set; }
+}

@@ -1,0 +1,13 @@
+namespace MyApi.Models;
+
+public class TokenRequest
+{
+    public string username { get; set; }
+    public string password { get; set; }
+}
+
+public class SendKycOtpRequestModel
+{
+    public string username { get; set; }
+    public string nationalCode { get; set; }
+}

@@ -1,0 +1,7 @@
+// Namespaces that files of the program import and that hold nothing the program uses.
+namespace Common.Utilities { }
+namespace Data.Repositories { }
+namespace Entities.DTOs.Building { }
+namespace Services.Common { }
+namespace Symero.Apart.Services.Dtos { }
+namespace Symero.Apart.Presentation.Models.Ticket { }

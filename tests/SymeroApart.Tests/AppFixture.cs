@@ -1,0 +1,93 @@
+using System.Diagnostics;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+using Xunit;
+
+namespace SymeroApart.Tests;
+
+/// <summary>
+/// The real program on a database of its own, with the stand-in server started beside it.
+/// </summary>
+public class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
+{
+    private const string StandInUrl = "http://127.0.0.1:5091";
+    private const string Database = "Host=127.0.0.1;Port=5432;Username=symero;Password=symero;Database=";
+    private static readonly string RepositoryRoot = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+    private Process _standInServer;
+
+    public async Task InitializeAsync()
+    {
+        var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+        _standInServer = Process.Start(new ProcessStartInfo("dotnet",
+            $"\"{Path.Combine(RepositoryRoot, "stubs/StandInServer/bin", configuration, "net10.0/StandInServer.dll")}\" --urls {StandInUrl}")
+        { RedirectStandardOutput = true });
+        using var http = new HttpClient();
+        for (var i = 0; ; i++)
+        {
+            try { await http.GetAsync(StandInUrl + "/city.json"); break; }
+            catch (HttpRequestException) when (i < 100) { await Task.Delay(200); }
+        }
+
+        await using (var connection = new NpgsqlConnection(Database + "postgres"))
+        {
+            await connection.OpenAsync();
+            await new NpgsqlCommand("DROP DATABASE IF EXISTS symeroapart_test WITH (FORCE)", connection).ExecuteNonQueryAsync();
+        }
+
+        Environment.SetEnvironmentVariable("ConnectionStrings__DefaultConnection", Database + "symeroapart_test");
+        Environment.SetEnvironmentVariable("CityListUrl", StandInUrl + "/city.json");
+        Environment.SetEnvironmentVariable("SiteSettings__InaxSettings__Url", StandInUrl + "/inax");
+        Environment.SetEnvironmentVariable("FcmSettings__ServiceAccountPath", Path.Combine(RepositoryRoot, "stubs/firebase-service-account.json"));
+        _ = Server;
+    }
+
+    async Task IAsyncLifetime.DisposeAsync()
+    {
+        await DisposeAsync();
+        _standInServer?.Kill(true);
+    }
+
+    public T Service<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
+
+    /// <summary>The last text the SMS stand-in wrote for the mobile number.</summary>
+    public static string LastSms(string mobile) =>
+        File.ReadLines(Path.Combine(Directory.GetCurrentDirectory(), "outbox/sms.log"))
+            .Last(line => line.StartsWith(mobile + "\t")).Split('\t')[1];
+
+    public static string CodeIn(string sms) => Regex.Match(sms, @"L-\d{6}").Value;
+
+    public async Task<HttpResponseMessage> GetTokenAsync(string mobile, string code, string action = "GetToken")
+    {
+        return await CreateClient().PostAsync("api/v1/Token/" + action, new FormUrlEncodedContent(
+            new Dictionary<string, string> { ["username"] = mobile, ["password"] = code }));
+    }
+
+    /// <summary>Signs in the way the app does: a code by SMS, then the code for a token.</summary>
+    public async Task<HttpClient> SignInAsync(string mobile)
+    {
+        var sent = await CreateClient().PostAsJsonAsync("api/v1/Token/SendOtp", mobile);
+        sent.EnsureSuccessStatusCode();
+        var response = await GetTokenAsync(mobile, CodeIn(LastSms(mobile)));
+        var token = JObject.Parse(await response.Content.ReadAsStringAsync())["access_token"]!.ToString();
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+
+    public static async Task<JToken> JsonAsync(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {body}");
+        return JToken.Parse(body);
+    }
+}
+
+[CollectionDefinition("App")]
+public class AppCollection : ICollectionFixture<AppFixture>
+{
+}
