@@ -5,3 +5,7 @@ namespace Entities.DTOs.Building { }
 namespace Services.Common { }
 namespace Symero.Apart.Services.Dtos { }
 namespace Symero.Apart.Presentation.Models.Ticket { }
+namespace Common.ListFilter { }
+namespace Common.Paging { }
+namespace Common.WebApplicationFramework { }
+namespace Symero.Apart.Domain.Wallet { }

@@ -1,11 +1,15 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
+using Entities;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Npgsql;
+using Symero.Apart.Data.Repositories;
 using Xunit;
 
 namespace SymeroApart.Tests;
@@ -77,6 +81,29 @@ public class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
         var client = CreateClient();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         return client;
+    }
+
+    public static async Task<int> UserIdAsync(HttpClient client) =>
+        (int)(await JsonAsync(await client.GetAsync("api/v1/Profile")))["id"];
+
+    public async Task<City> CityAsync(string provinceName)
+    {
+        using var scope = Services.CreateScope();
+        return await Service<IRepository<City>>(scope).TableNoTracking.FirstAsync(c => c.Province.Name == provinceName);
+    }
+
+    /// <summary>Creates a building managed by the client's user and gives its id.</summary>
+    public async Task<Guid> CreateBuildingAsync(HttpClient manager, string name)
+    {
+        var city = await CityAsync("تهران");
+        var created = await manager.PostAsJsonAsync("api/v1/Building", new
+        {
+            name, address = "تهران", meterage = 500, provinceId = city.ProvinceId, cityId = city.Id,
+            geoLocation = new { lat = 35.7, lng = 51.4 }
+        });
+        Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+        var buildings = await JsonAsync(await manager.GetAsync("api/v1/Building"));
+        return (Guid)buildings.Single(b => (string)b["name"] == name)["id"];
     }
 
     public static async Task<JToken> JsonAsync(HttpResponseMessage response)

@@ -1,5 +1,4 @@
 using Asp.Versioning;
-using AutoMapper;
 using Common;
 using Common.Exceptions;
 using Data.Repositories;

@@ -8,7 +8,6 @@ using Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
-using AutoMapper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Win32;
@@ -163,14 +162,14 @@ public class UnitController : BaseController
                 }
                 
                 var units = await _unitRepository.TableNoTracking
-                    .Where(p => p.BuildingId == building.Id)
+                    .Where(p => p.Id == unit.Id)
                     .ToListAsync(cancellationToken);
                 
                 result.AddRange(units);
             }
         }
         
-        return Ok(result.Distinct());
+        return Ok(result.DistinctBy(p => p.Id));
     }
     
     /// <summary>
@@ -434,8 +433,8 @@ public class UnitController : BaseController
         var sms_text = $"شماره همراه شما توسط مدیر ساختمان {unit.Building.Name} در نرم افزار سهیم ثبت شد."
                        + "\r\nجهت استفاده ، نرم‌افزار سهیم را نصب نمایید.\r\nhttps://mobile-app.example/link";
         
-        await _smsSender.SendAsync(userId: soruceUser.Id, pattern: "createUnitOwner", mobile: soruceUser.UserName,
-            message: sms_text, gatewayGroupName: unit.Building.Id.ToString()
+        await _smsSender.SendAsync(user_id: soruceUser.Id, action: "createUnitOwner", destination: soruceUser.UserName,
+            message: sms_text, buildingId: unit.Building.Id.ToString()
             );
         
         await _notificationService.CreateNotificationAsync(soruceUser.Id,
@@ -513,8 +512,8 @@ public class UnitController : BaseController
         {
             var sms_text = $"شماره همراه شما توسط مدیر ساختمان {unit.Building.Name} در نرم افزار سهیم ثبت شد."
                            + "\r\nجهت استفاده ، نرم‌افزار سهیم را نصب نمایید.\r\nhttps://mobile-app.example/link";
-            await _smsSender.SendAsync(userId: soruceUser.Id, pattern: "createUnitResident", mobile: soruceUser.UserName,
-                message: sms_text, gatewayGroupName: unit.Building.Id.ToString()
+            await _smsSender.SendAsync(user_id: soruceUser.Id, action: "createUnitResident", destination: soruceUser.UserName,
+                message: sms_text, buildingId: unit.Building.Id.ToString()
             );
             
             await _notificationService.CreateNotificationAsync(soruceUser.Id,

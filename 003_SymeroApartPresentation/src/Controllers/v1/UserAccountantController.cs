@@ -17,7 +17,6 @@ using Symero.Apart.Domain.ExtraCost;
 using Symero.Apart.Domain.services;
 using Symero.Apart.Domain.Translation;
 using Symero.Apart.Domain.Wallet;
-using Symero.Apart.Presentation.Common.ListFilter;
 using Symero.Apart.Presentation.Models.Users;
 using WebFramework.Api;
 
@@ -160,6 +159,7 @@ public class UserAccountantController : BaseController
         {
              userAddress.Address = model.Address;
              userAddress.AddressName = model.AddressName;
+             userAddress.ProvinceId = model.ProvinceId;
              userAddress.CityId = model.CityId;
              userAddress.UpdatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
              userAddress.GeoLocation = model.GeoLocation;
@@ -175,6 +175,7 @@ public class UserAccountantController : BaseController
         {
             address.Address = model.Address;
             address.Name = model.AddressName;
+            address.ProvinceId = model.ProvinceId;
             address.CityId = model.CityId;
             address.UpdatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
             address.GeoLocation = model.GeoLocation;
@@ -182,7 +183,7 @@ public class UserAccountantController : BaseController
             return Ok(address);
         }
 
-        throw new BadImageFormatException(Translate.invalid_address_id);
+        throw new BadRequestException(Translate.invalid_address_id);
     }
 
     [HttpDelete("address/{id}")]
@@ -232,7 +233,7 @@ public class UserAccountantController : BaseController
             return Ok(address);
         }
 
-        throw new BadImageFormatException(Translate.invalid_address_id);
+        throw new BadRequestException(Translate.invalid_address_id);
     }
     
 }
