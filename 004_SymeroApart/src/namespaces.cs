@@ -9,3 +9,8 @@ namespace Common.ListFilter { }
 namespace Common.Paging { }
 namespace Common.WebApplicationFramework { }
 namespace Symero.Apart.Domain.Wallet { }
+namespace Common.Extensions { }
+namespace Infrastructure { }
+namespace Data.Contracts { }
+namespace Symero.Apart.Domain.FeatureAllowance.CustomSms { }
+namespace Symero.Apart.Services.ShortLink.Models { }

@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
-using Npgsql;
 using Symero.Apart.Data.Repositories;
 using Xunit;
 
@@ -20,7 +19,6 @@ namespace SymeroApart.Tests;
 public class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
 {
     private const string StandInUrl = "http://127.0.0.1:5091";
-    private const string Database = "Host=127.0.0.1;Port=5432;Username=symero;Password=symero;Database=";
     private static readonly string RepositoryRoot = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
     private Process _standInServer;
 
@@ -37,13 +35,12 @@ public class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
             catch (HttpRequestException) when (i < 100) { await Task.Delay(200); }
         }
 
-        await using (var connection = new NpgsqlConnection(Database + "postgres"))
-        {
-            await connection.OpenAsync();
-            await new NpgsqlCommand("DROP DATABASE IF EXISTS symeroapart_test WITH (FORCE)", connection).ExecuteNonQueryAsync();
-        }
+        // Npgsql reads the program's switches at its first use, so the database is dropped with psql.
+        var drop = new ProcessStartInfo("psql", "-h 127.0.0.1 -U symero -d postgres -c \"DROP DATABASE IF EXISTS symeroapart_test WITH (FORCE)\"");
+        drop.Environment["PGPASSWORD"] = "symero";
+        await Process.Start(drop)!.WaitForExitAsync();
 
-        Environment.SetEnvironmentVariable("ConnectionStrings__DefaultConnection", Database + "symeroapart_test");
+        Environment.SetEnvironmentVariable("ConnectionStrings__DefaultConnection", "Host=127.0.0.1;Port=5432;Username=symero;Password=symero;Database=symeroapart_test");
         Environment.SetEnvironmentVariable("CityListUrl", StandInUrl + "/city.json");
         Environment.SetEnvironmentVariable("SiteSettings__InaxSettings__Url", StandInUrl + "/inax");
         Environment.SetEnvironmentVariable("FcmSettings__ServiceAccountPath", Path.Combine(RepositoryRoot, "stubs/firebase-service-account.json"));

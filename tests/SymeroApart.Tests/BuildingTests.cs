@@ -41,7 +41,7 @@ public class BuildingTests(AppFixture app)
         var manager = await app.SignInAsync("00989130000003");
         var tehran = await app.CityAsync("تهران");
         var shiraz = await app.CityAsync("فارس");
-        object Building(Guid province, Guid city, int meterage) => new { name = "x", address = "x", meterage, provinceId = province, cityId = city };
+        object Building(Guid province, Guid city, int meterage) => new { name = "x", address = "x", meterage, provinceId = province, cityId = city, geoLocation = new { lat = 35.7, lng = 51.4 } };
 
         Assert.Equal(HttpStatusCode.BadRequest, (await manager.PostAsJsonAsync("api/v1/Building", Building(Guid.NewGuid(), tehran.Id, 100))).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await manager.PostAsJsonAsync("api/v1/Building", Building(tehran.ProvinceId, shiraz.Id, 100))).StatusCode);

@@ -75,7 +75,7 @@ public class ProfileTests(AppFixture app)
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/storage/Content/defaults/DefaultProfilePicure-Male.jpg")).StatusCode);
     }
 
-    private static byte[] Png(int width, int height)
+    internal static byte[] Png(int width, int height)
     {
         using var bitmap = new System.Drawing.Bitmap(width, height);
         using var stream = new MemoryStream();

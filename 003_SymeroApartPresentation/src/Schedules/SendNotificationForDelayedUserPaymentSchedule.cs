@@ -36,11 +36,11 @@ public class SendNotificationForDelayedUserPaymentSchedule : IInvocable
 
         public async Task Invoke()
         {
-            // Only payments created in 2025 are picked up; the included navigations are read below
+            // Only payments created this year are picked up; the included navigations are read below
             // without null checks, so each branch relies on its own link being loaded.
             var unpaids = await _userPaymentRepository.Table.DefaultIfEmpty()
                 .Where(p => p.IsPaid == false)
-                .Where(p => p.CreatedAtUtc.Year == 2025)
+                .Where(p => p.CreatedAtUtc.Year == DateTime.Now.Year)
                 .Where(p => p.IsDeleted == false)
                 .Where(p => p.BuildingId != null)
                 .Include(p => p.BuildingChargeInfo)
@@ -62,7 +62,7 @@ public class SendNotificationForDelayedUserPaymentSchedule : IInvocable
                     // The text is sent before the in-app notification, so a failure in the sender
                     // stops the notification for this payment and for every later payment in the
                     // run.
-                    await IsAllowance(item.UserId, text, item.building.Id);
+                    await IsAllowance(item.UserId, item.User.UserName, text, item.building.Id);
 
                     await _notificationService.CreateNotificationAsync(item.User.Id, "پیام یاداوری جهت شارژ های ماهانه",
                         text, item.BuildingId, item.UnitId);
@@ -99,18 +99,15 @@ public class SendNotificationForDelayedUserPaymentSchedule : IInvocable
         /// Sends the text only when an allowance row exists for this exact building and user pair;
         /// with no such row nothing is sent.
         /// </summary>
-        private async Task IsAllowance(int userId, string text, Guid buildingId)
+        private async Task IsAllowance(int userId, string phoneNumber, string text, Guid buildingId)
         {
             var sendSmsaAllowance = await _sendSmsAllowance.TableNoTracking
                 .Where(b=>b.BuildingId==buildingId  &&  b.UserId==userId)
                 .FirstOrDefaultAsync();
             if (sendSmsaAllowance is not null)
             {
-                // The sender receives this empty phone number together with the user id.
-                var phoneNumber = "";
-
-                await _smsSender.SendAsync(userId, phoneNumber,
-                    text, buildingId.ToString(),null);
+                await _smsSender.SendAsync(userId, "delayedUserPayment", phoneNumber,
+                    text, buildingId.ToString());
             }
         }
         

@@ -125,7 +125,7 @@ public class ChargeInfoController : BaseController
             BuildingId = building.Id,
             MonthlyPaymentAtUtc = DateTime.Parse(monthlyPaymentAtUtc),
             periodOfTime = model.periodOfTime,
-            periodOfTimeAtUtc = model.MonthlyPaymentAtUtc,
+            periodOfTimeAtUtc = monthlyPaymentAt,
             ChargeShareType = model.ChargeShareType,
             DeadlineAtUtc = DateTime.Parse(deadlineAtUtc),
             differentOfTimeDay = differenceOfTimeDay,
@@ -165,12 +165,10 @@ public class ChargeInfoController : BaseController
     {
         var userId = User.Identity.GetUserId();
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
-        // The route id is compared with the building id here, not with a charge id. The body then
-        // builds and adds a new BuildingChargeInfo, so the response carries a newly inserted id.
         var building = (await _buildingRepository.Table
                 .Include(p => p.Managers)
                 .FirstOrDefaultAsync(
-                    p => p.Id == id &&
+                    p => p.Id == model.BuildingId &&
                          p.Managers.Any(p => p.UserId.ToString() == userId),
                     cancellationToken))
             ?? throw new BadRequestException(Translate.invalid_building);
@@ -204,20 +202,19 @@ public class ChargeInfoController : BaseController
 
         TimeSpan differenceOfTime = deadlineAt.Date - monthlyPaymentAt.Date;
         int differenceOfTimeDay = differenceOfTime.Days;
-        var buildingChargeInfo = new BuildingChargeInfo
-        {
-            Title = model.Title,
-            Amount = model.Amount,
-            BuildingId = building.Id,
-            MonthlyPaymentAtUtc = DateTime.Parse(monthlyPaymentAtUtc),
-            periodOfTime = model.periodOfTime,
-            periodOfTimeAtUtc = model.MonthlyPaymentAtUtc,
-            ChargeShareType = model.ChargeShareType,
-            DeadlineAtUtc = DateTime.Parse(deadlineAtUtc),
-            differentOfTimeDay = differenceOfTimeDay,
-
-        };
-        buildingChargeInfo.CostTypeBuildingCharge = new List<CostTypeBuildingCharge>();
+        var buildingChargeInfo = await _buildingChargeInfoRepository.Table
+                .Include(p => p.CostTypeBuildingCharge)
+                .FirstOrDefaultAsync(p => p.Id == id && p.BuildingId == building.Id, cancellationToken)
+            ?? throw new BadRequestException(Translate.invalid_charge_data);
+        buildingChargeInfo.Title = model.Title;
+        buildingChargeInfo.Amount = model.Amount;
+        buildingChargeInfo.MonthlyPaymentAtUtc = monthlyPaymentAt;
+        buildingChargeInfo.periodOfTime = model.periodOfTime;
+        buildingChargeInfo.periodOfTimeAtUtc = monthlyPaymentAt;
+        buildingChargeInfo.ChargeShareType = model.ChargeShareType;
+        buildingChargeInfo.DeadlineAtUtc = deadlineAt;
+        buildingChargeInfo.differentOfTimeDay = differenceOfTimeDay;
+        buildingChargeInfo.CostTypeBuildingCharge.Clear();
 
         foreach (var costType in model.CostTypes)
         {
@@ -232,7 +229,7 @@ public class ChargeInfoController : BaseController
             }
                 
         }
-        await _buildingChargeInfoRepository.AddAsync(buildingChargeInfo);
+        await _buildingChargeInfoRepository.UpdateAsync(buildingChargeInfo, cancellationToken);
         return Ok(new ChargeInfoCreateApiResponseModel
         {
             InsertedId = buildingChargeInfo.Id
@@ -287,16 +284,14 @@ public class ChargeInfoController : BaseController
 
         TimeSpan differenceOfTime = deadlineAt.Date - monthlyPaymentAt.Date;
         int differenceOfTimeDay = differenceOfTime.Days;
-        // Amount is cast to double for the entity. Any fractional precision beyond what double
-        // holds is lost.
         var buildingChargeInfo = new BuildingChargeInfo
         {
             Title = model.Title,
-            Amount = (double)model.Amount,
+            Amount = model.Amount,
             BuildingId = building.Id,
             MonthlyPaymentAtUtc = DateTime.Parse(monthlyPaymentAtUtc),
             periodOfTime = model.periodOfTime,
-            periodOfTimeAtUtc = model.MonthlyPaymentAtUtc,
+            periodOfTimeAtUtc = monthlyPaymentAt,
             ChargeShareType = model.ChargeShareType,
             DeadlineAtUtc = DateTime.Parse(deadlineAtUtc),
             differentOfTimeDay = differenceOfTimeDay,
@@ -332,7 +327,7 @@ public class ChargeInfoController : BaseController
 
                 UnitId = modelUnit.UnitId,
                 Amount = modelUnit.Amount,
-                MonthlyPaymentAtUtc = model.MonthlyPaymentAtUtc
+                MonthlyPaymentAtUtc = monthlyPaymentAt
             }, cancellationToken);
         }
         return Ok();
@@ -345,7 +340,6 @@ public class ChargeInfoController : BaseController
     {
         var userId = User.Identity.GetUserId();
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
-        // The building comes from the request body, and the route id is never read in this action.
         var building = (await _buildingRepository.Table
                 .Include(p => p.Managers)
                 .Include(p => p.Units)
@@ -388,20 +382,20 @@ public class ChargeInfoController : BaseController
 
         TimeSpan differenceOfTime = deadlineAt.Date - monthlyPaymentAt.Date;
         int differenceOfTimeDay = differenceOfTime.Days;
-        var buildingChargeInfo = new BuildingChargeInfo
-        {
-            Title = model.Title,
-            Amount = (double)model.Amount,
-            BuildingId = building.Id,
-            MonthlyPaymentAtUtc = DateTime.Parse(monthlyPaymentAtUtc),
-            periodOfTime = model.periodOfTime,
-            periodOfTimeAtUtc = model.MonthlyPaymentAtUtc,
-            ChargeShareType = model.ChargeShareType,
-            DeadlineAtUtc = DateTime.Parse(deadlineAtUtc),
-            differentOfTimeDay = differenceOfTimeDay,
-
-        };
-        buildingChargeInfo.CostTypeBuildingCharge = new List<CostTypeBuildingCharge>();
+        var buildingChargeInfo = await _buildingChargeInfoRepository.Table
+                .Include(p => p.CostTypeBuildingCharge)
+                .FirstOrDefaultAsync(p => p.Id == id && p.BuildingId == building.Id, cancellationToken)
+            ?? throw new BadRequestException(Translate.invalid_charge_data);
+        var previousMonthlyPaymentAt = buildingChargeInfo.MonthlyPaymentAtUtc;
+        buildingChargeInfo.Title = model.Title;
+        buildingChargeInfo.Amount = model.Amount;
+        buildingChargeInfo.MonthlyPaymentAtUtc = monthlyPaymentAt;
+        buildingChargeInfo.periodOfTime = model.periodOfTime;
+        buildingChargeInfo.periodOfTimeAtUtc = monthlyPaymentAt;
+        buildingChargeInfo.ChargeShareType = model.ChargeShareType;
+        buildingChargeInfo.DeadlineAtUtc = deadlineAt;
+        buildingChargeInfo.differentOfTimeDay = differenceOfTimeDay;
+        buildingChargeInfo.CostTypeBuildingCharge.Clear();
 
         foreach (var costType in model.CostTypes)
         {
@@ -416,7 +410,18 @@ public class ChargeInfoController : BaseController
             }
 
         }
-        await _buildingChargeInfoRepository.AddAsync(buildingChargeInfo);
+        await _buildingChargeInfoRepository.UpdateAsync(buildingChargeInfo, cancellationToken);
+
+        // The unit rows of the charge's previous date give way to the ones in the request.
+        var previousUnitCharges = await _customBuildingUnitsChargeInfoRepository.Table
+            .Where(p => p.BuildingId == building.Id && p.MonthlyPaymentAtUtc == previousMonthlyPaymentAt)
+            .ToListAsync(cancellationToken);
+        foreach (var previousUnitCharge in previousUnitCharges)
+        {
+            previousUnitCharge.IsDeleted = true;
+            previousUnitCharge.DeletedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
+        }
+        await _customBuildingUnitsChargeInfoRepository.UpdateRangeAsync(previousUnitCharges, cancellationToken);
 
         foreach (var modelUnit in model.Units)
         {
@@ -426,7 +431,7 @@ public class ChargeInfoController : BaseController
 
                 UnitId = modelUnit.UnitId,
                 Amount = modelUnit.Amount,
-                MonthlyPaymentAtUtc = model.MonthlyPaymentAtUtc
+                MonthlyPaymentAtUtc = monthlyPaymentAt
             }, cancellationToken);
         }
         return Ok();
@@ -471,7 +476,7 @@ public class ChargeInfoController : BaseController
         // Unit-based charges have no foreign key to their per-unit rows, so those rows are matched
         // by building and by an exact MonthlyPaymentAtUtc value. Two unit-based charges in one
         // building with the same payment date would match the same rows.
-        if (chargeInfo.ChargeShareType == ChargeShareType.UnitBasedCharge)
+        if (chargeInfo.ChargeShareType == ChargeShareType.UnitBasedCharge.ToString())
         {
             var customChargeInfo = await _customBuildingUnitsChargeInfoRepository.Table
             .Include(p => p.Unit)
@@ -488,9 +493,9 @@ public class ChargeInfoController : BaseController
         // Any payment row marked as paid blocks the delete with exist_payment. If none is paid,
         // every unpaid row for this charge is removed before the charge itself.
         var userCharges = await _userPaymentRepository.Table
-            .Where(p => p.ChargeInfoId == id)
+            .Where(p => p.BuildingChargeInfoId == id)
             .ToListAsync(cancellationToken);
-        if (userCharges.Any(p => p.IsPayed == true))
+        if (userCharges.Any(p => p.IsPaid == true))
         {
             throw new BadRequestException(Translate.exist_payment);
         }

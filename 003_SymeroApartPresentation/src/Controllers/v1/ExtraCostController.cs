@@ -18,7 +18,7 @@ using Symero.Apart.Presentation.Models.Kyc;
 using Symero.Apart.Services.ShortLink;
 using Symero.Apart.Services.Services.ShortMessageService;
 using Symero.Apart.Utilities.Utilities;
-using Symero.Apart.WebFramework.Api;
+using WebFramework.Api;
 using Symero.Apart.WebInfra.CustomConverterFactory;
 using System;
 using System.Collections.Generic;

@@ -127,7 +127,7 @@ public class ManagerAccountantController : BaseController
             .Where(p=> p.UserId == user.Id && p.IsDeleted == false)
             .Select(bm => bm.BuildingId)
             .Where(id => id != null)
-            .Select(id => id.Value)
+            .Select(id => id)
             .ToListAsync();
         
         // BuildingId.Value is translated to SQL inside Contains rather than run in memory, so
@@ -162,7 +162,7 @@ public class ManagerAccountantController : BaseController
             .Where(p => p.UserId == user.Id && p.IsDeleted == false)
             .Select(bm => bm.BuildingId)
             .Where(id => id != null)
-            .Select(id => id.Value)
+            .Select(id => id)
             .ToListAsync();
 
         var userPayment = await _userPaymentRepository.TableNoTracking
@@ -195,7 +195,7 @@ public class ManagerAccountantController : BaseController
             .Where(p => p.UserId == user.Id && p.IsDeleted == false)
             .Select(bm => bm.BuildingId)
             .Where(id => id != null)
-            .Select(id => id.Value)
+            .Select(id => id)
             .ToListAsync();
 
         // Building transactions match only source value 6, a narrower set than the user
