@@ -14,3 +14,8 @@ namespace Infrastructure { }
 namespace Data.Contracts { }
 namespace Symero.Apart.Domain.FeatureAllowance.CustomSms { }
 namespace Symero.Apart.Services.ShortLink.Models { }
+namespace Symero.Apart.Utility.Extentions { }
+namespace Symero.Apart.Services.Models.PaymentGateway { }
+namespace Symero.Apart.Presentation.Models.Financial { }
+namespace Symero.Apart.Presentation.Models.User { }
+namespace Symero.Apart.Services.Setting { public static class SiteSetting { } }

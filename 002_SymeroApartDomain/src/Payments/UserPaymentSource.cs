@@ -2,7 +2,8 @@ namespace Symero.Apart.Domain.Payments;
 
 /// <summary>
 /// Where a payment came from. ManagerAccountantController matches the raw values 3 (Android,
-/// wallet purchases) and 6 (WalletTransfer), so those two numbers are fixed.
+/// wallet purchases) and 6 (WalletTransfer), so those two numbers are fixed; the wallet reads the
+/// same two kinds as Payment and Settlement.
 /// </summary>
 public enum UserPaymentSource
 {
@@ -10,12 +11,12 @@ public enum UserPaymentSource
     Unit = 1,
     ExtraCost = 2,
     Android = 3,
+    Payment = Android,
     ScheduleChargeInfo = 4,
-    Payment = 5,
     WalletTransfer = 6,
-    Settlement = 7,
-    PanelIncreaseBalance = 8,
-    CreatePackage = 9,
-    SmsPurchase = 10,
-    ServicePayment = 11
+    Settlement = WalletTransfer,
+    PanelIncreaseBalance = 7,
+    CreatePackage = 8,
+    SmsPurchase = 9,
+    ServicePayment = 10
 }

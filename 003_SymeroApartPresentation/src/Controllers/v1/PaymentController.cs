@@ -122,7 +122,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     invoice
                         .UseAutoIncrementTrackingNumber()
                         .SetAmount((Money)(payment.Amount * (decimal)10))
-                        .SetCallbackUrl(Url.Action("Verify", "InternalPayment", null, Request.Scheme))
+                        .SetCallbackUrl(Url.Action("Verify", "Payment", null, Request.Scheme))
                         .SetGateway(gateway)
                         .SetZarinPalData(new ZarinPalInvoice(description: $"فاکتور {internalPaymentResponse.InternalPaymentId}"));
                 },

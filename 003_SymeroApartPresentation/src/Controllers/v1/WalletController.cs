@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using AutoMapper;
 using Asp.Versioning;
 using Common;
 using Common.Exceptions;
@@ -95,9 +94,8 @@ public class WalletController(IRepository<User> userRepository,
         // service returned.
         foreach (var mobile in _adminMobileNumbers)
         {
-            // The returned task is not awaited, so a failed or slow SMS does not block or fail the
-            // response, and the loop sends once per configured admin number.
-            _smsSender.SendAsync(2959, "createWithdraw", mobile, $"یک درخواست برداشت به مبلغ {price} ثبت شد");
+            // The loop sends once per configured admin number.
+            await _smsSender.SendAsync(2959, "createWithdraw", mobile, $"یک درخواست برداشت به مبلغ {price} ثبت شد");
         }
 
         // The response carries the balance after the withdrawal, not the withdrawn amount.

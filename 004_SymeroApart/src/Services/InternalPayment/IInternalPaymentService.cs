@@ -12,11 +12,11 @@ namespace Symero.Apart.Services.InternalPayment
         /// UserPayment.
         /// </summary>
         Task<bool> VerifyPaymentAsync(long trackingNumber, string transactionCode, decimal verifiedPrice, CancellationToken cancellationToken);
-        Task<(bool IsSuccessfull, UserPayment UserPayment)> VerifyPaymentWithResponseAsync(long trackingNumber, string transactionCode, decimal verifiedPrice, CancellationToken cancellationToken);
+        Task<(bool IsVerified, UserPayment UserPayment)> VerifyPaymentWithResponseAsync(long trackingNumber, string transactionCode, decimal verifiedPrice, CancellationToken cancellationToken);
         /// <summary>
         /// Looks up by tracking number and price only, without a transaction code or cancellation
         /// token.
         /// </summary>
-        Task<(bool IsSuccessfull, UserPayment UserPayment)> GetVerifiedPaymentAsync(long trackingNumber, decimal verifiedPrice);
+        Task<(bool IsVerified, UserPayment UserPayment)> GetVerifiedPaymentAsync(long trackingNumber, decimal verifiedPrice);
     }
 }

@@ -14,7 +14,7 @@ using System.Net.Http;
 
 namespace Symero.Apart.Services.PaymentGateway;
 
-public class PaymentGatewayService : IPaymentGateway, ISingletonDependency
+public class PaymentGatewayService : IPaymentGateway, IScopedDependency
 {
     private readonly HttpClient _httpClient;
     private readonly ILogger<PaymentGatewayService> _logger;
@@ -65,7 +65,7 @@ public class PaymentGatewayService : IPaymentGateway, ISingletonDependency
        
         //بروز رسانی درگاه پرداخت و تراکنش داخلی
         await _internalPaymentService.UpdateRequestResultAsync(internalPaymentResponse.InternalPaymentId,
-            isSucceed: requestResult.IsSucceed, trackingNumber: requestResult.TrackingNumber,
+            success: requestResult.IsSucceed, tackingNumber: requestResult.TrackingNumber,
             status: requestResult.Status.ToString(), message: requestResult.Message,
             cancellationToken: cancellationToken);
         if (requestResult.IsSucceed)

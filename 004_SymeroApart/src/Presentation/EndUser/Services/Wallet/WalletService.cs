@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
-using Symero.Apart.Common;
-using Symero.Apart.Common.Exceptions;
-using Symero.Apart.Common.Helpers;
+using Common;
+using Common.Exceptions;
 using Symero.Apart.Data.Repositories;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Domain.Withdraw;
@@ -108,8 +107,8 @@ public class WalletService : IWalletService, IScopedDependency
     }
 
     /// <summary>
-    /// Incoming for a user is order deposits not tied to a building plus paid settled transfers
-    /// received.
+    /// Incoming for a user is gateway deposits not tied to a building (top-ups, also those made for
+    /// orders) plus paid settled transfers received.
     /// </summary>
     public async Task<decimal> TotalIncomingForUserAsync(int userId)
     {
@@ -122,7 +121,6 @@ public class WalletService : IWalletService, IScopedDependency
             .Where(p => p.UserId == userId)
             .Where(p => p.UserPaymentType == UserPaymentType.Deposit)
             .Where(p => p.BuildingId == null)
-            .Where(p => p.OrderId != null)
             .Sum(p => p.Amount);
 
         // Unlike the other queries here, this one keeps the global query filters, so filtered rows
@@ -149,7 +147,7 @@ public class WalletService : IWalletService, IScopedDependency
             .IgnoreQueryFilters()
             .Where(p => p.IsPaid)
             .Where(p => p.Order != null)
-            .Where(p => p.UserPaymentType == UserPaymentType.withdraw && p.PayBy == DepositPayType.Wallet && p.UserPaymentSource == UserPaymentSource.Payment && p.UserId == userId && p.IsDeleted == false)
+            .Where(p => p.UserPaymentType == UserPaymentType.withdraw && p.PayBy == PayBy.Automatic && p.UserPaymentSource == UserPaymentSource.Payment && p.UserId == userId && p.IsDeleted == false)
             .Sum(p => p.Amount);
 
 

@@ -1,6 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using Symero.Apart.Domain.Payments;
-using WithdrawRequest = Symero.Apart.Domain.Payments.WithdrawRequest;
+using WithdrawRequest = Symero.Apart.Domain.Withdraw.WithdrawRequest;
 
 namespace Symero.Apart.Presentation.EndUser.Services.Wallet.Models;
 
