@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Parbad.StandIn;
 using Symero.Apart.Data.Repositories;
 using Xunit;
 
@@ -51,6 +52,23 @@ public class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
     {
         await DisposeAsync();
         _standInServer?.Kill(true);
+    }
+
+    public HttpClient NoRedirects(HttpClient signedIn = null)
+    {
+        var client = CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        client.DefaultRequestHeaders.Authorization = signedIn?.DefaultRequestHeaders.Authorization;
+        return client;
+    }
+
+    /// <summary>The buyer comes back from the stand-in gateway, having paid or not; gives where the program sends them.</summary>
+    public async Task<string> ReturnFromGatewayAsync(string gatewayUrl, bool paid)
+    {
+        Assert.True(PaymentLedger.TryGetByGatewayUrl(gatewayUrl, out var record));
+        if (paid)
+            Assert.True(PaymentLedger.MarkPaid(record.TrackingNumber));
+        var callback = await NoRedirects().GetAsync(PaymentLedger.CallbackUrlFor(record.TrackingNumber));
+        return callback.Headers.Location!.ToString();
     }
 
     public T Service<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();

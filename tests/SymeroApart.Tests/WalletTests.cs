@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Parbad.StandIn;
@@ -17,23 +16,6 @@ namespace SymeroApart.Tests;
 [Collection("App")]
 public class WalletTests(AppFixture app)
 {
-    private HttpClient NoRedirects(HttpClient signedIn = null)
-    {
-        var client = app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-        client.DefaultRequestHeaders.Authorization = signedIn?.DefaultRequestHeaders.Authorization;
-        return client;
-    }
-
-    /// <summary>The buyer comes back from the stand-in gateway, having paid or not; gives where the program sends them.</summary>
-    private async Task<string> ReturnFromGatewayAsync(string gatewayUrl, bool paid)
-    {
-        Assert.True(PaymentLedger.TryGetByGatewayUrl(gatewayUrl, out var record));
-        if (paid)
-            Assert.True(PaymentLedger.MarkPaid(record.TrackingNumber));
-        var callback = await NoRedirects().GetAsync(PaymentLedger.CallbackUrlFor(record.TrackingNumber));
-        return callback.Headers.Location!.ToString();
-    }
-
     private async Task<UserPayment> PaymentAsync(Guid id)
     {
         using var scope = app.Services.CreateScope();
@@ -55,14 +37,14 @@ public class WalletTests(AppFixture app)
         var (manager, buildingId, _, residents) = await BillingTests.BuildingWithResidentsAsync(app, "00989190000", (80, 1));
         var bill = await BillAsync(await app.SignInAsync(residents[0]), buildingId, 120000);
 
-        var shortLink = await NoRedirects().GetAsync($"/sl/p/{bill.DisplayId}");
+        var shortLink = await app.NoRedirects().GetAsync($"/sl/p/{bill.DisplayId}");
         Assert.EndsWith($"/api/v1/Payment/Pay/{bill.DisplayId}", shortLink.Headers.Location!.ToString());
-        var page = await NoRedirects().GetStringAsync($"/api/v1/Payment/Pay/{bill.DisplayId}");
+        var page = await app.NoRedirects().GetStringAsync($"/api/v1/Payment/Pay/{bill.DisplayId}");
         var gatewayUrl = Regex.Match(page, "url=([^'\"]+)").Groups[1].Value;
         Assert.True(PaymentLedger.TryGetByGatewayUrl(gatewayUrl, out var request));
         Assert.Equal(1200000m, request.Amount);
 
-        Assert.Equal("http://127.0.0.1:5080/payment/success", await ReturnFromGatewayAsync(gatewayUrl, paid: true));
+        Assert.Equal("http://127.0.0.1:5080/payment/success", await app.ReturnFromGatewayAsync(gatewayUrl, paid: true));
         var paid = await PaymentAsync(bill.Id);
         Assert.True(paid.IsPaid);
         Assert.Equal(request.TrackingNumber, paid.TrackingNumber);
@@ -79,10 +61,10 @@ public class WalletTests(AppFixture app)
         var bill = await BillAsync(user, null, 5000);
 
         var gatewayUrl = await (await user.PostAsJsonAsync("api/v1/Payment/Pay", new { paymentId = bill.Id })).Content.ReadAsStringAsync();
-        Assert.Equal("http://127.0.0.1:5080/payment/fail", await ReturnFromGatewayAsync(gatewayUrl, paid: false));
+        Assert.Equal("http://127.0.0.1:5080/payment/fail", await app.ReturnFromGatewayAsync(gatewayUrl, paid: false));
         Assert.False((await PaymentAsync(bill.Id)).IsPaid);
 
-        var form = await NoRedirects().PostAsync("api/v1/Payment/PayByFormData", new FormUrlEncodedContent(
+        var form = await app.NoRedirects().PostAsync("api/v1/Payment/PayByFormData", new FormUrlEncodedContent(
             new Dictionary<string, string> { ["price"] = "5000", ["gateway"] = "ZarinPal", ["paymentId"] = bill.Id.ToString() }));
         Assert.Equal(HttpStatusCode.Redirect, form.StatusCode);
         Assert.True(PaymentLedger.TryGetByGatewayUrl(form.Headers.Location!.ToString(), out _));
@@ -94,7 +76,7 @@ public class WalletTests(AppFixture app)
         var user = await app.SignInAsync("00989190002001");
         var gatewayUrl = await (await user.PostAsJsonAsync("api/v1/Payment/IncreaseBalance", new { amount = 50000 })).Content.ReadAsStringAsync();
 
-        Assert.Equal("http://127.0.0.1:5080/payment/success?increaseBalance=true", await ReturnFromGatewayAsync(gatewayUrl, paid: true));
+        Assert.Equal("http://127.0.0.1:5080/payment/success?increaseBalance=true", await app.ReturnFromGatewayAsync(gatewayUrl, paid: true));
         Assert.Equal(50000m, (decimal)await AppFixture.JsonAsync(await user.GetAsync("api/v1/Wallet/User/Balance")));
     }
 
@@ -104,7 +86,7 @@ public class WalletTests(AppFixture app)
         var (manager, buildingId, _, residents) = await BillingTests.BuildingWithResidentsAsync(app, "00989190003", (80, 1));
         var bill = await BillAsync(await app.SignInAsync(residents[0]), buildingId, 100000);
         var gatewayUrl = await (await manager.PostAsJsonAsync("api/v1/Payment/Pay", new { paymentId = bill.Id })).Content.ReadAsStringAsync();
-        await ReturnFromGatewayAsync(gatewayUrl, paid: true);
+        await app.ReturnFromGatewayAsync(gatewayUrl, paid: true);
 
         Assert.Equal(HttpStatusCode.BadRequest, (await manager.PostAsJsonAsync("api/v1/Wallet/wallet/Transfer", new { buildingId, price = 100001 })).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await manager.PostAsJsonAsync("api/v1/Wallet/wallet/Transfer", new { buildingId, price = 70000 })).StatusCode);
@@ -166,8 +148,8 @@ public class WalletTests(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, (await manager.PostAsJsonAsync("api/v1/Package/Manager", new { buildingId, packageId = (Guid)package["id"], unitCount = 1 })).StatusCode);
 
         var displayId = (await PaymentAsync((Guid)created["userPaymentId"])).DisplayId;
-        var page = await NoRedirects().GetStringAsync($"/api/v1/Payment/Pay/{displayId}");
-        await ReturnFromGatewayAsync(Regex.Match(page, "url=([^'\"]+)").Groups[1].Value, paid: true);
+        var page = await app.NoRedirects().GetStringAsync($"/api/v1/Payment/Pay/{displayId}");
+        await app.ReturnFromGatewayAsync(Regex.Match(page, "url=([^'\"]+)").Groups[1].Value, paid: true);
         using (var scope = app.Services.CreateScope())
             await app.Service<UpdatePackageManagerFromUserPayment>(scope).Invoke();
 

@@ -12,7 +12,6 @@ using Symero.Apart.Domain.Payments;
 using Symero.Apart.Domain.Product;
 using Symero.Apart.Domain.Translation;
 using Symero.Apart.Domain.Wallet;
-using Symero.Apart.Presentation.Controllers.EndUser.v2;
 using Symero.Apart.Presentation.EndUser.Services.Notification;
 using Symero.Apart.Presentation.EndUser.Services.Wallet;
 using Symero.Apart.Presentation.Models.Inax;
@@ -242,7 +241,7 @@ public class InaxController : BaseController
             OrderId = randomNumber
         };
 
-        var redirectUrl= $"{Request.Scheme}://{Request.Host}/api/v1/Inax/VerifyOrderPayment";
+        var redirectUrl= Url.Action("VerifyOrderPayment", "Inax", null, Request.Scheme)!;
 
 
         var inputRequest = JsonConvert.SerializeObject(data);
@@ -349,12 +348,12 @@ public class InaxController : BaseController
                         {
                             return Redirect(_failPageRedirectAddress);
                         }
-                       _orderServiceWithGateway.ProcessInaxOrderAfterGateway(order,cancellationToken);
+                       await _orderServiceWithGateway.ProcessInaxOrderAfterGateway(order,cancellationToken);
                        var bodyText = Translate.success_payment_body;
                        var titleText = Translate.success_payment_title;
                        
                        await _pushNotificationService.SendNotificationToUserAsync(order.UserId, titleText, bodyText);
-                       await _notificationService.CreateNotificationAsync(2959, titleText, bodyText);
+                       await _notificationService.CreateNotificationAsync(order.UserId, titleText, bodyText);
                         return Redirect(_successPageRedirectAddress);
                     }
             }
@@ -370,7 +369,7 @@ public class InaxController : BaseController
                 var bodyText = Translate.success_payment_title;
                                 
                 await _pushNotificationService.SendNotificationToUserAsync(order.UserId, bodyText, titleText);
-                await _notificationService.CreateNotificationAsync(2959,bodyText, titleText);
+                await _notificationService.CreateNotificationAsync(order.UserId,bodyText, titleText);
                                 
                                 
                 return Redirect(_successPageRedirectAddress);
@@ -388,7 +387,7 @@ public class InaxController : BaseController
             var titleMessage = exception.Message;
             await _notificationService.CreateNotificationAsync(2959,titleMessage,bodyMessage); 
         }
-        return Ok();
+        return Redirect(_failPageRedirectAddress);
     }
    
   

@@ -1,4 +1,3 @@
-using Entities.payment;
 using Symero.Apart.Domain.Order;
 
 namespace Symero.Apart.Services.Order

@@ -1,5 +1,4 @@
 using Entities;
-using Entities.payment;
 using Parbad;
 using System.Threading;
 using Symero.Apart.Domain.Order;

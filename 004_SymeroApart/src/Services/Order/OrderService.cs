@@ -1,6 +1,5 @@
 using Common;
 using Common.Exceptions;
-using Symero.Apart.Common.Extensions;
 using Symero.Apart.Domain.Order;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Domain.Product;
@@ -19,7 +18,7 @@ using Symero.Apart.Services.PaymentGateway;
 
 namespace Symero.Apart.Services.Order;
 
-public class OrderService : IOrderServiceWithGateway, IOrderService, ISingletonDependency
+public class OrderService : IOrderServiceWithGateway, IOrderService, IScopedDependency
 {
 
     private readonly IRepository<Domain.Order.Order> _orderRepository;
@@ -65,7 +64,7 @@ public class OrderService : IOrderServiceWithGateway, IOrderService, ISingletonD
     {
         return _successPageRedirectAddress;
     }
-    public async Task<(Domain.Order.Order order, UserPayment userPayment)> CreateOrder(string userId, Guid productId, decimal amount,
+    public async Task<(Domain.Order.Order, UserPayment)> CreateOrder(string userId, Guid productId, decimal amount,
        string RequestJson, CancellationToken cancellationToken)
     {
         if (!int.TryParse(userId, out var userIdInt))

@@ -6,7 +6,7 @@ using Symero.Apart.Presentation.EndUser.Services.Notification;
 
 namespace Symero.Apart.Services.PushNotification;
 
-public class PushNotificationService : IPushNotificationService, Common.ISingletonDependency
+public class PushNotificationService : IPushNotificationService, IScopedDependency
 {
     #region Fields
 
@@ -78,13 +78,13 @@ public class PushNotificationService : IPushNotificationService, Common.ISinglet
                         ae.MessagingErrorCode == MessagingErrorCode.InvalidArgument)
                     {
                         await _notificationService.CreateNotificationAsync(
-                            supportId: 2959,
+                            user_id: 2959,
                             title: $"{nameof(FirebaseMessagingException)}",
                             description: $"{ae.Message} - Code: {ae.MessagingErrorCode} - Token: {currentToken}");
                     }
 
                     await _notificationService.CreateNotificationAsync(
-                        supportId: 2959,
+                        user_id: 2959,
                         title: $"{nameof(FirebaseMessagingException)}",
                         description: $"{ae.Message} - Code: {ae.MessagingErrorCode}");
                 }
@@ -95,7 +95,7 @@ public class PushNotificationService : IPushNotificationService, Common.ISinglet
             // This catches errors from the token query and anything thrown while reporting a
             // messaging failure. One report is made, and the rest of the tokens are skipped.
             await _notificationService.CreateNotificationAsync(
-                supportId: 2959,
+                user_id: 2959,
                 title: "master-خطا در پوش نوتیفیکیشن",
                 description: $"Message: {ex.Message}\nDetails: {ex.InnerException?.Message}");
         }
@@ -175,13 +175,13 @@ public class PushNotificationService : IPushNotificationService, Common.ISinglet
                         ae.MessagingErrorCode == MessagingErrorCode.InvalidArgument)
                     {
                         await _notificationService.CreateNotificationAsync(
-                            supportId: 2959,
+                            user_id: 2959,
                             title: $"{nameof(FirebaseMessagingException)}",
                             description: $"{ae.Message} - Code: {ae.MessagingErrorCode} - Token: {group.Key.Token}");
                     }
 
                     await _notificationService.CreateNotificationAsync(
-                        supportId: 2959,
+                        user_id: 2959,
                         title: $"{nameof(FirebaseMessagingException)}",
                         description: $"{ae.Message} - Code: {ae.MessagingErrorCode}");
                 }
@@ -190,7 +190,7 @@ public class PushNotificationService : IPushNotificationService, Common.ISinglet
         catch (Exception ex)
         {
             await _notificationService.CreateNotificationAsync(
-                supportId: 2959,
+                user_id: 2959,
                 title: "master-خطا در پوش نوتیفیکیشن",
                 description: $"Message: {ex.Message}\nDetails: {ex.InnerException?.Message}");
         }
