@@ -4,7 +4,6 @@ namespace Data.Repositories { }
 namespace Entities.DTOs.Building { }
 namespace Services.Common { }
 namespace Symero.Apart.Services.Dtos { }
-namespace Symero.Apart.Presentation.Models.Ticket { }
 namespace Common.ListFilter { }
 namespace Common.Paging { }
 namespace Common.WebApplicationFramework { }

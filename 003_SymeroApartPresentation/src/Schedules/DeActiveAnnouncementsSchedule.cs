@@ -13,8 +13,7 @@ namespace Symero.Apart.Presentation.Schedules
     {
         
         /// <summary>
-        /// Partial class: only the constructor is here, so the time zone is injected rather than
-        /// looked up by id as in the other two jobs.
+        /// The time zone is injected rather than looked up by id as in the other jobs.
         /// </summary>
         private readonly TimeZoneInfo _iranTimeZone;
         private readonly IRepository<Symero.Apart.Domain.Announcement.Announcement> _announcementRepository;
@@ -32,6 +31,20 @@ namespace Symero.Apart.Presentation.Schedules
             _iranTimeZone = iranTimeZone;
             _announcementRepository = announcementRepository;
             _userRepository = userRepository;
+        }
+
+        /// <summary>
+        /// Active announcements whose expiry time (Tehran time) has passed become inactive.
+        /// </summary>
+        public async Task Invoke()
+        {
+            var iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
+            var expiredAnnouncements = await _announcementRepository.Table
+                .Where(p => p.IsActive && p.ExpiredAtUtc < iranTime)
+                .ToListAsync();
+            foreach (var announcement in expiredAnnouncements)
+                announcement.IsActive = false;
+            await _announcementRepository.UpdateRangeAsync(expiredAnnouncements);
         }
     }
 }

@@ -1,28 +1,21 @@
 using Asp.Versioning;
-using AutoMapper;
 using Common;
 using Common.Exceptions;
 using Data.Repositories;
 using Entities;
-using EntityFrameworkCore.Repository.Enum;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Services.Services.IdentityService.Contracts;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Security.Claims;
 using Symero.Apart.Domain.Announcement;
 using Symero.Apart.Domain.Building;
-using Symero.Apart.Domain.Payment;
 using Symero.Apart.Domain.Settings;
 using Symero.Apart.Domain.Translation;
 using Symero.Apart.Presentation.Models.Announcement;
-using Symero.Apart.Presentation.Models.Base;
 using Symero.Apart.Presentation.Models.Kyc;
-using Symero.Apart.Services.Services.NotificationService;
-using Symero.Apart.Utilities.Sms;
 using Symero.Apart.Utilities.Utilities;
 using WebFramework.Api;
 
@@ -203,7 +196,7 @@ public class AnnouncementController : BaseController
 
                 if (file is null)
                 {
-                    return BadRequest(Translate.invalid_file);
+                    return BadRequest(Translate.file_not_found);
                 }
 
                 var fileExtension = Path.GetExtension(file.FileName)?.ToLower();
@@ -213,7 +206,7 @@ public class AnnouncementController : BaseController
                 var isAllowed = allowedSizes.Contains(fileExtension);
                 if (!isAllowed)
                 {
-                    return BadRequest(Translate.file_not_found);
+                    return BadRequest(Translate.invalid_file_type);
                 }
 
                 UploadResponseModel output = new();

@@ -11,7 +11,6 @@ using Data.Repositories;
 using Symero.Apart.Presentation.Models;
 using Symero.Apart.Presentation.Models.Sms;
 using Symero.Apart.Domain.Building;
-using Symero.Apart.Domain.PackageItem;
 using Symero.Apart.Domain.Package;
 using Symero.Apart.Domain.Translation;
 using Symero.Apart.Data;

@@ -15,8 +15,8 @@ using Symero.Apart.Domain.Settings;
 using Symero.Apart.Domain.Translation;
 using Symero.Apart.Presentation.Models.Building;
 using Symero.Apart.Presentation.Models.Payment;
-using Symero.Apart.Services.Services.Bank.Models;
 using Symero.Apart.Utility;
+using Building = Symero.Apart.Domain.Building.Building;
 
 namespace Symero.Apart.Presentation.Controllers.v1;
 

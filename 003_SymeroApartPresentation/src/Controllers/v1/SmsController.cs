@@ -7,11 +7,9 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Symero.Apart.Data.Repositories;
 using Symero.Apart.Domain.Building;
-using Symero.Apart.Domain.Notifications;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Domain.Product;
 using Symero.Apart.Domain.Sms;
-using Symero.Apart.Domain.Sms.OutcomingSms;
 using Symero.Apart.Domain.Translation;
 using Symero.Apart.Presentation.EndUser.Services.Notification;
 using Symero.Apart.Presentation.Models;
@@ -19,7 +17,6 @@ using Symero.Apart.Presentation.Models.Payment;
 using Symero.Apart.Presentation.Models.Sms;
 using Symero.Apart.Services.Order;
 using Symero.Apart.Services.ShortLink;
-using Symero.Apart.Services.Services.Bank.Models;
 using Symero.Apart.Services.Services.ShortMessageService;
 
 namespace Symero.Apart.Presentation.Controllers.v1;
@@ -172,7 +169,7 @@ public class SmsController : WebFramework.Api.BaseController
                 SmsPurchaseId = model.Id,
                 IsPaid = false,
                 UserId = user.Id,
-                Amount =1000,
+                Amount = product.Price,
                 BuildingId = smsPurchasModel.BuildingId,
                 UserPaymentSource = UserPaymentSource.SmsPurchase,
                 PayBy = PayBy.Shetab,

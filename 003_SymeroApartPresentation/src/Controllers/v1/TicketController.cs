@@ -1,7 +1,6 @@
 using System.Security.Claims;
 using Common;
 using Common.Exceptions;
-using Common.ViewModels;
 using Microsoft.AspNetCore.Mvc;
 using Asp.Versioning;
 using Symero.Apart.Data.Repositories;
@@ -10,7 +9,7 @@ using Symero.Apart.Domain.Ticket;
 using Symero.Apart.Domain.Translation;
 using Symero.Apart.Presentation.Models;
 using Symero.Apart.Presentation.Models.Ticket;
-using Symero.Apart.WebFramework.Api;
+using WebFramework.Api;
 using Microsoft.EntityFrameworkCore;
 
 namespace Symero.Apart.Presentation.Controllers.v1
