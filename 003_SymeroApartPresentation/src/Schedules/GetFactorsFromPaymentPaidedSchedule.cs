@@ -61,7 +61,7 @@ namespace Symero.Apart.Presentation.Schedules
             {
                 // Only status rows marked as the latest for their factor and holding status "4"
                 // are considered, so a factor already moved to "5" is not picked up again.
-                var factorStatusList = await _serviceFactorStatusRepository.Table.Where(f => f.Status == "4" && f.IsTheLast == true).ToListAsync();
+                var factorStatusList = await _serviceFactorStatusRepository.Table.Include(f => f.Worker).Where(f => f.Status == "4" && f.IsTheLast == true).ToListAsync();
 
                 foreach (var factorStatus in factorStatusList)
                 {
@@ -80,16 +80,15 @@ namespace Symero.Apart.Presentation.Schedules
                             factorStatus.IsTheLast = false;
                             await _serviceFactorStatusRepository.UpdateAsync(factorStatus, CancellationToken.None, true);
 
-                            // Category is included for the message text; User and Worker are read
-                            // without Include, so they must already be loaded for the message to
-                            // build.
-                            var factor = await _serviceFactorRepository.Table.Include(p => p.Category).Where(f => f.Id == payment.FactorId).FirstOrDefaultAsync();
+                            // Category and User are included for the message text.
+                            var factor = await _serviceFactorRepository.Table.Include(p => p.Category).Include(p => p.User).Where(f => f.Id == payment.FactorId).FirstOrDefaultAsync();
                             if (factor != null && factorStatus != null)
                             {
                                 factorStatus.Status = "5";
                                 // Clearing the id lets the same tracked object be inserted as a
                                 // new row with status "5", leaving the updated "4" row as history.
                                 factorStatus.Id = Guid.Empty;
+                                factorStatus.CreatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
                                 factorStatus.IsTheLast = true;
                                 await _serviceFactorStatusRepository.AddAsync(factorStatus, CancellationToken.None, true);
 

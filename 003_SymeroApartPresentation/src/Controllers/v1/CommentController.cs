@@ -137,7 +137,6 @@ namespace Symero.Apart.Presentation.Controllers.v1
             };
             var commentId = await _commentRepository.AddAsync(commentNow, cancellationToken);
             var score_list = await _commentRepository.TableNoTracking.Where(s => s.WorkerId == workerId).Select(s => s.Score).ToListAsync();
-        score_list.Add(comment.Score);
         float averageScore = score_list.Average(s => (float)s);
             var worker = await _workerRepository.Table.Where(s => s.Id == workerId).FirstOrDefaultAsync(cancellationToken);
             worker.ScoreAverage = averageScore;
@@ -172,8 +171,6 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
 
             var score_list = await _commentRepository.TableNoTracking.Where(s => s.WorkerId == work.WorkerId).Select(s => s.Score).ToListAsync();
-            score_list.Remove(oldScore);
-            score_list.Add(comment.Score);
             float averageScore = score_list.Average(s => (float)s);
             var worker = await _workerRepository.Table.Where(s => s.Id == work.WorkerId).FirstOrDefaultAsync(cancellationToken);
             worker.ScoreAverage = averageScore;
@@ -230,8 +227,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
 
             var score_list =await _commentRepository.TableNoTracking.Where(s=>s.WorkerId == work.WorkerId).Select(s=>s.Score).ToListAsync();
-            score_list.Remove(oldScore);
-            float averageScore = score_list.Average(s => (float)s);
+            float averageScore = score_list.DefaultIfEmpty().Average(s => (float)s);
             var worker = await _workerRepository.Table.Where(s => s.Id == work.WorkerId).FirstOrDefaultAsync(cancellationToken);
             worker.ScoreAverage = averageScore;
           

@@ -1,4 +1,3 @@
-using Common.Enums;
 using Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

@@ -2,37 +2,27 @@ using Common.Exceptions;
 using Common;
 using Entities;
 using Microsoft.EntityFrameworkCore;
-using Symero.Apart.Data.Repositories.ServiceFactors;
 using Symero.Apart.Domain.Building;
 using Symero.Apart.Domain.services;
 using Symero.Apart.Domain.Worker;
-using Symero.Apart.Services.HealthCheck;
 using WebFramework.Api;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.IdentityModel.Tokens;
-using NotificationApp.Interface;
 using Symero.Apart.Domain.Translation;
 using Asp.Versioning;
 
 namespace Symero.Apart.Presentation.Controllers.v1
 {
     [ApiVersion("1")]
-    public partial class ServiceFactorController(
-        IWebHelper webHelper,
-        IServiceFactorStatusRepository serviceFactorStatusRepository,
-        IUserRepository userRepository,
-        INotificationService notificationService)
-        : BaseController(webHelper)
+    public partial class ServiceFactorController
     {
-        private readonly IServiceFactorStatusRepository _serviceFactorStatusRepository = serviceFactorStatusRepository;
-        private readonly IUserRepository _userRepository = userRepository;
-        private readonly INotificationService _notificationService = notificationService;
 
         /// <summary>
         /// This returns the signed-in worker's service factors in status "3", newest status change
         /// first.
         /// </summary>
         [HttpGet("GetFreeServiceFactor")]
+        [HttpGet("Worker/Request/All/StatusThree")]
         public async Task<IActionResult> GetFreeServiceFactor(CancellationToken cancellationToken)
         {
             // Every failure, including the missing-user case, ends up in the catch below and is

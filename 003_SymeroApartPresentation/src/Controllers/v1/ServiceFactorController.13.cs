@@ -3,26 +3,15 @@ using System.Data.Common;
 using System.Data;
 using System.Linq.Expressions;
 using System.Security.Claims;
-using Symero.Api.Models.DataTransferObject.Apart.Service;
-using WebFramework.Filtering;
-using Symero.Api.Models.ViewModel.Apart.Account;
-using Symero.Api.Models.ViewModel.Apart.Service;
-using Symero.Api.Models.ViewModel.Apart.User;
-using Symero.Apart.Application.Services.Interface;
-using Symero.Apart.Domain.Dto.Payment;
 using Symero.Apart.Domain.services;
 using Symero.Apart.Domain.Worker;
 using WebFramework.Api;
-using Symero.Apart.Domain.DataTransferObject.Core;
-using Symero.Api.Models.ViewModel.Apart.Transaction;
-using Symero.Apart.Application.Services.Interface.Core;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using Swashbuckle.AspNetCore.Annotations;
 using Common;
 using Common.Exceptions;
-using Symero.Apart.Presentation.Models.DataTransferObject.Apart.Service;
 
 namespace Symero.Apart.Presentation.Controllers.v1;
 
@@ -36,7 +25,7 @@ public partial class ServiceFactorController : BaseController
 
 
     [HttpGet("AddItemsToFactor")]
-    [Authorize(Roles = AllRoles.Worker)]
+    [HttpGet("Worker/Request/All/StatusTwo")]
     [SwaggerOperation(
         Summary = "ذخیره آیتم های فاکتور برای کارگر",
         Description = "")]

@@ -5,7 +5,6 @@ using Common.Utilities;
 using Entities;
 using WebFramework.Api;
 using Symero.Apart.Domain.services;
-using Symero.Apart.Services.Interfaces.Service;
 using Symero.Apart.Domain.Translation;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -16,7 +15,7 @@ public partial class ServiceFactorController : BaseController
 {
 
     [HttpGet]
-    [Route("api/v1/[controller]/GetServiceFactorForCurrentWorker")]
+    [Route("GetServiceFactorForCurrentWorker")]
     public async Task<IActionResult> GetServiceFactorForCurrentWorker(CancellationToken cancellationToken)
     {
         // Every exception lands in the catch below, including cancellation of the request, so the

@@ -13,41 +13,20 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Data.Repositories;
-using Symero.Apart.Domain.Account.Users;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Domain.services;
-using Symero.Apart.Domain.Slider;
-using Symero.Apart.Domain.Testimonials;
 using Symero.Apart.Domain.Translation;
-using Symero.Apart.Presentation.EndUser.Services.CurrentUser;
 using Symero.Apart.Presentation.EndUser.Services.Notification;
-using Symero.Apart.Presentation.EndUser.Services.Weather;
-using Symero.Apart.Presentation.Models.Account.Admin;
-using Symero.Apart.Presentation.Models.Account.Admin.Role;
-using Symero.Apart.Presentation.Models.Account.Admin.User;
-using Symero.Apart.Presentation.Models.Account.Site;
-using Symero.Apart.Presentation.Models.Account.Site.initialRegistration;
 using Symero.Apart.Presentation.Models.Services;
-using Symero.Apart.Presentation.Models.Weather;
-using Symero.Apart.Services.Location;
 using Symero.Apart.Services.PushNotification;
-using Symero.Apart.Services.Services.Account.Email;
-using Symero.Apart.Services.Services.Account.Sms;
-using Symero.Apart.Services.Services.ExternalAPI.Weather;
-using Symero.Apart.Services.Services.ExternalAPI.Weather.Enums;
-using Symero.Apart.Services.Services.ExternalAPI.Weather.Utilities;
-using Symero.Apart.Services.Services.HttpClientService;
 using Symero.Apart.Services.Services.ShortMessageService;
 using Symero.Apart.Services.ShortLink;
 using WebFramework.Api;
-using WebFramework.Filters;
 using Entities;
 using Symero.Apart.Domain.Worker;
 using System.Linq.Expressions;
 using Common;
 using Common.Utilities;
-using Symero.Apart.Domain.Services.SearchHistory;
-using Symero.Apart.Domain.Location;
 using NetTopologySuite.Geometries;
 
 
@@ -83,6 +62,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 {
                     factorStatus.Status = "3";
                     factorStatus.Id = Guid.Empty;
+                    factorStatus.CreatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
                     factorStatus.IsTheLast = true;
                     await _serviceFactorStatusRepository.AddAsync(factorStatus, cancellationToken, true);
 
@@ -146,6 +126,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 {
                     factorStatus.Status = "4";
                     factorStatus.Id = Guid.Empty;
+                    factorStatus.CreatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
                     factorStatus.IsTheLast = true;
                     await _serviceFactorStatusRepository.AddAsync(factorStatus, cancellationToken, true);
 
@@ -240,6 +221,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 {
                     factorStatus.Status = "0";
                     factorStatus.Id = Guid.Empty;
+                    factorStatus.CreatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
                     factorStatus.IsTheLast = true;
                     await _serviceFactorStatusRepository.AddAsync(factorStatus, cancellationToken, true);
 
@@ -298,24 +280,6 @@ namespace Symero.Apart.Presentation.Controllers.v1
             }
         }
 
-        [HttpGet("Worker/Request/All")]
-        [SwaggerOperation(Summary = "1 - مشاهده لیست تمامی درخواست هایی که براساس تخصص متخصص نمایش داده می شود")]
-        public async Task<IActionResult> GetAllCurrentWorksByWorkerId(CancellationToken cancellationToken)
-        {
-            try
-            {
-                var userId = HttpContext.User.Identity.GetUserId();
-                var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(usr => usr.Id.ToString() == userId, cancellationToken);
-                if (user == null) throw new BadRequestException(Translate.user_restrictions);
-
-                return base.Ok("data");
-            }
-            catch (Exception exp)
-            {
-                await _notificationService.CreateNotificationAsync(2959, "خطا", exp.ToString());
-                return BadRequest(exp.Message);
-            }
-        }
         
         [HttpGet("User/Request/Payment/{factorId}")]
         [SwaggerOperation(Summary = "نمایش جزییات پرداخت برای کاربر و متخصص")]
@@ -367,24 +331,6 @@ namespace Symero.Apart.Presentation.Controllers.v1
         }
 
 
-        [HttpGet("Worker/Request/All/StatusOne")]
-        [SwaggerOperation(Summary = "گرفتن لیست درخواست هایی که وضعیتشون 1 است")]
-        public async Task<IActionResult> GetAllRequestStatusOne(CancellationToken cancellationToken)
-        {
-            try
-            {
-                var userId = HttpContext.User.Identity.GetUserId();
-                var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(usr => usr.Id.ToString() == userId, cancellationToken);
-                if (user == null) throw new BadRequestException(Translate.user_restrictions);
-
-                return base.Ok();
-            }
-            catch (Exception exp)
-            {
-                await _notificationService.CreateNotificationAsync(2959, "خطا", exp.ToString());
-                return BadRequest(exp.Message);
-            }
-        }
 
     }
 

@@ -1,6 +1,5 @@
 using Asp.Versioning;
 using Common;
-using Common.Attributes;
 using Common.Exceptions;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
@@ -12,13 +11,8 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Symero.Apart.Data.Extensions;
-using Symero.Apart.Domain.enums;
-using Symero.Apart.Domain.semnan; 
 using Symero.Apart.Domain.services; 
 using Symero.Apart.Domain.Worker;
-using Symero.Apart.Domain.Worker.Enum;
-using Symero.Apart.Services.Workers;
 using WebFramework.Api;
 
 
@@ -36,7 +30,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
         /// no worker record gets an empty list.
         /// </summary>
         [HttpGet("ConfirmedServiceFactorForHistory")]
-        [Authorize(Roles = basicUserRole.Worker + "," + basicManagerRole.Admin)]
+        [HttpGet("Worker/Request/All")]
         public async Task<IActionResult> ConfirmedServiceFactorForHistoryAsync(CancellationToken cancellationToken)
         {
             try

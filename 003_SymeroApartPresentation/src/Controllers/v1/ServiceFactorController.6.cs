@@ -12,6 +12,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
     {
         [Authorize]
         [HttpGet]
+        [HttpGet("Worker/Request/All/StatusFive")]
         public async Task<IActionResult> GetServiceFactorList(CancellationToken cancellationToken)
         {
             // Every exception, including cancellation, ends as a 400 response.

@@ -1,26 +1,22 @@
 using Asp.Versioning;
-using AutoMapper;
 using Common;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using WebFramework.Api;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
-using NLog;
 using Swashbuckle.AspNetCore.Annotations;
 using System.ComponentModel.DataAnnotations;
 using Symero.Apart.Domain.Translation;
-using Symero.Apart.Presentation.Models.Dto.Services;
-using Symero.Apart.Services.Services.Notification;
 using Common.Exceptions;
 using Entities;
-using Symero.Apart.Data.Repository;
 
 namespace Symero.Apart.Presentation.Controllers.v1;
 
 
 public partial class ServiceFactorController : BaseController
 {
+    [HttpGet("Worker/Request/All/StatusFour")]
     public async Task<IActionResult> MyServiceFactors(CancellationToken cancellationToken)
     {
         try
@@ -69,7 +65,7 @@ public partial class ServiceFactorController : BaseController
         {
             // Any failure, including the missing-user case, notifies administrators with the full
             // exception text before returning the message as a bad request.
-            await _notificationService.CreateNotificationAsync((int)NotifTypeEnum.SendErrorAdmin,
+            await _notificationService.CreateNotificationAsync(2959,
                           "خطا",
                           ex.ToString()
                           );

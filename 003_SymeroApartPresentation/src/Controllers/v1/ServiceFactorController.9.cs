@@ -1,28 +1,15 @@
 using Asp.Versioning;
 using Common;
 using Common.Exceptions;
-using Data.Extentions;
-using Dto;
 using Entities;
-using Entities.BalanceDto;
-using Entities.Dto;
-using Entities.Roles;
-using Entities.Services;
-using Entities.Worker;
-using Entities.Worker.GridDto;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 using Swashbuckle.AspNetCore.Annotations;
-using Utility.Extention;
 using Symero.Apart.Data;
-using Symero.Apart.Data.Repositories.Base;
-using Symero.Apart.Data.Services;
 using Symero.Apart.Domain;
-using Symero.Apart.Domain.DTO;
 using Symero.Apart.Domain.Translation;
-using Symero.Apart.Services.Worker;
 using WebFramework.Api;
 
 namespace Symero.Apart.Presentation.Controllers.v1
@@ -33,6 +20,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
         /// Returns the signed-in worker's orders whose latest status is "1", newest status first;
         /// an empty list is a normal success.
         /// </summary>
+        [HttpGet("Worker/Request/All/StatusOne")]
         public async Task<IActionResult> GetUserFactorWithLastStatus(CancellationToken cancellationToken)
         {
             try

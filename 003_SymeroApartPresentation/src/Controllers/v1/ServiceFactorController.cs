@@ -78,7 +78,7 @@ public partial class ServiceFactorController : BaseController
         Symero.Apart.Domain.services.ServiceFactor? factor = await _serviceFactorRepository.TableNoTracking
            .Include(f=>f.FactorItems)
            .Include(c=>c.Category)
-           .Include(c=>c.StatusUpdates).ThenInclude(s=>s.Worker)
+           .Include(c=>c.FactorStatus).ThenInclude(s=>s.Worker)
            .FirstOrDefaultAsync(f=> f.TrackingId == trackingId && f.UserId == user.Id, cancellationToken);
         double? UserLat;
         double? UserLng;
@@ -91,17 +91,17 @@ public partial class ServiceFactorController : BaseController
                 if (factor.AddressId != null)
                 {
                     var address = await _userAddressRepository.Table.Where(p=>p.Id==factor.AddressId).FirstOrDefaultAsync();
-                    UserLat = address?.Latitude;
-                    UserLng = address?.Longitude;
+                    UserLat = address?.GeoLocation?.Y;
+                    UserLng = address?.GeoLocation?.X;
                 }
                 else
                 {
                     var building = await _buildingRepository.Table.Where(p=>p.Id==factor.BuildingId).FirstOrDefaultAsync();
-                    UserLat = building?.Latitude;
-                    UserLng = building?.Longitude;
+                    UserLat = building?.GeoLocation?.Y;
+                    UserLng = building?.GeoLocation?.X;
                 }
                 
-                var workerstatu = factor.StatusUpdates.Where(s=>s.Status=="2").FirstOrDefault();
+                var workerstatu = factor.FactorStatus.Where(s=>s.Status=="2").FirstOrDefault();
                 workerLat = workerstatu?.Latitude;
                 workerlng = workerstatu?.Longitude;
                 
@@ -414,6 +414,7 @@ public partial class ServiceFactorController : BaseController
             {
                 factorStatus.Status = "2";
                 factorStatus.Id = Guid.Empty;
+                factorStatus.CreatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
                 factorStatus.IsTheLast = true;
                 await _serviceFactorStatusRepository.AddAsync(factorStatus, cancellationToken,saveNow:true);
                 factor.Status = "2";

@@ -1,4 +1,4 @@
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 using Autofac.Extensions.DependencyInjection;
 using Common;
@@ -8,10 +8,7 @@ using Entities;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using WebFramework.Api;
-using Symero.Apart.Presentation.Models.PaymentConfirmation;
-using Assos;
 using System.Net.Mail;
-using RestSharp;
 using System.Threading.Tasks.Dataflow;
 using Microsoft.AspNetCore.Identity;
 using Symero.Apart.Domain.services;
@@ -23,17 +20,10 @@ using Microsoft.AspNetCore.Authorization;
 using System.Runtime.InteropServices;
 using System.Net.Http.Headers;
 using Microsoft.JSInterop;
-using Jdenticon.AspNet;
-using iTextSharp.text.pdf;
 using System.Drawing.Imaging;
-using dajban;
-using static WebFramework.Api.GeneralController;
-using Symero.Apart.Presentation.Models.common;
 using Microsoft.Extensions.Caching.Memory;
 using System.Runtime.Loader;
 using Asp.Versioning;
-using Symero.Apart.Presentation.Models.HRManagement;
-using AutoMapper.Configuration.Annotations;
 using Symero.Apart.Domain.Base;
 
 namespace Symero.Apart.Presentation.Controllers.v1
@@ -260,7 +250,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             var deleted = new Symero.Apart.Domain.services.ServiceFactorItems
             {
-                FactorId = factorId,
+                FactorId = oldFactor.FactorId,
 
                 Items = oldFactor.Items,
 

@@ -172,7 +172,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             var sampleWork = new WorkSample
             {
                 UserId = userAccount.Id,
-                WorkId = work?.Id ?? Guid.Empty,
+                WorkId = work?.Id,
                 Description = workSampleModel.Description,
                 CreatedAtUtc = iranTime,
                 DeletedAtUtc = null,
