@@ -11,6 +11,7 @@ using Symero.Apart.Presentation.Models.Building;
 using Symero.Apart.Presentation.Models.UserPayment;
 using Symero.Apart.WebInfra.Filters;
 using Entities;
+using Building = Symero.Apart.Domain.Building.Building;
 
 namespace Symero.Apart.Presentation.Controllers.Home;
 
@@ -74,10 +75,10 @@ public class BuildingController:Controller
         var BuildingManager = await _buildingManagerRepository.Table.Where(e=>e.BuildingId==id).Include(e => e.Building).Include(e=>e.User).Include(e=>e.Building.City).Include(e=>e.Building.Province).Where(e=>e.IsDeleted==false).FirstAsync();
         ViewBag.detailBuildings=BuildingManager;
 
-        var unit_list=await _unitRepository.Table.Include(e=>e.Residents).ThenInclude(r=>r.User).Where(e=>e.BuildingId==id).OrderBy(e=>Convert.ToInt32(e.Name))
+        var unit_list=await _unitRepository.Table.Include(e=>e.Residents).ThenInclude(r=>r.User).Where(e=>e.BuildingId==id).OrderBy(e=>e.Name.Length).ThenBy(e=>e.Name)
         .Select(e=>new AdminListResidentBuildings{UnitId=e.Id,Mobile=e.Residents.FirstOrDefault().User.UserName,UnitName=e.Name.ToString(),
         CreatedAtUtc=e.CreatedAtUtc,
-        TotalResidentsInUnit=e.Residents.FirstOrDefault().TotalResidentsInUnit,
+        TotalResidentsInUnit=(int?)e.Residents.FirstOrDefault().TotalResidentsInUnit ?? 0,
         FullName=e.Residents.FirstOrDefault().User.FirstName+" "+e.Residents.FirstOrDefault().User.LastName
         }).ToListAsync();
         ViewBag.detailBuildingsUnitsResidents=unit_list;
@@ -307,7 +308,10 @@ private async Task<int> CreateOrReturnUserId(string phone, CancellationToken can
     {
         var newUser = await _userRepository.AddAsync(new Entities.User()   
         {
-            UserName = phoneNumber
+            UserName = phoneNumber,
+            NormalizedUserName = phoneNumber,
+            SecurityStamp = Guid.NewGuid().ToString(),
+            CreatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone)
         }, cancellationToken);
 
         return newUser.Id;

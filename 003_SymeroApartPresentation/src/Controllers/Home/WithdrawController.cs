@@ -70,7 +70,10 @@ public class WithdrawController : Controller
     public async Task<IActionResult> saveWithdraw(WithdrawRequest model, CancellationToken cancellationToken)
     {
         var data = await _withdrawRequestRepository.Table.Where(e => e.Id == model.Id).FirstAsync();
-        return Ok(11111);
+        data.IsPaid = model.IsPaid;
+        data.UpdatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
+        await _withdrawRequestRepository.UpdateAsync(data, cancellationToken);
+        return Json(new { success = true, message = "اطلاعات با موفقیت ذخیره شد!" });
     }
     
     #region WithdrawInformation

@@ -1,0 +1,152 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Symero.Apart.Data.Repositories;
+using Symero.Apart.Domain.Building;
+using Symero.Apart.Domain.Notification;
+using Symero.Apart.Domain.Payments;
+using Symero.Apart.Domain.Withdraw;
+using Xunit;
+
+namespace SymeroApart.Tests;
+
+/// <summary>The admin panel, as a browser uses it: the sign-in form, then its pages and forms.</summary>
+[Collection("App")]
+public class AdminPanelTests(AppFixture app)
+{
+    private HttpClient Browser() =>
+        app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, HandleCookies = true });
+
+    private static FormUrlEncodedContent Form(params (string Name, string Value)[] fields) =>
+        new(fields.Select(f => KeyValuePair.Create(f.Name, f.Value)));
+
+    private static Task<HttpResponseMessage> SignInAsync(HttpClient browser, string password) =>
+        browser.PostAsync("Admin/Login", Form(("username", "adminuser"), ("password", password)));
+
+    private async Task<HttpClient> PanelAsync()
+    {
+        var browser = Browser();
+        Assert.Equal("/", (await SignInAsync(browser, "ADMIN_PASSWORD_PLACEHOLDER")).Headers.Location!.ToString());
+        return browser;
+    }
+
+    private static async Task<string> PageAsync(HttpClient browser, string path)
+    {
+        var response = await browser.GetAsync(path);
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{(int)response.StatusCode} {path}: {body}");
+        return body;
+    }
+
+    [Fact]
+    public async Task SignedOutVisitorsAreSentToTheSignInPage()
+    {
+        var visitor = Browser();
+        foreach (var path in new[] { "/", "home/buildings", "home/withdraw/information" })
+            Assert.Equal("/Admin/Index", (await visitor.GetAsync(path)).Headers.Location!.ToString());
+    }
+
+    [Fact]
+    public async Task AdminSignsInThroughTheFormAndOut()
+    {
+        var browser = Browser();
+        Assert.Contains("name=\"password\"", await PageAsync(browser, "Admin/Index"));
+        Assert.Equal("نام کاربری یا رمز عبور نادرست است", await (await SignInAsync(browser, "wrong")).Content.ReadAsStringAsync());
+        Assert.Equal("/", (await SignInAsync(browser, "ADMIN_PASSWORD_PLACEHOLDER")).Headers.Location!.ToString());
+        Assert.Contains("خروج (adminuser)", await PageAsync(browser, "/"));
+
+        await browser.GetAsync("Admin/Logout");
+        Assert.Equal("/Admin/Index", (await browser.GetAsync("/")).Headers.Location!.ToString());
+    }
+
+    [Fact]
+    public async Task DashboardCountsNewBuildingsAndUsers()
+    {
+        var panel = await PanelAsync();
+        async Task<(int, int)> CountsAsync()
+        {
+            var page = await PageAsync(panel, "/");
+            int Count(string id) => int.Parse(Regex.Match(page, $"id=\"{id}\">(\\d+)<").Groups[1].Value);
+            return (Count("totalBuilding"), Count("totalUser"));
+        }
+        var (buildings, users) = await CountsAsync();
+
+        await app.CreateBuildingAsync(await app.SignInAsync("00989370000001"), "برج شمارش");
+        Assert.Equal((buildings + 1, users + 1), await CountsAsync());
+    }
+
+    [Fact]
+    public async Task AdminOpensABuildingAndAddsAUnitWithItsOwnerAndTenant()
+    {
+        var panel = await PanelAsync();
+        var manager = await app.SignInAsync("00989371000000");
+        var buildingId = await app.CreateBuildingAsync(manager, "برج پنل");
+        await manager.PostAsJsonAsync("api/v1/Unit", new { buildingId, name = "۱", meterage = 80, floor = 1 });
+        Assert.Contains("برج پنل", await PageAsync(panel, "home/buildings"));
+        Assert.Contains($"name=\"building_id\" value=\"{buildingId}\"", await PageAsync(panel, $"home/buildings/{buildingId}/create/unit"));
+
+        var created = await AppFixture.JsonAsync(await panel.PostAsync("home/buildings/create/unit", Form(("building_id", buildingId.ToString()),
+            ("name", "۲"), ("meterage_unit", "90"), ("floor_unit", "2"), ("count_resident", "3"), ("status", "0"),
+            ("phone_owner", "09371000001"), ("phone_resident", "09371000002"))));
+        Assert.True((bool)created["status"]);
+        var show = await PageAsync(panel, $"home/buildings/{buildingId}/show");
+        Assert.True(show.IndexOf("<td>۱</td>") < show.IndexOf("<td>۲</td>"));
+        Assert.Contains("00989371000002", show);
+        Assert.Contains("00989371000001", await PageAsync(panel, "home/buildings/Unit/Owners"));
+
+        var owner = await AppFixture.UserIdAsync(await app.SignInAsync("00989371000001"));
+        using var scope = app.Services.CreateScope();
+        Assert.True(await app.Service<IRepository<UnitOwner>>(scope).TableNoTracking.AnyAsync(o => o.UserId == owner && o.Unit.BuildingId == buildingId));
+    }
+
+    [Fact]
+    public async Task AdminListsChargesAndExtraCostsOfBuildings()
+    {
+        var panel = await PanelAsync();
+        var (manager, buildingId, units, _) = await BillingTests.BuildingWithResidentsAsync(app, "00989372000", (80, 1));
+        var costTypes = (await AppFixture.JsonAsync(await manager.GetAsync("api/v1/ChargeInfo/CostType"))).Select(c => (Guid)c["id"]).Take(1);
+        await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/ChargeInfo", new
+        {
+            title = "شارژ پنل", buildingId, amount = 500000, periodOfTime = 1, chargeShareType = "equal", costTypes,
+            monthlyPaymentAtUtc = "1405-01-01", deadlineAtUtc = "1405-01-10"
+        }));
+        await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/ExtraCost", new { buildingId, title = "لوله‌کشی پنل", amount = 300000, units, payBy = (int)PayBy.Owner, deadlineAtUtc = "1405-10-01" }));
+
+        Assert.Contains("شارژ پنل", await PageAsync(panel, "home/buildings/Charges"));
+        Assert.Contains("لوله‌کشی پنل", await PageAsync(panel, "home/buildings/ExtraCharges"));
+        Assert.Contains("برج 00989372000", await PageAsync(panel, $"home/buildings/{buildingId}/create/charge"));
+    }
+
+    [Fact]
+    public async Task AdminPaysAWithdrawRequestAndApprovesABankCard()
+    {
+        var panel = await PanelAsync();
+        var userId = await AppFixture.UserIdAsync(await app.SignInAsync("00989375000001"));
+        WithdrawRequest request;
+        WithdrawRequestInformation card;
+        using (var scope = app.Services.CreateScope())
+        {
+            request = await app.Service<IRepository<WithdrawRequest>>(scope).AddAsync(new WithdrawRequest { UserId = userId, Price = 45678 });
+            card = await app.Service<IRepository<WithdrawRequestInformation>>(scope).AddAsync(new WithdrawRequestInformation { UserId = userId, CardNumber = "6037991234567893" });
+        }
+
+        Assert.Contains("45678", await PageAsync(panel, "home/withdraw"));
+        Assert.Contains($"value=\"{request.Id}\"", await PageAsync(panel, $"home/withdraw/{request.Id}/show"));
+        Assert.True((bool)(await AppFixture.JsonAsync(await panel.PostAsync("home/withdraw", Form(("Id", request.Id.ToString()), ("IsPaid", "true")))))["success"]);
+
+        Assert.Contains("6037991234567893", await PageAsync(panel, "home/withdraw/information"));
+        Assert.Contains("name=\"CurrentStep\"", await PageAsync(panel, $"home/withdraw/information/{card.Id}/edit"));
+        var approved = await panel.PostAsync($"home/withdraw/information/{card.Id}", Form(("Id", card.Id.ToString()), ("CurrentStep", "1")));
+        Assert.True((bool)(await AppFixture.JsonAsync(approved))["success"]);
+
+        using (var scope = app.Services.CreateScope())
+        {
+            Assert.True((await app.Service<IRepository<WithdrawRequest>>(scope).TableNoTracking.FirstAsync(r => r.Id == request.Id)).IsPaid);
+            Assert.Equal(1, (await app.Service<IRepository<WithdrawRequestInformation>>(scope).TableNoTracking.FirstAsync(c => c.Id == card.Id)).CurrentStep);
+            Assert.True(await app.Service<IRepository<Notification>>(scope).TableNoTracking.AnyAsync(n => n.UserId == userId && n.Title == "تایید کارت بانکی"));
+        }
+    }
+}
