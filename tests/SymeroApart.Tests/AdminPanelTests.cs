@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Symero.Apart.Data.Repositories;
+using Symero.Apart.Domain.Admin;
 using Symero.Apart.Domain.Building;
 using Symero.Apart.Domain.Notification;
 using Symero.Apart.Domain.Payments;
@@ -121,6 +122,44 @@ public class AdminPanelTests(AppFixture app)
     }
 
     [Fact]
+    public async Task AdminReadsUsersWithTheirWalletAndDeletesOne()
+    {
+        var panel = await PanelAsync();
+        var user = await app.SignInAsync("00989373000001");
+        var id = await AppFixture.UserIdAsync(user);
+        var gatewayUrl = await (await user.PostAsJsonAsync("api/v1/Payment/IncreaseBalance", new { amount = 50000 })).Content.ReadAsStringAsync();
+        await app.ReturnFromGatewayAsync(gatewayUrl, paid: true);
+
+        Assert.Contains($"/home/users/{id}/show", await PageAsync(panel, "home/users"));
+        Assert.Contains("00989373000001", await PageAsync(panel, "home/users/new"));
+        Assert.Matches("<dd id=\"wallet\">50000", await PageAsync(panel, $"home/users/{id}/show"));
+
+        var deleted = await AppFixture.JsonAsync(await panel.DeleteAsync($"home/users/{id}"));
+        Assert.Equal("کاربر با موفقیت حذف شد.", (string)deleted["message"]);
+        Assert.Contains("00989373000001", await PageAsync(panel, "home/users/deleted"));
+    }
+
+    [Fact]
+    public async Task AdminReadsAccountingListsAndDeletesPayments()
+    {
+        var panel = await PanelAsync();
+        var (manager, buildingId, units, _) = await BillingTests.BuildingWithResidentsAsync(app, "00989374000", (80, 1), (90, 1));
+        await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/ExtraCost", new { buildingId, title = "آسانسور پنل", amount = 600000, units, payBy = (int)PayBy.Owner, deadlineAtUtc = "1405-10-01" }));
+
+        Assert.Contains("آسانسور پنل", await PageAsync(panel, "home/accounting/building/extracost"));
+        Assert.Contains("0098937400000<", await PageAsync(panel, "home/accounting/wallet"));
+        Guid[] payments;
+        using (var scope = app.Services.CreateScope())
+            payments = await app.Service<IRepository<UserPayment>>(scope).TableNoTracking.Where(p => p.BuildingId == buildingId).Select(p => p.Id).ToArrayAsync();
+        Assert.Equal(2, payments.Length);
+
+        Assert.True((bool)(await AppFixture.JsonAsync(await panel.DeleteAsync($"home/payment/singledelete/{payments[0]}")))["success"]);
+        Assert.True((bool)(await AppFixture.JsonAsync(await panel.DeleteAsync($"home/payment/delete/{buildingId}")))["success"]);
+        using (var scope = app.Services.CreateScope())
+            Assert.False(await app.Service<IRepository<UserPayment>>(scope).TableNoTracking.IgnoreQueryFilters().AnyAsync(p => p.BuildingId == buildingId));
+    }
+
+    [Fact]
     public async Task AdminPaysAWithdrawRequestAndApprovesABankCard()
     {
         var panel = await PanelAsync();
@@ -147,6 +186,35 @@ public class AdminPanelTests(AppFixture app)
             Assert.True((await app.Service<IRepository<WithdrawRequest>>(scope).TableNoTracking.FirstAsync(r => r.Id == request.Id)).IsPaid);
             Assert.Equal(1, (await app.Service<IRepository<WithdrawRequestInformation>>(scope).TableNoTracking.FirstAsync(c => c.Id == card.Id)).CurrentStep);
             Assert.True(await app.Service<IRepository<Notification>>(scope).TableNoTracking.AnyAsync(n => n.UserId == userId && n.Title == "تایید کارت بانکی"));
+        }
+    }
+
+    [Fact]
+    public async Task AdminCreatesEditsAndDeletesASupportTeamMember()
+    {
+        var panel = await PanelAsync();
+        Assert.Contains("name=\"Claims\"", await PageAsync(panel, "home/supportteam/create"));
+        var member = Form(("FirstName", "مریم"), ("LastName", "احمدی"), ("PhoneNumber", "09121112233"), ("UserName", "maryam"),
+            ("Password", "secret1"), ("Status", "1"), ("Claims", "buildings"));
+        Assert.True((bool)(await AppFixture.JsonAsync(await panel.PostAsync("home/supportteam/create", member)))["success"]);
+        Assert.False((bool)(await AppFixture.JsonAsync(await panel.PostAsync("home/supportteam/create", member)))["success"]);
+        Assert.Contains("maryam", await PageAsync(panel, "home/supportteam/members"));
+
+        Guid id;
+        using (var scope = app.Services.CreateScope())
+            id = (await app.Service<IRepository<Admin>>(scope).TableNoTracking.FirstAsync(a => a.UserName == "maryam")).Id;
+        Assert.Contains("value=\"احمدی\"", await PageAsync(panel, $"home/supportteam/member/{id}"));
+        var updated = await panel.PostAsJsonAsync($"home/supportteam/update/{id}", new
+        {
+            Id = id, FirstName = "مریم", LastName = "کریمی", PhoneNumber = "09121112233", UserName = "maryam", Password = "", Status = "2", Claims = "all"
+        });
+        Assert.True((bool)(await AppFixture.JsonAsync(updated))["success"]);
+        Assert.True((bool)(await AppFixture.JsonAsync(await panel.DeleteAsync($"home/supportteam/delete/{id}")))["success"]);
+
+        using (var scope = app.Services.CreateScope())
+        {
+            var stored = await app.Service<IRepository<Admin>>(scope).TableNoTracking.IgnoreQueryFilters().FirstAsync(a => a.Id == id);
+            Assert.Equal(("کریمی", (short)2, "secret1", true), (stored.LastName, stored.Status, stored.Password, stored.IsDeleted));
         }
     }
 }

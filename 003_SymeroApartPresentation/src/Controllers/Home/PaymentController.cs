@@ -4,12 +4,9 @@ using Symero.Apart.Presentation.EndUser.Services.Wallet;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using static Symero.Apart.Presentation.Models.Support.Site;
 using Symero.Apart.Utility;
 using Symero.Apart.Domain.Building;
 using Symero.Apart.Domain.Payments;
-using Symero.Apart.Domain.LogDomain;
-using Symero.Apart.Presentation.Data.Repositories;
 using Symero.Apart.Presentation.EndUser.Services.Notification;
 using Symero.Apart.Presentation.Models.AdminVM;
 using Symero.Apart.Domain;
@@ -17,7 +14,6 @@ using Symero.Apart.Presentation.Models.Payment;
 
 namespace Symero.Apart.Presentation.Controllers.Home;
 
-[ApiController]
 public class PaymentController : Controller
 {
     private readonly IWalletService _walletService;

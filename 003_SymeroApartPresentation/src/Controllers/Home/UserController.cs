@@ -265,6 +265,7 @@ public class UserController : Controller
         ViewBag.profileUser = users;
         ViewBag.list_building = list_buildings;
         ViewBag.list_payment = list_payment;
+        ViewBag.wallet_credit = wallet_credit;
 
         return View("~/Views/Home/User/Show.cshtml");
     }
