@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Symero.Apart.Data.Repositories;
@@ -18,34 +17,10 @@ namespace SymeroApart.Tests;
 [Collection("App")]
 public class AdminPanelTests(AppFixture app)
 {
-    private HttpClient Browser() =>
-        app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, HandleCookies = true });
-
-    private static FormUrlEncodedContent Form(params (string Name, string Value)[] fields) =>
-        new(fields.Select(f => KeyValuePair.Create(f.Name, f.Value)));
-
-    private static Task<HttpResponseMessage> SignInAsync(HttpClient browser, string password) =>
-        browser.PostAsync("Admin/Login", Form(("username", "adminuser"), ("password", password)));
-
-    private async Task<HttpClient> PanelAsync()
-    {
-        var browser = Browser();
-        Assert.Equal("/", (await SignInAsync(browser, "ADMIN_PASSWORD_PLACEHOLDER")).Headers.Location!.ToString());
-        return browser;
-    }
-
-    private static async Task<string> PageAsync(HttpClient browser, string path)
-    {
-        var response = await browser.GetAsync(path);
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{(int)response.StatusCode} {path}: {body}");
-        return body;
-    }
-
     [Fact]
     public async Task SignedOutVisitorsAreSentToTheSignInPage()
     {
-        var visitor = Browser();
+        var visitor = app.Browser();
         foreach (var path in new[] { "/", "home/buildings", "home/withdraw/information" })
             Assert.Equal("/Admin/Index", (await visitor.GetAsync(path)).Headers.Location!.ToString());
     }
@@ -53,11 +28,11 @@ public class AdminPanelTests(AppFixture app)
     [Fact]
     public async Task AdminSignsInThroughTheFormAndOut()
     {
-        var browser = Browser();
-        Assert.Contains("name=\"password\"", await PageAsync(browser, "Admin/Index"));
-        Assert.Equal("نام کاربری یا رمز عبور نادرست است", await (await SignInAsync(browser, "wrong")).Content.ReadAsStringAsync());
-        Assert.Equal("/", (await SignInAsync(browser, "ADMIN_PASSWORD_PLACEHOLDER")).Headers.Location!.ToString());
-        Assert.Contains("خروج (adminuser)", await PageAsync(browser, "/"));
+        var browser = app.Browser();
+        Assert.Contains("name=\"password\"", await AppFixture.PageAsync(browser, "Admin/Index"));
+        Assert.Equal("نام کاربری یا رمز عبور نادرست است", await (await AppFixture.AdminSignInAsync(browser, "wrong")).Content.ReadAsStringAsync());
+        Assert.Equal("/", (await AppFixture.AdminSignInAsync(browser, "ADMIN_PASSWORD_PLACEHOLDER")).Headers.Location!.ToString());
+        Assert.Contains("خروج (adminuser)", await AppFixture.PageAsync(browser, "/"));
 
         await browser.GetAsync("Admin/Logout");
         Assert.Equal("/Admin/Index", (await browser.GetAsync("/")).Headers.Location!.ToString());
@@ -66,10 +41,10 @@ public class AdminPanelTests(AppFixture app)
     [Fact]
     public async Task DashboardCountsNewBuildingsAndUsers()
     {
-        var panel = await PanelAsync();
+        var panel = await app.PanelAsync();
         async Task<(int, int)> CountsAsync()
         {
-            var page = await PageAsync(panel, "/");
+            var page = await AppFixture.PageAsync(panel, "/");
             int Count(string id) => int.Parse(Regex.Match(page, $"id=\"{id}\">(\\d+)<").Groups[1].Value);
             return (Count("totalBuilding"), Count("totalUser"));
         }
@@ -82,21 +57,21 @@ public class AdminPanelTests(AppFixture app)
     [Fact]
     public async Task AdminOpensABuildingAndAddsAUnitWithItsOwnerAndTenant()
     {
-        var panel = await PanelAsync();
+        var panel = await app.PanelAsync();
         var manager = await app.SignInAsync("00989371000000");
         var buildingId = await app.CreateBuildingAsync(manager, "برج پنل");
         await manager.PostAsJsonAsync("api/v1/Unit", new { buildingId, name = "۱", meterage = 80, floor = 1 });
-        Assert.Contains("برج پنل", await PageAsync(panel, "home/buildings"));
-        Assert.Contains($"name=\"building_id\" value=\"{buildingId}\"", await PageAsync(panel, $"home/buildings/{buildingId}/create/unit"));
+        Assert.Contains("برج پنل", await AppFixture.PageAsync(panel, "home/buildings"));
+        Assert.Contains($"name=\"building_id\" value=\"{buildingId}\"", await AppFixture.PageAsync(panel, $"home/buildings/{buildingId}/create/unit"));
 
-        var created = await AppFixture.JsonAsync(await panel.PostAsync("home/buildings/create/unit", Form(("building_id", buildingId.ToString()),
+        var created = await AppFixture.JsonAsync(await panel.PostAsync("home/buildings/create/unit", AppFixture.Form(("building_id", buildingId.ToString()),
             ("name", "۲"), ("meterage_unit", "90"), ("floor_unit", "2"), ("count_resident", "3"), ("status", "0"),
             ("phone_owner", "09371000001"), ("phone_resident", "09371000002"))));
         Assert.True((bool)created["status"]);
-        var show = await PageAsync(panel, $"home/buildings/{buildingId}/show");
+        var show = await AppFixture.PageAsync(panel, $"home/buildings/{buildingId}/show");
         Assert.True(show.IndexOf("<td>۱</td>") < show.IndexOf("<td>۲</td>"));
         Assert.Contains("00989371000002", show);
-        Assert.Contains("00989371000001", await PageAsync(panel, "home/buildings/Unit/Owners"));
+        Assert.Contains("00989371000001", await AppFixture.PageAsync(panel, "home/buildings/Unit/Owners"));
 
         var owner = await AppFixture.UserIdAsync(await app.SignInAsync("00989371000001"));
         using var scope = app.Services.CreateScope();
@@ -106,7 +81,7 @@ public class AdminPanelTests(AppFixture app)
     [Fact]
     public async Task AdminListsChargesAndExtraCostsOfBuildings()
     {
-        var panel = await PanelAsync();
+        var panel = await app.PanelAsync();
         var (manager, buildingId, units, _) = await BillingTests.BuildingWithResidentsAsync(app, "00989372000", (80, 1));
         var costTypes = (await AppFixture.JsonAsync(await manager.GetAsync("api/v1/ChargeInfo/CostType"))).Select(c => (Guid)c["id"]).Take(1);
         await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/ChargeInfo", new
@@ -116,38 +91,38 @@ public class AdminPanelTests(AppFixture app)
         }));
         await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/ExtraCost", new { buildingId, title = "لوله‌کشی پنل", amount = 300000, units, payBy = (int)PayBy.Owner, deadlineAtUtc = "1405-10-01" }));
 
-        Assert.Contains("شارژ پنل", await PageAsync(panel, "home/buildings/Charges"));
-        Assert.Contains("لوله‌کشی پنل", await PageAsync(panel, "home/buildings/ExtraCharges"));
-        Assert.Contains("برج 00989372000", await PageAsync(panel, $"home/buildings/{buildingId}/create/charge"));
+        Assert.Contains("شارژ پنل", await AppFixture.PageAsync(panel, "home/buildings/Charges"));
+        Assert.Contains("لوله‌کشی پنل", await AppFixture.PageAsync(panel, "home/buildings/ExtraCharges"));
+        Assert.Contains("برج 00989372000", await AppFixture.PageAsync(panel, $"home/buildings/{buildingId}/create/charge"));
     }
 
     [Fact]
     public async Task AdminReadsUsersWithTheirWalletAndDeletesOne()
     {
-        var panel = await PanelAsync();
+        var panel = await app.PanelAsync();
         var user = await app.SignInAsync("00989373000001");
         var id = await AppFixture.UserIdAsync(user);
         var gatewayUrl = await (await user.PostAsJsonAsync("api/v1/Payment/IncreaseBalance", new { amount = 50000 })).Content.ReadAsStringAsync();
         await app.ReturnFromGatewayAsync(gatewayUrl, paid: true);
 
-        Assert.Contains($"/home/users/{id}/show", await PageAsync(panel, "home/users"));
-        Assert.Contains("00989373000001", await PageAsync(panel, "home/users/new"));
-        Assert.Matches("<dd id=\"wallet\">50000", await PageAsync(panel, $"home/users/{id}/show"));
+        Assert.Contains($"/home/users/{id}/show", await AppFixture.PageAsync(panel, "home/users"));
+        Assert.Contains("00989373000001", await AppFixture.PageAsync(panel, "home/users/new"));
+        Assert.Matches("<dd id=\"wallet\">50000", await AppFixture.PageAsync(panel, $"home/users/{id}/show"));
 
         var deleted = await AppFixture.JsonAsync(await panel.DeleteAsync($"home/users/{id}"));
         Assert.Equal("کاربر با موفقیت حذف شد.", (string)deleted["message"]);
-        Assert.Contains("00989373000001", await PageAsync(panel, "home/users/deleted"));
+        Assert.Contains("00989373000001", await AppFixture.PageAsync(panel, "home/users/deleted"));
     }
 
     [Fact]
     public async Task AdminReadsAccountingListsAndDeletesPayments()
     {
-        var panel = await PanelAsync();
+        var panel = await app.PanelAsync();
         var (manager, buildingId, units, _) = await BillingTests.BuildingWithResidentsAsync(app, "00989374000", (80, 1), (90, 1));
         await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/ExtraCost", new { buildingId, title = "آسانسور پنل", amount = 600000, units, payBy = (int)PayBy.Owner, deadlineAtUtc = "1405-10-01" }));
 
-        Assert.Contains("آسانسور پنل", await PageAsync(panel, "home/accounting/building/extracost"));
-        Assert.Contains("0098937400000<", await PageAsync(panel, "home/accounting/wallet"));
+        Assert.Contains("آسانسور پنل", await AppFixture.PageAsync(panel, "home/accounting/building/extracost"));
+        Assert.Contains("0098937400000<", await AppFixture.PageAsync(panel, "home/accounting/wallet"));
         Guid[] payments;
         using (var scope = app.Services.CreateScope())
             payments = await app.Service<IRepository<UserPayment>>(scope).TableNoTracking.Where(p => p.BuildingId == buildingId).Select(p => p.Id).ToArrayAsync();
@@ -162,7 +137,7 @@ public class AdminPanelTests(AppFixture app)
     [Fact]
     public async Task AdminPaysAWithdrawRequestAndApprovesABankCard()
     {
-        var panel = await PanelAsync();
+        var panel = await app.PanelAsync();
         var userId = await AppFixture.UserIdAsync(await app.SignInAsync("00989375000001"));
         WithdrawRequest request;
         WithdrawRequestInformation card;
@@ -172,13 +147,13 @@ public class AdminPanelTests(AppFixture app)
             card = await app.Service<IRepository<WithdrawRequestInformation>>(scope).AddAsync(new WithdrawRequestInformation { UserId = userId, CardNumber = "6037991234567893" });
         }
 
-        Assert.Contains("45678", await PageAsync(panel, "home/withdraw"));
-        Assert.Contains($"value=\"{request.Id}\"", await PageAsync(panel, $"home/withdraw/{request.Id}/show"));
-        Assert.True((bool)(await AppFixture.JsonAsync(await panel.PostAsync("home/withdraw", Form(("Id", request.Id.ToString()), ("IsPaid", "true")))))["success"]);
+        Assert.Contains("45678", await AppFixture.PageAsync(panel, "home/withdraw"));
+        Assert.Contains($"value=\"{request.Id}\"", await AppFixture.PageAsync(panel, $"home/withdraw/{request.Id}/show"));
+        Assert.True((bool)(await AppFixture.JsonAsync(await panel.PostAsync("home/withdraw", AppFixture.Form(("Id", request.Id.ToString()), ("IsPaid", "true")))))["success"]);
 
-        Assert.Contains("6037991234567893", await PageAsync(panel, "home/withdraw/information"));
-        Assert.Contains("name=\"CurrentStep\"", await PageAsync(panel, $"home/withdraw/information/{card.Id}/edit"));
-        var approved = await panel.PostAsync($"home/withdraw/information/{card.Id}", Form(("Id", card.Id.ToString()), ("CurrentStep", "1")));
+        Assert.Contains("6037991234567893", await AppFixture.PageAsync(panel, "home/withdraw/information"));
+        Assert.Contains("name=\"CurrentStep\"", await AppFixture.PageAsync(panel, $"home/withdraw/information/{card.Id}/edit"));
+        var approved = await panel.PostAsync($"home/withdraw/information/{card.Id}", AppFixture.Form(("Id", card.Id.ToString()), ("CurrentStep", "1")));
         Assert.True((bool)(await AppFixture.JsonAsync(approved))["success"]);
 
         using (var scope = app.Services.CreateScope())
@@ -192,18 +167,18 @@ public class AdminPanelTests(AppFixture app)
     [Fact]
     public async Task AdminCreatesEditsAndDeletesASupportTeamMember()
     {
-        var panel = await PanelAsync();
-        Assert.Contains("name=\"Claims\"", await PageAsync(panel, "home/supportteam/create"));
-        var member = Form(("FirstName", "مریم"), ("LastName", "احمدی"), ("PhoneNumber", "09121112233"), ("UserName", "maryam"),
+        var panel = await app.PanelAsync();
+        Assert.Contains("name=\"Claims\"", await AppFixture.PageAsync(panel, "home/supportteam/create"));
+        var member = AppFixture.Form(("FirstName", "مریم"), ("LastName", "احمدی"), ("PhoneNumber", "09121112233"), ("UserName", "maryam"),
             ("Password", "secret1"), ("Status", "1"), ("Claims", "buildings"));
         Assert.True((bool)(await AppFixture.JsonAsync(await panel.PostAsync("home/supportteam/create", member)))["success"]);
         Assert.False((bool)(await AppFixture.JsonAsync(await panel.PostAsync("home/supportteam/create", member)))["success"]);
-        Assert.Contains("maryam", await PageAsync(panel, "home/supportteam/members"));
+        Assert.Contains("maryam", await AppFixture.PageAsync(panel, "home/supportteam/members"));
 
         Guid id;
         using (var scope = app.Services.CreateScope())
             id = (await app.Service<IRepository<Admin>>(scope).TableNoTracking.FirstAsync(a => a.UserName == "maryam")).Id;
-        Assert.Contains("value=\"احمدی\"", await PageAsync(panel, $"home/supportteam/member/{id}"));
+        Assert.Contains("value=\"احمدی\"", await AppFixture.PageAsync(panel, $"home/supportteam/member/{id}"));
         var updated = await panel.PostAsJsonAsync($"home/supportteam/update/{id}", new
         {
             Id = id, FirstName = "مریم", LastName = "کریمی", PhoneNumber = "09121112233", UserName = "maryam", Password = "", Status = "2", Claims = "all"

@@ -71,6 +71,32 @@ public class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
         return callback.Headers.Location!.ToString();
     }
 
+    /// <summary>A browser for the admin panel: keeps its session cookie and shows redirects.</summary>
+    public HttpClient Browser() =>
+        CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, HandleCookies = true });
+
+    public static FormUrlEncodedContent Form(params (string Name, string Value)[] fields) =>
+        new(fields.Select(f => KeyValuePair.Create(f.Name, f.Value)));
+
+    public static Task<HttpResponseMessage> AdminSignInAsync(HttpClient browser, string password) =>
+        browser.PostAsync("Admin/Login", Form(("username", "adminuser"), ("password", password)));
+
+    /// <summary>A browser signed in to the admin panel.</summary>
+    public async Task<HttpClient> PanelAsync()
+    {
+        var browser = Browser();
+        Assert.Equal("/", (await AdminSignInAsync(browser, "ADMIN_PASSWORD_PLACEHOLDER")).Headers.Location!.ToString());
+        return browser;
+    }
+
+    public static async Task<string> PageAsync(HttpClient browser, string path)
+    {
+        var response = await browser.GetAsync(path);
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{(int)response.StatusCode} {path}: {body}");
+        return body;
+    }
+
     public T Service<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
 
     /// <summary>The last text the SMS stand-in wrote for the mobile number.</summary>
