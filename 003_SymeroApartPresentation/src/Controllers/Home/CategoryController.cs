@@ -22,6 +22,7 @@ public class CategoryController : Controller
         _iranTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran");
     }
 
+    [NonAction]
     public async Task<IActionResult> ListCategories()
     {
         var expertSkill = await _expertSkillsRepository.Table.OrderBy(i => i.CreatedAtUtc).ToListAsync();
@@ -36,6 +37,7 @@ public class CategoryController : Controller
 
     #region Method
 
+    [NonAction]
     public List<ServiceCategoryDto> BuildCategoryTree(IEnumerable<ExpertSkill> expertSkill, int level = 0)
     {
         var lookup = expertSkill.ToLookup(c => c.ParentId);
@@ -61,6 +63,7 @@ public class CategoryController : Controller
         return BuildHierarchy(null, level, null);
     }
 
+    [NonAction]
     public List<ServiceCategoryDto> FlattenCategoryTree(List<ServiceCategoryDto> categoryTree)
     {
         var flatList = new List<ServiceCategoryDto>();
@@ -163,7 +166,7 @@ public class CategoryController : Controller
         };
 
         await _expertSkillsRepository.AddAsync(category, cancellationToken);
-        return RedirectToAction("Categories");
+        return Redirect("/home/categories");
     }
 
     [HttpGet("home/categories/{id}/edit")]
@@ -291,6 +294,7 @@ public class CategoryController : Controller
         return View("~/Views/Home/Category/Categories.cshtml", flatCategoryList);
     }
 
+    [NonAction]
     public async Task<string> UploadImageAsync(IFormFile file_image)
     {
         var uploadPath = Path.Combine("\\BmsStorage", "Content", "Setting", "Categories");
@@ -305,7 +309,7 @@ public class CategoryController : Controller
 
         if (!allowedExtensions.Contains(fileExtension))
         {
-            return "نوع فایل مجاز نمی باشد";
+            return null;
         }
 
         if (file_image.Length > 0)

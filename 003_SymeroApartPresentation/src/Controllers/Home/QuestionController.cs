@@ -30,6 +30,7 @@ public class QuestionController : Controller
     }
 
 
+    [NonAction]
     public async Task<IActionResult> ListCategories()
     {
         var allCategories = await _workerSkillRepository.Table.OrderBy(i => i.CreatedAtUtc).ToListAsync();
@@ -39,6 +40,7 @@ public class QuestionController : Controller
     }
 
 
+    [NonAction]
     public List<ServiceCategoryDto> BuildCategoryTree(IEnumerable<WorkerSkill> skill, int level = 0)
     {
         var lookup = skill.ToLookup(c => c.ParentId);
@@ -62,6 +64,7 @@ public class QuestionController : Controller
         return BuildTree(null, level, null);
     }
 
+    [NonAction]
     public List<ServiceCategoryDto> FlattenCategoryTree(List<ServiceCategoryDto> categoryTree)
     {
         var flatList = new List<ServiceCategoryDto>();
@@ -447,6 +450,7 @@ public class QuestionController : Controller
         return Json(new { success = true, message = $"عملیات حذف با موفقیت انجام شد!" });
     }
 
+    [NonAction]
     public List<ServiceCategoryQuestionDto> BuildServiceCategoryQuestionTree(IEnumerable<ServiceCategories> ServiceCategory, int level = 0)
     {
         var lookup = ServiceCategory.ToLookup(c => c.ParentId);
@@ -472,6 +476,7 @@ public class QuestionController : Controller
         return BuildTree(null, level, null);
     }
 
+    [NonAction]
     public List<ServiceCategoryQuestionDto> FlattenServiceCategoryQuestionTree(List<ServiceCategoryQuestionDto> categoryTree)
     {
         var flatList = new List<ServiceCategoryQuestionDto>();
@@ -493,6 +498,7 @@ public class QuestionController : Controller
         return flatList;
     }
 
+    [NonAction]
     public async Task<UploadResponse> UploadImageAsync(
    IFormFile file_image,
    string directory

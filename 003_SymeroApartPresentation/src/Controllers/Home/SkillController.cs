@@ -13,13 +13,10 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using NLog;
 using Symero.Apart.Data.Repositories;
-using Symero.Apart.Domain.Common.File;
 using Symero.Apart.Domain.Worker;
 using Symero.Apart.Presentation.Models.Services;
 using Symero.Apart.Presentation.Models.Upload;
-using Symero.Apart.Services.Worker.Services.Interface;
 
 namespace Symero.Apart.Presentation.Controllers.Home;
 
@@ -188,6 +185,8 @@ public class SkillController :Controller
         }
 
         skill.Logo = logoFormUpload ?? skill.Logo;
+        skill.statusServices = skillStatusServices.ToString();
+        skill.statusResident = skillStatusResident.ToString();
         
         await _workerSkillRepository.UpdateAsync(skill, cancellationToken);
         return Json(new { success = true, message = "عملیات با موفقیت انجام شد!" });
@@ -199,7 +198,7 @@ public class SkillController :Controller
         var utcNow = DateTime.UtcNow;
         var iranTime = TimeZoneInfo.ConvertTimeFromUtc(utcNow, _iranTimeZone);
 
-        Symero.Apart.Domain.Worker.WorkerSkill serviceCategory =
+        WorkerSkill serviceCategory =
             await _workerSkillRepository.Table.Where(p => p.Id == id && p.IsDeleted == false)
                 .FirstOrDefaultAsync(cancellationToken);
 
@@ -251,6 +250,7 @@ public class SkillController :Controller
         return Build(null, level, null);
     }
 
+    [NonAction]
     public List<ServiceCategoryDto> FlattenCategoryTree(List<ServiceCategoryDto> categoryTree)
     {
         List<ServiceCategoryDto> flatList = new List<ServiceCategoryDto>();
@@ -272,6 +272,7 @@ public class SkillController :Controller
         return flatList;
     }
 
+    [NonAction]
     public async Task<UploadResponse> UploadImageAsync(IFormFile file_image)
     {
         var uploadsFolder = Path.Combine("\\BmsStorage", "Content", "Setting", "Categories");

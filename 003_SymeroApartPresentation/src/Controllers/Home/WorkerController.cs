@@ -16,7 +16,6 @@ using Symero.Apart.Data.Repositories;
 using Symero.Apart.Presentation.Models.Services;
 using Symero.Apart.Presentation.Models.Upload;
 using Symero.Apart.Presentation.Models.Worker;
-using Symero.Apart.Presentation.Utilities;
 using Symero.Apart.Utilities.Utilities;
 
 namespace Symero.Apart.Presentation.Controllers.Home;
@@ -28,13 +27,13 @@ public class WorkerController : Controller
     private readonly IRepository<Symero.Apart.Domain.Worker.Workers> _workerRepository;
     private readonly IRepository<Entities.User> _userRepository;
     private readonly IRepository<Entities.Province> _provinceRepository;
-    private readonly IRepository<Symero.Apart.Domain.Worker.WorkerSkill> _workerSkillRepository;
+    private readonly IRepository<WorkerSkill> _workerSkillRepository;
     private readonly IRepository<Symero.Apart.Domain.Worker.WorkerExpertise> _workerExpertiseRepository;
     public WorkerController(
         IRepository<Symero.Apart.Domain.Worker.Workers> workerRepository,
         IRepository<Entities.Province> provinceRepository,
         IRepository<Entities.User> userRepository,
-        IRepository<Symero.Apart.Domain.Worker.WorkerSkill> workerSkillRepository,
+        IRepository<WorkerSkill> workerSkillRepository,
          IRepository<Symero.Apart.Domain.Worker.WorkerExpertise> workerExpertiseRepository)
     {
         _workerRepository = workerRepository;
@@ -95,7 +94,7 @@ public class WorkerController : Controller
         int worker_userId,
         string worker_fathername,
         DateTime worker_date_birth,
-        string worker_marriage,
+        int worker_marriage,
         int worker_gender,
         string? worker_address,
         Guid worker_residence_province_id,
@@ -213,7 +212,7 @@ public class WorkerController : Controller
             BirthDate = worker_date_birth,
             BirthCityId = worker_birth_city_id,
             BirthProvinceId = worker_birth_province_id,
-            MarriageStatus = worker_gender,
+            MarriageStatus = worker_marriage,
             Gender = worker_gender,
             PersonalImageUrl = image_worker_image_personal,
             NationalCardImageUrl = image_worker_image_card_meli,
@@ -365,6 +364,7 @@ public class WorkerController : Controller
     }
 
 
+    [NonAction]
     public async Task<UploadResponse> UploadImageAsync(IFormFile file_image, int UserId)
     {
         var uploadPath = Path.Combine("\\BmsStorage", "Content", "KycAttachments", UserId.ToString());
@@ -480,6 +480,7 @@ public class WorkerController : Controller
     }
 
 
+    [NonAction]
     public List<ServiceCategoryDto> FlattenCategoryTree(List<ServiceCategoryDto> categoryTree)
     {
         var flatList = new List<ServiceCategoryDto>();

@@ -11,6 +11,7 @@ public class ServiceCategoryDto
     public int Order { get; set; }
     public string ParentName { get; set; }
     public string Logo { get; set; }
+    public DateTime CreatedAtUtc { get; set; }
     public List<ServiceCategoryDto> Children { get; set; }
 }
 
