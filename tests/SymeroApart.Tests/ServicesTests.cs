@@ -219,6 +219,7 @@ public class ServicesTests(AppFixture app)
         Assert.Equal(HttpStatusCode.OK, (await expert.PostAsync("api/v1/WorkSamples", form)).StatusCode);
         var sample = Assert.Single(await AppFixture.JsonAsync(await expert.GetAsync($"api/v1/WorkSamples/GetAll/{userId}")));
         Assert.Contains($"/storage/content/WorkSample/{userId}/", (string)sample["picture1"]);
+        Assert.Equal(HttpStatusCode.OK, (await expert.GetAsync(new Uri((string)sample["picture1"]).AbsolutePath)).StatusCode);
         Assert.EndsWith(".mp4", (string)sample["video1"]);
 
         using var update = new MultipartFormDataContent
