@@ -9,7 +9,6 @@ using Microsoft.EntityFrameworkCore;
 using Symero.Apart.Domain.Translation;
 using Symero.Apart.Domain.Worker;
 using Symero.Apart.Presentation.Models.Services;
-using Symero.Apart.Presentation.Models.Workers;
 
 namespace Symero.Apart.Presentation.Controllers.Home
 {
@@ -71,7 +70,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
                 .FirstOrDefaultAsync(p => p.Id == factor.AddressId);
 
             var building = await _buildingRepository.Table
-                .FirstOrDefaultAsync(p => p.Id == factor.AddressId);
+                .FirstOrDefaultAsync(p => p.Id == factor.BuildingId);
 
             string address;
             if (userAddress == null && building != null)
@@ -119,7 +118,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
             CancellationToken cancellationToken)
         {
 
-            return View("~/Views/Home/Factor");
+            return View("~/Views/Home/Factor/Create.cshtml");
         }
 
         #endregion
@@ -221,14 +220,15 @@ namespace Symero.Apart.Presentation.Controllers.Home
 
             try
             {
-                await _serviceFactorRepository.UpdateAsync(entity, cancellationToken, true);
-                var oldFactorItem = oldFactor.FactorItems.FirstOrDefault();
+                var oldFactorItem = oldFactor.FactorItems.FirstOrDefault(fi => fi.IsLast);
                 if (oldFactorItem != null)
                 {
                     oldFactorItem.IsDeleted = true;
                     oldFactorItem.IsLast = false;
                     oldFactorItem.DeletedAtUtc = iranTime;
+                    entity.FactorItems.Add(oldFactorItem);
                 }
+                await _serviceFactorRepository.UpdateAsync(entity, cancellationToken, true);
 
                 return Ok(oldFactor.Id);
             }

@@ -3,7 +3,6 @@ using Entities;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
-using NLog;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
@@ -19,8 +18,6 @@ using Symero.Apart.Presentation.Models.PushNotification;
 using Symero.Apart.Presentation.Models.Sms;
 using Symero.Apart.Presentation.Models.Upload;
 using Symero.Apart.Presentation.Models.User;
-using Symero.Apart.Presentation.Utility;
-using Symero.Apart.Services.Notification.UseCases.Notification;
 using Symero.Apart.Services.PushNotification;
 using Symero.Apart.Utilities.Utilities;
 using static System.Net.WebRequestMethods;
@@ -175,7 +172,6 @@ namespace Symero.Apart.Presentation.Controllers.Home
                       {
                           p.UserId
                       })
-                     .Where(p => p.UserId == 2959)
                       .Where(p => p != null);
 
 
@@ -222,6 +218,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
         }
 
 
+        [NonAction]
         public async Task<UploadResponse> UploadImageAsync(IFormFile file_image)
         {
 
@@ -241,7 +238,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
 
             if (file_image.Length > 0)
             {
-                var fileName = $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Utilities.RandomGenerator.Generate(1000000, 9999999)}{fileExtensionImages}";
+                var fileName = $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{RandomGenerator.Generate(1000000, 9999999)}{fileExtensionImages}";
                 var filePath = Path.Combine(sharedStoragePath, fileName);
 
                 using (var stream = new MemoryStream())

@@ -1,4 +1,3 @@
-using Symero.Apart.Core;
 using Symero.Apart.Data.Repositories;
 using Symero.Apart.Domain.Settings;
 using Symero.Apart.Presentation.Models.Kyc;
@@ -67,7 +66,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
                 if (string.IsNullOrEmpty(cat_title) || string.IsNullOrEmpty(cat_description))
                 {
                     ViewData["ErrorMessage"] = "جای خالی را پر کنید";
-                    return View("~/Views/Home/Settings/Headers/createHeader.cshtml");
+                    return View("~/Views/Home/Settings/Banner/Create.cshtml");
                 }
 
                 var storagePath = Path.Combine("\\BmsStorage", "Content", "Setting", "Header");
@@ -79,7 +78,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
                 if (cat_file1 == null)
                 {
                     ViewData["ErrorMessage"] = "وارد کردن تصویر شماره یک ضرورری است";
-                    return View("~/Views/Home/Settings/Headers/createHeader.cshtml");
+                    return View("~/Views/Home/Settings/Banner/Create.cshtml");
                  }
 
                 string? file_image1 = await UploadImageAsync(cat_file1);
@@ -113,12 +112,12 @@ namespace Symero.Apart.Presentation.Controllers.Home
                 };
                 await _headerRepository.AddAsync(data, cancellationToken);
 
-                return Redirect("/home/settings/header");
+                return Redirect("/home/settings/banner");
             }
             catch (Exception ex)
             {
                 ViewData["ErrorMessage"] = "خطای سیستمی رخ داده است: " + ex.Message;
-                return View("~/Views/Home/Settings/Headers/createHeader.cshtml");
+                return View("~/Views/Home/Settings/Banner/Create.cshtml");
             }
         }
 
@@ -186,7 +185,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
 
             await _headerRepository.UpdateAsync(header, cancellationToken);
 
-            return Redirect("/home/settings/header");
+            return Redirect("/home/settings/banner");
         }
 
         [HttpDelete("home/settings/banner/{id}")]
@@ -245,10 +244,11 @@ namespace Symero.Apart.Presentation.Controllers.Home
 
             await _headerRepository.UpdateAsync(header, cancellationToken);
 
-            return Redirect("/home/settings/header");
+            return Redirect("/home/settings/banner");
 
         }
 
+        [NonAction]
         public async Task<string?> UploadImageAsync(IFormFile file_image)
         {
             var storagePath = Path.Combine("\\BmsStorage", "Content", "Setting", "Header");
@@ -260,14 +260,14 @@ namespace Symero.Apart.Presentation.Controllers.Home
             var allowedExtensions = new List<string> { ".jpeg", ".jpg", ".png" };
             if (allowedExtensions.Contains(extension) == false)
             {
-                return $"نوع فایل مجاز نمی باشد";
+                throw new BadRequestException("نوع فایل مجاز نمی باشد");
             }
 
             UploadResponseModel model = new UploadResponseModel();
 
             if (file_image.Length > 0)
             {
-                var uploadDocumentFileName = $"{DateTime.UtcNow.ToString("yyyyMMdd-HHmmss")}-{Utilities.RandomGenerator.Generate(1000000, 9999999)}{extension}";
+                var uploadDocumentFileName = $"{DateTime.UtcNow.ToString("yyyyMMdd-HHmmss")}-{RandomGenerator.Generate(1000000, 9999999)}{extension}";
 
                 var filePath = Path.Combine(storagePath, uploadDocumentFileName);
 

@@ -4,6 +4,8 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 
 using Symero.Apart.Domain.Base;
 
+[assembly: Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItem(typeof(Symero.Apart.Presentation.Areas.Admin.Controllers.Show.Factor.Show), "mvc.1.0.view", "/Views/Home/Factor/Show.cshtml")]
+
 namespace Symero.Apart.Presentation.Areas.Admin.Controllers.Show.Factor;
 
 /// <summary>
@@ -115,14 +117,14 @@ internal sealed class Show : RazorPage<dynamic>
 
         (string Label, object Value)[] dates =
         {
-            ("زمان رسیدگی", PersianDateConvert.ToPersianDateString(factor.GetServiceTime, DateFormat)),
+            ("زمان رسیدگی", PersianDateConvert.ToPersianDateString(factor.GetServiceTime ?? new DateTime(622, 3, 22), DateFormat)),
             ("تاریخ ایجاد", PersianDateConvert.ToPersianDateString(factor.CreatedAtUtc, DateFormat)),
             ("تاریخ تغییر", PersianDateConvert.ToPersianDateString(factor.UpdatedAtUtc ?? new DateTime(622, 3, 22), DateFormat)),
             ("تاریخ حذف", PersianDateConvert.ToPersianDateString(factor.DeletedAtUtc ?? new DateTime(622, 3, 22), DateFormat))
         };
 
-        // A null change or deletion date is replaced by a fixed DateTime before conversion, so the
-        // converter is always given a value and never null.
+        // A null service, change or deletion date is replaced by a fixed DateTime before conversion,
+        // so the converter is always given a value and never null.
         foreach (var date in dates)
         {
             WriteRow(date.Label, date.Value);
@@ -171,7 +173,7 @@ internal sealed class Show : RazorPage<dynamic>
                                     <i class="bi bi-trash"></i> حذف
                                 </a>
 
-                                <a href="/home/factors/GetAllFactors" type="button" class="btn btn-success">
+                                <a href="/home/factors" type="button" class="btn btn-success">
                                     <i class="bi bi-arrow-left"></i> بازگشت
                                 </a>
 
@@ -189,8 +191,13 @@ internal sealed class Show : RazorPage<dynamic>
         // The layout renders this section wherever it places "Scripts". deleteFactor sends the
         // antiforgery token as a header. After the user confirms success, it goes back to the
         // invoice list. An error reply or a failed request shows an error dialog instead.
+        // deleteFactor reads the invoice's delete address from url; where SweetAlert2 is not
+        // loaded, Swal.fire asks and tells through the browser's confirm and alert.
+        Guid factorId = factor.FactorId;
         DefineSection("Scripts", () =>
         {
+            WriteLiteral($"\r\n<script>var factorId = \"{factorId}\", url = \"/Factor/DeleteFactor/\" + factorId;\r\n");
+            WriteLiteral("var Swal = window.Swal || { fire: o => Promise.resolve({ isConfirmed: o.showCancelButton ? confirm(o.text) : (alert(o.text), true) }) };</script>\r\n");
             WriteLiteral("""
 
                     <script>
@@ -225,7 +232,7 @@ internal sealed class Show : RazorPage<dynamic>
                                                     confirmButtonText: "باشه",
                                                     customClass: { confirmButton: "btn btn-primary" }
                                                 }).then(() => {
-                                                        window.location.href = "/home/factors/GetAllFactors";
+                                                        window.location.href = "/home/factors";
                                                 });
                                             } else {
                                                 Swal.fire({
