@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Symero.Apart.Domain;
 using Symero.Apart.Domain.Admin;
 using Symero.Apart.Domain.Announcement;
+using Symero.Apart.Domain.Base;
 using Symero.Apart.Domain.Building;
 using Symero.Apart.Domain.Charge;
 using Symero.Apart.Domain.Device;
@@ -100,5 +101,31 @@ public class ApplicationDbContext : IdentityDbContext<User, Role, int>
         modelBuilder.Entity<HeaderCategory>();
         modelBuilder.Entity<Symero.Apart.Domain.Admin.Admin>();
         modelBuilder.Entity<Symero.Apart.Domain.Announcement.Announcement>();
+    }
+
+    public override int SaveChanges(bool acceptAllChangesOnSuccess)
+    {
+        SetCreatedAtUtc();
+        return base.SaveChanges(acceptAllChangesOnSuccess);
+    }
+
+    public override Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, CancellationToken cancellationToken = default)
+    {
+        SetCreatedAtUtc();
+        return base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
+    }
+
+    /// <summary>
+    /// A new row whose code leaves its creation time unset gets the time it is saved, in Tehran
+    /// local time as the code writes it elsewhere.
+    /// </summary>
+    private void SetCreatedAtUtc()
+    {
+        var iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran"));
+        foreach (var entry in ChangeTracker.Entries<ICreateAndUpdateDateTime>())
+        {
+            if (entry.State == EntityState.Added && entry.Entity.CreatedAtUtc == default)
+                entry.Entity.CreatedAtUtc = iranTime;
+        }
     }
 }
