@@ -97,6 +97,16 @@ public class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
         return body;
     }
 
+    /// <summary>The gateway address on the page that a pay link leads to.</summary>
+    public static string GatewayUrlIn(string payPage) => Regex.Match(payPage, "url=([^'\"]+)").Groups[1].Value;
+
+    /// <summary>Runs a scheduled job once, the way the scheduler does.</summary>
+    public async Task InvokeAsync<TSchedule>() where TSchedule : Coravel.Invocable.IInvocable
+    {
+        using var scope = Services.CreateScope();
+        await Service<TSchedule>(scope).Invoke();
+    }
+
     public T Service<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
 
     /// <summary>The last text the SMS stand-in wrote for the mobile number.</summary>

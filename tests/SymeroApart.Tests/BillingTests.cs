@@ -58,12 +58,6 @@ public class BillingTests(AppFixture app)
         return await app.Service<IRepository<UserPayment>>(scope).TableNoTracking.Where(p => p.BuildingId == buildingId).OrderBy(p => p.Amount).ToListAsync();
     }
 
-    private async Task InvokeAsync<TSchedule>() where TSchedule : Coravel.Invocable.IInvocable
-    {
-        using var scope = app.Services.CreateScope();
-        await app.Service<TSchedule>(scope).Invoke();
-    }
-
     [Fact]
     public async Task MonthlyChargeIsCreatedFromPersianDatesUpdatedAndDeletedUntilPaid()
     {
@@ -115,8 +109,8 @@ public class BillingTests(AppFixture app)
         var square = await ChargeAsync("square", 1000, 2);
         var none = await ChargeAsync("private", 999, 1);
 
-        await InvokeAsync<CreateUnpaidUserPaymentFromChargeInfoSchedule>();
-        await InvokeAsync<CreateUnpaidUserPaymentFromChargeInfoSchedule>();
+        await app.InvokeAsync<CreateUnpaidUserPaymentFromChargeInfoSchedule>();
+        await app.InvokeAsync<CreateUnpaidUserPaymentFromChargeInfoSchedule>();
 
         var payments = await PaymentsAsync(buildingId);
         decimal Bill(Guid charge, int unit) => payments.Single(p => p.BuildingChargeInfoId == charge && p.UnitId == units[unit]).Amount;
@@ -153,7 +147,7 @@ public class BillingTests(AppFixture app)
             units = new[] { new { unitId = units[1], amount = 75000 } }
         };
         Assert.Equal(HttpStatusCode.OK, (await manager.PutAsJsonAsync($"api/v1/ChargeInfo/CustomCharge/{id}", update)).StatusCode);
-        await InvokeAsync<CraeteUnpaidUserPaymentFromCustomChargeInfoSchedule>();
+        await app.InvokeAsync<CraeteUnpaidUserPaymentFromCustomChargeInfoSchedule>();
 
         var bill = Assert.Single(await PaymentsAsync(buildingId));
         Assert.Equal((units[1], 75000m, false), (bill.UnitId!.Value, bill.Amount, bill.IsPaid));
@@ -180,7 +174,7 @@ public class BillingTests(AppFixture app)
             await app.Service<IRepository<SendSmsAllowance>>(scope).AddAsync(new SendSmsAllowance { UserId = residentId, BuildingId = buildingId });
         }
 
-        await InvokeAsync<SendNotificationForDelayedUserPaymentSchedule>();
+        await app.InvokeAsync<SendNotificationForDelayedUserPaymentSchedule>();
 
         Assert.Contains("شارژ قدیم", AppFixture.LastSms(residents[0]));
         using (var scope = app.Services.CreateScope())

@@ -91,8 +91,7 @@ public class MessageTests(AppFixture app)
         Assert.Equal(id, (Guid)Assert.Single(await AppFixture.JsonAsync(await resident.GetAsync("api/v1/Announcement/User")))["id"]);
         Assert.EndsWith(".png", (string)(await AppFixture.JsonAsync(await manager.GetAsync($"api/v1/Announcement/{id}")))["attachment"]);
 
-        using (var scope = app.Services.CreateScope())
-            await app.Service<DeActiveAnnouncementsSchedule>(scope).Invoke();
+        await app.InvokeAsync<DeActiveAnnouncementsSchedule>();
         Assert.False((bool)(await AppFixture.JsonAsync(await manager.GetAsync($"api/v1/Announcement/{id}")))["isActive"]);
     }
 

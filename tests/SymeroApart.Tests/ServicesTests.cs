@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -56,12 +55,6 @@ public class ServicesTests(AppFixture app)
         return (client, factorId, (string)factor["trackingId"]);
     }
 
-    private async Task InvokeAsync<TSchedule>() where TSchedule : Coravel.Invocable.IInvocable
-    {
-        using var scope = app.Services.CreateScope();
-        await app.Service<TSchedule>(scope).Invoke();
-    }
-
     private static async Task<JToken> ListAsync(HttpClient worker, string status) =>
         await AppFixture.JsonAsync(await worker.GetAsync("api/v1/ServiceFactor/Worker/Request/All" + status));
 
@@ -112,7 +105,7 @@ public class ServicesTests(AppFixture app)
         var (expert, workerId) = await ExpertAsync("00989220000021", skillId);
         var (user, factorId, trackingId) = await RequestAsync("00989220000022", skillId);
 
-        await InvokeAsync<SendFactorsToExpertsSchedule>();
+        await app.InvokeAsync<SendFactorsToExpertsSchedule>();
         Assert.Equal(factorId, (Guid)Assert.Single(await ListAsync(expert, "/StatusOne"))["id"]);
         await expert.PostAsync($"api/v1/ServiceFactor/Worker/AcceptRequest/{factorId}", null);
         Assert.Single(await ListAsync(expert, "/StatusTwo"));
@@ -133,8 +126,8 @@ public class ServicesTests(AppFixture app)
         Assert.Equal(550000m, (decimal)(await AppFixture.JsonAsync(await user.GetAsync($"api/v1/ServiceFactor/Request/Payment/{factorId}")))["amount"]);
 
         var page = await app.NoRedirects().GetStringAsync(new Uri(link).AbsolutePath.Replace("/sl/p/", "/api/v1/Payment/Pay/"));
-        await app.ReturnFromGatewayAsync(Regex.Match(page, "url=([^'\"]+)").Groups[1].Value, paid: true);
-        await InvokeAsync<GetFactorsFromPaymentPaidedSchedule>();
+        await app.ReturnFromGatewayAsync(AppFixture.GatewayUrlIn(page), paid: true);
+        await app.InvokeAsync<GetFactorsFromPaymentPaidedSchedule>();
 
         Assert.Single(await ListAsync(expert, "/StatusFive"));
         Assert.Equal("5", (string)(await AppFixture.JsonAsync(await user.GetAsync($"api/v1/ServiceFactor/User/Factor/{trackingId}")))["status"]);
@@ -149,7 +142,7 @@ public class ServicesTests(AppFixture app)
         var skillId = await SkillAsync("نقاشی");
         var (expert, workerId) = await ExpertAsync("00989220000031", skillId);
         var (user, factorId, _) = await RequestAsync("00989220000032", skillId);
-        await InvokeAsync<SendFactorsToExpertsSchedule>();
+        await app.InvokeAsync<SendFactorsToExpertsSchedule>();
         await expert.PostAsync($"api/v1/ServiceFactor/Worker/AcceptRequest/{factorId}", null);
         await user.PostAsJsonAsync("api/v1/ServiceFactor/User/AcceptOneOFWorkerFromUser", new { factorId, workerId });
 
@@ -179,7 +172,7 @@ public class ServicesTests(AppFixture app)
         var skillId = await SkillAsync("باغبانی");
         var (expert, workerId) = await ExpertAsync("00989220000051", skillId);
         var (user, factorId, _) = await RequestAsync("00989220000052", skillId);
-        await InvokeAsync<SendFactorsToExpertsSchedule>();
+        await app.InvokeAsync<SendFactorsToExpertsSchedule>();
         async Task<float> AverageAsync()
         {
             using var scope = app.Services.CreateScope();

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Parbad.StandIn;
@@ -40,7 +39,7 @@ public class WalletTests(AppFixture app)
         var shortLink = await app.NoRedirects().GetAsync($"/sl/p/{bill.DisplayId}");
         Assert.EndsWith($"/api/v1/Payment/Pay/{bill.DisplayId}", shortLink.Headers.Location!.ToString());
         var page = await app.NoRedirects().GetStringAsync($"/api/v1/Payment/Pay/{bill.DisplayId}");
-        var gatewayUrl = Regex.Match(page, "url=([^'\"]+)").Groups[1].Value;
+        var gatewayUrl = AppFixture.GatewayUrlIn(page);
         Assert.True(PaymentLedger.TryGetByGatewayUrl(gatewayUrl, out var request));
         Assert.Equal(1200000m, request.Amount);
 
@@ -149,9 +148,8 @@ public class WalletTests(AppFixture app)
 
         var displayId = (await PaymentAsync((Guid)created["userPaymentId"])).DisplayId;
         var page = await app.NoRedirects().GetStringAsync($"/api/v1/Payment/Pay/{displayId}");
-        await app.ReturnFromGatewayAsync(Regex.Match(page, "url=([^'\"]+)").Groups[1].Value, paid: true);
-        using (var scope = app.Services.CreateScope())
-            await app.Service<UpdatePackageManagerFromUserPayment>(scope).Invoke();
+        await app.ReturnFromGatewayAsync(AppFixture.GatewayUrlIn(page), paid: true);
+        await app.InvokeAsync<UpdatePackageManagerFromUserPayment>();
 
         var bought = Assert.Single(await AppFixture.JsonAsync(await manager.GetAsync($"api/v1/Package/Manager/{buildingId}")));
         Assert.Equal((1, true, 2), ((int)bought["isPackageActive"], (bool)bought["isPaid"], (int)bought["unitCount"]));
