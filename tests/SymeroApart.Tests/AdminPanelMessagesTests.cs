@@ -92,10 +92,11 @@ public class AdminPanelMessagesTests(AppFixture app)
         Assert.Matches("00989398100003</td>\\s*<td>خبر پنل</td>", await AppFixture.PageAsync(panel, "home/notification?pageSize=100000"));
     }
 
-    private async Task<Guid> BannerCategoryAsync(string uniqWord)
+    /// <summary>The banner group seeded at the start.</summary>
+    private async Task<Guid> HomeBannerGroupAsync()
     {
         using var scope = app.Services.CreateScope();
-        return (await app.Service<IRepository<HeaderCategory>>(scope).AddAsync(new HeaderCategory { UniqWord = uniqWord })).Id;
+        return (await app.Service<IRepository<HeaderCategory>>(scope).TableNoTracking.SingleAsync(c => c.UniqWord == "home")).Id;
     }
 
     private static MultipartFormDataContent Banner(Guid categoryId, string title, params (string Field, string Name, byte[] Bytes)[] pictures)
@@ -120,12 +121,14 @@ public class AdminPanelMessagesTests(AppFixture app)
     public async Task AdminPutsUpABannerWithPicturesEditsAndTakesItDown()
     {
         var panel = await app.PanelAsync();
-        var categoryId = await BannerCategoryAsync("panel-home");
-        Assert.Contains($"<option value=\"{categoryId}\">panel-home</option>", await AppFixture.PageAsync(panel, "home/settings/banner/create"));
+        var categoryId = await HomeBannerGroupAsync();
+        Assert.Contains($"<option value=\"{categoryId}\">home</option>", await AppFixture.PageAsync(panel, "home/settings/banner/create"));
         var created = await panel.PostAsync("home/settings/banner/create", Banner(categoryId, "بنر پنل",
             ("cat_file1", "wide.png", ProfileTests.Png(1000, 700)), ("cat_file2", "small.png", ProfileTests.Png(40, 30))));
         Assert.Equal("/home/settings/banner", created.Headers.Location!.ToString());
         var banner = await StoredBannerAsync("بنر پنل");
+        var user = await app.SignInAsync("00989230000001");
+        Assert.Contains(await AppFixture.JsonAsync(await user.GetAsync("api/v1/Setting/Header/home")), h => (string)h["title"] == "بنر پنل");
         Assert.Contains($"/storage/Content/Setting/Header/{banner.picture1}", await AppFixture.PageAsync(panel, "home/settings/banner"));
         using (var picture = System.Drawing.Image.FromStream(await panel.GetStreamAsync($"storage/Content/Setting/Header/{banner.picture1}")))
             Assert.Equal((800, 560), (picture.Width, picture.Height));
@@ -146,7 +149,7 @@ public class AdminPanelMessagesTests(AppFixture app)
     public async Task ABannerIsRefusedWithoutAFirstPictureOfAnImageType()
     {
         var panel = await app.PanelAsync();
-        var categoryId = await BannerCategoryAsync("panel-refused");
+        var categoryId = await HomeBannerGroupAsync();
         Assert.Contains("وارد کردن تصویر شماره یک ضرورری است", await (await panel.PostAsync("home/settings/banner/create", Banner(categoryId, "بنر بی‌تصویر"))).Content.ReadAsStringAsync());
         var gif = await panel.PostAsync("home/settings/banner/create", Banner(categoryId, "بنر گیف", ("cat_file1", "moving.gif", ProfileTests.Png(40, 30))));
         Assert.Contains("نوع فایل مجاز نمی باشد", await gif.Content.ReadAsStringAsync());

@@ -110,6 +110,8 @@ public class AdminPanelServicesTests(AppFixture app)
         Assert.Contains($"/home/services/questions/{skill}/add", await AppFixture.PageAsync(panel, "home/services/questions"));
 
         var question = await StoredAsync<ServiceCategories>(q => q.FirstAsync(c => c.ExpertSkillId == skill));
+        var image = (string)Assert.Single(await AppFixture.JsonAsync(await (await app.SignInAsync("00989230000011")).GetAsync($"api/v1/Services/Service/Question/{skill}")))["image"];
+        Assert.Equal(HttpStatusCode.OK, (await app.CreateClient().GetAsync(new Uri(image).AbsolutePath)).StatusCode);
         Assert.Contains($"<option value=\"{question.Id}\">", await AppFixture.PageAsync(panel, $"home/services/questions/{skill}/add"));
         using var answer = Form(("question_parentId", question.Id.ToString()), ("question_name", "دیواری"), ("question_price_select", "0"), ("question_price", "250000"));
         Assert.True((bool)(await AppFixture.JsonAsync(await panel.PostAsync($"home/services/questions/{skill}/create", answer)))["success"]);

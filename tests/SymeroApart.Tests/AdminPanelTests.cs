@@ -89,7 +89,7 @@ public class AdminPanelTests(AppFixture app)
             title = "شارژ پنل", buildingId, amount = 500000, periodOfTime = 1, chargeShareType = "equal", costTypes,
             monthlyPaymentAtUtc = "1405-01-01", deadlineAtUtc = "1405-01-10"
         }));
-        await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/ExtraCost", new { buildingId, title = "لوله‌کشی پنل", amount = 300000, units, payBy = (int)PayBy.Owner, deadlineAtUtc = "1405-10-01" }));
+        await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/ExtraCost", new { buildingId, title = "لوله‌کشی پنل", amount = 300000, units, payBy = (int)PayBy.None, deadlineAtUtc = "1405-10-01" }));
 
         Assert.Contains("شارژ پنل", await AppFixture.PageAsync(panel, "home/buildings/Charges"));
         Assert.Contains("لوله‌کشی پنل", await AppFixture.PageAsync(panel, "home/buildings/ExtraCharges"));
@@ -119,7 +119,7 @@ public class AdminPanelTests(AppFixture app)
     {
         var panel = await app.PanelAsync();
         var (manager, buildingId, units, _) = await BillingTests.BuildingWithResidentsAsync(app, "00989374000", (80, 1), (90, 1));
-        await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/ExtraCost", new { buildingId, title = "آسانسور پنل", amount = 600000, units, payBy = (int)PayBy.Owner, deadlineAtUtc = "1405-10-01" }));
+        await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/ExtraCost", new { buildingId, title = "آسانسور پنل", amount = 600000, units, payBy = (int)PayBy.None, deadlineAtUtc = "1405-10-01" }));
 
         Assert.Contains("آسانسور پنل", await AppFixture.PageAsync(panel, "home/accounting/building/extracost"));
         Assert.Contains("0098937400000<", await AppFixture.PageAsync(panel, "home/accounting/wallet"));

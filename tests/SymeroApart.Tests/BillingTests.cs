@@ -132,6 +132,11 @@ public class BillingTests(AppFixture app)
     public async Task CustomChargeBillsEachUnitItsOwnAmount()
     {
         var (manager, buildingId, units, residents) = await BuildingWithResidentsAsync(app, "00989170002", (80, 1), (90, 1));
+        await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/ChargeInfo", new
+        {
+            title = "شارژ", buildingId, amount = 100000, periodOfTime = 1, chargeShareType = "equal", costTypes = (await CostTypesAsync(manager)).Take(1),
+            monthlyPaymentAtUtc = TehranToday.ToString("yyyy-MM-dd"), deadlineAtUtc = TehranToday.AddDays(5).ToString("yyyy-MM-dd")
+        }));
         var charge = new
         {
             title = "پارکینگ", buildingId, amount = 0, periodOfTime = 1, chargeShareType = "private", costTypes = Array.Empty<Guid>(),
@@ -139,7 +144,7 @@ public class BillingTests(AppFixture app)
             units = new[] { new { unitId = units[0], amount = 50000 }, new { unitId = units[1], amount = 70000 } }
         };
         Assert.Equal(HttpStatusCode.OK, (await manager.PostAsJsonAsync("api/v1/ChargeInfo/CustomCharge", charge)).StatusCode);
-        var id = (Guid)Assert.Single((await AppFixture.JsonAsync(await manager.GetAsync($"api/v1/Building/{buildingId}")))["buildingChargeInfos"]!)["id"];
+        var id = (Guid)(await AppFixture.JsonAsync(await manager.GetAsync($"api/v1/Building/{buildingId}")))["buildingChargeInfos"]!.Single(c => (string)c["title"] == "پارکینگ")["id"];
 
         var update = charge with
         {
@@ -150,8 +155,14 @@ public class BillingTests(AppFixture app)
         await app.InvokeAsync<CraeteUnpaidUserPaymentFromCustomChargeInfoSchedule>();
 
         var bill = Assert.Single(await PaymentsAsync(buildingId));
-        Assert.Equal((units[1], 75000m, false), (bill.UnitId!.Value, bill.Amount, bill.IsPaid));
+        Assert.Equal((units[1], 75000m, false, id), (bill.UnitId!.Value, bill.Amount, bill.IsPaid, bill.BuildingChargeInfoId));
         Assert.Contains($"/sl/p/{bill.DisplayId}", AppFixture.LastSms(residents[1]));
+        await app.InvokeAsync<CreateUnpaidUserPaymentFromChargeInfoSchedule>();
+        Assert.Equal(2, (await PaymentsAsync(buildingId)).Count(p => p.Amount == 50000m));
+
+        Assert.Equal(HttpStatusCode.OK, (await manager.DeleteAsync($"api/v1/ChargeInfo/{id}")).StatusCode);
+        using var scope = app.Services.CreateScope();
+        Assert.False(await app.Service<IRepository<CustomBuildingUnitsChargeInfo>>(scope).TableNoTracking.AnyAsync(c => c.BuildingId == buildingId));
     }
 
     [Fact]

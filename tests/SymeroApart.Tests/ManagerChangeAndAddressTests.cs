@@ -48,7 +48,7 @@ public class ManagerChangeAndAddressTests(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, (await user.PutAsJsonAsync($"api/v1/UserAccountant/address/{Guid.NewGuid()}", home)).StatusCode);
 
         Assert.Equal(HttpStatusCode.OK, (await user.DeleteAsync($"api/v1/UserAccountant/address/{id}")).StatusCode);
-        Assert.True((bool)Assert.Single(await AppFixture.JsonAsync(await user.GetAsync("api/v1/UserAccountant/address")))["isDeleted"]);
+        Assert.Empty(await AppFixture.JsonAsync(await user.GetAsync("api/v1/UserAccountant/address")));
         Assert.Equal(buildingId, (Guid)Assert.Single(await AppFixture.JsonAsync(await user.GetAsync("api/v1/UserAccountant")))["id"]);
     }
 }

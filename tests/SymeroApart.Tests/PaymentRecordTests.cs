@@ -16,15 +16,18 @@ public class PaymentRecordTests(AppFixture app)
     [Fact]
     public async Task ExtraCostIsSplitBilledTextedAndDeletableOncePaid()
     {
-        var (manager, buildingId, units, residents) = await BillingTests.BuildingWithResidentsAsync(app, "00989180000", (80, 1), (90, 2));
+        var (manager, buildingId, units, _) = await BillingTests.BuildingWithResidentsAsync(app, "00989180000", (80, 1), (90, 2));
+        string[] owners = ["00989181000001", "00989181000002"];
+        foreach (var (owner, unit) in owners.Zip(units))
+            await manager.PutAsync($"api/v1/Unit/SetUnitOwner/{unit}/{owner}", null);
         var cost = new { buildingId, title = "نقاشی", amount = 900000, units, payBy = (int)PayBy.Owner, deadlineAtUtc = "1405-10-01" };
 
         var id = (Guid)(await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/ExtraCost", cost)))["newInsertedId"];
-        var sms = AppFixture.LastSms(residents[1]);
+        var sms = AppFixture.LastSms(owners[1]);
         Assert.Contains("نقاشی", sms);
         var displayId = long.Parse(Regex.Match(sms, @"/sl/p/(\d+)").Groups[1].Value);
-        var resident = await app.SignInAsync(residents[1]);
-        var bill = Assert.Single(await AppFixture.JsonAsync(await resident.GetAsync("api/v1/UserPayment/Own/Unpaid")));
+        var owner1 = await app.SignInAsync(owners[1]);
+        var bill = Assert.Single(await AppFixture.JsonAsync(await owner1.GetAsync("api/v1/UserPayment/Own/Unpaid")));
         Assert.Equal((displayId, 450000m), ((long)bill["displayId"], (decimal)bill["amount"]));
         using (var scope = app.Services.CreateScope())
             Assert.Equal(2, await app.Service<IRepository<Notification>>(scope).TableNoTracking.CountAsync(n => n.BuildingId == buildingId && n.Description.Contains("نقاشی")));
@@ -37,7 +40,7 @@ public class PaymentRecordTests(AppFixture app)
         Assert.Equal(2, Assert.Single(await AppFixture.JsonAsync(await manager.GetAsync("api/v1/ExtraCost/GetExtraCostRegisteredByUser")))["units"]!.Count());
 
         Assert.Equal(HttpStatusCode.BadRequest, (await manager.DeleteAsync($"api/v1/ExtraCost/{id}")).StatusCode);
-        foreach (var (mobile, unit) in residents.Zip(units))
+        foreach (var (mobile, unit) in owners.Zip(units))
         {
             var client = await app.SignInAsync(mobile);
             var payment = Assert.Single(await AppFixture.JsonAsync(await client.GetAsync("api/v1/UserPayment/Own/Unpaid")));

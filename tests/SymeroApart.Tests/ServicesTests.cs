@@ -92,7 +92,7 @@ public class ServicesTests(AppFixture app)
         Assert.Equal(child, (Guid)Assert.Single(Assert.Single(await AppFixture.JsonAsync(await client.GetAsync($"api/v1/Services/Skills/category/{root}")))["children"]!)["id"]);
         Assert.Equal("کولر", (string)(await AppFixture.JsonAsync(await client.GetAsync($"api/v1/Services/Skills/{child}")))["name"]);
         var question = Assert.Single(await AppFixture.JsonAsync(await client.GetAsync($"api/v1/Services/Service/Question/{child}")));
-        Assert.EndsWith("/storage/content/Setting/Categories/q.png", (string)question["image"]);
+        Assert.EndsWith($"/storage/content/Setting/Questions/{child}/q.png", (string)question["image"]);
 
         using var form = new MultipartFormDataContent { { new ByteArrayContent(ProfileTests.Png(100, 100)), "file", "photo.png" } };
         Assert.EndsWith(".png", (string)(await AppFixture.JsonAsync(await client.PostAsync("api/v1/Services/Service/Question/Upload", form)))["fileName"]);
@@ -103,6 +103,7 @@ public class ServicesTests(AppFixture app)
     {
         var skillId = await SkillAsync("برق کاری");
         var (expert, workerId) = await ExpertAsync("00989220000021", skillId);
+        await ExpertAsync("00989220000023", skillId);
         var (user, factorId, trackingId) = await RequestAsync("00989220000022", skillId);
 
         await app.InvokeAsync<SendFactorsToExpertsSchedule>();
@@ -113,6 +114,7 @@ public class ServicesTests(AppFixture app)
 
         await user.PostAsJsonAsync("api/v1/ServiceFactor/User/AcceptOneOFWorkerFromUser", new { factorId, workerId });
         Assert.Single(await ListAsync(expert, "/StatusThree"));
+        Assert.Equal("قبول درخواست توسط کارفرما", (string)(await AppFixture.JsonAsync(await expert.GetAsync("api/v1/Notification/GetList")))["results"]![0]!["title"]);
         Assert.Equal(HttpStatusCode.BadRequest, (await user.DeleteAsync($"api/v1/ServiceFactor/CancelFactor/{factorId}")).StatusCode);
         var addressId = (Guid)(await AppFixture.JsonAsync(await user.GetAsync("api/v1/UserAccountant/address")))[0]!["id"];
         var update = new { categoryId = skillId, addressId, totalOriginal = 600000, totalFinal = 550000, items = "[\"کولر\",\"گاز\"]" };
@@ -128,12 +130,15 @@ public class ServicesTests(AppFixture app)
         var page = await app.NoRedirects().GetStringAsync(new Uri(link).AbsolutePath.Replace("/sl/p/", "/api/v1/Payment/Pay/"));
         await app.ReturnFromGatewayAsync(AppFixture.GatewayUrlIn(page), paid: true);
         await app.InvokeAsync<GetFactorsFromPaymentPaidedSchedule>();
+        Assert.Equal(0m, (decimal)await AppFixture.JsonAsync(await user.GetAsync("api/v1/Wallet/User/Balance")));
 
         Assert.Single(await ListAsync(expert, "/StatusFive"));
         Assert.Equal("5", (string)(await AppFixture.JsonAsync(await user.GetAsync($"api/v1/ServiceFactor/User/Factor/{trackingId}")))["status"]);
         var service = Assert.Single(await AppFixture.JsonAsync(await user.GetAsync($"api/v1/ServiceFactor/GetListService?trackingId={trackingId}")));
         Assert.Equal("حسن", (string)service["worker"]![0]!["user"]!["firstName"]);
         Assert.Single(await AppFixture.JsonAsync(await user.GetAsync("api/v1/ServiceFactor/GetServiceFactorForCurrentWorker")));
+        await user.PostAsJsonAsync("api/v1/Comment/Comment", new { workId = factorId, description = "عالی", score = 5 });
+        Assert.Single(await AppFixture.JsonAsync(await user.GetAsync($"api/v1/Comment/Comment/Worker/{workerId}")));
     }
 
     [Fact]
@@ -141,6 +146,7 @@ public class ServicesTests(AppFixture app)
     {
         var skillId = await SkillAsync("نقاشی");
         var (expert, workerId) = await ExpertAsync("00989220000031", skillId);
+        var (otherExpert, _) = await ExpertAsync("00989220000033", skillId);
         var (user, factorId, _) = await RequestAsync("00989220000032", skillId);
         await app.InvokeAsync<SendFactorsToExpertsSchedule>();
         await expert.PostAsync($"api/v1/ServiceFactor/Worker/AcceptRequest/{factorId}", null);
@@ -148,6 +154,8 @@ public class ServicesTests(AppFixture app)
 
         await expert.PostAsync($"api/v1/ServiceFactor/Worker/RejectFactorFromWorker?factorId={factorId}", null);
         Assert.Equal("0", (string)(await AppFixture.JsonAsync(await user.GetAsync("api/v1/ServiceFactor/User/ListFactors"))).Single(f => (Guid)f["id"] == factorId)["status"]);
+        await app.InvokeAsync<SendFactorsToExpertsSchedule>();
+        Assert.Single(await ListAsync(otherExpert, "/StatusOne"));
         Assert.Equal(HttpStatusCode.OK, (await user.DeleteAsync($"api/v1/ServiceFactor/CancelFactor/{factorId}")).StatusCode);
         Assert.Equal("-1", (string)(await AppFixture.JsonAsync(await user.GetAsync("api/v1/ServiceFactor/User/ListFactors"))).Single(f => (Guid)f["id"] == factorId)["status"]);
     }
@@ -162,6 +170,7 @@ public class ServicesTests(AppFixture app)
         Assert.Equal("[\"شیشه\"]", (string)last["items"]);
         Assert.Equal(2, (await AppFixture.JsonAsync(await user.GetAsync($"api/v1/ServiceFactorItems/GetItems/{factorId}"))).Count());
         Assert.Equal(HttpStatusCode.OK, (await user.PostAsJsonAsync("api/v1/ServiceFactorItems/CreateFactorItems", new { factorId, items = "[\"فرش\"]" })).StatusCode);
+        Assert.Equal("[\"فرش\"]", (string)Assert.Single(await AppFixture.JsonAsync(await user.GetAsync($"api/v1/ServiceFactorItems/GetLastItems/{factorId}")))["items"]);
         Assert.Equal(HttpStatusCode.OK, (await user.DeleteAsync($"api/v1/ServiceFactorItems/DeleteFactor/{last["id"]}")).StatusCode);
         Assert.Equal(4, (await AppFixture.JsonAsync(await user.GetAsync($"api/v1/ServiceFactorItems/GetItems/{factorId}"))).Count());
     }
@@ -221,9 +230,10 @@ public class ServicesTests(AppFixture app)
             { new StringContent("کار بهتر"), "Description" }, { new ByteArrayContent(ProfileTests.Png(80, 80)), "file", "two.png" }
         };
         Assert.Equal(HttpStatusCode.OK, (await expert.PutAsync("api/v1/WorkSamples", update)).StatusCode);
-        var changed = Assert.Single(await AppFixture.JsonAsync(await expert.GetAsync($"api/v1/WorkSamples/{sample["id"]}")));
+        var customer = await app.SignInAsync("00989220000062");
+        var changed = Assert.Single(await AppFixture.JsonAsync(await customer.GetAsync($"api/v1/WorkSamples/{sample["id"]}")));
         Assert.Equal("کار بهتر", (string)changed["description"]);
-        Assert.NotNull((string)changed["picture2"]);
+        Assert.Equal(HttpStatusCode.OK, (await customer.GetAsync(new Uri((string)changed["picture2"]).AbsolutePath)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await expert.GetAsync($"api/v1/WorkSamples/Status?id={sample["id"]}&status=1")).StatusCode);
 
         Assert.Equal(HttpStatusCode.OK, (await expert.DeleteAsync($"api/v1/WorkSamples/{sample["id"]}")).StatusCode);

@@ -127,11 +127,12 @@ public class UnitTests(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, (await manager.PostAsJsonAsync($"api/v1/Unit/SetResidentCostForUnit/{unitId}", cost)).StatusCode);
         var id = (Guid)await AppFixture.JsonAsync(await resident.PostAsJsonAsync($"api/v1/Unit/SetResidentCostForUnit/{unitId}", cost));
         using var form = new MultipartFormDataContent { { new ByteArrayContent([137, 80, 78, 71]), "file", "bill.png" } };
+        Assert.False((bool)await AppFixture.JsonAsync(await resident.PostAsync($"api/v1/Unit/SetResidentCostForUnit/{id}/Upload", new MultipartFormDataContent { { new StringContent(""), "note" } })));
         Assert.Equal(HttpStatusCode.OK, (await resident.PostAsync($"api/v1/Unit/SetResidentCostForUnit/{id}/Upload", form)).StatusCode);
 
         Assert.Single(await AppFixture.JsonAsync(await resident.GetAsync("api/v1/Unit/GetResidentCostForUnit")));
         var one = await AppFixture.JsonAsync(await resident.GetAsync($"api/v1/Unit/GetResidentCostForUnit/{id}"));
-        Assert.EndsWith(".png", (string)one["attachmentAddress"]);
+        Assert.Equal(HttpStatusCode.OK, (await resident.GetAsync("/" + one["attachmentAddress"])).StatusCode);
         Assert.Equal(150000m, (decimal)(await AppFixture.JsonAsync(await resident.GetAsync("api/v1/Profile")))["totalDebts"]);
     }
 }

@@ -1,6 +1,6 @@
 namespace Symero.Apart.Domain.Charge;
 
-public enum ChargeShareType
+public class ChargeShareType
 {
-    UnitBasedCharge = 0
+    public const string UnitBasedCharge = "private";
 }

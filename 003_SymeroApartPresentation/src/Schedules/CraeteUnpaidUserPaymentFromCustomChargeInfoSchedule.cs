@@ -72,9 +72,11 @@ namespace Symero.Apart.Presentation.Schedules
                     ).Include(p => p.building).FirstOrDefaultAsync();
                     if (paymentAlreadyExist != null) continue;
 
-                    // Only the first building charge info for the building is used. Its Id is
-                    // stored on the new payment.
-                    var chargeInfo = await _buildingChargeInfoRepository.Table.Where(p => p.BuildingId == customChargeInfo.BuildingId).FirstOrDefaultAsync();
+                    // The per-unit charge of the building with the same payment date owns the row.
+                    // Its Id is stored on the new payment.
+                    var chargeInfo = await _buildingChargeInfoRepository.Table.Where(p => p.BuildingId == customChargeInfo.BuildingId &&
+                                                                                          p.ChargeShareType == ChargeShareType.UnitBasedCharge &&
+                                                                                          p.MonthlyPaymentAtUtc == customChargeInfo.MonthlyPaymentAtUtc).FirstOrDefaultAsync();
 
                     // A unit is skipped if it already has a payment on the same building charge
                     // info for this resident whose creation day-of-year equals today's Tehran

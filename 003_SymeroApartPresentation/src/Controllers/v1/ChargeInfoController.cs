@@ -476,7 +476,7 @@ public class ChargeInfoController : BaseController
         // Unit-based charges have no foreign key to their per-unit rows, so those rows are matched
         // by building and by an exact MonthlyPaymentAtUtc value. Two unit-based charges in one
         // building with the same payment date would match the same rows.
-        if (chargeInfo.ChargeShareType == ChargeShareType.UnitBasedCharge.ToString())
+        if (chargeInfo.ChargeShareType == ChargeShareType.UnitBasedCharge)
         {
             var customChargeInfo = await _customBuildingUnitsChargeInfoRepository.Table
             .Include(p => p.Unit)

@@ -123,7 +123,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             }
             #endregion
             var utcTimeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
-            var workerId=work.FactorStatus.Where(s=>s.IsTheLast).Select(s=>s.WorkerId).FirstOrDefault();
+            var workerId=work.FactorStatus.Where(s=>s.IsTheLast).OrderByDescending(s=>s.CreatedAtUtc).Select(s=>s.WorkerId).FirstOrDefault();
             var commentNow = new Comment()
             {
                 UserId = user.Id,

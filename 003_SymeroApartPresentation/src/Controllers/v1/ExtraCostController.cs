@@ -141,14 +141,14 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     PayBy = model.PayBy,
                     Unit = item,
                     UserPaymentSource = UserPaymentSource.ExtraCost,
-                    User = model.PayBy == PayBy.Owner ? item.Residents.First().User : item.Owners.First().User,
+                    User = model.PayBy == PayBy.Owner ? item.Owners.First().User : item.Residents.First().User,
                     ExtraCost = extraCost
                 }, cancellationToken);
 
                 // The recipient is chosen with the same PayBy rule as the payment's User, so the
                 // person told is the person billed. First() throws when the unit has no resident
                 // or owner on that side.
-                var userForMessage = model.PayBy == PayBy.Owner ? item.Residents.First().User : item.Owners.First().User;
+                var userForMessage = model.PayBy == PayBy.Owner ? item.Owners.First().User : item.Residents.First().User;
                 
                 // The short link is built from the DisplayId of the payment just added, so
                 // AddAsync must return the stored payment.

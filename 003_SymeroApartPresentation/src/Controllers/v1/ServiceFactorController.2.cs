@@ -55,7 +55,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 await _serviceFactorStatusRepository.UpdateAsync(factorStatus, cancellationToken, true);
 
                 var factor = await _serviceFactorRepository.Table
-                    .Include(f => f.Category).Where(f => f.Id == data.factorId).OrderByDescending(f => f.UpdatedAtUtc).FirstOrDefaultAsync(cancellationToken);
+                    .Include(f => f.Category).Include(f => f.User).Where(f => f.Id == data.factorId).OrderByDescending(f => f.UpdatedAtUtc).FirstOrDefaultAsync(cancellationToken);
 
 
                 if (factor != null && factorStatus != null)
@@ -212,6 +212,9 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
                 factorStatus.IsTheLast = false;
                 await _serviceFactorStatusRepository.UpdateAsync(factorStatus, cancellationToken, true);
+                // The request goes back to new, so no expert's earlier row stays the latest.
+                await _serviceFactorStatusRepository.Table.Where(f => f.FactorId == factorId && f.IsTheLast == true)
+                    .ExecuteUpdateAsync(f => f.SetProperty(p => p.IsTheLast, false), cancellationToken);
 
                 var factor = await _serviceFactorRepository.Table.Where(f => f.Id == factorId).OrderByDescending(f => f.UpdatedAtUtc)
                     .FirstOrDefaultAsync(cancellationToken);

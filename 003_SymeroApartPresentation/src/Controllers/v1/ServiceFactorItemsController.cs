@@ -157,6 +157,8 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
 
 
+            await _serviceFactorItemsRepository.Table.Where(fi => fi.FactorId == factorItems.FactorId && fi.IsLast == true)
+                .ExecuteUpdateAsync(fi => fi.SetProperty(p => p.IsLast, false), cancellationToken);
             var factor = await _serviceFactorItemsRepository.AddAsync(FactorItem, cancellationToken, true);
 
 

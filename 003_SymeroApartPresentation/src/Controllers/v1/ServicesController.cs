@@ -186,7 +186,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                         ParentListId = categorySrv.ParentId,
                         Level = currentLevel,
                         IsActive = categorySrv.IsActive,
-                        Image = string.IsNullOrEmpty(categorySrv.Image) ? null: _baseApiUrl + "/storage/content/Setting/Categories/" + categorySrv.Image,
+                        Image = string.IsNullOrEmpty(categorySrv.Image) ? null: _baseApiUrl + "/storage/content/Setting/Questions/" + categorySrv.ExpertSkillId + "/" + categorySrv.Image,
                         Option = categorySrv.Option,
 
                         Pages = categorySrv.Pages,

@@ -87,7 +87,7 @@ public class UserAccountantController : BaseController
         var userId = HttpContext.User.Identity.GetUserId();
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
         // This returns only the caller's saved addresses. An empty list is a valid answer.
-        var userAddress = await _userAddressRepository.TableNoTracking.Where(p => p.UserId == user.Id).ToListAsync(cancellationToken);
+        var userAddress = await _userAddressRepository.TableNoTracking.Where(p => p.UserId == user.Id && p.IsDeleted == false).ToListAsync(cancellationToken);
 
         return Ok(userAddress);
     }

@@ -72,34 +72,34 @@ namespace Symero.Apart.Presentation.Controllers.v1
             result.ForEach(header =>
             {
                 if (!string.IsNullOrEmpty(header.Picture1))
-                    header.Picture1 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture1}";
+                    header.Picture1 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture1}";
 
                 if (!string.IsNullOrEmpty(header.Picture2))
-                    header.Picture2 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture2}";
+                    header.Picture2 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture2}";
 
                 if (!string.IsNullOrEmpty(header.Picture3))
-                    header.Picture3 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture3}";
+                    header.Picture3 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture3}";
 
                 if (!string.IsNullOrEmpty(header.Picture4))
-                    header.Picture4 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture4}";
+                    header.Picture4 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture4}";
 
                 if (!string.IsNullOrEmpty(header.Picture5))
-                    header.Picture5 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture5}";
+                    header.Picture5 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture5}";
 
                 if (!string.IsNullOrEmpty(header.Picture6))
-                    header.Picture6 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture6}";
+                    header.Picture6 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture6}";
 
                 if (!string.IsNullOrEmpty(header.Picture7))
-                    header.Picture7 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture7}";
+                    header.Picture7 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture7}";
 
                 if (!string.IsNullOrEmpty(header.Picture8))
-                    header.Picture8 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture8}";
+                    header.Picture8 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture8}";
 
                 if (!string.IsNullOrEmpty(header.Picture9))
-                    header.Picture9 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture9}";
+                    header.Picture9 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture9}";
 
                 if (!string.IsNullOrEmpty(header.Picture10))
-                    header.Picture10 = $"https://{Request.Host}/storage/content/WorkSample/{userAccount.Id}/{header.Picture10}";
+                    header.Picture10 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture10}";
 
             });
             return Ok(result);

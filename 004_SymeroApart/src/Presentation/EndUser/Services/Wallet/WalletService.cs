@@ -107,8 +107,8 @@ public class WalletService : IWalletService, IScopedDependency
     }
 
     /// <summary>
-    /// Incoming for a user is gateway deposits not tied to a building (top-ups, also those made for
-    /// orders) plus paid settled transfers received.
+    /// Incoming for a user is order deposits and top-ups not tied to a building plus paid settled
+    /// transfers received.
     /// </summary>
     public async Task<decimal> TotalIncomingForUserAsync(int userId)
     {
@@ -121,6 +121,7 @@ public class WalletService : IWalletService, IScopedDependency
             .Where(p => p.UserId == userId)
             .Where(p => p.UserPaymentType == UserPaymentType.Deposit)
             .Where(p => p.BuildingId == null)
+            .Where(p => p.OrderId != null || p.UserPaymentSource == UserPaymentSource.PanelIncreaseBalance)
             .Sum(p => p.Amount);
 
         // Unlike the other queries here, this one keeps the global query filters, so filtered rows

@@ -127,7 +127,7 @@ public class UnitService : IUnitService, IScopedDependency
                Directory.CreateDirectory(folderPath);
            }
 
-           string ext = Path.GetExtension(file.FileName);
+           string ext = Path.GetExtension(file?.FileName);
 
            if (file is not null)
            {
@@ -139,7 +139,7 @@ public class UnitService : IUnitService, IScopedDependency
                }
            }
 
-           if (file.Length > 0)
+           if (file?.Length > 0)
            {
 
                var fileName = DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") +
