@@ -76,6 +76,18 @@ public class AdminPanelTests(AppFixture app)
         var owner = await AppFixture.UserIdAsync(await app.SignInAsync("00989371000001"));
         using var scope = app.Services.CreateScope();
         Assert.True(await app.Service<IRepository<UnitOwner>>(scope).TableNoTracking.AnyAsync(o => o.UserId == owner && o.Unit.BuildingId == buildingId));
+
+        async Task<(bool, string)> DeleteAsync(string path)
+        {
+            var answer = await AppFixture.JsonAsync(await panel.PostAsync(path, null));
+            return ((bool)answer["status"], (string)answer["message"]);
+        }
+        var unitIds = Regex.Matches(show, "home/buildings/unit/([^/]+)/delete").Select(m => m.Groups[1].Value).ToArray();
+        Assert.True((await DeleteAsync($"home/buildings/unit/{unitIds[1]}/delete")).Item1);
+        Assert.Equal((false, "ساختمان دارای واحد است و امکان حذف آن وجود ندارد؛ ابتدا واحدها را حذف کنید"), await DeleteAsync($"home/buildings/{buildingId}/delete"));
+        Assert.True((await DeleteAsync($"home/buildings/unit/{unitIds[0]}/delete")).Item1);
+        Assert.True((await DeleteAsync($"home/buildings/{buildingId}/delete")).Item1);
+        Assert.DoesNotContain("برج پنل", await AppFixture.PageAsync(panel, "home/buildings"));
     }
 
     [Fact]
@@ -83,12 +95,12 @@ public class AdminPanelTests(AppFixture app)
     {
         var panel = await app.PanelAsync();
         var (manager, buildingId, units, _) = await BillingTests.BuildingWithResidentsAsync(app, "00989372000", (80, 1));
-        var costTypes = (await AppFixture.JsonAsync(await manager.GetAsync("api/v1/ChargeInfo/CostType"))).Select(c => (Guid)c["id"]).Take(1);
-        await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/ChargeInfo", new
-        {
-            title = "شارژ پنل", buildingId, amount = 500000, periodOfTime = 1, chargeShareType = "equal", costTypes,
-            monthlyPaymentAtUtc = "1405-01-01", deadlineAtUtc = "1405-01-10"
-        }));
+        var costType = (string)(await AppFixture.JsonAsync(await manager.GetAsync("api/v1/ChargeInfo/CostType")))[0]["id"];
+        Assert.Contains($"value=\"{costType}\"", await AppFixture.PageAsync(panel, $"home/buildings/{buildingId}/create/charge"));
+        var created = await AppFixture.JsonAsync(await panel.PostAsync("home/buildings/create/charge", AppFixture.Form(("buildingId", buildingId.ToString()),
+            ("title", "شارژ پنل"), ("amount", "500000"), ("periodOfTime", "1"), ("chargeShareType", "equal"), ("costTypes", costType),
+            ("monthlyPaymentAtUtc", "1405-01-01"), ("deadlineAtUtc", "1405-01-10"))));
+        Assert.True((bool)created["status"]);
         await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/ExtraCost", new { buildingId, title = "لوله‌کشی پنل", amount = 300000, units, payBy = (int)PayBy.Owner, deadlineAtUtc = "1405-10-01" }));
 
         Assert.Contains("شارژ پنل", await AppFixture.PageAsync(panel, "home/buildings/Charges"));

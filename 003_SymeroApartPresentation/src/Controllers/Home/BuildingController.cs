@@ -7,7 +7,11 @@ using Symero.Apart.Domain.ExtraCost;
 using Symero.Apart.Domain.Package;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Domain.Sms;
+using Symero.Apart.Presentation.EndUser.Services.Building.Contracts;
+using Symero.Apart.Presentation.EndUser.Services.ChargeInfo.Contracts;
+using Symero.Apart.Presentation.EndUser.Services.Unit.Contracts;
 using Symero.Apart.Presentation.Models.Building;
+using Symero.Apart.Presentation.Models.ChargeInfo;
 using Symero.Apart.Presentation.Models.UserPayment;
 using Symero.Apart.WebInfra.Filters;
 using Entities;
@@ -34,9 +38,13 @@ public class BuildingController:Controller
         private readonly IRepository<UserPayment> _userPaymentRepository;
 
         private readonly IRepository<PackageManager> _packageManagerRepository;
+        private readonly IRepository<CostType> _costTypeRepository;
+        private readonly IChargeInfoService _chargeInfoService;
+        private readonly IUnitService _unitService;
+        private readonly IBuildingService _buildingService;
         
 
-    public BuildingController(IRepository<SendSms> sendSmsRepository,IRepository<Building> buildingRepository ,IRepository<User> userRepository, IRepository<Unit> unitRepository, IRepository<UnitOwner> unitOwnerRepository, IRepository<UnitResident> unitResidentRepository, IRepository<BuildingManager> buildingManagerRepository, IRepository<Province> provinceRepository, IRepository<BuildingChargeInfo> buildingChargeInfoRepository, IRepository<ExtraCost> buildingExtraChargeInfoRepository, IRepository<PackageManager> packageManagerRepository, IRepository<UserPayment> userPaymentRepository)
+    public BuildingController(IRepository<SendSms> sendSmsRepository,IRepository<Building> buildingRepository ,IRepository<User> userRepository, IRepository<Unit> unitRepository, IRepository<UnitOwner> unitOwnerRepository, IRepository<UnitResident> unitResidentRepository, IRepository<BuildingManager> buildingManagerRepository, IRepository<Province> provinceRepository, IRepository<BuildingChargeInfo> buildingChargeInfoRepository, IRepository<ExtraCost> buildingExtraChargeInfoRepository, IRepository<PackageManager> packageManagerRepository, IRepository<UserPayment> userPaymentRepository, IRepository<CostType> costTypeRepository, IChargeInfoService chargeInfoService, IUnitService unitService, IBuildingService buildingService)
     {
         _sendSmsRepository = sendSmsRepository;
         _buildingManagerRepository = buildingManagerRepository;
@@ -50,6 +58,10 @@ public class BuildingController:Controller
         _buildingExtraChargeInfoRepository = buildingExtraChargeInfoRepository;
         _userPaymentRepository= userPaymentRepository;
         _packageManagerRepository = packageManagerRepository;
+        _costTypeRepository = costTypeRepository;
+        _chargeInfoService = chargeInfoService;
+        _unitService = unitService;
+        _buildingService = buildingService;
                 _iranTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran");
 
     }
@@ -251,13 +263,14 @@ var payments = await _userPaymentRepository.Table.Where(p => p.BuildingId == id)
         var charges=await _buildingRepository.Table.Where(e => e.Id == id).Where(e=>e.IsDeleted==false).ToListAsync();
 
         ViewBag.detailBuilding = charges;
+        ViewBag.costTypes = await _costTypeRepository.TableNoTracking.ToListAsync();
         return View("~/Views/Home/Building/CreateCharge.cshtml");
     }
     [HttpPost("home/buildings/create/charge")]
-    public async Task<IActionResult> saveCreateChargeBuilding()
+    public async Task<IActionResult> saveCreateChargeBuilding(ChargeInfoCreateApiRequestModel model,CancellationToken cancellationToken)
     {
         
-        return Ok(2222);
+        return await JsonAnswerAsync(() => _chargeInfoService.CreateAsync(model, null, cancellationToken), "اطلاعات با موفقیت ذخیره شد!");
 
     }
             [HttpGet("home/buildings/ExtraCharges")]
@@ -275,17 +288,30 @@ var payments = await _userPaymentRepository.Table.Where(p => p.BuildingId == id)
     }
 
     [HttpPost("home/buildings/unit/{id}/delete")]
-    public async Task<IActionResult> deleteUnitwithId([FromRoute]Guid id)
+    public async Task<IActionResult> deleteUnitwithId([FromRoute]Guid id,CancellationToken cancellationToken)
     {
      
-     return Json(new { status=false, message = id  });
+     return await JsonAnswerAsync(() => _unitService.DeleteUnitAsync(id, null, cancellationToken), "عملیات حذف با موفقیت انجام شد!");
         
     }
 
     [HttpPost("home/buildings/{id}/delete")]
-    public async Task<IActionResult> deleteBuilding([FromRoute]Guid id)
+    public async Task<IActionResult> deleteBuilding([FromRoute]Guid id,CancellationToken cancellationToken)
     {
-     return Json(new { status=false, message = id  });       
+     return await JsonAnswerAsync(() => _buildingService.DeleteBuildingAsync(id, null, cancellationToken), "عملیات حذف با موفقیت انجام شد!");
+    }
+
+    // کار مشترک با اپ؛ پیام رد آن همان پیام اپ است
+    private async Task<IActionResult> JsonAnswerAsync(Func<Task> action, string message)
+    {
+        try
+        {
+            await action();
+        }catch(BadRequestException ex)
+        {
+            return Json(new { status=false, message = ex.Message  });
+        }
+        return Json(new { status=true, message });
     }
 
     private string NormalizeMobile(string phone)

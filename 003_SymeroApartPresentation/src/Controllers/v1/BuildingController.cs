@@ -3,6 +3,7 @@ using Common;
 using Common.Exceptions;
 using Data.Repositories;
 using Symero.Apart.Presentation.EndUser.Services.Notification;
+using Symero.Apart.Presentation.EndUser.Services.Building.Contracts;
 using Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
@@ -39,6 +40,7 @@ public class BuildingController : BaseController
     private readonly IRepository<Domain.Notification.Notification> _notificationRepository;
     private readonly IRepository<BuildingManager> _buildingManagerRepository;
     private readonly INotificationService _notificationService;
+    private readonly IBuildingService _buildingService;
     private readonly TimeZoneInfo _iranTimeZone;
 
     public BuildingController(
@@ -53,7 +55,8 @@ public class BuildingController : BaseController
         IRepository<ExtraCost> extraCostRepository,
         IRepository<Domain.Notification.Notification> notificationRepository,
         IRepository<BuildingManager> buildingManagerRepository, 
-        INotificationService notificationService)
+        INotificationService notificationService,
+        IBuildingService buildingService)
     {
         _userManager = userManager;
         _buildingRepository = buildingRepository;
@@ -67,6 +70,7 @@ public class BuildingController : BaseController
         _notificationRepository = notificationRepository;
         _buildingManagerRepository = buildingManagerRepository;
         _notificationService = notificationService;
+        _buildingService = buildingService;
         // The time zone is looked up once per controller instance by its IANA id. If the host has
         // no such zone, construction throws TimeZoneNotFoundException and no action on this
         // controller can run.
@@ -247,62 +251,9 @@ public class BuildingController : BaseController
     [HttpDelete("Manager/{id}")]
     public virtual async Task<ActionResult> DeleteAsync([FromRoute]Guid id, CancellationToken cancellationToken)
     {
-        DateTime utcNow = DateTime.UtcNow;
-        DateTime iranTime = TimeZoneInfo.ConvertTimeFromUtc(utcNow, _iranTimeZone);
         var userId = HttpContext.User.Identity.GetUserId();
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
-        var building = await _buildingRepository.Table.Include(p => p.Managers).FirstOrDefaultAsync(p => p.Id == id, cancellationToken);
-
-        // A missing building and a building the caller does not manage give the same error, so the
-        // response does not reveal whether the id exists.
-        if (building == null || !building.Managers.Any(p => p.UserId.ToString() == userId))
-        {
-            throw new BadRequestException(Translate.invalid_building);
-        }
-
-        // Deletion is refused while any payment for the building is unpaid. This check runs before
-        // the unit check, so a building with both unpaid payments and units reports the payment
-        // message.
-        var userPaymentToDeleteWithNoIsPaid = await _userPaymentRepository.Table.Where(p => p.BuildingId == id && p.IsPaid == false).ToListAsync();
-
-        if (userPaymentToDeleteWithNoIsPaid.Count > 0)
-        {
-            throw new BadRequestException(Translate.alert_remove_building_user_payment);
-        }
-
-        // Any unit at all blocks deletion, whatever its payment state. A building can only reach
-        // the soft delete below once it has no units.
-        var unitToDeleteWithNoIsPaid = await _unitRepository.Table.Where(p => p.BuildingId == id).ToListAsync();
-
-        if (unitToDeleteWithNoIsPaid.Count > 0)
-        {
-            throw new BadRequestException(Translate.alert_remove_building_unit_user_payment);
-        }
-
-        if (building != null)
-        {
-            // Only the first manager row for the building is marked deleted. Any other manager
-            // rows are left as they are.
-            var buildingManager = await _buildingManagerRepository.Table.Where(p => p.BuildingId == id).FirstOrDefaultAsync(cancellationToken);
-            building.IsDeleted = true;
-            building.DeletedAtUtc = iranTime;
-
-            buildingManager.IsDeleted = true;
-            buildingManager.DeletedAtUtc = iranTime;
-
-            await _buildingRepository.UpdateAsync(building, cancellationToken);
-            await _buildingManagerRepository.UpdateAsync(buildingManager, cancellationToken);
-        }
-
-
-        // The unit check above has already ensured no units remain. The other range deletes remove
-        // charge infos, extra costs, notifications and the already-paid payments that still
-        // reference the building.
-        await _unitRepository.DeleteRangeAsync(await _unitRepository.Table.Where(p => p.BuildingId == id).ToListAsync());
-        await _buildingChargeInfoRepository.DeleteRangeAsync(await _buildingChargeInfoRepository.Table.Where(p => p.BuildingId == id).ToListAsync());
-        await _extraCostRepository.DeleteRangeAsync(await _extraCostRepository.Table.Where(p => p.BuildingId == id).ToListAsync());
-        await _notificationRepository.DeleteRangeAsync(await _notificationRepository.Table.Where(p => p.BuildingId == id).ToListAsync());
-        await _userPaymentRepository.DeleteRangeAsync(await _userPaymentRepository.Table.Where(p => p.BuildingId == id).ToListAsync());
+        await _buildingService.DeleteBuildingAsync(id, userId, cancellationToken);
 
         return Ok();
     }

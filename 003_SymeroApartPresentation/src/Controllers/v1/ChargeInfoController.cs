@@ -11,6 +11,7 @@ using Symero.Apart.Domain.Building;
 using Symero.Apart.Domain.Charge;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Domain.Translation;
+using Symero.Apart.Presentation.EndUser.Services.ChargeInfo.Contracts;
 using Symero.Apart.Presentation.Models.ChargeInfo;
 using Symero.Apart.WebInfra.CustomConverterFactory;
 using WebFramework.Api;
@@ -33,6 +34,7 @@ public class ChargeInfoController : BaseController
     private readonly IRepository<User> _userRepository;
     private readonly IRepository<Building> _buildingRepository;
     private readonly IRepository<UserPayment> _userPaymentRepository;
+    private readonly IChargeInfoService _chargeInfoService;
 
     public ChargeInfoController(IRepository<BuildingChargeInfo> buildingChargeInfoRepository,
         IRepository<CustomBuildingUnitsChargeInfo> customBuildingUnitsChargeInfoRepository,
@@ -40,7 +42,8 @@ public class ChargeInfoController : BaseController
         IRepository<CostType> costTypeRepository,
         IRepository<User> userRepository,
         IRepository<Building> buildingRepository,
-        IRepository<UserPayment> userPaymentRepository)
+        IRepository<UserPayment> userPaymentRepository,
+        IChargeInfoService chargeInfoService)
     {
         _buildingChargeInfoRepository = buildingChargeInfoRepository;
         _customBuildingUnitsChargeInfoRepository = customBuildingUnitsChargeInfoRepository;
@@ -49,6 +52,7 @@ public class ChargeInfoController : BaseController
         _userRepository = userRepository;
         _buildingRepository = buildingRepository;
         _userPaymentRepository = userPaymentRepository;
+        _chargeInfoService = chargeInfoService;
 
         // "Asia/Tehran" is an IANA id. Whether it resolves depends on the host's time zone data,
         // and FindSystemTimeZoneById throws TimeZoneNotFoundException when it does not, which
@@ -66,96 +70,10 @@ public class ChargeInfoController : BaseController
         // FirstAsync throws if the token's user id has no matching row. Ids are compared as
         // strings, so the format of GetUserId must match Guid.ToString().
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
-        // The building must exist and the caller must be one of its managers. Otherwise, or if the
-        // building is not found, the request fails with invalid_building, so non-managers cannot
-        // tell whether a building exists.
-        var building = (await _buildingRepository.Table
-                .Include(p => p.Managers)
-                .Include(p => p.Units)
-                .FirstOrDefaultAsync(
-                    p => p.Id == model.BuildingId &&
-                         p.Managers.Any(p => p.UserId.ToString() == userId),
-                    cancellationToken))
-            ?? throw new BadRequestException(Translate.invalid_building);
-
-        // At least one cost type id is required, but the ids are not checked until the loop below.
-        if (model.CostTypes.Count == 0)
-            throw new BadRequestException(Translate.reason_for_register_sharje);
-
-        string? deadlineAtUtc = null;
-        string? monthlyPaymentAtUtc = null;
-
-        // Only the deadline string is checked for the Persian calendar, and the answer then
-        // applies to both dates. A Persian deadline paired with a Gregorian payment date would
-        // send a Gregorian string to the Persian converter.
-        var isPerisan = GregorianDateConvert.IsPersianDate(model.DeadlineAtUtc.ToString());
-
-
-
-        // The flag is a string compared to the exact literal "perisan". Any other value, including
-        // a different spelling, falls through to the Gregorian branch.
-        if (isPerisan == "perisan")
-        {
-            deadlineAtUtc = GregorianDateConvert.ToGregorianDateString(model.DeadlineAtUtc.ToString());
-            monthlyPaymentAtUtc = GregorianDateConvert.ToGregorianDateString(model.MonthlyPaymentAtUtc.ToString());
-
-        }
-        else
-        {
-            deadlineAtUtc = model.DeadlineAtUtc.ToString();
-            monthlyPaymentAtUtc = model.MonthlyPaymentAtUtc.ToString();
-
-        }
-
-        // DateTime.Parse uses the server's current culture and throws FormatException on text it
-        // cannot read, so a bad date fails the request rather than returning a validation error.
-        var deadlineAt = DateTime.Parse(deadlineAtUtc);
-        var monthlyPaymentAt = DateTime.Parse(monthlyPaymentAtUtc);
-        var nowTime = DateTime.UtcNow;
-
-        // Only whole dates are compared, so times of day are ignored. For example, a deadline of
-        // 2024-03-20 and a payment date of 2024-03-05 give 15. A deadline before the payment date
-        // gives a negative number, which is stored as is.
-        TimeSpan differenceOfTime = deadlineAt.Date - monthlyPaymentAt.Date;
-        int differenceOfTimeDay = differenceOfTime.Days;
-        var buildingChargeInfo = new BuildingChargeInfo
-        {
-            Title = model.Title,
-            Amount = model.Amount,
-            BuildingId = building.Id,
-            MonthlyPaymentAtUtc = DateTime.Parse(monthlyPaymentAtUtc),
-            periodOfTime = model.periodOfTime,
-            periodOfTimeAtUtc = monthlyPaymentAt,
-            ChargeShareType = model.ChargeShareType,
-            DeadlineAtUtc = DateTime.Parse(deadlineAtUtc),
-            differentOfTimeDay = differenceOfTimeDay,
-
-        };
-        buildingChargeInfo.CostTypeBuildingCharge = new List<CostTypeBuildingCharge>();
-
-        // Ids with no matching cost type are skipped. If every id is unknown, the charge is still
-        // saved with no cost types, even though an empty list was rejected earlier. A repeated id
-        // adds the same cost type twice.
-        foreach (var costType in model.CostTypes)
-        {
-            var costTyeBuildingCharge = await _costTypeRepository.Table
-                .FirstOrDefaultAsync(p => p.Id == costType);
-            if (costTyeBuildingCharge != null)
-            {
-                buildingChargeInfo.CostTypeBuildingCharge.Add(new()
-                {
-                    CostType = costTyeBuildingCharge,
-                });
-            }
-                
-        }
-        // The charge and its cost-type links are saved together in one add, through the navigation
-        // collection.
-        await _buildingChargeInfoRepository.AddAsync(buildingChargeInfo);
 
         return Ok(new ChargeInfoCreateApiResponseModel
         {
-            InsertedId = buildingChargeInfo.Id
+            InsertedId = await _chargeInfoService.CreateAsync(model, userId, cancellationToken)
         });
     }
 

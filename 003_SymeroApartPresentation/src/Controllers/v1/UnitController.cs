@@ -611,19 +611,7 @@ public class UnitController : BaseController
         var user = await _userRepository.Table
             .FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
         
-        var unit = await _unitRepository.Table.Include(p => p.Building).ThenInclude(p => p.Managers)
-            .Where(p => p.Id == id)
-            .FirstOrDefaultAsync(cancellationToken);
-
-        if (unit == null || !unit.Building.Managers.Any(p => p.UserId.ToString() == userId))
-            throw new BadRequestException(Translate.invalid_unit);
-
-        var paymentsUnit = await _userPaymentRepository.Table.Where(p => p.UnitId == id).ToListAsync(cancellationToken);
-
-        if (paymentsUnit.IsAny())
-            await _userPaymentRepository.DeleteRangeAsync(paymentsUnit, cancellationToken);
-        
-        await _unitRepository.DeleteAsync(unit, cancellationToken);
+        await _unitService.DeleteUnitAsync(id, userId, cancellationToken);
 
         return Ok();
     }

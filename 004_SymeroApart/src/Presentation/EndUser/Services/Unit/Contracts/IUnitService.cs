@@ -43,5 +43,11 @@ namespace Symero.Apart.Presentation.EndUser.Services.Unit.Contracts
                     int userId,
                     Guid id,
                     CancellationToken cancellationToken);
+
+        /// <summary>
+        /// Deletes the unit with its payments. A manager's user id limits it to the buildings that
+        /// user manages; the admin panel passes none.
+        /// </summary>
+        Task DeleteUnitAsync(Guid id, string managerUserId, CancellationToken cancellationToken);
     }
 }

@@ -16,11 +16,13 @@ public class UnitService : IUnitService, IScopedDependency
 {
     private readonly IRepository<ResidentCostForUnit> _residentCostForUnitRepository;
     private readonly IRepository<Domain.Building.Unit> _unitRepositry;
+    private readonly IRepository<UserPayment> _userPaymentRepository;
 
-    public UnitService(IRepository<ResidentCostForUnit> residentCostForUnitRepository, IRepository<Domain.Building.Unit> unitRepositry)
+    public UnitService(IRepository<ResidentCostForUnit> residentCostForUnitRepository, IRepository<Domain.Building.Unit> unitRepositry, IRepository<UserPayment> userPaymentRepository)
     {
         _residentCostForUnitRepository = residentCostForUnitRepository;
         _unitRepositry = unitRepositry;
+        _userPaymentRepository = userPaymentRepository;
     }
 
     public async Task<Guid> SetResidentCostForUnitAsync(SetResidentCostForUnitAsyncServiceRequest model, CancellationToken cancellationToken)
@@ -166,5 +168,22 @@ public class UnitService : IUnitService, IScopedDependency
 
                return unit.BuildingId;
            }
+
+    public async Task DeleteUnitAsync(Guid id, string managerUserId, CancellationToken cancellationToken)
+    {
+        var unit = await _unitRepositry.Table.Include(p => p.Building).ThenInclude(p => p.Managers)
+            .Where(p => p.Id == id)
+            .FirstOrDefaultAsync(cancellationToken);
+
+        if (unit == null || (managerUserId != null && !unit.Building.Managers.Any(p => p.UserId.ToString() == managerUserId)))
+            throw new BadRequestException(Translate.invalid_unit);
+
+        var paymentsUnit = await _userPaymentRepository.Table.Where(p => p.UnitId == id).ToListAsync(cancellationToken);
+
+        if (paymentsUnit.IsAny())
+            await _userPaymentRepository.DeleteRangeAsync(paymentsUnit, cancellationToken);
+        
+        await _unitRepositry.DeleteAsync(unit, cancellationToken);
+    }
  
 }
