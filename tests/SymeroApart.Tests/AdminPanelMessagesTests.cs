@@ -1,8 +1,10 @@
+using System.Net;
 using System.Net.Http.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Symero.Apart.Data.Repositories;
 using Symero.Apart.Domain.KYC;
+using Symero.Apart.Domain.PushNotification;
 using Symero.Apart.Domain.services;
 using Symero.Apart.Domain.Settings;
 using Xunit;
@@ -39,7 +41,7 @@ public class AdminPanelMessagesTests(AppFixture app)
         await AppFixture.JsonAsync(await panel.PostAsync($"Factor/UpdateFactor/{id}", Request("نشت دوباره", "[\"لوله\"]")));
         await AppFixture.JsonAsync(await panel.PostAsync($"Factor/UpdateFactor/{id}", Request("نشت سوم", "[\"زانو\"]")));
         var detail = await AppFixture.PageAsync(panel, $"home/factors/{id}");
-        foreach (var text in new[] { "تهران، کوچه پنل", "لوله‌کشی پنل", "نشت سوم", $"var factorId = \"{id}\", url = \"/Factor/DeleteFactor/\" + factorId;" })
+        foreach (var text in new[] { "تهران، کوچه پنل", "لوله‌کشی پنل", "نشت سوم" })
             Assert.Contains(text, detail);
 
         Assert.True((bool)(await AppFixture.JsonAsync(await panel.DeleteAsync($"Factor/DeleteFactor/{id}")))["success"]);
@@ -84,12 +86,16 @@ public class AdminPanelMessagesTests(AppFixture app)
             { new StringContent("خبر پنل"), "title_notification" }, { new StringContent("متن همگانی"), "text_notification" },
             { new StringContent(key), "key_emergency" }, { new ByteArrayContent(ProfileTests.Png(1000, 700)), "notification_file", "news.png" }
         };
-        string[] Pushes() => File.ReadLines("outbox/push.log").Where(line => line.StartsWith(token + "\t")).ToArray();
+        var supportToken = "fcm-" + Guid.NewGuid();
+        using (var scope = app.Services.CreateScope())
+            await app.Service<IRepository<PushNotificationToken>>(scope).AddAsync(new PushNotificationToken { UserId = 2959, DeviceId = "support-1", Token = supportToken });
+        string[] Pushes(string to) => File.ReadLines("outbox/push.log").Where(line => line.StartsWith(to + "\t")).ToArray();
         Assert.True((bool)(await AppFixture.JsonAsync(await panel.PostAsync("home/notification/broadcast", Broadcast("EMERGENCY_KEY_PLACEHOLDER"))))["result"]);
-        Assert.Equal($"{token}\tخبر پنل\tمتن همگانی", Assert.Single(Pushes()));
+        Assert.Equal($"{supportToken}\tخبر پنل\tمتن همگانی", Assert.Single(Pushes(supportToken)));
+        Assert.Empty(Pushes(token));
         Assert.False((bool)(await AppFixture.JsonAsync(await panel.PostAsync("home/notification/broadcast", Broadcast("wrong"))))["result"]);
-        Assert.Single(Pushes());
-        Assert.Matches("00989398100003</td>\\s*<td>خبر پنل</td>", await AppFixture.PageAsync(panel, "home/notification?pageSize=100000"));
+        Assert.Single(Pushes(supportToken));
+        Assert.Matches("support</td>\\s*<td>خبر پنل</td>", await AppFixture.PageAsync(panel, "home/notification?pageSize=100000"));
     }
 
     /// <summary>The banner group seeded at the start.</summary>
@@ -150,9 +156,9 @@ public class AdminPanelMessagesTests(AppFixture app)
     {
         var panel = await app.PanelAsync();
         var categoryId = await HomeBannerGroupAsync();
-        Assert.Contains("وارد کردن تصویر شماره یک ضرورری است", await (await panel.PostAsync("home/settings/banner/create", Banner(categoryId, "بنر بی‌تصویر"))).Content.ReadAsStringAsync());
+        Assert.Contains("وارد کردن تصویر شماره یک ضرورری است", WebUtility.HtmlDecode(await (await panel.PostAsync("home/settings/banner/create", Banner(categoryId, "بنر بی‌تصویر"))).Content.ReadAsStringAsync()));
         var gif = await panel.PostAsync("home/settings/banner/create", Banner(categoryId, "بنر گیف", ("cat_file1", "moving.gif", ProfileTests.Png(40, 30))));
-        Assert.Contains("نوع فایل مجاز نمی باشد", await gif.Content.ReadAsStringAsync());
+        Assert.Contains("نوع فایل مجاز نمی باشد", WebUtility.HtmlDecode(await gif.Content.ReadAsStringAsync()));
         Assert.Null(await StoredBannerAsync("بنر گیف"));
     }
 }

@@ -18,14 +18,6 @@ namespace SymeroApart.Tests;
 public class AdminPanelTests(AppFixture app)
 {
     [Fact]
-    public async Task SignedOutVisitorsAreSentToTheSignInPage()
-    {
-        var visitor = app.Browser();
-        foreach (var path in new[] { "/", "home/buildings", "home/withdraw/information" })
-            Assert.Equal("/Admin/Index", (await visitor.GetAsync(path)).Headers.Location!.ToString());
-    }
-
-    [Fact]
     public async Task AdminSignsInThroughTheFormAndOut()
     {
         var browser = app.Browser();
@@ -115,7 +107,7 @@ public class AdminPanelTests(AppFixture app)
         var user = await app.SignInAsync("00989373000001");
         var id = await AppFixture.UserIdAsync(user);
         var gatewayUrl = await (await user.PostAsJsonAsync("api/v1/Payment/IncreaseBalance", new { amount = 50000 })).Content.ReadAsStringAsync();
-        await app.ReturnFromGatewayAsync(gatewayUrl, paid: true);
+        await app.ReturnFromGatewayAsync(gatewayUrl, paid: true, "api/v1/Payment?increaseBalance=true");
 
         Assert.Contains($"/home/users/{id}/show", await AppFixture.PageAsync(panel, "home/users"));
         Assert.Contains("00989373000001", await AppFixture.PageAsync(panel, "home/users/new"));

@@ -10,6 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Parbad.StandIn;
 using Symero.Apart.Data.Repositories;
+using Symero.Apart.Domain;
 using Xunit;
 
 namespace SymeroApart.Tests;
@@ -61,14 +62,25 @@ public class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
         return client;
     }
 
-    /// <summary>The buyer comes back from the stand-in gateway, having paid or not; gives where the program sends them.</summary>
-    public async Task<string> ReturnFromGatewayAsync(string gatewayUrl, bool paid)
+    /// <summary>The tracking number of the gateway payment the program asked for last.</summary>
+    public async Task<long> LastTrackingNumberAsync()
     {
-        Assert.True(PaymentLedger.TryGetByGatewayUrl(gatewayUrl, out var record));
+        using var scope = Services.CreateScope();
+        return (await Service<IRepository<InternalPayment>>(scope).TableNoTracking.OrderByDescending(p => p.CreatedAtUtc).FirstAsync()).TrackingNumber;
+    }
+
+    /// <summary>
+    /// The buyer comes back from the stand-in gateway to the program's callback, having paid or not;
+    /// gives where the program sends them.
+    /// </summary>
+    public async Task<string> ReturnFromGatewayAsync(string gatewayUrl, bool paid, string callback = "api/v1/Payment")
+    {
+        var trackingNumber = await LastTrackingNumberAsync();
+        Assert.EndsWith(trackingNumber.ToString(), gatewayUrl);
         if (paid)
-            Assert.True(PaymentLedger.MarkPaid(record.TrackingNumber));
-        var callback = await NoRedirects().GetAsync(PaymentLedger.CallbackUrlFor(record.TrackingNumber));
-        return callback.Headers.Location!.ToString();
+            Assert.True(PaymentLedger.MarkPaid(trackingNumber));
+        var returned = await NoRedirects().GetAsync($"{callback}{(callback.Contains('?') ? '&' : '?')}{PaymentLedger.TrackingNumberField}={trackingNumber}");
+        return returned.Headers.Location!.ToString();
     }
 
     /// <summary>A browser for the admin panel: keeps its session cookie and shows redirects.</summary>
@@ -94,7 +106,7 @@ public class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
         var response = await browser.GetAsync(path);
         var body = await response.Content.ReadAsStringAsync();
         Assert.True(response.StatusCode == HttpStatusCode.OK, $"{(int)response.StatusCode} {path}: {body}");
-        return body;
+        return WebUtility.HtmlDecode(body);
     }
 
     /// <summary>The gateway address on the page that a pay link leads to.</summary>

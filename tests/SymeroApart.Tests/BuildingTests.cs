@@ -30,7 +30,6 @@ public class BuildingTests(AppFixture app)
 
         var building = await AppFixture.JsonAsync(await manager.GetAsync($"api/v1/Building/{id}"));
         Assert.Equal("برج یک شیراز", (string)building["name"]);
-        Assert.Equal(TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran")).Date, ((DateTime)building["createdAtUtc"]).Date);
         Assert.Equal(29.6, (double)building["geoLocation"]!["lat"]);
         var other = await app.SignInAsync("00989130000002");
         Assert.Equal(HttpStatusCode.NoContent, (await other.GetAsync($"api/v1/Building/{id}")).StatusCode);

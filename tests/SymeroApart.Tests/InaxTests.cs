@@ -21,7 +21,7 @@ public class InaxTests(AppFixture app)
     private async Task TopUpAsync(HttpClient client, int amount)
     {
         var gatewayUrl = await (await client.PostAsJsonAsync("api/v1/Payment/IncreaseBalance", new { amount })).Content.ReadAsStringAsync();
-        await app.ReturnFromGatewayAsync(gatewayUrl, paid: true);
+        await app.ReturnFromGatewayAsync(gatewayUrl, paid: true, "api/v1/Payment?increaseBalance=true");
     }
 
     [Fact]
@@ -75,12 +75,12 @@ public class InaxTests(AppFixture app)
         var bill = new { amount = 4800, payAmount = 4800, mobile = "09120000004", billId = "987654317", payId = "4840324", productId = await ProductIdAsync(client, "PayBill") };
 
         var gatewayUrl = await (await client.PostAsJsonAsync("api/v1/Inax/bill/gateway", bill)).Content.ReadAsStringAsync();
-        Assert.Equal("http://127.0.0.1:5080/payment/fail", await app.ReturnFromGatewayAsync(gatewayUrl, paid: false));
+        Assert.Equal("http://127.0.0.1:5080/payment/fail", await app.ReturnFromGatewayAsync(gatewayUrl, paid: false, "api/v1/Inax"));
         gatewayUrl = await (await client.PostAsJsonAsync("api/v1/Inax/bill/gateway", bill)).Content.ReadAsStringAsync();
-        Assert.Equal("http://127.0.0.1:5080/payment/success", await app.ReturnFromGatewayAsync(gatewayUrl, paid: true));
+        Assert.Equal("http://127.0.0.1:5080/payment/success", await app.ReturnFromGatewayAsync(gatewayUrl, paid: true, "api/v1/Inax"));
         var internet = new { amount = 6000, payAmount = 6000, inaxProductId = 1001, mobile = "09120000004", internetType = "daily", operatorName = "MTN", simType = "credit", productId = await ProductIdAsync(client, "BuyInterneCharge") };
         gatewayUrl = await (await client.PostAsJsonAsync("api/v1/Inax/internet/gateway", internet)).Content.ReadAsStringAsync();
-        Assert.Equal("http://127.0.0.1:5080/payment/success", await app.ReturnFromGatewayAsync(gatewayUrl, paid: true));
+        Assert.Equal("http://127.0.0.1:5080/payment/success", await app.ReturnFromGatewayAsync(gatewayUrl, paid: true, "api/v1/Inax"));
 
         var orders = await AppFixture.JsonAsync(await client.GetAsync("api/v1/Order"));
         Assert.Equal(new[] { OrderStatus.InProgress, OrderStatus.Completed, OrderStatus.Completed }, orders.Select(o => (OrderStatus)(int)o["status"]).Order());

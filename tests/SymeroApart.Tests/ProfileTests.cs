@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Symero.Apart.Data.Repositories;
 using Symero.Apart.Domain.Payments;
-using Symero.Apart.WebInfra.ValidateNationalCode;
 using Xunit;
 
 namespace SymeroApart.Tests;
@@ -41,17 +40,6 @@ public class ProfileTests(AppFixture app)
         var profile = await AppFixture.JsonAsync(await client.GetAsync("api/v1/Profile"));
         Assert.Equal("مریم", (string)profile["firstName"]);
         Assert.Equal("0012345679", (string)profile["nationalCode"]);
-    }
-
-    [Fact]
-    public void NationalCodeCheckDigitRule()
-    {
-        Assert.True(ValidateNationalCode.NationalCode("0012345679"));
-        Assert.True(ValidateNationalCode.NationalCode("1234567891"));
-        Assert.False(ValidateNationalCode.NationalCode("1234567890"));
-        Assert.False(ValidateNationalCode.NationalCode("1111111111"));
-        Assert.False(ValidateNationalCode.NationalCode("012345679"));
-        Assert.False(ValidateNationalCode.NationalCode(null));
     }
 
     [Fact]

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Parbad.StandIn;
 using Symero.Apart.Data.Repositories;
 using Symero.Apart.Domain;
 using Symero.Apart.Domain.Package;
@@ -39,16 +38,14 @@ public class WalletTests(AppFixture app)
         var shortLink = await app.NoRedirects().GetAsync($"/sl/p/{bill.DisplayId}");
         Assert.EndsWith($"/api/v1/Payment/Pay/{bill.DisplayId}", shortLink.Headers.Location!.ToString());
         var page = await app.NoRedirects().GetStringAsync($"/api/v1/Payment/Pay/{bill.DisplayId}");
-        var gatewayUrl = AppFixture.GatewayUrlIn(page);
-        Assert.True(PaymentLedger.TryGetByGatewayUrl(gatewayUrl, out var request));
-        Assert.Equal(1200000m, request.Amount);
-
-        Assert.Equal("http://127.0.0.1:5080/payment/success", await app.ReturnFromGatewayAsync(gatewayUrl, paid: true));
+        Assert.Equal("http://127.0.0.1:5080/payment/success", await app.ReturnFromGatewayAsync(AppFixture.GatewayUrlIn(page), paid: true));
         var paid = await PaymentAsync(bill.Id);
         Assert.True(paid.IsPaid);
-        Assert.Equal(request.TrackingNumber, paid.TrackingNumber);
         using (var scope = app.Services.CreateScope())
-            Assert.True((await app.Service<IRepository<InternalPayment>>(scope).TableNoTracking.SingleAsync(p => p.UserPaymentId == bill.Id)).IsVerified);
+        {
+            var internalPayment = await app.Service<IRepository<InternalPayment>>(scope).TableNoTracking.SingleAsync(p => p.UserPaymentId == bill.Id);
+            Assert.Equal((true, paid.TrackingNumber, 1200000m), (internalPayment.IsVerified, internalPayment.TrackingNumber, internalPayment.VerifiedPrice));
+        }
         var balance = Assert.Single(await AppFixture.JsonAsync(await manager.GetAsync("api/v1/Wallet/Building/Balance")));
         Assert.Equal((120000m, 120000m), ((decimal)balance["balance"], (decimal)balance["balanceForTotalOnline"]));
     }
@@ -66,7 +63,7 @@ public class WalletTests(AppFixture app)
         var form = await app.NoRedirects().PostAsync("api/v1/Payment/PayByFormData", new FormUrlEncodedContent(
             new Dictionary<string, string> { ["price"] = "5000", ["gateway"] = "ZarinPal", ["paymentId"] = bill.Id.ToString() }));
         Assert.Equal(HttpStatusCode.Redirect, form.StatusCode);
-        Assert.True(PaymentLedger.TryGetByGatewayUrl(form.Headers.Location!.ToString(), out _));
+        Assert.EndsWith((await app.LastTrackingNumberAsync()).ToString(), form.Headers.Location!.ToString());
     }
 
     [Fact]
@@ -75,7 +72,7 @@ public class WalletTests(AppFixture app)
         var user = await app.SignInAsync("00989190002001");
         var gatewayUrl = await (await user.PostAsJsonAsync("api/v1/Payment/IncreaseBalance", new { amount = 50000 })).Content.ReadAsStringAsync();
 
-        Assert.Equal("http://127.0.0.1:5080/payment/success?increaseBalance=true", await app.ReturnFromGatewayAsync(gatewayUrl, paid: true));
+        Assert.Equal("http://127.0.0.1:5080/payment/success?increaseBalance=true", await app.ReturnFromGatewayAsync(gatewayUrl, paid: true, "api/v1/Payment?increaseBalance=true"));
         Assert.Equal(50000m, (decimal)await AppFixture.JsonAsync(await user.GetAsync("api/v1/Wallet/User/Balance")));
     }
 

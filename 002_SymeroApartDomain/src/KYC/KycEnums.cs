@@ -1,7 +1,6 @@
 namespace Symero.Apart.Domain.KYC;
 
-// The KYC tables come from the expert flow before Workers; no code sets or reads these values
-// yet, so the enums have no named members.
+// The KYC tables come from the expert flow before Workers; the enums have no named members.
 
 public enum KycType
 {

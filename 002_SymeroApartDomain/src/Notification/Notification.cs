@@ -6,15 +6,12 @@ using System;
 namespace Symero.Apart.Domain.Notification;
 
 /// <summary>
-/// An in-app message for UserId; IsActive is true until the user has seen it. CreatorId is the
-/// user who raised it, when one did.
+/// An in-app message for UserId; IsActive is true until the user has seen it.
 /// </summary>
 public class Notification : BaseEntity<Guid>, ICreateAndUpdateDateTime
 {
     public int UserId { get; set; }
     public User User { get; set; }
-    public int? CreatorId { get; set; }
-    public User Creator { get; set; }
     public string? Title { get; set; }
     public string? Description { get; set; }
     public Guid? BuildingId { get; set; }
@@ -29,9 +26,7 @@ public class NotificationConfiguration : IEntityTypeConfiguration<Notification>
 {
     public void Configure(EntityTypeBuilder<Notification> builder)
     {
-        // Two links to User, so each is named here.
         builder.HasOne(n => n.User).WithMany().HasForeignKey(n => n.UserId);
-        builder.HasOne(n => n.Creator).WithMany().HasForeignKey(n => n.CreatorId).OnDelete(DeleteBehavior.Restrict);
         builder.HasOne(n => n.Building).WithMany(b => b.Notifications).HasForeignKey(n => n.BuildingId);
     }
 }

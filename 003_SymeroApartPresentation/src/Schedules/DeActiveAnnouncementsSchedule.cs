@@ -43,7 +43,9 @@ namespace Symero.Apart.Presentation.Schedules
                 .Where(p => p.IsActive && p.ExpiredAtUtc < iranTime)
                 .ToListAsync();
             foreach (var announcement in expiredAnnouncements)
+            {
                 announcement.IsActive = false;
+            }
             await _announcementRepository.UpdateRangeAsync(expiredAnnouncements);
         }
     }

@@ -7,8 +7,6 @@ public static class GatewayTransporterExtensions
 {
     public static IActionResult TransportToGateway(this IGatewayTransporter transporter)
     {
-        if (transporter == null)
-            throw new ArgumentNullException(nameof(transporter));
         return new RedirectResult(transporter.Descriptor.Url);
     }
 }

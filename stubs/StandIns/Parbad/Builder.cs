@@ -83,8 +83,6 @@ public static class ParbadBuilder
         {
             var options = new AutoRandomTrackingNumberOptions { MinimumValue = _settings.MinimumTrackingNumber };
             configureOptions?.Invoke(options);
-            if (options.MinimumValue < 1)
-                throw new ArgumentOutOfRangeException(nameof(configureOptions), "MinimumValue must be at least 1.");
             _settings.MinimumTrackingNumber = options.MinimumValue;
             return this;
         }
@@ -124,8 +122,6 @@ public static class HttpContextBuilderExtensions
     /// <summary>Reads the callback request through ASP.NET Core's IHttpContextAccessor (registered here).</summary>
     public static IHttpContextBuilder UseDefaultAspNetCore(this IHttpContextBuilder builder)
     {
-        if (builder == null)
-            throw new ArgumentNullException(nameof(builder));
         builder.Services.AddHttpContextAccessor();
         return builder;
     }

@@ -15,8 +15,6 @@ public static class EntityFrameworkCoreStorageExtensions
 {
     public static IStorageBuilder UseEfCore(this IStorageBuilder builder, Action<EntityFrameworkCoreOptions> configureOptions)
     {
-        if (builder == null)
-            throw new ArgumentNullException(nameof(builder));
         var options = new EntityFrameworkCoreOptions();
         configureOptions?.Invoke(options);
         builder.Services.AddSingleton(options);

@@ -30,13 +30,8 @@ namespace Parbad
             return builder;
         }
 
-        /// <summary>Throws ArgumentNullException for a null or empty URL.</summary>
         public static IInvoiceBuilder SetCallbackUrl(this IInvoiceBuilder builder, string callbackUrl)
         {
-            if (string.IsNullOrWhiteSpace(callbackUrl))
-                throw new ArgumentNullException(nameof(callbackUrl), "The callback URL is required.");
-            if (!Uri.TryCreate(callbackUrl, UriKind.Absolute, out _))
-                throw new ArgumentException("The callback URL must be absolute.", nameof(callbackUrl));
             Draft(builder).CallbackUrl = callbackUrl;
             return builder;
         }
@@ -47,12 +42,6 @@ namespace Parbad
             return builder;
         }
 
-        internal static InvoiceDraft Draft(IInvoiceBuilder builder)
-        {
-            if (builder == null)
-                throw new ArgumentNullException(nameof(builder));
-            return builder as InvoiceDraft
-                ?? throw new ArgumentException("Only the stand-in's invoice builder is supported.", nameof(builder));
-        }
+        internal static InvoiceDraft Draft(IInvoiceBuilder builder) => (InvoiceDraft)builder;
     }
 }

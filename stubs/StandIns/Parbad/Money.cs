@@ -2,7 +2,7 @@
 namespace Parbad;
 
 /// <summary>An amount in the gateway's unit (Rials for ZarinPal).</summary>
-public readonly struct Money : IEquatable<Money>
+public readonly struct Money
 {
     public Money(decimal value)
     {
@@ -14,12 +14,4 @@ public readonly struct Money : IEquatable<Money>
     public static implicit operator Money(decimal value) => new(value);
 
     public static implicit operator Money(long value) => new(value);
-
-    public bool Equals(Money other) => Value == other.Value;
-
-    public override bool Equals(object obj) => obj is Money other && Equals(other);
-
-    public override int GetHashCode() => Value.GetHashCode();
-
-    public override string ToString() => Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 }

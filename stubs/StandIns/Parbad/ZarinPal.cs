@@ -9,16 +9,10 @@ public sealed class ZarinPalInvoice
 {
     public ZarinPalInvoice(string description, string email = null, string mobile = null)
     {
-        if (string.IsNullOrWhiteSpace(description))
-            throw new ArgumentNullException(nameof(description));
         Description = description;
-        Email = email;
-        Mobile = mobile;
     }
 
     public string Description { get; }
-    public string Email { get; }
-    public string Mobile { get; }
 }
 
 /// <summary>Marks the ZarinPal gateway in the builder's generic types.</summary>
@@ -37,14 +31,12 @@ public static class ZarinPalExtensions
 {
     public static IInvoiceBuilder SetZarinPalData(this IInvoiceBuilder builder, ZarinPalInvoice invoice)
     {
-        InvoiceBuilderExtensions.Draft(builder).ZarinPal = invoice ?? throw new ArgumentNullException(nameof(invoice));
+        InvoiceBuilderExtensions.Draft(builder).ZarinPal = invoice;
         return builder;
     }
 
     public static IGatewayConfigurationBuilder<ZarinPalGateway> AddZarinPal(this IGatewayBuilder builder)
     {
-        if (builder == null)
-            throw new ArgumentNullException(nameof(builder));
         return new GatewayConfigurationBuilder<ZarinPalGateway>(builder.Settings);
     }
 
@@ -52,10 +44,6 @@ public static class ZarinPalExtensions
         this IGatewayConfigurationBuilder<ZarinPalGateway> builder,
         Action<IGatewayAccountBuilder<ZarinPalGatewayAccount>> configureAccounts)
     {
-        if (builder == null)
-            throw new ArgumentNullException(nameof(builder));
-        if (configureAccounts == null)
-            throw new ArgumentNullException(nameof(configureAccounts));
         configureAccounts(new ZarinPalAccountBuilder(builder.Settings));
         return builder;
     }
@@ -71,8 +59,6 @@ public static class ZarinPalExtensions
 
         public IGatewayAccountBuilder<ZarinPalGatewayAccount> AddInMemory(Action<ZarinPalGatewayAccount> configureAccount)
         {
-            if (configureAccount == null)
-                throw new ArgumentNullException(nameof(configureAccount));
             var account = new ZarinPalGatewayAccount();
             configureAccount(account);
             _settings.ZarinPalAccounts.Add(account);

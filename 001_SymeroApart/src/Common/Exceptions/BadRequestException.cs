@@ -5,15 +5,12 @@ namespace Common.Exceptions;
 /// </summary>
 public class BadRequestException : Exception
 {
-    public object AdditionalData { get; }
-
     public BadRequestException(string message) : base(message)
     {
     }
 
     public BadRequestException(object additionalData) : base(additionalData?.ToString())
     {
-        AdditionalData = additionalData;
     }
 }
 

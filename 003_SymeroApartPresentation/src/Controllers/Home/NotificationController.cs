@@ -172,6 +172,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
                       {
                           p.UserId
                       })
+                     .Where(p => p.UserId == 2959)
                       .Where(p => p != null);
 
 

@@ -42,8 +42,7 @@ internal sealed class StandInOnlinePayment : IOnlinePayment
             return Task.FromResult<IPaymentRequestResult>(RequestFailed(draft, "The amount must be greater than zero."));
 
         string host = account.IsSandbox ? "https://sandbox.zarinpal.com" : "https://www.zarinpal.com";
-        PaymentRecord record = PaymentLedger.Add(_settings.MinimumTrackingNumber, amount, draft.CallbackUrl,
-            ZarinPalGateway.Name, draft.ZarinPal?.Description,
+        PaymentLedger.Entry record = PaymentLedger.Add(_settings.MinimumTrackingNumber, amount,
             trackingNumber => $"{host}/pg/StartPay/A{trackingNumber.ToString().PadLeft(35, '0')}");
 
         IPaymentRequestResult result = new RequestResult
@@ -75,7 +74,7 @@ internal sealed class StandInOnlinePayment : IOnlinePayment
             return FetchFailed(0, $"The request has no '{PaymentLedger.TrackingNumberField}'.");
         if (!long.TryParse(value, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out long trackingNumber))
             return FetchFailed(0, $"'{value}' is not a tracking number.");
-        if (!PaymentLedger.TryGet(trackingNumber, out PaymentRecord record))
+        if (!PaymentLedger.TryGet(trackingNumber, out PaymentLedger.Entry record))
             return FetchFailed(trackingNumber, "No payment was requested with this tracking number.");
 
         if (record.IsVerified)
@@ -107,7 +106,7 @@ internal sealed class StandInOnlinePayment : IOnlinePayment
         cancellationToken.ThrowIfCancellationRequested();
 
         long trackingNumber = fetchResult.TrackingNumber;
-        IPaymentVerifyResult result = PaymentLedger.Verify(trackingNumber, out PaymentRecord record) switch
+        IPaymentVerifyResult result = PaymentLedger.Verify(trackingNumber, out PaymentLedger.Entry record) switch
         {
             PaymentLedger.VerifyOutcome.Verified => new VerifyResult
             {

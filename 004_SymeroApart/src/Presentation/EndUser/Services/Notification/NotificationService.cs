@@ -20,7 +20,7 @@ public class NotificationService : INotificationService, IScopedDependency
     
     public async Task CreateNotificationAsync(int user_id, string title, string description,Guid? buildingId=null,Guid ?unitId=null,CancellationToken cancellationToken = default)
     {
-        // New notices always start active, and save:true persists the row within this call, so the
+        // New notices always start active, and saveNow:true persists the row within this call, so the
         // caller needs no separate save step; buildingId and unitId stay null when the notice is
         // not tied to a building or unit.
         await _notificationRepository.AddAsync(new Domain.Notification.Notification()

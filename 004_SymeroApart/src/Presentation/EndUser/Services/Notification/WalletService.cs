@@ -1,6 +1,6 @@
 using Symero.Apart.Data.Repositories;
 using Symero.Apart.Domain.Notification;
-using Common;
+using Symero.Apart.Presentation.EndUser.Common;
 using Symero.Apart.Presentation.EndUser.Services.Financial;
 
 namespace Symero.Apart.Presentation.EndUser.Services.Notification;
