@@ -34,11 +34,6 @@ public class BuildingController : BaseController
     private readonly IRepository<Province> _provinceRepository;
     private readonly IRepository<City> _cityRepository;
     private readonly IRepository<UserPayment> _userPaymentRepository;
-    private readonly IRepository<Unit> _unitRepository;
-    private readonly IRepository<BuildingChargeInfo> _buildingChargeInfoRepository;
-    private readonly IRepository<ExtraCost> _extraCostRepository;
-    private readonly IRepository<Domain.Notification.Notification> _notificationRepository;
-    private readonly IRepository<BuildingManager> _buildingManagerRepository;
     private readonly INotificationService _notificationService;
     private readonly IBuildingService _buildingService;
     private readonly TimeZoneInfo _iranTimeZone;
@@ -50,11 +45,6 @@ public class BuildingController : BaseController
         IRepository<Province> provinceRepository,
         IRepository<City> cityRepository,
         IRepository<UserPayment> userPaymentRepository,
-        IRepository<Unit> unitRepository,
-        IRepository<BuildingChargeInfo> buildingChargeInfoRepository,
-        IRepository<ExtraCost> extraCostRepository,
-        IRepository<Domain.Notification.Notification> notificationRepository,
-        IRepository<BuildingManager> buildingManagerRepository, 
         INotificationService notificationService,
         IBuildingService buildingService)
     {
@@ -64,11 +54,6 @@ public class BuildingController : BaseController
         _provinceRepository = provinceRepository;
         _cityRepository = cityRepository;
         _userPaymentRepository = userPaymentRepository;
-        _unitRepository = unitRepository;
-        _buildingChargeInfoRepository = buildingChargeInfoRepository;
-        _extraCostRepository = extraCostRepository;
-        _notificationRepository = notificationRepository;
-        _buildingManagerRepository = buildingManagerRepository;
         _notificationService = notificationService;
         _buildingService = buildingService;
         // The time zone is looked up once per controller instance by its IANA id. If the host has

@@ -34,7 +34,6 @@ public class UnitController : BaseController
 {
     private readonly TimeZoneInfo _iranTimeZone;
     
-    private readonly IRepository<UserPayment> _userPaymentRepository;
     
     private readonly IRepository<User> _userRepository;
     private readonly IUnitService _unitService;
@@ -51,7 +50,6 @@ public class UnitController : BaseController
     private readonly INotificationService _notificationService;
     
     public UnitController(IRepository<User> userRepository,
-        IRepository<UserPayment> userPaymentRepository,
         IRepository<PackageManager> packageManagerRepository,
         IUnitService unitService,
         IUserPaymentService userPaymentService,
@@ -62,7 +60,6 @@ public class UnitController : BaseController
         IRepository<UnitOwner> unitOwnerRepository,
         IRepository<UnitResident> unitResidentRepository, INotificationService notificationService, ISmsSender smsSender)
     {
-        _userPaymentRepository = userPaymentRepository;
         _userRepository = userRepository;
         _unitService = unitService;
         _userPaymentService = userPaymentService;
