@@ -1,12 +1,14 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Symero.Apart.Data.Repositories;
 using Symero.Apart.Domain.Admin;
 using Symero.Apart.Domain.Building;
 using Symero.Apart.Domain.Notification;
+using Symero.Apart.Domain.Order;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Domain.Withdraw;
 using Xunit;
@@ -193,7 +195,8 @@ public class AdminPanelTests(AppFixture app)
         using (var scope = app.Services.CreateScope())
         {
             var stored = await app.Service<IRepository<Admin>>(scope).TableNoTracking.IgnoreQueryFilters().FirstAsync(a => a.Id == id);
-            Assert.Equal(("کریمی", (short)2, "secret1", true), (stored.LastName, stored.Status, stored.Password, stored.IsDeleted));
+            Assert.Equal(("کریمی", (short)2, PasswordVerificationResult.Success, true),
+                (stored.LastName, stored.Status, new PasswordHasher<Admin>().VerifyHashedPassword(stored, stored.Password, "secret1"), stored.IsDeleted));
         }
     }
 }

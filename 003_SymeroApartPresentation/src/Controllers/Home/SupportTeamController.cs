@@ -1,4 +1,5 @@
 using Data.Repositories;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Symero.Apart.Domain.Admin;
@@ -68,7 +69,7 @@ public class SupportTeamController : Controller
             LastName = adminModel.LastName,
             PhoneNumber = adminModel.PhoneNumber,
             UserName = adminModel.UserName,
-            Password = adminModel.Password,
+            Password = new PasswordHasher<Domain.Admin.Admin>().HashPassword(null, adminModel.Password),
             Status = adminModel.Status,
             Claims = adminModel.Claims,
             CreatedAtUtc = iranDate,
@@ -104,7 +105,7 @@ public class SupportTeamController : Controller
 
             if (!string.IsNullOrEmpty(adminModel.Password))
             {
-                admin.Password = adminModel.Password;
+                admin.Password = new PasswordHasher<Domain.Admin.Admin>().HashPassword(admin, adminModel.Password);
             }
 
             admin.Status = adminModel.Status;
