@@ -92,7 +92,7 @@ public class AdminPanelMessagesTests(AppFixture app)
         string[] Pushes(string to) => File.ReadLines("outbox/push.log").Where(line => line.StartsWith(to + "\t")).ToArray();
         Assert.True((bool)(await AppFixture.JsonAsync(await panel.PostAsync("home/notification/broadcast", Broadcast("EMERGENCY_KEY_PLACEHOLDER"))))["result"]);
         Assert.Equal($"{supportToken}\tخبر پنل\tمتن همگانی", Assert.Single(Pushes(supportToken)));
-        Assert.Empty(Pushes(token));
+        Assert.Single(Pushes(token));
         Assert.False((bool)(await AppFixture.JsonAsync(await panel.PostAsync("home/notification/broadcast", Broadcast("wrong"))))["result"]);
         Assert.Single(Pushes(supportToken));
         Assert.Matches("support</td>\\s*<td>خبر پنل</td>", await AppFixture.PageAsync(panel, "home/notification?pageSize=100000"));

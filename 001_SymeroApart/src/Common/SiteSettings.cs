@@ -7,6 +7,7 @@ public class SiteSettings
     public string BaseUrl { get; set; }
     public string BaseApiUrl { get; set; }
     public string[] AdminMobileNumbers { get; set; }
+    public string EmergencyKey { get; set; }
     public JwtSettings JwtSettings { get; set; }
     public ParbadSettings ParbadSettings { get; set; }
     public InaxSettings InaxSettings { get; set; }

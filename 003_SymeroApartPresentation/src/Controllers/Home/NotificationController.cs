@@ -28,6 +28,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
     public class NotificationController : Controller
     {
         private readonly string _baseApiUrl;
+        private readonly string _emergencyKey;
 
         private readonly IRepository<User> _userRepository;
         private readonly IRepository<SendSms> _sendSmsRepository;
@@ -45,6 +46,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
             var siteSetting = siteSettingConfiguration.Get<SiteSettings>();
 
             _baseApiUrl = siteSetting.BaseApiUrl;
+            _emergencyKey = siteSetting.EmergencyKey;
             _userRepository = userRepository;
             _deviceRepository = deviceRepository;
             _sendSmsRepository = sendSmsRepository;
@@ -159,7 +161,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
             {
                 return Json(new { result = false, message = "عنوان و متن نوتیفیکیشن رو بنویسید" });
             }
-            if (key_emergency == "EMERGENCY_KEY_PLACEHOLDER")
+            if (key_emergency == _emergencyKey)
             {
 
                 var notifications = _pushNotificationTokenRepository.TableNoTracking
@@ -172,7 +174,6 @@ namespace Symero.Apart.Presentation.Controllers.Home
                       {
                           p.UserId
                       })
-                     .Where(p => p.UserId == 2959)
                       .Where(p => p != null);
 
 
