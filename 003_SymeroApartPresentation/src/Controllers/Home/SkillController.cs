@@ -48,7 +48,7 @@ public class SkillController :Controller
         }
         catch (Exception e)
         {
-            return Ok(e.ToString());
+            return StatusCode(500, "خطا در دریافت لیست دسته‌بندی‌ها");
         }
     }
     
@@ -65,7 +65,7 @@ public class SkillController :Controller
         }
         catch (Exception e)
         {
-            return Ok(e.ToString());
+            return StatusCode(500, "خطا در دریافت لیست دسته‌بندی‌ها");
         }
     }
     
