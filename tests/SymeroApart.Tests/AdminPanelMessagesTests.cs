@@ -142,7 +142,7 @@ public class AdminPanelMessagesTests(AppFixture app)
         Assert.Contains("value=\"بنر پنل\"", await AppFixture.PageAsync(panel, $"home/settings/banner/{banner.Id}/edit"));
         var updated = await panel.PostAsync($"home/settings/banner/{banner.Id}/update", Banner(categoryId, "بنر تازه", ("cat_file3", "third.png", ProfileTests.Png(50, 50))));
         Assert.Equal("/home/settings/banner", updated.Headers.Location!.ToString());
-        Assert.Equal("/home/settings/banner", (await panel.GetAsync($"home/settings/banner/{banner.Id}/picture2")).Headers.Location!.ToString());
+        Assert.Equal("/home/settings/banner", (await panel.PostAsync($"home/settings/banner/{banner.Id}/picture2", null)).Headers.Location!.ToString());
         Assert.Equal("بنر با موفقیت حذف شد.", (string)(await AppFixture.JsonAsync(await panel.DeleteAsync($"home/settings/banner/{banner.Id}")))["data"]);
 
         Assert.DoesNotContain("بنر تازه", await AppFixture.PageAsync(panel, "home/settings/banner"));

@@ -54,7 +54,7 @@ public class AdminPanelServicesTests(AppFixture app)
 
         using var update = Form(("cat_name", "تاسیسات ساختمان"), ("cat_code", "P2"), ("cat_subscribe", ""), ("cat_statusServices", "0"), ("cat_statusResident", "1"));
         Assert.Contains("value=\"تاسیسات ساختمان\"", WebUtility.HtmlDecode(await (await panel.PostAsync($"home/categories/{category.Id}/update", update)).Content.ReadAsStringAsync()));
-        Assert.DoesNotContain(logo, await AppFixture.PageAsync(panel, $"home/categories/{category.Id}/photo/delete"));
+        Assert.DoesNotContain(logo, await (await panel.PostAsync($"home/categories/{category.Id}/photo/delete", null)).Content.ReadAsStringAsync());
         Assert.Equal("دسته‌بندی با موفقیت حذف شد.", (string)(await AppFixture.JsonAsync(await panel.DeleteAsync($"home/categories/{category.Id}")))["success"]);
 
         var stored = await StoredAsync<ExpertSkill>(q => q.FirstAsync(c => c.Id == category.Id));

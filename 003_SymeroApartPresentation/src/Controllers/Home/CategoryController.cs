@@ -272,7 +272,7 @@ public class CategoryController : Controller
         return Ok(new { success = "دسته‌بندی با موفقیت حذف شد." });
     }
 
-    [HttpGet("home/categories/{id}/photo/delete")]
+    [HttpPost("home/categories/{id}/photo/delete")]
     public async Task<IActionResult> deletePictureCategory(Guid id, CancellationToken cancellationToken)
     {
         var category = await _expertSkillsRepository.Table.FirstOrDefaultAsync(c => c.Id == id, cancellationToken);

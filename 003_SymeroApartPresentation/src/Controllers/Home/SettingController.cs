@@ -202,7 +202,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
             return Ok(new JsonModel<string>("بنر با موفقیت حذف شد."));
         }
 
-        [HttpGet("home/settings/banner/{id}/{namePhoto}")]
+        [HttpPost("home/settings/banner/{id}/{namePhoto}")]
         public async Task<IActionResult> DeleteHeaderPocture(Guid id, string namePhoto ,CancellationToken cancellationToken)
         {
             var header = await _headerRepository.Table
