@@ -45,6 +45,10 @@ public class AdminPanelServicesTests(AppFixture app)
         using var form = Form(("cat_name", "تاسیسات پنل"), ("cat_code", "P1"), ("cat_subscribe", ""), ("cat_statusServices", "1"), ("cat_statusResident", "0"));
         AddPng(form, "cat_file");
         Assert.Equal("/home/categories", (await panel.PostAsync("home/categories/create", form)).Headers.Location!.ToString());
+        using var gif = Form(("cat_name", "دسته گیف پنل"), ("cat_code", "G1"), ("cat_subscribe", ""), ("cat_statusServices", "1"), ("cat_statusResident", "0"));
+        gif.Add(new ByteArrayContent(ProfileTests.Png(40, 30)), "cat_file", "moving.gif");
+        Assert.Equal(HttpStatusCode.BadRequest, (await panel.PostAsync("home/categories/create", gif)).StatusCode);
+        Assert.Null(await StoredAsync<ExpertSkill>(q => q.FirstOrDefaultAsync(c => c.Name == "دسته گیف پنل")));
 
         var category = await StoredAsync<ExpertSkill>(q => q.FirstAsync(c => c.Name == "تاسیسات پنل"));
         var logo = "/storage/Content/Setting/Categories/" + category.Logo;

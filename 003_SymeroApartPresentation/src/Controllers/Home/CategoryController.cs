@@ -309,7 +309,7 @@ public class CategoryController : Controller
 
         if (!allowedExtensions.Contains(fileExtension))
         {
-            return null;
+            throw new BadRequestException("نوع فایل مجاز نمی باشد");
         }
 
         if (file_image.Length > 0)
