@@ -71,10 +71,15 @@ public class AdminPanelServicesTests(AppFixture app)
         var panel = await app.PanelAsync();
         var root = await SkillAsync("لوازم خانگی پنل");
         var child = await SkillAsync("یخچال پنل", root);
+        var grandchild = await SkillAsync("کمپرسور پنل", child);
 
         var refused = await AppFixture.JsonAsync(await panel.DeleteAsync($"home/categories/{root}"));
         Assert.Equal("این دسته بندی دارای تعدادی زیر مجموعه است ، باید ابتدا آنها را حذف کنید", (string)refused["success"]);
         Assert.False((await StoredAsync<ExpertSkill>(q => q.FirstAsync(c => c.Id == root))).IsDeleted);
+        Assert.False((bool)(await AppFixture.JsonAsync(await panel.PostAsync($"home/services/skills/{child}/delete", null)))["success"]);
+        Assert.Equal((string)refused["success"], (string)(await AppFixture.JsonAsync(await panel.DeleteAsync($"home/categories/{child}")))["success"]);
+
+        await AppFixture.JsonAsync(await panel.DeleteAsync($"home/categories/{grandchild}"));
 
         await AppFixture.JsonAsync(await panel.DeleteAsync($"home/categories/{child}"));
         await AppFixture.JsonAsync(await panel.DeleteAsync($"home/categories/{root}"));

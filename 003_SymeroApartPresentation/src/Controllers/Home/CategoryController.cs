@@ -256,13 +256,10 @@ public class CategoryController : Controller
             return NotFound("دسته‌بندی یافت نشد.");
         }
 
-        if (category.ParentId == null)
+        var d = await _expertSkillsRepository.Table.Where(c => c.ParentId == category.Id).ToListAsync(cancellationToken);
+        if (d.Count > 0)
         {
-            var d = await _expertSkillsRepository.Table.Where(c => c.ParentId == category.Id).ToListAsync(cancellationToken);
-            if (d.Count > 0)
-            {
-                return Ok(new { success = "این دسته بندی دارای تعدادی زیر مجموعه است ، باید ابتدا آنها را حذف کنید" });
-            }
+            return Ok(new { success = "این دسته بندی دارای تعدادی زیر مجموعه است ، باید ابتدا آنها را حذف کنید" });
         }
 
         category.IsDeleted = true;

@@ -207,14 +207,11 @@ public class SkillController :Controller
             return Json(new { success = false, message = "این مهارت یافت نشد" });
         }
 
-        if (serviceCategory.ParentId == null)
+        var childCategories = await _workerSkillRepository.Table
+            .Where(c => c.ParentId == serviceCategory.Id && c.IsDeleted == false).ToListAsync(cancellationToken);
+        if (childCategories.Count > 0)
         {
-            var childCategories = await _workerSkillRepository.Table
-                .Where(c => c.ParentId == serviceCategory.Id && c.IsDeleted == false).ToListAsync(cancellationToken);
-            if (childCategories.Count > 0)
-            {
-                return Json(new { success = false, message = "این دسته بندی دارای تعدادی زیر مجموعه است ، باید ابتدا آنها را حذف کنید" });
-            }
+            return Json(new { success = false, message = "این دسته بندی دارای تعدادی زیر مجموعه است ، باید ابتدا آنها را حذف کنید" });
         }
         
         serviceCategory.IsDeleted = true;
