@@ -129,6 +129,13 @@ public class AdminPanelTests(AppFixture app)
 
         Assert.Contains("آسانسور پنل", await AppFixture.PageAsync(panel, "home/accounting/building/extracost"));
         Assert.Contains("0098937400000<", await AppFixture.PageAsync(panel, "home/accounting/wallet"));
+        using (var scope = app.Services.CreateScope())
+        {
+            var product = await app.Service<IRepository<Symero.Apart.Domain.Product.Product>>(scope).TableNoTracking.FirstAsync(p => p.Name == "PayBill");
+            var order = await app.Service<IRepository<Order>>(scope).AddAsync(new Order { UserId = await AppFixture.UserIdAsync(manager), ProductId = product.Id, Price = 12500 });
+            await app.Service<IRepository<UserPayment>>(scope).AddAsync(new UserPayment { UserId = order.UserId, OrderId = order.Id, Amount = 12500 });
+        }
+        Assert.Contains("<td>PayBill</td>", await AppFixture.PageAsync(panel, "home/accounting/building/bill_charge_internet"));
         Guid[] payments;
         using (var scope = app.Services.CreateScope())
             payments = await app.Service<IRepository<UserPayment>>(scope).TableNoTracking.Where(p => p.BuildingId == buildingId).Select(p => p.Id).ToArrayAsync();

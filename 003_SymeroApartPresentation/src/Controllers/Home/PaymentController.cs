@@ -109,7 +109,7 @@ public class PaymentController : Controller
             .OrderByDescending(i => i.CreatedAtUtc)
             .Select(e => new Symero.Apart.Presentation.Models.Payment.AdminListAccountingPayments
             {
-                Title = e.ExtraCost.Title,
+                Title = e.Order.Product.Name,
                 FullName = e.User.FirstName + " " + e.User.LastName,
                 Amount = e.Amount,
                 IsPaid = e.IsPaid,
