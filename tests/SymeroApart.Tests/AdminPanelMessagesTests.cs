@@ -41,7 +41,7 @@ public class AdminPanelMessagesTests(AppFixture app)
         await AppFixture.JsonAsync(await panel.PostAsync($"Factor/UpdateFactor/{id}", Request("نشت دوباره", "[\"لوله\"]")));
         await AppFixture.JsonAsync(await panel.PostAsync($"Factor/UpdateFactor/{id}", Request("نشت سوم", "[\"زانو\"]")));
         var detail = await AppFixture.PageAsync(panel, $"home/factors/{id}");
-        foreach (var text in new[] { "تهران، کوچه پنل", "لوله‌کشی پنل", "نشت سوم" })
+        foreach (var text in new[] { "تهران، کوچه پنل", "لوله‌کشی پنل", "نشت سوم", $"var factorId = \"{id}\", url = \"/Factor/DeleteFactor/\" + factorId" })
             Assert.Contains(text, detail);
 
         Assert.True((bool)(await AppFixture.JsonAsync(await panel.DeleteAsync($"Factor/DeleteFactor/{id}")))["success"]);
