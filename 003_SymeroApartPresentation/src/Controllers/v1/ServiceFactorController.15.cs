@@ -36,7 +36,7 @@ public partial class ServiceFactorController : BaseController
 
             var serviceList = await _serviceFactorRepository.Table
                 .Include(f => f.FactorStatus.OrderByDescending(s => s.CreatedAtUtc))
-                .Where(f => f.TrackingId == trackingId)
+                .Where(f => f.TrackingId == trackingId && f.UserId == user.Id)
                 .OrderByDescending(f => f.CreatedAtUtc)
                 .Select(f => new
                 {

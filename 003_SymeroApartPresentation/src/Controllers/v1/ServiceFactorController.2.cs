@@ -46,7 +46,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             
 
                 // یافتن وضعیت فاکتور بر اساس فاکتور و شماره کارگر
-                var factorStatus = await _serviceFactorStatusRepository.Table.Include(f => f.Worker).Where(f => f.FactorId == data.factorId && f.Worker.Id == data.workerId && f.Status == "2").FirstOrDefaultAsync(cancellationToken);
+                var factorStatus = await _serviceFactorStatusRepository.Table.Include(f => f.Worker).Where(f => f.FactorId == data.factorId && f.Worker.Id == data.workerId && f.Status == "2" && f.Factor.UserId == user.Id).FirstOrDefaultAsync(cancellationToken);
 
                 // اگر فاکتور وجود دارد، آن را به روز کنید
                 if (factorStatus == null) throw new BadRequestException(Translate.invalid_factor_status);
@@ -206,9 +206,9 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
                 // یافتن آخرین وضعیت فاکتور
                 var factorStatus = await _serviceFactorStatusRepository.Table
-                    .Where(f => f.FactorId == factorId).OrderByDescending(f => f.CreatedAtUtc).FirstOrDefaultAsync(cancellationToken);
+                    .Where(f => f.FactorId == factorId && f.Worker.UserId == user.Id).OrderByDescending(f => f.CreatedAtUtc).FirstOrDefaultAsync(cancellationToken);
 
-                if (factorStatus.Status != "3") throw new BadRequestException(Translate.invalid_factor_status);
+                if (factorStatus?.Status != "3") throw new BadRequestException(Translate.invalid_factor_status);
 
                 factorStatus.IsTheLast = false;
                 await _serviceFactorStatusRepository.UpdateAsync(factorStatus, cancellationToken, true);
@@ -258,7 +258,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
 
                 var LastFactorStatus = await _serviceFactorStatusRepository.Table
-                    .Where(s => s.FactorId == factorId && s.IsTheLast == true)
+                    .Where(s => s.FactorId == factorId && s.IsTheLast == true && s.Factor.UserId == user.Id)
                     .OrderByDescending(w => w.CreatedAtUtc).FirstOrDefaultAsync();
 
 
@@ -320,7 +320,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 var userId = HttpContext.User.Identity.GetUserId();
                 var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(usr => usr.Id.ToString() == userId, cancellationToken);
 
-                var data = await _userPaymentRepository.TableNoTracking.Include(p=>p.Factor).FirstOrDefaultAsync(p => p.FactorId == factorId);
+                var data = await _userPaymentRepository.TableNoTracking.Include(p=>p.Factor).FirstOrDefaultAsync(p => p.FactorId == factorId && p.UserId == user.Id);
                 if(data != null)
                     return base.Ok(data);
                 else
