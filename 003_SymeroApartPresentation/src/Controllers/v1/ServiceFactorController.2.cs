@@ -86,6 +86,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             catch (Exception ex)
             {
                 await _notificationService.CreateNotificationAsync(2959, "خطا", ex.ToString());
+                throw;
             }
         }
 
@@ -241,6 +242,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             catch (Exception ex)
             {
                 await _notificationService.CreateNotificationAsync(2959, "خطا", ex.ToString());
+                throw;
             }
         }
 

@@ -433,6 +433,7 @@ public partial class ServiceFactorController : BaseController
         catch(Exception ex)
         {
              await _notificationService.CreateNotificationAsync(2959, "خطا", ex.ToString());
+             throw;
         }
     }
 
