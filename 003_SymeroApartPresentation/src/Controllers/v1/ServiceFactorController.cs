@@ -318,6 +318,7 @@ public partial class ServiceFactorController : BaseController
             catch (DbUpdateException ex)
             {
                 string? msg = ex.InnerException?.Message;
+                return BadRequest(msg);
             }
         }
         catch (Exception ex)
