@@ -46,7 +46,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             
 
                 // یافتن وضعیت فاکتور بر اساس فاکتور و شماره کارگر
-                var factorStatus = await _serviceFactorStatusRepository.Table.Include(f => f.Worker).Where(f => f.FactorId == data.factorId && f.Worker.Id == data.workerId && f.Status == "2" && f.Factor.UserId == user.Id).FirstOrDefaultAsync(cancellationToken);
+                var factorStatus = await _serviceFactorStatusRepository.Table.Include(f => f.Worker).Where(f => f.FactorId == data.factorId && f.Worker.Id == data.workerId && f.Status == "2" && f.IsTheLast == true && f.Factor.UserId == user.Id).FirstOrDefaultAsync(cancellationToken);
 
                 // اگر فاکتور وجود دارد، آن را به روز کنید
                 if (factorStatus == null) throw new BadRequestException(Translate.invalid_factor_status);
@@ -115,7 +115,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 var factorStatus = await _serviceFactorStatusRepository.Table
                     .Include(p => p.Worker)
                     .Include(p => p.Worker.User)
-                    .Where(f => f.FactorId == data.factorId && f.Worker.UserId == user.Id && f.Status == "3").FirstOrDefaultAsync(cancellationToken);
+                    .Where(f => f.FactorId == data.factorId && f.Worker.UserId == user.Id && f.Status == "3" && f.IsTheLast == true).FirstOrDefaultAsync(cancellationToken);
 
                 if (factorStatus == null) throw new BadRequestException(Translate.invalid_factor_status);
 
