@@ -75,15 +75,15 @@ namespace Symero.Apart.Presentation.Schedules
                         // again on the next run.
                         if (payment.PaymentAtUtc != null)
                         {
-                            // The old row is saved as no longer the latest before the new one is
-                            // added, so at most one row per factor stays marked latest.
-                            factorStatus.IsTheLast = false;
-                            await _serviceFactorStatusRepository.UpdateAsync(factorStatus, CancellationToken.None, true);
-
                             // Category and User are included for the message text.
                             var factor = await _serviceFactorRepository.Table.Include(p => p.Category).Include(p => p.User).Where(f => f.Id == payment.FactorId).FirstOrDefaultAsync();
                             if (factor != null && factorStatus != null)
                             {
+                                // The old row is saved as no longer the latest before the new one is
+                                // added, so at most one row per factor stays marked latest.
+                                factorStatus.IsTheLast = false;
+                                await _serviceFactorStatusRepository.UpdateAsync(factorStatus, CancellationToken.None, true);
+
                                 factorStatus.Status = "5";
                                 // Clearing the id lets the same tracked object be inserted as a
                                 // new row with status "5", leaving the updated "4" row as history.
