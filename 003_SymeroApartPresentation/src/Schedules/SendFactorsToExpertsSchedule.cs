@@ -61,21 +61,20 @@ namespace Symero.Apart.Presentation.Schedules
                 {
                     Guid? ProvinceId = null;
                     Guid? CityId = null;
-                    // The user address takes precedence over the building; with neither, province
-                    // and city stay null and the expert match runs with null location values.
+                    // The user address takes precedence over the building; with neither, or with
+                    // its row missing (a deleted building), province and city stay null and the
+                    // expert match runs with null location values.
                     if (factor.AddressId != null)
                     {
-                        // A missing address or building row leaves a null here and the next line
-                        // throws, ending the run for all remaining factors.
                         var userAddress = await _userAddressRepository.Table.Where(p => p.Id == factor.AddressId).FirstOrDefaultAsync();
-                        ProvinceId = userAddress.ProvinceId;
-                        CityId = userAddress.CityId;
+                        ProvinceId = userAddress?.ProvinceId;
+                        CityId = userAddress?.CityId;
                     }
                     else if (factor.BuildingId != null)
                     {
                         var building = await _buildingRepository.Table.Where(p => p.Id == factor.BuildingId).FirstOrDefaultAsync();
-                        ProvinceId = building.ProvinceId;
-                        CityId = building.CityId;
+                        ProvinceId = building?.ProvinceId;
+                        CityId = building?.CityId;
                     }
                     // Experts must hold the factor's category as a skill, have worker status 1,
                     // and sit in the same province and city.
@@ -101,8 +100,7 @@ namespace Symero.Apart.Presentation.Schedules
                             Domain.services.ServiceFactorStatus changeStatus=new Domain.services.ServiceFactorStatus();
                             var factorChange = await _factorStatusRepository.AddAsync(factorStatus, CancellationToken.None, true);
                             // The factor moves to "1" once per expert; with no matching experts it
-                            // stays at "0" and is processed again next run, resending the user
-                            // notice.
+                            // stays at "0" and is processed again next run.
                             factor.Status = "1";
                             await _serviceFactorRepository.UpdateAsync(factor, CancellationToken.None, true);
 
@@ -121,12 +119,15 @@ namespace Symero.Apart.Presentation.Schedules
                     // ارسال درخواست برای متخصصین به کاربر
                     //ارسال پوش نوتیفیشن
                     string text_user = $"درخواست شما به شماره فاکتور {factor.TrackingId} در زمینه {factor.Category.Name} ثبت شده است ، برای مشاهده متخصصین به صفحه خود مراجعه کنید";
-                    // The requester is notified once per factor, even when no expert matched.
+                    // The requester is notified once per factor, on the run that sent it to an expert.
                     string title_user = "ثبت درخواست برای متخصص";
-                    // ارسال نوتیفیکیشن
-                    await _pushNotificationService.SendNotificationToUserAsync(factor.UserId, title_user, text_user);
-                    // ثبت نوتیفیکیشن
-                    await _notificationService.CreateNotificationAsync(factor.UserId, title_user, text_user);
+                    if (factor.Status == "1")
+                    {
+                        // ارسال نوتیفیکیشن
+                        await _pushNotificationService.SendNotificationToUserAsync(factor.UserId, title_user, text_user);
+                        // ثبت نوتیفیکیشن
+                        await _notificationService.CreateNotificationAsync(factor.UserId, title_user, text_user);
+                    }
                 }
             }
             catch (Exception ex)
