@@ -14,7 +14,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
     /// Both actions are mapped only to API version 1 through MapToApiVersion.
     /// </summary>
     [ApiVersion("1")]
-    public class ServiceFactorController : BaseController
+    public partial class ServiceFactorController : BaseController
     {
         private readonly IUserService _userService;
         private readonly IServiceFactorService _serviceFactorService;
