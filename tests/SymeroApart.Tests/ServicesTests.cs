@@ -109,10 +109,15 @@ public class ServicesTests(AppFixture app)
         await app.InvokeAsync<SendFactorsToExpertsSchedule>();
         Assert.Equal(factorId, (Guid)Assert.Single(await ListAsync(expert, "/StatusOne"))["id"]);
         await expert.PostAsync($"api/v1/ServiceFactor/Worker/AcceptRequest/{factorId}", null);
+        Assert.Equal(HttpStatusCode.BadRequest, (await expert.PostAsync($"api/v1/ServiceFactor/Worker/AcceptRequest/{factorId}", null)).StatusCode);
         Assert.Single(await ListAsync(expert, "/StatusTwo"));
         Assert.Equal(workerId, (Guid)Assert.Single(await AppFixture.JsonAsync(await user.GetAsync($"api/v1/ServiceFactor/User/ListAcceptedFromWorker/{factorId}")))["workerId"]);
+        var stranger = await app.SignInAsync("00993520000001");
+        Assert.Empty(await AppFixture.JsonAsync(await stranger.GetAsync($"api/v1/ServiceFactor/User/ListAcceptedFromWorker/{factorId}")));
+        Assert.Equal(HttpStatusCode.BadRequest, (await stranger.PostAsJsonAsync("api/v1/ServiceFactor/User/AcceptOneOFWorkerFromUser", new { factorId, workerId })).StatusCode);
 
         await user.PostAsJsonAsync("api/v1/ServiceFactor/User/AcceptOneOFWorkerFromUser", new { factorId, workerId });
+        Assert.Equal(HttpStatusCode.BadRequest, (await user.PostAsJsonAsync("api/v1/ServiceFactor/User/AcceptOneOFWorkerFromUser", new { factorId, workerId })).StatusCode);
         Assert.Single(await ListAsync(expert, "/StatusThree"));
         Assert.Equal("قبول درخواست توسط کارفرما", (string)(await AppFixture.JsonAsync(await expert.GetAsync("api/v1/Notification/GetList")))["results"]![0]!["title"]);
         Assert.Equal(HttpStatusCode.BadRequest, (await user.DeleteAsync($"api/v1/ServiceFactor/CancelFactor/{factorId}")).StatusCode);
@@ -121,11 +126,13 @@ public class ServicesTests(AppFixture app)
         Assert.Equal(HttpStatusCode.OK, (await expert.PutAsJsonAsync($"api/v1/ServiceFactor/UpdateFactor/{factorId}", update)).StatusCode);
 
         Assert.Equal(HttpStatusCode.OK, (await expert.PostAsJsonAsync("api/v1/ServiceFactor/Worker/ClosedFactor", new { factorId })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await expert.PostAsJsonAsync("api/v1/ServiceFactor/Worker/ClosedFactor", new { factorId })).StatusCode);
         Assert.Single(await ListAsync(expert, "/StatusFour"));
         Assert.Equal(HttpStatusCode.BadRequest, (await user.DeleteAsync($"api/v1/ServiceFactor/CancelFactor/{factorId}")).StatusCode);
         var link = await user.GetStringAsync($"api/v1/ServiceFactor/User/Request/Payment/{factorId}");
         Assert.Contains(link, AppFixture.LastSms("00989220000022"));
         Assert.Equal(550000m, (decimal)(await AppFixture.JsonAsync(await user.GetAsync($"api/v1/ServiceFactor/Request/Payment/{factorId}")))["amount"]);
+        Assert.Equal(HttpStatusCode.BadRequest, (await stranger.GetAsync($"api/v1/ServiceFactor/Request/Payment/{factorId}")).StatusCode);
 
         var page = await app.NoRedirects().GetStringAsync(new Uri(link).AbsolutePath.Replace("/sl/p/", "/api/v1/Payment/Pay/"));
         await app.ReturnFromGatewayAsync(AppFixture.GatewayUrlIn(page), paid: true);
@@ -136,9 +143,28 @@ public class ServicesTests(AppFixture app)
         Assert.Equal("5", (string)(await AppFixture.JsonAsync(await user.GetAsync($"api/v1/ServiceFactor/User/Factor/{trackingId}")))["status"]);
         var service = Assert.Single(await AppFixture.JsonAsync(await user.GetAsync($"api/v1/ServiceFactor/GetListService?trackingId={trackingId}")));
         Assert.Equal("حسن", (string)service["worker"]![0]!["user"]!["firstName"]);
+        Assert.Empty(await AppFixture.JsonAsync(await stranger.GetAsync($"api/v1/ServiceFactor/GetListService?trackingId={trackingId}")));
         Assert.Single(await AppFixture.JsonAsync(await user.GetAsync("api/v1/ServiceFactor/GetServiceFactorForCurrentWorker")));
         await user.PostAsJsonAsync("api/v1/Comment/Comment", new { workId = factorId, description = "عالی", score = 5 });
         Assert.Single(await AppFixture.JsonAsync(await user.GetAsync($"api/v1/Comment/Comment/Worker/{workerId}")));
+    }
+
+    [Fact]
+    public async Task RequestForADeletedBuildingNeitherStopsTheOfferNorRepeatsItsNotice()
+    {
+        var skillId = await SkillAsync("کلید سازی");
+        var (expert, _) = await ExpertAsync("00993520000011", skillId);
+        var (_, first, _) = await RequestAsync("00993520000012", skillId);
+        var manager = await app.SignInAsync("00993520000013");
+        var buildingId = await app.CreateBuildingAsync(manager, "برج کلید");
+        await manager.PostAsJsonAsync("api/v1/ServiceFactor/CreateFactor", new { categoryId = skillId, addressId = buildingId, totalOriginal = 1, totalFinal = 1, items = "[]" });
+        Assert.Equal(HttpStatusCode.OK, (await manager.DeleteAsync($"api/v1/Building/Manager/{buildingId}")).StatusCode);
+        var (_, last, _) = await RequestAsync("00993520000014", skillId);
+
+        await app.InvokeAsync<SendFactorsToExpertsSchedule>();
+        await app.InvokeAsync<SendFactorsToExpertsSchedule>();
+        Assert.Equal(new[] { first, last }.Order(), (await ListAsync(expert, "/StatusOne")).Select(f => (Guid)f["id"]).Order());
+        Assert.DoesNotContain("ثبت درخواست برای متخصص", (await AppFixture.JsonAsync(await manager.GetAsync("api/v1/Notification/GetList")))["results"]!.Select(n => (string)n["title"]));
     }
 
     [Fact]
@@ -152,6 +178,7 @@ public class ServicesTests(AppFixture app)
         await expert.PostAsync($"api/v1/ServiceFactor/Worker/AcceptRequest/{factorId}", null);
         await user.PostAsJsonAsync("api/v1/ServiceFactor/User/AcceptOneOFWorkerFromUser", new { factorId, workerId });
 
+        Assert.Equal(HttpStatusCode.BadRequest, (await otherExpert.PostAsync($"api/v1/ServiceFactor/Worker/RejectFactorFromWorker?factorId={factorId}", null)).StatusCode);
         await expert.PostAsync($"api/v1/ServiceFactor/Worker/RejectFactorFromWorker?factorId={factorId}", null);
         Assert.Equal("0", (string)(await AppFixture.JsonAsync(await user.GetAsync("api/v1/ServiceFactor/User/ListFactors"))).Single(f => (Guid)f["id"] == factorId)["status"]);
         await app.InvokeAsync<SendFactorsToExpertsSchedule>();
