@@ -318,6 +318,7 @@ public partial class ServiceFactorController : BaseController
             catch (DbUpdateException ex)
             {
                 string? msg = ex.InnerException?.Message;
+                return BadRequest(msg);
             }
         }
         catch (Exception ex)
@@ -433,6 +434,7 @@ public partial class ServiceFactorController : BaseController
         catch(Exception ex)
         {
              await _notificationService.CreateNotificationAsync(2959, "خطا", ex.ToString());
+             throw;
         }
     }
 
