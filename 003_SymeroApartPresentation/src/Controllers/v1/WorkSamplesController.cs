@@ -38,7 +38,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 workSample = await _workSample.Table
                     .Include(t => t.User)
                     .Include(t => t.Work)
-                    .FirstOrDefaultAsync(t => t.Id == id);
+                    .FirstOrDefaultAsync(t => t.Id == id && t.UserId == userAccount.Id);
             }
             catch (DbUpdateException e)
             {
@@ -254,7 +254,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 throw new BadRequestException(Translate.invalid_user_name);
             
             var work = await _workRepository.TableNoTracking.FirstOrDefaultAsync(w => w.Id == workSampleModel.WorkId);
-            var currentSample = await _workSample.Table.FirstOrDefaultAsync(t => t.Id == workSampleModel.Id);
+            var currentSample = await _workSample.Table.FirstOrDefaultAsync(t => t.Id == workSampleModel.Id && t.UserId == userAccount.Id);
 
             if (currentSample == null)
                 throw new BadRequestException(Translate.invalid_work_sample);
@@ -294,6 +294,10 @@ namespace Symero.Apart.Presentation.Controllers.v1
                         await Upload(workSampleModel.file, uploads, false, fileName, cancellationToken);
                         SetVideoProperty(currentSample, workSampleModel.videoPosition ?? -1, fileName);
                     }
+                    else
+                    {
+                        throw new BadRequestException(Translate.invalid_file_format);
+                    }
                 }
                 
                 await _workSample.UpdateAsync(currentSample);
@@ -308,7 +312,8 @@ namespace Symero.Apart.Presentation.Controllers.v1
         [HttpDelete("{id}")]
         public async Task<IActionResult> DeleteWorkSample([FromRoute] Guid id)
         {
-            var workSampleModel = await _workSample.TableNoTracking.FirstOrDefaultAsync(t => t.Id == id);
+            var userId = HttpContext.User.Identity.GetUserId();
+            var workSampleModel = await _workSample.TableNoTracking.FirstOrDefaultAsync(t => t.Id == id && t.UserId.ToString() == userId);
 
             if (workSampleModel == null)
                 throw new BadRequestException(Translate.invalid_work_sample);
