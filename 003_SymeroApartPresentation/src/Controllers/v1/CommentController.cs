@@ -50,7 +50,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             }
             catch (Exception ex)
             {
-                return Ok(ex);
+                throw;
             }
             
             
@@ -124,6 +124,10 @@ namespace Symero.Apart.Presentation.Controllers.v1
             #endregion
             var utcTimeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
             var workerId=work.FactorStatus.Where(s=>s.IsTheLast).OrderByDescending(s=>s.CreatedAtUtc).Select(s=>s.WorkerId).FirstOrDefault();
+            if (workerId == Guid.Empty)
+            {
+                throw new BadRequestException(Translate.invalid_factor_status);
+            }
             var commentNow = new Comment()
             {
                 UserId = user.Id,
@@ -193,7 +197,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 throw new BadRequestException(Translate.user_not_found);
             }
             #region Check work
-            var work = await _commentRepository.Table.FirstOrDefaultAsync(f => f.Id == id);
+            var work = await _commentRepository.Table.FirstOrDefaultAsync(f => f.Id == id && f.UserId == user.Id);
             if (work == null)
             {
                 throw new BadRequestException(Translate.invalid_comment_id);
