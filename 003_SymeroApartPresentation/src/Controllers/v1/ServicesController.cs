@@ -103,8 +103,8 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 .OrderBy(e => e.Code)
                 .ToListAsync();
 
-            // Convert to hierarchical structure starting from root (level 0)
-            var categoryTree = BuildCategoryTree(categories);
+            // Convert to hierarchical structure starting from the requested category (level 0)
+            var categoryTree = BuildCategoryTree(categories, rootParentId: categories.FirstOrDefault(e => e.Id == parentId)?.ParentId);
 
             return Ok(categoryTree);
         }
@@ -120,15 +120,15 @@ namespace Symero.Apart.Presentation.Controllers.v1
             return Ok(categories);
         }
 
-        private List<ServiceCategoryDto> BuildCategoryTree(IEnumerable<WorkerSkill> skill, int level = 0)
+        private List<ServiceCategoryDto> BuildCategoryTree(IEnumerable<WorkerSkill> skill, int level = 0, Guid? rootParentId = null)
         {
             // ToLookup accepts a null key, so lookup[null] yields the root nodes, those with
             // ParentId null. An indexer miss returns an empty sequence, never null, so leaves get
             // an empty Children list.
             var lookup = skill.ToLookup(c => c.ParentId);
-            // The tree always starts at null-parent rows whatever level is passed. Level only sets
-            // the number assigned to the roots.
-            return BuildTree(null, level, null);
+            // The tree starts at the rows whose parent is rootParentId (null-parent rows unless
+            // given). Level only sets the number assigned to the roots.
+            return BuildTree(rootParentId, level, null);
 
             List<ServiceCategoryDto> BuildTree(Guid? parentId, int currentLevel, string? parentName)
             {
