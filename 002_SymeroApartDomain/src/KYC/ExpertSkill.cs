@@ -42,5 +42,6 @@ public class ExpertConfiguration : IEntityTypeConfiguration<ExpertSkill>
         builder.HasQueryFilter(p => !p.IsDeleted);
         // Indexed because children are looked up by their parent.
         builder.HasIndex(e => e.ParentId);
+        builder.HasMany(e => e.Skills).WithOne().HasForeignKey(e => e.ParentId);
     }
 }
