@@ -90,6 +90,9 @@ public class ServicesTests(AppFixture app)
         var tree = await AppFixture.JsonAsync(await client.GetAsync("api/v1/Services/Skills"));
         Assert.Equal("کولر", (string)tree.Single(s => (Guid)s["id"] == root)["children"]!.Single()["name"]);
         Assert.Equal(child, (Guid)Assert.Single(Assert.Single(await AppFixture.JsonAsync(await client.GetAsync($"api/v1/Services/Skills/category/{root}")))["children"]!)["id"]);
+        Assert.Equal(child, (Guid)Assert.Single(await AppFixture.JsonAsync(await client.GetAsync($"api/v1/Services/Skills/category/{child}")))["id"]);
+        using (var scope = app.Services.CreateScope())
+            Assert.Equal(child, Assert.Single((await app.Service<IRepository<ExpertSkill>>(scope).TableNoTracking.Include(s => s.Skills).FirstAsync(s => s.Id == root)).Skills).Id);
         Assert.Equal("کولر", (string)(await AppFixture.JsonAsync(await client.GetAsync($"api/v1/Services/Skills/{child}")))["name"]);
         var question = Assert.Single(await AppFixture.JsonAsync(await client.GetAsync($"api/v1/Services/Service/Question/{child}")));
         Assert.EndsWith($"/storage/content/Setting/Questions/{child}/q.png", (string)question["image"]);
@@ -181,6 +184,7 @@ public class ServicesTests(AppFixture app)
         var skillId = await SkillAsync("باغبانی");
         var (expert, workerId) = await ExpertAsync("00989220000051", skillId);
         var (user, factorId, _) = await RequestAsync("00989220000052", skillId);
+        Assert.Equal(HttpStatusCode.BadRequest, (await user.PostAsJsonAsync("api/v1/Comment/Comment", new { workId = factorId, description = "زود", score = 1 })).StatusCode);
         await app.InvokeAsync<SendFactorsToExpertsSchedule>();
         async Task<float> AverageAsync()
         {
@@ -200,6 +204,8 @@ public class ServicesTests(AppFixture app)
         Assert.Equal(2, (await AppFixture.JsonAsync(await user.GetAsync($"api/v1/Comment/Comment/User/{await AppFixture.UserIdAsync(user)}"))).Count());
         Assert.Equal("بهتر شد", (string)Assert.Single(await AppFixture.JsonAsync(await user.GetAsync($"api/v1/Comment/Comment/{first}")))["description"]);
         Assert.Equal(2, (int)(await AppFixture.JsonAsync(await user.PostAsync($"api/v1/Comment/Comment/Status/{first}/2", null)))["status"]);
+        var stranger = await app.SignInAsync("00993530000001");
+        Assert.Equal(HttpStatusCode.BadRequest, (await stranger.PostAsync($"api/v1/Comment/Comment/Status/{first}/3", null)).StatusCode);
 
         foreach (var comment in await AppFixture.JsonAsync(await user.GetAsync($"api/v1/Comment/Comment/Work/{factorId}")))
             Assert.Equal(HttpStatusCode.OK, (await user.DeleteAsync($"api/v1/Comment/Comment/{comment["id"]}")).StatusCode);
@@ -230,10 +236,16 @@ public class ServicesTests(AppFixture app)
             { new StringContent("کار بهتر"), "Description" }, { new ByteArrayContent(ProfileTests.Png(80, 80)), "file", "two.png" }
         };
         Assert.Equal(HttpStatusCode.OK, (await expert.PutAsync("api/v1/WorkSamples", update)).StatusCode);
+        using var gif = new MultipartFormDataContent { { new StringContent(sample["id"]!.ToString()), "Id" }, { new StringContent("3"), "picPosition" },
+            { new StringContent("کار بهتر"), "Description" }, { new ByteArrayContent("GIF89a"u8.ToArray()), "file", "three.gif" } };
+        Assert.Equal(HttpStatusCode.BadRequest, (await expert.PutAsync("api/v1/WorkSamples", gif)).StatusCode);
         var customer = await app.SignInAsync("00989220000062");
         var changed = Assert.Single(await AppFixture.JsonAsync(await customer.GetAsync($"api/v1/WorkSamples/{sample["id"]}")));
         Assert.Equal("کار بهتر", (string)changed["description"]);
         Assert.Equal(HttpStatusCode.OK, (await customer.GetAsync(new Uri((string)changed["picture2"]).AbsolutePath)).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await customer.PutAsync("api/v1/WorkSamples", update)).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await customer.GetAsync($"api/v1/WorkSamples/Status?id={sample["id"]}&status=1")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await customer.DeleteAsync($"api/v1/WorkSamples/{sample["id"]}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await expert.GetAsync($"api/v1/WorkSamples/Status?id={sample["id"]}&status=1")).StatusCode);
 
         Assert.Equal(HttpStatusCode.OK, (await expert.DeleteAsync($"api/v1/WorkSamples/{sample["id"]}")).StatusCode);
