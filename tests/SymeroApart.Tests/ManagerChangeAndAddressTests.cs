@@ -16,6 +16,9 @@ public class ManagerChangeAndAddressTests(AppFixture app)
         var request = new { buildingId, newUserMobileNumber = "00989150000002" };
 
         Assert.Equal(HttpStatusCode.BadRequest, (await manager.PostAsJsonAsync("api/v1/ChangeBuildingManager/SetAnotherUserAsManager", request with { newUserMobileNumber = "09150000002" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await manager.PostAsJsonAsync("api/v1/ChangeBuildingManager/SetAnotherUserAsManager", request with { newUserMobileNumber = "0098935 400001" })).StatusCode);
+        var stranger = await app.SignInAsync("00993540000001");
+        Assert.Equal(HttpStatusCode.BadRequest, (await stranger.PostAsJsonAsync("api/v1/ChangeBuildingManager/SetAnotherUserAsManager", request)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await manager.PostAsJsonAsync("api/v1/ChangeBuildingManager/SetAnotherUserAsManager", request)).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await manager.PostAsJsonAsync("api/v1/ChangeBuildingManager/SetAnotherUserAsManager", request)).StatusCode);
         var code = Regex.Match(AppFixture.LastSms("00989150000002"), @"B-\d{6}").Value;

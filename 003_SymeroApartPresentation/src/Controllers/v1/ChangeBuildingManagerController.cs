@@ -50,7 +50,7 @@ public class ChangeBuildingManagerController
     {
         var userId = HttpContext.User.Identity.GetUserId();
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
-        var building = await _buildingRepository.Table.FirstOrDefaultAsync(p => p.Id == model.BuildingId);
+        var building = await _buildingRepository.Table.FirstOrDefaultAsync(p => p.Id == model.BuildingId && p.Managers.Any(m => m.UserId.ToString() == userId));
         if (building is null)
             throw new BadRequestException(Translate.invalid_building);
         
@@ -76,7 +76,9 @@ public class ChangeBuildingManagerController
                 CreatedAtUtc = iranTime
             };
 
-            var result = _userManager.CreateAsync(newManagerUser, "<DEFAULT_USER_PASSWORD>").GetAwaiter().GetResult();
+            var result = _userManager.CreateAsync(newManagerUser, UnitController.GenerateStrongPassword()).GetAwaiter().GetResult();
+            if (!result.Succeeded)
+                throw new BadRequestException(Translate.invalid_new_owner);
             newManagerUser = await _userManager.FindByNameAsync(model.NewUserMobileNumber);
         }
 

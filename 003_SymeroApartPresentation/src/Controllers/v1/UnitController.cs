@@ -716,7 +716,7 @@ public class UnitController : BaseController
         return Ok(result);
     }
 
-    private static string GenerateStrongPassword()
+    internal static string GenerateStrongPassword()
     {
         const string lower = "abcdefghijkmnopqrstuvwxyz";
         const string upper = "ABCDEFGHJKLMNPQRSTUVWXYZ";
