@@ -80,6 +80,8 @@ public class UnitTests(AppFixture app)
         var resident = await manager.PutAsJsonAsync($"api/v1/Unit/SetUnitResident/{unitId}/", new { mobile = "00989140000005", totalResidentsInUnit = 3 });
         Assert.Equal(HttpStatusCode.OK, resident.StatusCode);
         Assert.Contains("برج ساکنان", AppFixture.LastSms("00989140000005"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await manager.PutAsync($"api/v1/Unit/SetUnitOwner/{unitId}/0099354 0000002", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await manager.PutAsJsonAsync($"api/v1/Unit/SetUnitResident/{unitId}/", new { mobile = "0099354 0000003", totalResidentsInUnit = 3 })).StatusCode);
 
         foreach (var mobile in new[] { "00989140000004", "00989140000005" })
         {

@@ -403,11 +403,6 @@ public class UnitController : BaseController
             return Ok();
         }
         
-        var unitOwners = await _unitOwnerRepository.Table.Where(p => p.UnitId == unitId)
-            .ToListAsync(cancellationToken);
-            
-        await _unitOwnerRepository.DeleteRangeAsync(unitOwners, cancellationToken);
-
         var iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
 
         var soruceUser = await _userRepository.Table.FirstOrDefaultAsync(p => p.UserName == mobile, CancellationToken.None);
@@ -422,10 +417,16 @@ public class UnitController : BaseController
             }; 
             var calResult = _userManager.CreateAsync(soruceUser,
                 GenerateStrongPassword()).GetAwaiter();
-            calResult.GetResult();
+            if (!calResult.GetResult().Succeeded)
+                throw new BadRequestException(Translate.invalid_user_name);
             soruceUser = await _userRepository.Table.FirstOrDefaultAsync(p => p.UserName == mobile, cancellationToken);
 
         }
+
+        var unitOwners = await _unitOwnerRepository.Table.Where(p => p.UnitId == unitId)
+            .ToListAsync(cancellationToken);
+            
+        await _unitOwnerRepository.DeleteRangeAsync(unitOwners, cancellationToken);
 
         var sms_text = $"شماره همراه شما توسط مدیر ساختمان {unit.Building.Name} در نرم افزار سهیم ثبت شد."
                        + "\r\nجهت استفاده ، نرم‌افزار سهیم را نصب نمایید.\r\nhttps://mobile-app.example/link";
@@ -482,10 +483,6 @@ public class UnitController : BaseController
             return Ok();
         }
 
-        var unitResidents = await _unitResidentRepository.Table.Where(p => p.UnitId == unitId).ToListAsync(cancellationToken);
-
-        await _unitResidentRepository.DeleteRangeAsync(unitResidents, cancellationToken);
-
         var iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
 
         var soruceUser = await _userRepository.Table.FirstOrDefaultAsync(p => p.UserName == model.Mobile, CancellationToken.None);
@@ -500,10 +497,15 @@ public class UnitController : BaseController
             }; 
             var calResult = _userManager.CreateAsync(soruceUser,
                 GenerateStrongPassword()).GetAwaiter();
-            calResult.GetResult();
+            if (!calResult.GetResult().Succeeded)
+                throw new BadRequestException(Translate.invalid_user_name);
             soruceUser = await _userRepository.Table.FirstOrDefaultAsync(p => p.UserName == model.Mobile, cancellationToken);
 
         }
+
+        var unitResidents = await _unitResidentRepository.Table.Where(p => p.UnitId == unitId).ToListAsync(cancellationToken);
+
+        await _unitResidentRepository.DeleteRangeAsync(unitResidents, cancellationToken);
 
         if (unit.Owners.LastOrDefault()?.User.Id != soruceUser!.Id)
         {
