@@ -101,6 +101,9 @@ public class UnitTests(AppFixture app)
         var manager = await app.SignInAsync("00989140000006");
         var buildingId = await app.CreateBuildingAsync(manager, "برج قرارداد");
         var unitId = (await CreateUnitAsync(manager, buildingId, "۱")).Value;
+        var second = await app.SignInAsync("00993540000004");
+        using (var scope = app.Services.CreateScope())
+            await app.Service<IRepository<BuildingManager>>(scope).AddAsync(new BuildingManager { UserId = await AppFixture.UserIdAsync(second), BuildingId = buildingId, CreatedAtUtc = DateTime.Now });
 
         var set = await manager.PutAsJsonAsync($"api/v1/Unit/SetUnitContract/{unitId}", new
         {
@@ -111,6 +114,8 @@ public class UnitTests(AppFixture app)
 
         var contract = await AppFixture.JsonAsync(await manager.GetAsync($"api/v1/Unit/GetUnitContract/{unitId}"));
         Assert.Equal((12000000m, 5), ((decimal)contract["rentPaymentInToman"], (int)contract["contractPaymentAt"]));
+        Assert.Equal(HttpStatusCode.OK, (await second.PutAsJsonAsync($"api/v1/Unit/SetUnitContract/{unitId}", new { contractPaymentAt = 6 })).StatusCode);
+        Assert.Equal(6, (int)(await AppFixture.JsonAsync(await second.GetAsync($"api/v1/Unit/GetUnitContract/{unitId}")))["contractPaymentAt"]);
     }
 
     [Fact]

@@ -551,7 +551,7 @@ public class UnitController : BaseController
             .Where(p => p.Id == unitId)
             .FirstOrDefaultAsync(cancellationToken);
 
-        if (unit == null || (unit.Residents.All(p => p.UserId != user.Id) && unit.Building.Managers.Last().UserId != user.Id))
+        if (unit == null || (unit.Residents.All(p => p.UserId != user.Id) && unit.Building.Managers.All(p => p.UserId != user.Id)))
             throw new BadRequestException(Translate.invalid_unit);
         
         
@@ -588,7 +588,7 @@ public class UnitController : BaseController
             .Where(p => p.Id == unitId)
             .FirstOrDefaultAsync(cancellationToken);
 
-        if (unit == null || (unit.Residents.All(p => p.UserId != user.Id) && unit.Building.Managers.Last().UserId != user.Id))
+        if (unit == null || (unit.Residents.All(p => p.UserId != user.Id) && unit.Building.Managers.All(p => p.UserId != user.Id)))
             throw new BadRequestException(Translate.invalid_unit);
         
         
