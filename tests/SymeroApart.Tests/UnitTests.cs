@@ -46,6 +46,7 @@ public class UnitTests(AppFixture app)
         for (var i = 0; i < 10; i++)
             Assert.NotNull(await CreateUnitAsync(manager, buildingId, $"{i}"));
         Assert.Null(await CreateUnitAsync(manager, buildingId, "10"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await manager.PostAsJsonAsync("api/v1/Unit", new { buildingId, name = "10" })).StatusCode);
 
         Guid packageManagerId;
         using (var scope = app.Services.CreateScope())

@@ -336,7 +336,7 @@ public class UnitController : BaseController
         }
         catch (Exception ex)
         {
-            return Ok(ex.Message);
+            return BadRequest(ex.Message);
         }
         
     }
