@@ -23,6 +23,7 @@ public class StartTests(AppFixture app)
         Assert.Equal(1, (int)init["countUnpaid"]);
         Assert.False((bool)init["workerValidate"]);
         Assert.Empty(init["buildingAddress"]!);
+        Assert.Equal(0, (int)(await AppFixture.JsonAsync(await app.CreateClient().GetAsync("api/v1/Init")))["countUnpaid"]);
     }
 
     [Fact]

@@ -50,10 +50,9 @@ public class InitController(
 	public async Task<ActionResult> GetInitAsync(CancellationToken cancellationToken)
 	{
 		var userId = User.Identity.GetUserId();
-		// FirstAsync throws when no user row matches the id from the identity, so every later
-		// query can rely on user.Id. The id is compared as a string because GetUserId returns the
-		// string form.
-		var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
+		// A caller without sign-in matches no user row and gets an empty user, whose id matches no
+		// rows below. The id is compared as a string because GetUserId returns the string form.
+		var user = await _userRepository.Table.FirstOrDefaultAsync(p => p.Id.ToString() == userId, cancellationToken) ?? new User();
 		// Reads the first Init row with no ordering. When the table is empty, dataInit is null and
 		// both version fields in the result become null.
 		var dataInit = await _initRepository.TableNoTracking
