@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Symero.Apart.Data.Repositories;
+using Symero.Apart.Domain.Building;
 using Symero.Apart.Domain.Notification;
 using Symero.Apart.Domain.Payments;
 using Xunit;
@@ -64,6 +65,25 @@ public class BuildingTests(AppFixture app)
         Assert.Equal(300000m, (decimal)all["totalDebts"]);
         var one = await AppFixture.JsonAsync(await manager.GetAsync($"api/v1/Building/Manager/{id}"));
         Assert.Equal("برج دو", (string)one["name"]);
+
+        var second = await app.SignInAsync("00993540000005");
+        using (var scope = app.Services.CreateScope())
+            await app.Service<IRepository<BuildingManager>>(scope).AddAsync(new BuildingManager { UserId = await AppFixture.UserIdAsync(second), BuildingId = id, CreatedAtUtc = DateTime.Now });
+        foreach (var client in new[] { manager, second })
+            Assert.Equal(id, (Guid)Assert.Single(await AppFixture.JsonAsync(await client.GetAsync("api/v1/Setting/detailBuilding")))["buildingId"]);
+    }
+
+    [Fact]
+    public async Task AUnitWithTwoDebtsCountsAsOneUnitWithDebts()
+    {
+        var manager = await app.SignInAsync("00993540000006");
+        var buildingId = await app.CreateBuildingAsync(manager, "برج بدهکار");
+        var unitId = (Guid)(await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/Unit", new { buildingId, name = "۱", meterage = 80, floor = 1 })))["createdUnitId"];
+        await manager.PutAsJsonAsync($"api/v1/Unit/SetUnitResident/{unitId}/", new { mobile = "00993540000007", totalResidentsInUnit = 1 });
+        foreach (var title in new[] { "آسانسور", "نما" })
+            await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/ExtraCost", new { buildingId, title, amount = 100000, units = new[] { unitId }, deadlineAtUtc = "1405-10-01" }));
+
+        Assert.Equal(1, (int)(await AppFixture.JsonAsync(await manager.GetAsync("api/v1/Building/Manager")))["unitsWithDebtsCount"]);
     }
 
     [Fact]

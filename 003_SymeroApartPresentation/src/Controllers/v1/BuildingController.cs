@@ -213,6 +213,8 @@ public class BuildingController : BaseController
                                                           .ThenInclude(p => p.Building)
                                                           .Where(p => p.ExtraCost.Building.Id == building.Id || p.CustomBuildingUnitsChargeInfo.Building.Id == building.Id || p.BuildingChargeInfo.Building.Id == building.Id)
                                                           .Where(p => !p.IsPaid)
+                                                          .Select(p => p.UnitId)
+                                                          .Distinct()
                                                           .CountAsync()
                     });
                 }

@@ -154,7 +154,7 @@ public class SettingController : WebFramework.Api.BaseController
              .ThenInclude(ctbc => ctbc.CostType)
              .Include(p => p.CustomBuildingUnitsChargeInfos)
              .Include(p => p.ExtraCosts)
-             .Where((p => p.Managers.First().UserId.ToString() == userId))
+             .Where((p => p.Managers.Any(m => m.UserId.ToString() == userId)))
              .Select(p => new ResponseForDetailBuilding()
              {
                  BuildingId = p.Id,
