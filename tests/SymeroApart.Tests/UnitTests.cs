@@ -46,6 +46,7 @@ public class UnitTests(AppFixture app)
         for (var i = 0; i < 10; i++)
             Assert.NotNull(await CreateUnitAsync(manager, buildingId, $"{i}"));
         Assert.Null(await CreateUnitAsync(manager, buildingId, "10"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await manager.PostAsJsonAsync("api/v1/Unit", new { buildingId, name = "10" })).StatusCode);
 
         Guid packageManagerId;
         using (var scope = app.Services.CreateScope())
@@ -80,6 +81,8 @@ public class UnitTests(AppFixture app)
         var resident = await manager.PutAsJsonAsync($"api/v1/Unit/SetUnitResident/{unitId}/", new { mobile = "00989140000005", totalResidentsInUnit = 3 });
         Assert.Equal(HttpStatusCode.OK, resident.StatusCode);
         Assert.Contains("برج ساکنان", AppFixture.LastSms("00989140000005"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await manager.PutAsync($"api/v1/Unit/SetUnitOwner/{unitId}/0099354 0000002", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await manager.PutAsJsonAsync($"api/v1/Unit/SetUnitResident/{unitId}/", new { mobile = "0099354 0000003", totalResidentsInUnit = 3 })).StatusCode);
 
         foreach (var mobile in new[] { "00989140000004", "00989140000005" })
         {
@@ -99,6 +102,9 @@ public class UnitTests(AppFixture app)
         var manager = await app.SignInAsync("00989140000006");
         var buildingId = await app.CreateBuildingAsync(manager, "برج قرارداد");
         var unitId = (await CreateUnitAsync(manager, buildingId, "۱")).Value;
+        var second = await app.SignInAsync("00993540000004");
+        using (var scope = app.Services.CreateScope())
+            await app.Service<IRepository<BuildingManager>>(scope).AddAsync(new BuildingManager { UserId = await AppFixture.UserIdAsync(second), BuildingId = buildingId, CreatedAtUtc = DateTime.Now });
 
         var set = await manager.PutAsJsonAsync($"api/v1/Unit/SetUnitContract/{unitId}", new
         {
@@ -109,6 +115,8 @@ public class UnitTests(AppFixture app)
 
         var contract = await AppFixture.JsonAsync(await manager.GetAsync($"api/v1/Unit/GetUnitContract/{unitId}"));
         Assert.Equal((12000000m, 5), ((decimal)contract["rentPaymentInToman"], (int)contract["contractPaymentAt"]));
+        Assert.Equal(HttpStatusCode.OK, (await second.PutAsJsonAsync($"api/v1/Unit/SetUnitContract/{unitId}", new { contractPaymentAt = 6 })).StatusCode);
+        Assert.Equal(6, (int)(await AppFixture.JsonAsync(await second.GetAsync($"api/v1/Unit/GetUnitContract/{unitId}")))["contractPaymentAt"]);
     }
 
     [Fact]
