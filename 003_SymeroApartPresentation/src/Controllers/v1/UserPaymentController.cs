@@ -29,13 +29,15 @@ public class UserPaymentController : BaseController
     private readonly IRepository<Symero.Apart.Domain.ExtraCost.ExtraCost> _extraCostController;
     private readonly IRepository<CustomBuildingUnitsChargeInfo> _customBuildingUnitsChargeInfoRepository;
     private readonly IRepository<UserPayment> _userPaymentRepository;
+    private readonly IRepository<Domain.InternalPayment> _internalPaymentRepository;
     public UserPaymentController( IRepository<User> userRepository, 
         IRepository<Domain.Building.Building> buildingRepository,
         IRepository<Unit> unitRepository,
         IRepository<BuildingChargeInfo> buildingChargeInfoRepository,
         IRepository<Symero.Apart.Domain.ExtraCost.ExtraCost> extraCostController,
         IRepository<CustomBuildingUnitsChargeInfo> customBuildingUnitsChargeInfoRepository,
-        IRepository<UserPayment> userPaymentRepository)
+        IRepository<UserPayment> userPaymentRepository,
+        IRepository<Domain.InternalPayment> internalPaymentRepository)
     {
         _userRepository = userRepository;
         _buildingRepository = buildingRepository;
@@ -44,6 +46,7 @@ public class UserPaymentController : BaseController
         _extraCostController = extraCostController;
         _customBuildingUnitsChargeInfoRepository = customBuildingUnitsChargeInfoRepository;
         _userPaymentRepository = userPaymentRepository;
+        _internalPaymentRepository = internalPaymentRepository;
         _iranTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran");
     }
     
@@ -81,8 +84,14 @@ public class UserPaymentController : BaseController
                 throw new BadRequestException("کد4-این شارژ قبلا پرداخت شده است");   
             }
             
+            // Only the caller's own payment of this unit is recorded, and only with a tracking number
+            // the gateway verified for it.
             var userPayment =
-                await _userPaymentRepository.Table.Where(p => p.Id == model.PaymentId).FirstOrDefaultAsync();
+                await _userPaymentRepository.Table.Where(p => p.Id == model.PaymentId && p.UnitId == model.UnitId && p.UserId == user.Id).FirstOrDefaultAsync();
+            if (userPayment is null || !await _internalPaymentRepository.TableNoTracking.AnyAsync(p => p.UserPaymentId == userPayment.Id && p.TrackingNumber == model.TrackingNumber && p.IsVerified, cancellationToken))
+            {
+                throw new BadRequestException("کد1-عملیات مجاز نمی باشد");
+            }
             userPayment.UserPaymentType = UserPaymentType.Online;
             userPayment.TrackingNumber = model.TrackingNumber;
             userPayment.IsPaid = true;
@@ -107,7 +116,11 @@ public class UserPaymentController : BaseController
                 }
             
                 var userPayment =
-                    await _userPaymentRepository.Table.Where(p => p.Id == model.PaymentId).FirstOrDefaultAsync();
+                    await _userPaymentRepository.Table.Where(p => p.Id == model.PaymentId && p.UnitId == model.UnitId && p.UserId == user.Id && p.ExtraCostId == extraCost.Id).FirstOrDefaultAsync();
+                if (userPayment is null || !await _internalPaymentRepository.TableNoTracking.AnyAsync(p => p.UserPaymentId == userPayment.Id && p.TrackingNumber == model.TrackingNumber && p.IsVerified, cancellationToken))
+                {
+                    throw new BadRequestException("کد1-عملیات مجاز نمی باشد");
+                }
                 userPayment.UserPaymentType = UserPaymentType.Online;
                 userPayment.TrackingNumber = model.TrackingNumber;
                 userPayment.IsPaid = true;
@@ -131,6 +144,12 @@ public class UserPaymentController : BaseController
                 if (userPaymentPaid is not null)
                 {
                     throw new BadRequestException("کد8-این شارژ قبلا پرداخت شده است");   
+                }
+                if (!await _internalPaymentRepository.TableNoTracking.AnyAsync(p => p.TrackingNumber == model.TrackingNumber && p.IsVerified &&
+                        p.Payment.UserId == user.Id && p.Payment.UnitId == model.UnitId &&
+                        p.Payment.CustomBuildingUnitsChargeInfoId == customBuildingUnitsChargeInfo.Id, cancellationToken))
+                {
+                    throw new BadRequestException("کد1-عملیات مجاز نمی باشد");
                 }
                 var otherUserPayment = await _userPaymentRepository.Table
                     .Where(p => p.UnitId == model.UnitId)
@@ -249,11 +268,7 @@ public class UserPaymentController : BaseController
             .Where(bpc=>
                 bpc.BuildingChargeInfo.Building.Managers.Any(bm=>bm.UserId == user.Id))
             .ToListAsync(cancellationToken: cancellationToken);
-        var unitsWithDebtsCount = 0;
-        foreach (var userPayment in userManagerTotalDebtsPaymentsFilter)
-        {
-            unitsWithDebtsCount += userPayment.BuildingChargeInfo.Building.Units.Count();
-        }
+        var unitsWithDebtsCount = userManagerTotalDebtsPaymentsFilter.Select(p => p.UnitId).Distinct().Count();
         
         var buildingsCountFilter = await _buildingRepository.TableNoTracking
             .Where(bm=>
@@ -280,6 +295,11 @@ public class UserPaymentController : BaseController
     {
         var userId = HttpContext.User.Identity.GetUserId();
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken: cancellationToken);
+        if (!await _unitRepository.TableNoTracking.AnyAsync(p => p.Id == unitId &&
+                (p.Building.Managers.Any(m => m.UserId == user.Id) || p.Residents.Any(r => r.UserId == user.Id) || p.Owners.Any(o => o.UserId == user.Id)), cancellationToken))
+        {
+            throw new BadRequestException("کد2-شماره واحد معتبر نمی باشد");
+        }
         decimal unitSumDebts = 0;
         var unpaidPayments = await _userPaymentRepository.TableNoTracking.Where(p => p.UnitId == unitId).Where(p=> p.IsPaid == false).ToListAsync();
         foreach (var userPayment in unpaidPayments)
