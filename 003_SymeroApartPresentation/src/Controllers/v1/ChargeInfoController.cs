@@ -391,23 +391,6 @@ public class ChargeInfoController : BaseController
             throw new BadRequestException(Translate.invalid_charge_data);
         }
 
-        // Unit-based charges have no foreign key to their per-unit rows, so those rows are matched
-        // by building and by an exact MonthlyPaymentAtUtc value. Two unit-based charges in one
-        // building with the same payment date would match the same rows.
-        if (chargeInfo.ChargeShareType == ChargeShareType.UnitBasedCharge)
-        {
-            var customChargeInfo = await _customBuildingUnitsChargeInfoRepository.Table
-            .Include(p => p.Unit)
-            .Include(p => p.Building)
-                       .Where(p => p.BuildingId == chargeInfo.BuildingId &&
-                                    p.MonthlyPaymentAtUtc == chargeInfo.MonthlyPaymentAtUtc)
-                       .ToListAsync(cancellationToken);
-            foreach (var custom in customChargeInfo)
-            {
-                await _customBuildingUnitsChargeInfoRepository.DeleteAsync(custom, cancellationToken);
-            }
-        }
-
         // Any payment row marked as paid blocks the delete with exist_payment. If none is paid,
         // every unpaid row for this charge is removed before the charge itself.
         var userCharges = await _userPaymentRepository.Table
@@ -422,6 +405,23 @@ public class ChargeInfoController : BaseController
             foreach (var userCharge in userCharges)
             {
                 await _userPaymentRepository.DeleteAsync(userCharge);
+            }
+        }
+
+        // Unit-based charges have no foreign key to their per-unit rows, so those rows are matched
+        // by building and by an exact MonthlyPaymentAtUtc value. Two unit-based charges in one
+        // building with the same payment date would match the same rows.
+        if (chargeInfo.ChargeShareType == ChargeShareType.UnitBasedCharge)
+        {
+            var customChargeInfo = await _customBuildingUnitsChargeInfoRepository.Table
+            .Include(p => p.Unit)
+            .Include(p => p.Building)
+                       .Where(p => p.BuildingId == chargeInfo.BuildingId &&
+                                    p.MonthlyPaymentAtUtc == chargeInfo.MonthlyPaymentAtUtc)
+                       .ToListAsync(cancellationToken);
+            foreach (var custom in customChargeInfo)
+            {
+                await _customBuildingUnitsChargeInfoRepository.DeleteAsync(custom, cancellationToken);
             }
         }
 
