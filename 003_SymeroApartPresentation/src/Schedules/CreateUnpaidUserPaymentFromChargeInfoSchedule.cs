@@ -117,7 +117,7 @@ public class CreateUnpaidUserPaymentFromChargeInfoSchedule : IInvocable
                         // The share is scaled by the number of months in the period, and the cast
                         // drops any fraction. For example, 250,000 × 3 gives 750,000, and
                         // 333,333.33 × 1 gives 333,333.
-                        calculatePayment = (int)(calculatePayment * chargeInfo.periodOfTime);
+                        calculatePayment = (long)(calculatePayment * chargeInfo.periodOfTime);
 
                         long displayId = 0;
                         // "private" charges create no bill and send no message, yet their billing
@@ -146,14 +146,23 @@ public class CreateUnpaidUserPaymentFromChargeInfoSchedule : IInvocable
                         if (chargeInfo.ChargeShareType != "private")
                         {
                             var message =
-                                $"یک صورتحساب جدید به مبلغ {(int)calculatePayment} با عنوان {chargeInfo.Title} برای شما در ساختمان {chargeInfo.Building.Name} ثبت شده است .\n{_shortLinkService.getShortLinkFromUserPayment(displayId)}";
+                                $"یک صورتحساب جدید به مبلغ {(long)calculatePayment} با عنوان {chargeInfo.Title} برای شما در ساختمان {chargeInfo.Building.Name} ثبت شده است .\n{_shortLinkService.getShortLinkFromUserPayment(displayId)}";
                             
-                            await _smsSender.SendAsync(unitResident.User.Id, "scheduleChargeInfo", unitResident.User.UserName,
-                                message, chargeInfo.Building.Id.ToString());
+                            // A message that fails for one resident is reported and does not stop the
+                            // other units' bills or the date moving on.
+                            try
+                            {
+                                await _smsSender.SendAsync(unitResident.User.Id, "scheduleChargeInfo", unitResident.User.UserName,
+                                    message, chargeInfo.Building.Id.ToString());
 
-                            await _notificationService.CreateNotificationAsync(unitResident.User.Id,
-                                "پرداخت شارژ ماهیانه", message, chargeInfo.Building.Id,
-                                unit.Id);
+                                await _notificationService.CreateNotificationAsync(unitResident.User.Id,
+                                    "پرداخت شارژ ماهیانه", message, chargeInfo.Building.Id,
+                                    unit.Id);
+                            }
+                            catch (Exception e)
+                            {
+                                await _notificationService.CreateNotificationAsync(2959, "خطا برای ارسال پیامک زمان بندی", e.Message);
+                            }
                         }
                     }
                 }
