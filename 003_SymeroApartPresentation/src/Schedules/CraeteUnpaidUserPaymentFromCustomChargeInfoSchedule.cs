@@ -78,13 +78,14 @@ namespace Symero.Apart.Presentation.Schedules
                                                                                           p.ChargeShareType == ChargeShareType.UnitBasedCharge &&
                                                                                           p.MonthlyPaymentAtUtc == customChargeInfo.MonthlyPaymentAtUtc).FirstOrDefaultAsync();
 
-                    // A unit is skipped if it already has a payment on the same building charge
-                    // info for this resident whose creation day-of-year equals today's Tehran
-                    // day-of-year.
-                    if (_userPaymentRepository.TableNoTracking.Any(p => p.BuildingChargeInfo.Id == chargeInfo.Id &&
+                    // A unit is skipped if no per-unit charge owns the row, or if it already has a
+                    // payment on the same building charge info for this resident created on today's
+                    // Tehran date.
+                    if (chargeInfo is null || _userPaymentRepository.TableNoTracking.Any(p => p.BuildingChargeInfo.Id == chargeInfo.Id &&
                                                                        p.User == unitResident.User &&
                                                                        p.Unit == customChargeInfo.Unit &&
-                                                                       p.CreatedAtUtc.DayOfYear == iranTime.DayOfYear))
+                                                                       p.CreatedAtUtc.DayOfYear == iranTime.DayOfYear &&
+                                                                       p.CreatedAtUtc.Year == iranTime.Year))
                         continue;
 
                     // New bills start unpaid, cash, manual source, with the amount copied from the
@@ -102,18 +103,28 @@ namespace Symero.Apart.Presentation.Schedules
                         PayBy = Domain.Payments.PayBy.Cash
                     });
 
-                    // The amount is cast to int for the text, so any fractional part is dropped,
+                    // The amount is cast to long for the text, so any fractional part is dropped,
                     // for example 150000.75 is shown as 150000. The link is built from the new
                     // payment's DisplayId.
-                    await _smsSender.SendAsync(unitResident.User.Id, "customChargeInfo",
-                                                unitResident.User.UserName, $"یک صورتحساب جدید به مبلغ {(int)customChargeInfo.Amount}  برای شما در ساختمان {customChargeInfo.Building.Name} ثبت شده است ." +
-                                                $"\n{_shortLinkService.getShortLinkFromUserPayment(newPayment.DisplayId)}",
-                                                customChargeInfo.Building.Id.ToString()
-                                          );
+                    // A text that fails for one resident is written out and does not stop the
+                    // other units' bills.
+                    try
+                    {
+                        await _smsSender.SendAsync(unitResident.User.Id, "customChargeInfo",
+                                                    unitResident.User.UserName, $"یک صورتحساب جدید به مبلغ {(long)customChargeInfo.Amount}  برای شما در ساختمان {customChargeInfo.Building.Name} ثبت شده است ." +
+                                                    $"\n{_shortLinkService.getShortLinkFromUserPayment(newPayment.DisplayId)}",
+                                                    customChargeInfo.Building.Id.ToString()
+                                              );
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine(e.Message);
+                    }
                 }
             }
-            catch(Exception)
+            catch(Exception e)
             {
+                Console.WriteLine(e.Message);
             }
 
         }
