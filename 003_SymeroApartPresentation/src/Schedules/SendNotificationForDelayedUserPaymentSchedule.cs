@@ -38,6 +38,7 @@ public class SendNotificationForDelayedUserPaymentSchedule : IInvocable
         {
             // Only payments created this year are picked up; the included navigations are read below
             // without null checks, so each branch relies on its own link being loaded.
+            var iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran"));
             var unpaids = await _userPaymentRepository.Table.DefaultIfEmpty()
                 .Where(p => p.IsPaid == false)
                 .Where(p => p.CreatedAtUtc.Year == DateTime.Now.Year)
@@ -52,6 +53,11 @@ public class SendNotificationForDelayedUserPaymentSchedule : IInvocable
 
             foreach (var item in unpaids)
             {
+                // A payment is overdue after its own deadline, else its extra cost's, else the days its
+                // charge allows from the day it was raised.
+                if ((item.DeadlineAtUtc ?? item.ExtraCost?.DeadlineAtUtc ?? item.CreatedAtUtc.AddDays(item.BuildingChargeInfo?.differentOfTimeDay ?? 0)) >= iranTime)
+                    continue;
+
                 // Monthly charges are the only kind that may also go out as a text; the order of
                 // these checks decides which kind wins when a payment carries more than one link.
                 if (item.BuildingChargeInfoId != null)
