@@ -70,8 +70,8 @@ public class ManagerAccountantController : BaseController
 
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
 
-        // Unlike deposits, debts keep rows with a TransferPaymentId, and soft-deleted rows are not
-        // filtered out for the user view, whereas the building debts query excludes both.
+        // Unlike deposits, debts keep rows with a TransferPaymentId, whereas the building debts
+        // query excludes them. Soft-deleted rows drop out of both through the payments' query filter.
         var userPayment = await _userPaymentRepository.TableNoTracking
             .Include(p => p.building)
             .Include(p => p.BuildingChargeInfo)
