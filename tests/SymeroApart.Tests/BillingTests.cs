@@ -108,6 +108,7 @@ public class BillingTests(AppFixture app)
         var person = await ChargeAsync("person", 100000, 1);
         var square = await ChargeAsync("square", 1000, 2);
         var none = await ChargeAsync("private", 999, 1);
+        var large = await ChargeAsync("square", 30000000, 1);
 
         await app.InvokeAsync<CreateUnpaidUserPaymentFromChargeInfoSchedule>();
         await app.InvokeAsync<CreateUnpaidUserPaymentFromChargeInfoSchedule>();
@@ -117,6 +118,7 @@ public class BillingTests(AppFixture app)
         Assert.Equal((500000m, 500000m), (Bill(equal, 0), Bill(equal, 1)));
         Assert.Equal((300000m, 100000m), (Bill(person, 0), Bill(person, 1)));
         Assert.Equal((160000m, 240000m), (Bill(square, 0), Bill(square, 1)));
+        Assert.Equal(2400000000m, Bill(large, 0));
         Assert.DoesNotContain(payments, p => p.BuildingChargeInfoId == none);
         Assert.All(payments, p => Assert.Equal(TehranToday.AddDays(10), p.DeadlineAtUtc!.Value.Date));
 
@@ -140,7 +142,7 @@ public class BillingTests(AppFixture app)
         var charge = new
         {
             title = "پارکینگ", buildingId, amount = 0, periodOfTime = 1, chargeShareType = "private", costTypes = Array.Empty<Guid>(),
-            monthlyPaymentAtUtc = TehranToday.AddDays(-1).ToString("yyyy-MM-dd"), deadlineAtUtc = TehranToday.AddDays(5).ToString("yyyy-MM-dd"),
+            monthlyPaymentAtUtc = "1405-01-01", deadlineAtUtc = "1405-01-10",
             units = new[] { new { unitId = units[0], amount = 50000 }, new { unitId = units[1], amount = 70000 } }
         };
         Assert.Equal(HttpStatusCode.OK, (await manager.PostAsJsonAsync("api/v1/ChargeInfo/CustomCharge", charge)).StatusCode);
@@ -148,7 +150,7 @@ public class BillingTests(AppFixture app)
 
         var update = charge with
         {
-            monthlyPaymentAtUtc = TehranToday.ToString("yyyy-MM-dd"),
+            monthlyPaymentAtUtc = TehranToday.ToString("yyyy-MM-dd"), deadlineAtUtc = TehranToday.AddDays(5).ToString("yyyy-MM-dd"),
             units = new[] { new { unitId = units[1], amount = 75000 } }
         };
         Assert.Equal(HttpStatusCode.OK, (await manager.PutAsJsonAsync($"api/v1/ChargeInfo/CustomCharge/{id}", update)).StatusCode);
@@ -160,9 +162,39 @@ public class BillingTests(AppFixture app)
         await app.InvokeAsync<CreateUnpaidUserPaymentFromChargeInfoSchedule>();
         Assert.Equal(2, (await PaymentsAsync(buildingId)).Count(p => p.Amount == 50000m));
 
-        Assert.Equal(HttpStatusCode.OK, (await manager.DeleteAsync($"api/v1/ChargeInfo/{id}")).StatusCode);
         using var scope = app.Services.CreateScope();
+        var bills = app.Service<IRepository<UserPayment>>(scope).Table.Where(p => p.Id == bill.Id);
+        await bills.ExecuteUpdateAsync(p => p.SetProperty(b => b.IsPaid, true));
+        Assert.Equal(HttpStatusCode.BadRequest, (await manager.DeleteAsync($"api/v1/ChargeInfo/{id}")).StatusCode);
+        Assert.True(await app.Service<IRepository<CustomBuildingUnitsChargeInfo>>(scope).TableNoTracking.AnyAsync(c => c.BuildingId == buildingId));
+        Assert.Equal(1, await bills.ExecuteDeleteAsync());
+        Assert.Equal(HttpStatusCode.OK, (await manager.DeleteAsync($"api/v1/ChargeInfo/{id}")).StatusCode);
         Assert.False(await app.Service<IRepository<CustomBuildingUnitsChargeInfo>>(scope).TableNoTracking.AnyAsync(c => c.BuildingId == buildingId));
+    }
+
+    [Fact]
+    public async Task CustomChargeJobPassesARowNoChargeOwnsAndALastYearBill()
+    {
+        var (manager, buildingId, units, residents) = await BuildingWithResidentsAsync(app, "00993550030", (80, 1));
+        object Custom(string share, DateTime date) => new
+        {
+            title = share, buildingId, amount = 0, periodOfTime = 1, chargeShareType = share, costTypes = Array.Empty<Guid>(),
+            monthlyPaymentAtUtc = date.ToString("yyyy-MM-dd"), deadlineAtUtc = date.AddDays(5).ToString("yyyy-MM-dd"),
+            units = new[] { new { unitId = units[0], amount = 60000 } }
+        };
+        Assert.Equal(HttpStatusCode.OK, (await manager.PostAsJsonAsync("api/v1/ChargeInfo/CustomCharge", Custom("equal", TehranToday.AddMonths(-1)))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await manager.PostAsJsonAsync("api/v1/ChargeInfo/CustomCharge", Custom("private", TehranToday))).StatusCode);
+        var id = (Guid)(await AppFixture.JsonAsync(await manager.GetAsync($"api/v1/Building/{buildingId}")))["buildingChargeInfos"]!.Single(c => (string)c["title"] == "private")["id"];
+        var residentId = await AppFixture.UserIdAsync(await app.SignInAsync(residents[0]));
+        using (var scope = app.Services.CreateScope())
+            await app.Service<IRepository<UserPayment>>(scope).AddAsync(new UserPayment
+            {
+                UserId = residentId, BuildingId = buildingId, UnitId = units[0], BuildingChargeInfoId = id, Amount = 60000, IsPaid = true, CreatedAtUtc = TehranToday.AddYears(-1)
+            });
+
+        await app.InvokeAsync<CraeteUnpaidUserPaymentFromCustomChargeInfoSchedule>();
+
+        Assert.Single(await PaymentsAsync(buildingId), p => !p.IsPaid && p.BuildingChargeInfoId == id);
     }
 
     [Fact]
@@ -183,13 +215,21 @@ public class BillingTests(AppFixture app)
                 UserId = residentId, BuildingId = buildingId, UnitId = units[0], BuildingChargeInfoId = chargeId, Amount = 1000, CreatedAtUtc = DateTime.Now
             });
             await app.Service<IRepository<SendSmsAllowance>>(scope).AddAsync(new SendSmsAllowance { UserId = residentId, BuildingId = buildingId });
+            var notDue = await app.Service<IRepository<BuildingChargeInfo>>(scope).AddAsync(new BuildingChargeInfo { BuildingId = buildingId, Title = "شارژ تازه", ChargeShareType = "equal" });
+            await app.Service<IRepository<UserPayment>>(scope).AddAsync(new UserPayment
+            {
+                UserId = residentId, BuildingId = buildingId, UnitId = units[0], BuildingChargeInfoId = notDue.Id, Amount = 2000, DeadlineAtUtc = TehranToday.AddDays(5)
+            });
         }
 
         await app.InvokeAsync<SendNotificationForDelayedUserPaymentSchedule>();
 
         Assert.Contains("شارژ قدیم", AppFixture.LastSms(residents[0]));
         using (var scope = app.Services.CreateScope())
-            Assert.True(await app.Service<IRepository<Notification>>(scope).TableNoTracking
-                .AnyAsync(n => n.UserId == residentId && n.Description.Contains("شارژ قدیم")));
+        {
+            var notifications = app.Service<IRepository<Notification>>(scope).TableNoTracking.Where(n => n.UserId == residentId);
+            Assert.True(await notifications.AnyAsync(n => n.Description.Contains("شارژ قدیم")));
+            Assert.False(await notifications.AnyAsync(n => n.Description.Contains("شارژ تازه")));
+        }
     }
 }

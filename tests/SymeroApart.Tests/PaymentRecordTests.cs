@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Symero.Apart.Data.Repositories;
+using Symero.Apart.Domain.Charge;
 using Symero.Apart.Domain.Notification;
 using Symero.Apart.Domain.Payments;
 using Xunit;
@@ -43,9 +44,11 @@ public class PaymentRecordTests(AppFixture app)
         foreach (var (mobile, unit) in owners.Zip(units))
         {
             var client = await app.SignInAsync(mobile);
-            var payment = Assert.Single(await AppFixture.JsonAsync(await client.GetAsync("api/v1/UserPayment/Own/Unpaid")));
-            var paid = await client.PostAsJsonAsync("api/v1/UserPayment/Pay", new { paymentId = (Guid)payment["id"], extraCostId = id, unitId = unit, trackingNumber = 12345 });
-            Assert.Equal(HttpStatusCode.OK, paid.StatusCode);
+            var payment = new { paymentId = (Guid)Assert.Single(await AppFixture.JsonAsync(await client.GetAsync("api/v1/UserPayment/Own/Unpaid")))["id"], extraCostId = id, unitId = unit, trackingNumber = 12345L };
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("api/v1/UserPayment/Pay", payment)).StatusCode);
+            await app.ReturnFromGatewayAsync(await (await client.PostAsJsonAsync("api/v1/Payment/Pay", new { payment.paymentId })).Content.ReadAsStringAsync(), paid: true);
+            var otherUnit = payment with { unitId = units.Single(u => u != unit), trackingNumber = await app.LastTrackingNumberAsync() };
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("api/v1/UserPayment/Pay", otherUnit)).StatusCode);
         }
         Assert.Equal(HttpStatusCode.OK, (await manager.DeleteAsync($"api/v1/ExtraCost/{id}")).StatusCode);
     }
@@ -61,6 +64,7 @@ public class PaymentRecordTests(AppFixture app)
         {
             var payments = app.Service<IRepository<UserPayment>>(scope);
             unpaid = await payments.AddAsync(new UserPayment { UserId = residentId, BuildingId = buildingId, UnitId = units[0], Amount = 1000 });
+            await payments.AddAsync(new UserPayment { UserId = residentId, BuildingId = buildingId, UnitId = units[0], Amount = 4000, IsDeleted = true });
             paid = await payments.AddAsync(new UserPayment { UserId = residentId, BuildingId = buildingId, UnitId = units[0], Amount = 2000, IsPaid = true });
         }
 
@@ -69,6 +73,9 @@ public class PaymentRecordTests(AppFixture app)
         Assert.Equal(paid.Id, (Guid)Assert.Single(await AppFixture.JsonAsync(await resident.GetAsync("api/v1/UserPayment/Own/Paid")))["id"]);
         Assert.Equal(2000m, (decimal)(await AppFixture.JsonAsync(await resident.GetAsync($"api/v1/UserPayment/Own/{paid.Id}")))["amount"]);
         Assert.Equal(1000m, (decimal)(await AppFixture.JsonAsync(await manager.GetAsync($"api/v1/UserPayment/Unit/{units[0]}")))["sumAmountDebts"]);
+        Assert.Equal(1000m, (decimal)(await AppFixture.JsonAsync(await resident.GetAsync($"api/v1/UserPayment/Unit/{units[0]}")))["sumAmountDebts"]);
+        var stranger = await app.SignInAsync("00993550000001");
+        Assert.Equal(HttpStatusCode.BadRequest, (await stranger.GetAsync($"api/v1/UserPayment/Unit/{units[0]}")).StatusCode);
         Assert.Equal(1, (int)(await AppFixture.JsonAsync(await manager.GetAsync("api/v1/UserPayment/Manager/UnitsWithTotalDebts")))["unitsCount"]);
 
         Assert.Equal(unpaid.Id, (Guid)Assert.Single(await AppFixture.JsonAsync(await resident.GetAsync("api/v1/ManagerAccountant/User/Debts")))["id"]);
@@ -84,5 +91,15 @@ public class PaymentRecordTests(AppFixture app)
             });
         Assert.Single(await AppFixture.JsonAsync(await resident.GetAsync("api/v1/ManagerAccountant/User/Transactions")));
         Assert.Single(await AppFixture.JsonAsync(await manager.GetAsync("api/v1/ManagerAccountant/Building/Transactions")));
+
+        using (var scope = app.Services.CreateScope())
+        {
+            var charge = await app.Service<IRepository<BuildingChargeInfo>>(scope).AddAsync(new BuildingChargeInfo { BuildingId = buildingId, Title = "شارژ", ChargeShareType = "equal" });
+            var managerId = await AppFixture.UserIdAsync(manager);
+            foreach (var amount in new[] { 100m, 200m })
+                await app.Service<IRepository<UserPayment>>(scope).AddAsync(new UserPayment { UserId = managerId, BuildingId = buildingId, UnitId = units[0], BuildingChargeInfoId = charge.Id, Amount = amount });
+        }
+        var debts = await AppFixture.JsonAsync(await manager.GetAsync("api/v1/UserPayment/Manager/UnitsWithTotalDebts"));
+        Assert.Equal((300m, 1), ((decimal)debts["totalDebts"], (int)debts["unitWithDebtsCount"]));
     }
 }
