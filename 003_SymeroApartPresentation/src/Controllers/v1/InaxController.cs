@@ -107,6 +107,8 @@ public class InaxController : BaseController
     public async Task<IActionResult> BuyInternet(BuyInternetRequestModel model, CancellationToken cancellationToken)
     {
         string userId = HttpContext.User.Identity.GetUserId();
+        Order order = null;
+        UserPayment userPayment = null;
 
         try
         {
@@ -125,7 +127,7 @@ public class InaxController : BaseController
 
 
             var inputRequest = JsonConvert.SerializeObject(data);
-            var (order, userPayment) =
+            (order, userPayment) =
                 await _orderService.CreateOrder(userId, model.ProductId,  model.Amount,inputRequest, cancellationToken);
             
             
@@ -147,6 +149,8 @@ public class InaxController : BaseController
         }
         catch(Exception ex)
         {
+            if (order?.Status == OrderStatus.InProgress)
+                await _orderService.FailOrder(order, userPayment, JsonConvert.SerializeObject(ex.Message), cancellationToken);
             return StatusCode(500, "Internal server error");
         }
     }
@@ -154,6 +158,8 @@ public class InaxController : BaseController
     public async Task<IActionResult> PayBill(PayBillRequestModel model, CancellationToken cancellationToken)
     {
         string userId = HttpContext.User.Identity.GetUserId();
+        Order order = null;
+        UserPayment userPayment = null;
 
         try
         {
@@ -166,7 +172,7 @@ public class InaxController : BaseController
                 PayId = model.PayId,
                 OrderId = randomNumber
             };
-            var (order, userPayment) =
+            (order, userPayment) =
                 await _orderService.CreateOrder(userId, model.ProductId, model.Amount, JsonConvert.SerializeObject(data), cancellationToken);
             
             var response = await _inaxService.PayBill(data);
@@ -186,6 +192,8 @@ public class InaxController : BaseController
         }
         catch(Exception ex)
         {
+            if (order?.Status == OrderStatus.InProgress)
+                await _orderService.FailOrder(order, userPayment, JsonConvert.SerializeObject(ex.Message), cancellationToken);
             return StatusCode(500, "Internal server error");
         }
     }
@@ -208,7 +216,16 @@ public class InaxController : BaseController
         var (order, userPayment) =
             await _orderService.CreateOrder(userId, model.ProductId, model.Amount, JsonConvert.SerializeObject(data), cancellationToken);
             
-        var response = await _inaxService.BuyDirectCharge(data);
+        BuyDirectChargeResponse response;
+        try
+        {
+            response = await _inaxService.BuyDirectCharge(data);
+        }
+        catch (Exception exception)
+        {
+            await _orderService.FailOrder(order, userPayment, JsonConvert.SerializeObject(exception.Message), cancellationToken);
+            throw;
+        }
         
         if (response.IsSuccess())
         {
