@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Asp.Versioning;
 using Common;
 using Common.Exceptions;
+using Data;
 using Data.Repositories;
 using Entities;
 using Symero.Apart.Presentation.EndUser.Services.Wallet;
@@ -33,7 +35,8 @@ public class WalletController(IRepository<User> userRepository,
     IRepository<WithdrawRequest> WithdrawRequestRepository,
     IWalletService walletService,
     IConfiguration configuration,
-    ISmsSender smsSender) : BaseController
+    ISmsSender smsSender,
+    ApplicationDbContext dbContext) : BaseController
 {
     /// <summary>
     /// The zone id is an IANA name and has to be known to the host's time zone data, or
@@ -47,6 +50,7 @@ public class WalletController(IRepository<User> userRepository,
     private readonly IWalletService _walletService = walletService;
     private readonly IConfiguration _configuration = configuration;
     private readonly ISmsSender _smsSender = smsSender;
+    private readonly ApplicationDbContext _dbContext = dbContext;
     /// <summary>
     /// This is read once per controller instance. It throws when the SiteSettings section is
     /// missing, because Get returns null and AdminMobileNumbers is then read on null.
@@ -199,6 +203,8 @@ public class WalletController(IRepository<User> userRepository,
         if (model.Price <= 0)
             throw new BadRequestException("مبلغ درخواستی نامعتبر است.");
 
+        // Serializable, so two transfers from one building cannot both pass the balance check.
+        await using var transaction = await _dbContext.Database.BeginTransactionAsync(IsolationLevel.Serializable, cancellationToken);
         var balanceBuilding = await _walletService.GetWalletBuildingBalanceAsync(buildingManager.BuildingId);
 
         // The check uses the building's overall balance. Price may equal the balance, which leaves
@@ -216,9 +222,8 @@ public class WalletController(IRepository<User> userRepository,
         }, cancellationToken, saveNow: true);
 
         // Records the matching cash payment and points it at the transfer through
-        // TransferPaymentId, so the transfer row has to be saved first for its Id to be set. The
-        // two saves are separate, so if this one fails the transfer row is left without its
-        // payment.
+        // TransferPaymentId, so the transfer row has to be saved first for its Id to be set. Both
+        // saves are in the transaction, so if this one fails the transfer row is rolled back too.
         await _userPaymentRepository.AddAsync(new UserPayment
         {
             UserId = user.Id,
@@ -231,6 +236,7 @@ public class WalletController(IRepository<User> userRepository,
             PayBy = PayBy.Credit,
             IsPaid = true
         }, cancellationToken, saveNow: true);
+        await transaction.CommitAsync(cancellationToken);
 
         return Ok();
     }
