@@ -96,6 +96,19 @@ public class MessageTests(AppFixture app)
     }
 
     [Fact]
+    public async Task UnitAnnouncementsKeepToTheirUnit()
+    {
+        var (manager, buildingId, units, residents) = await BillingTests.BuildingWithResidentsAsync(app, "00993560002", (80, 1), (60, 1));
+        var (_, _, otherUnits, _) = await BillingTests.BuildingWithResidentsAsync(app, "00993560003", (70, 1));
+        var announcement = new { buildingId, unitId = units[0], title = "بازدید کنتور", description = "", expiredAtUtc = DateTime.Now.AddDays(1), isActive = true };
+        var id = (Guid)(await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/Announcement", announcement)))["newInsertedId"];
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await manager.PutAsJsonAsync($"api/v1/Announcement/{id}", announcement with { unitId = otherUnits[0] })).StatusCode);
+        Assert.Single(await AppFixture.JsonAsync(await (await app.SignInAsync(residents[0])).GetAsync("api/v1/Announcement/User")));
+        Assert.Empty(await AppFixture.JsonAsync(await (await app.SignInAsync(residents[1])).GetAsync("api/v1/Announcement/User")));
+    }
+
+    [Fact]
     public async Task TicketRepliesFlipTheManagersReadFlag()
     {
         var (manager, _, units, residents) = await BillingTests.BuildingWithResidentsAsync(app, "00989210005", (80, 1));

@@ -89,7 +89,7 @@ public class AnnouncementController : BaseController
         var announcements = await _announcementRepository.TableNoTracking
             .Include(p => p.Unit)
             .Include(p => p.Building)
-            .Where(p => unitIds.Contains(p.UnitId.Value) || buildingsIds.Contains(p.BuildingId))
+            .Where(p => unitIds.Contains(p.UnitId.Value) || (p.UnitId == null && buildingsIds.Contains(p.BuildingId)))
             .OrderByDescending(p => p.CreatedAtUtc)
             .ToListAsync(cancellationToken);
         return Ok(announcements);
@@ -283,6 +283,12 @@ public class AnnouncementController : BaseController
 
         if (model.UnitId.HasValue)
         {
+            var unit = await _unitRepository.Table.Where(p => p.Id == model.UnitId)
+                .Where(p => p.BuildingId == model.BuildingId).FirstOrDefaultAsync();
+            if (unit is null)
+            {
+                throw new BadRequestException(Translate.invalid_unit_id);
+            }
             announcement.UnitId = model.UnitId.Value;
         }
 
