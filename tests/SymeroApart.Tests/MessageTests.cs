@@ -115,12 +115,14 @@ public class MessageTests(AppFixture app)
         var resident = await app.SignInAsync(residents[0]);
         var type = (Guid)(await AppFixture.JsonAsync(await resident.GetAsync("api/v1/Ticket/Types"))).First(t => (string)t["title"] == "پشتیبانی فنی")["id"];
         Assert.Equal(HttpStatusCode.OK, (await resident.PostAsJsonAsync("api/v1/Ticket", new { unitId = units[0], ticketTypeId = type, title = "نشتی", description = "سقف چکه می کند" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await (await app.SignInAsync("00993560001001")).PostAsJsonAsync("api/v1/Ticket", new { unitId = units[0], ticketTypeId = type, title = "نشتی", description = "" })).StatusCode);
         var id = (Guid)Assert.Single(await AppFixture.JsonAsync(await resident.GetAsync("api/v1/Ticket")))["id"];
         async Task<int> UnreadAsync() => (int)await AppFixture.JsonAsync(await manager.GetAsync("api/v1/Ticket/Managers/GetTicketsUnreadCount"));
 
         Assert.Equal(1, await UnreadAsync());
         Assert.Single(await AppFixture.JsonAsync(await manager.GetAsync("api/v1/Ticket/Managers")));
         Assert.Equal(id, (Guid)(await AppFixture.JsonAsync(await manager.GetAsync($"api/v1/Ticket/Managers/{id}")))["id"]);
+        Assert.Equal(HttpStatusCode.NotFound, (await manager.GetAsync($"api/v1/Ticket/Managers/{Guid.NewGuid()}")).StatusCode);
         Assert.Equal(0, await UnreadAsync());
         Assert.Equal(HttpStatusCode.OK, (await resident.PostAsJsonAsync($"api/v1/Ticket/{id}/reply", new { description = "هنوز ادامه دارد" })).StatusCode);
         Assert.Equal(1, await UnreadAsync());

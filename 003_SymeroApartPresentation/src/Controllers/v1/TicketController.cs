@@ -53,6 +53,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             var unit = await _unitRepository.Table
                 .Include(p => p.Building)
+                .Where(p => p.Residents.Any(r => r.UserId == user.Id) || p.Owners.Any(o => o.UserId == user.Id))
                 .FirstOrDefaultAsync(p => p.Id == model.UnitId);
             if (unit == null)
             {
@@ -170,6 +171,10 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 .Where(p => p.Building.Managers.Any(o => o.UserId == user.Id) &&
                             p.Id == id)
                 .FirstOrDefaultAsync(cancellationToken);
+            if (ticket == null)
+            {
+                throw new NotFoundException(Translate.invalid_id);
+            }
             ticket.ReadByManager = true;
             await _ticketRepository.UpdateAsync(ticket, CancellationToken.None);
 
