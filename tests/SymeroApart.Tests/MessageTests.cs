@@ -74,6 +74,10 @@ public class MessageTests(AppFixture app)
         Assert.Equal(HttpStatusCode.OK, (await user.DeleteAsync("api/v1/PushNotification/device/device-1")).StatusCode);
         await user.GetAsync("api/v1/PushNotification/SendMessageForUser");
         Assert.Equal(2, Pushes().Length);
+
+        Assert.Equal(token, (string)(await AppFixture.JsonAsync(await user.PostAsJsonAsync("api/v1/PushNotification", device)))["token"]);
+        await user.GetAsync("api/v1/PushNotification/SendMessageForUser");
+        Assert.Equal(3, Pushes().Length);
     }
 
     [Fact]

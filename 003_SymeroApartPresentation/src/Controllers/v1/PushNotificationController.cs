@@ -124,9 +124,9 @@ public class PushNotificationController : BaseController
             throw new BadRequestException("خطا در دریافت کاربر");
         }
 
-        // The lookup includes soft-deleted tokens, so re-registering a token that was previously
-        // deleted returns the old record and does not reactivate it.
-        var existingToken = await _pushNotificationTokenRepository.TableNoTracking.FirstOrDefaultAsync(p => p.Token == tokenDto.Token && p.UserId == userId);
+        // Soft-deleted tokens are left out, so re-registering a token that was deleted stores it
+        // again as the active one.
+        var existingToken = await _pushNotificationTokenRepository.TableNoTracking.FirstOrDefaultAsync(p => p.Token == tokenDto.Token && p.UserId == userId && !p.IsDeleted);
         if (existingToken != null)
         {
             var tokenDtoResult = new PushNotificationTokenResponseDto
