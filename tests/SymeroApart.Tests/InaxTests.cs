@@ -33,6 +33,8 @@ public class InaxTests(AppFixture app)
         Assert.Equal(3, products.Count(p => (int)p["type"] == 0));
         var id = await ProductIdAsync(client, "BuyInterneCharge");
         Assert.Equal("BuyInterneCharge", (string)(await AppFixture.JsonAsync(await client.GetAsync($"api/v1/Product/{id}")))["name"]);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/v1/Product/{Guid.NewGuid()}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("api/v1/Product/Types/NoSuchProduct")).StatusCode);
         Assert.Equal(2, (await AppFixture.JsonAsync(await client.GetAsync("api/v1/Product/category"))).Count());
         Assert.NotEmpty((await AppFixture.JsonAsync(await client.GetAsync("api/v1/Inax/products")))["products"]!["internet"]!);
     }

@@ -30,7 +30,8 @@ namespace Symero.Apart.Presentation.Controllers.v1
         [HttpGet("{id}")]
         public virtual async Task<ActionResult> GetAsync([FromRoute] Guid id, CancellationToken cancellationToken)
         {
-            var product = await _productRepository.TableNoTracking.Where(p => p.Id==id && p.IsDeleted==false).Include(p=>p.ProductCategory).FirstAsync(cancellationToken);
+            var product = await _productRepository.TableNoTracking.Where(p => p.Id==id && p.IsDeleted==false).Include(p=>p.ProductCategory).FirstOrDefaultAsync(cancellationToken)
+                ?? throw new NotFoundException(Translate.invalid_product_id);
 
             return Ok(product);
         }
@@ -38,7 +39,8 @@ namespace Symero.Apart.Presentation.Controllers.v1
         [HttpGet("Types/{name}")]
         public virtual async Task<ActionResult> GetTypeProductAsync([FromRoute] string name, CancellationToken cancellationToken)
         {
-            var product = await _productRepository.TableNoTracking.Where(p => p.Name == name && p.IsDeleted == false).FirstAsync(cancellationToken);
+            var product = await _productRepository.TableNoTracking.Where(p => p.Name == name && p.IsDeleted == false).FirstOrDefaultAsync(cancellationToken)
+                ?? throw new NotFoundException(Translate.invalid_product_id);
 
             return Ok(product);
         }
