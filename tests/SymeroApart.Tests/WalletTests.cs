@@ -127,6 +127,8 @@ public class WalletTests(AppFixture app)
         Assert.True((bool)await AppFixture.JsonAsync(await user.GetAsync("api/v1/Withdraw/Information/verified")));
         Assert.Equal(HttpStatusCode.OK, (await user.PostAsJsonAsync("api/v1/Withdraw/amounts", new { cardId = id.ToString(), price = 1000 })).StatusCode);
         Assert.Equal(1000m, (decimal)Assert.Single(await AppFixture.JsonAsync(await user.GetAsync("api/v1/Wallet/WithdrawRequestsList")))["price"]);
+        Assert.Equal(HttpStatusCode.OK, (await user.PutAsJsonAsync($"api/v1/Withdraw/Information/{id}", card with { iBan = "660170000000110987654321" })).StatusCode);
+        Assert.False((bool)await AppFixture.JsonAsync(await user.GetAsync("api/v1/Withdraw/Information/verified")));
 
         Assert.Equal(HttpStatusCode.OK, (await user.DeleteAsync($"api/v1/Withdraw/Information/{id}")).StatusCode);
         Assert.Empty(await AppFixture.JsonAsync(await user.GetAsync("api/v1/Withdraw/Information")));

@@ -139,6 +139,10 @@ namespace Symero.Apart.Presentation.Controllers.v1
             {
                 throw new BadRequestException("شماره شبا معتبر نمی باشد");
             }
+            if (model2.IBan != model.IBan || model2.CardNumber != model.CardNumber)
+            {
+                model2.CurrentStep = 0;
+            }
             model2.Title = model.Title;
             model2.IBan = model.IBan;
             model2.CardNumber = model.CardNumber;
