@@ -74,6 +74,10 @@ public class MessageTests(AppFixture app)
         Assert.Equal(HttpStatusCode.OK, (await user.DeleteAsync("api/v1/PushNotification/device/device-1")).StatusCode);
         await user.GetAsync("api/v1/PushNotification/SendMessageForUser");
         Assert.Equal(2, Pushes().Length);
+
+        Assert.Equal(token, (string)(await AppFixture.JsonAsync(await user.PostAsJsonAsync("api/v1/PushNotification", device)))["token"]);
+        await user.GetAsync("api/v1/PushNotification/SendMessageForUser");
+        Assert.Equal(3, Pushes().Length);
     }
 
     [Fact]
@@ -96,18 +100,33 @@ public class MessageTests(AppFixture app)
     }
 
     [Fact]
+    public async Task UnitAnnouncementsKeepToTheirUnit()
+    {
+        var (manager, buildingId, units, residents) = await BillingTests.BuildingWithResidentsAsync(app, "00993560002", (80, 1), (60, 1));
+        var (_, _, otherUnits, _) = await BillingTests.BuildingWithResidentsAsync(app, "00993560003", (70, 1));
+        var announcement = new { buildingId, unitId = units[0], title = "بازدید کنتور", description = "", expiredAtUtc = DateTime.Now.AddDays(1), isActive = true };
+        var id = (Guid)(await AppFixture.JsonAsync(await manager.PostAsJsonAsync("api/v1/Announcement", announcement)))["newInsertedId"];
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await manager.PutAsJsonAsync($"api/v1/Announcement/{id}", announcement with { unitId = otherUnits[0] })).StatusCode);
+        Assert.Single(await AppFixture.JsonAsync(await (await app.SignInAsync(residents[0])).GetAsync("api/v1/Announcement/User")));
+        Assert.Empty(await AppFixture.JsonAsync(await (await app.SignInAsync(residents[1])).GetAsync("api/v1/Announcement/User")));
+    }
+
+    [Fact]
     public async Task TicketRepliesFlipTheManagersReadFlag()
     {
         var (manager, _, units, residents) = await BillingTests.BuildingWithResidentsAsync(app, "00989210005", (80, 1));
         var resident = await app.SignInAsync(residents[0]);
         var type = (Guid)(await AppFixture.JsonAsync(await resident.GetAsync("api/v1/Ticket/Types"))).First(t => (string)t["title"] == "پشتیبانی فنی")["id"];
         Assert.Equal(HttpStatusCode.OK, (await resident.PostAsJsonAsync("api/v1/Ticket", new { unitId = units[0], ticketTypeId = type, title = "نشتی", description = "سقف چکه می کند" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await (await app.SignInAsync("00993560001001")).PostAsJsonAsync("api/v1/Ticket", new { unitId = units[0], ticketTypeId = type, title = "نشتی", description = "" })).StatusCode);
         var id = (Guid)Assert.Single(await AppFixture.JsonAsync(await resident.GetAsync("api/v1/Ticket")))["id"];
         async Task<int> UnreadAsync() => (int)await AppFixture.JsonAsync(await manager.GetAsync("api/v1/Ticket/Managers/GetTicketsUnreadCount"));
 
         Assert.Equal(1, await UnreadAsync());
         Assert.Single(await AppFixture.JsonAsync(await manager.GetAsync("api/v1/Ticket/Managers")));
         Assert.Equal(id, (Guid)(await AppFixture.JsonAsync(await manager.GetAsync($"api/v1/Ticket/Managers/{id}")))["id"]);
+        Assert.Equal(HttpStatusCode.NotFound, (await manager.GetAsync($"api/v1/Ticket/Managers/{Guid.NewGuid()}")).StatusCode);
         Assert.Equal(0, await UnreadAsync());
         Assert.Equal(HttpStatusCode.OK, (await resident.PostAsJsonAsync($"api/v1/Ticket/{id}/reply", new { description = "هنوز ادامه دارد" })).StatusCode);
         Assert.Equal(1, await UnreadAsync());
