@@ -1,8 +1,12 @@
+using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Claims;
 using Entities;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Xunit;
 
 namespace SymeroApart.Tests;
@@ -19,6 +23,9 @@ public class TokenTests(AppFixture app)
 
         var profile = await AppFixture.JsonAsync(await client.GetAsync("api/v1/Profile"));
         Assert.Equal("00989120000001", (string)profile["username"]);
+        var bearer = app.Services.GetRequiredService<IOptionsMonitor<JwtBearerOptions>>().Get(JwtBearerDefaults.AuthenticationScheme);
+        var claims = new JwtSecurityTokenHandler().ValidateToken(client.DefaultRequestHeaders.Authorization!.Parameter, bearer.TokenValidationParameters, out _);
+        Assert.Equal("00989120000001", claims.FindFirst(ClaimTypes.MobilePhone)?.Value);
     }
 
     [Fact]

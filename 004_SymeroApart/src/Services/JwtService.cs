@@ -122,7 +122,7 @@ public class JwtService : IJwtService, IScopedDependency
         var result = await signInManager.ClaimsFactory.CreateAsync(user);
         return new List<Claim>(result.Claims)
         {
-            new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/mobilephone", "09123456987")
+            new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/mobilephone", user.UserName)
         };
     }
 }
