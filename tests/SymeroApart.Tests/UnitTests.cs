@@ -131,6 +131,7 @@ public class UnitTests(AppFixture app)
         Assert.Equal(HttpStatusCode.OK, (await resident.PostAsync($"api/v1/Unit/SetResidentCostForUnit/{id}/Upload", form)).StatusCode);
 
         Assert.Single(await AppFixture.JsonAsync(await resident.GetAsync("api/v1/Unit/GetResidentCostForUnit")));
+        Assert.Equal(HttpStatusCode.BadRequest, (await manager.GetAsync($"api/v1/Unit/GetResidentCostForUnit/{id}")).StatusCode);
         var one = await AppFixture.JsonAsync(await resident.GetAsync($"api/v1/Unit/GetResidentCostForUnit/{id}"));
         Assert.Equal(HttpStatusCode.OK, (await resident.GetAsync("/" + one["attachmentAddress"])).StatusCode);
         Assert.Equal(150000m, (decimal)(await AppFixture.JsonAsync(await resident.GetAsync("api/v1/Profile")))["totalDebts"]);

@@ -83,6 +83,10 @@ public class UnitService : IUnitService, IScopedDependency
         var cost = await
             _residentCostForUnitRepository.TableNoTracking.Where(p => p.UserId == userId && p.Id==id).FirstOrDefaultAsync(cancellationToken);
 
+        if (cost is null)
+        {
+            throw new Common.Exceptions.BadRequestException("شماره هزینه معتبر نمی باشد");
+        }
 
         var model = new GetResidentCostForUnitServiceRequest
         {
