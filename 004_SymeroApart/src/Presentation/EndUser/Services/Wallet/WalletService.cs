@@ -22,21 +22,21 @@ public class WalletService : IWalletService, IScopedDependency
     }
 
     /// <summary>
-    /// Building balance is paid deposits minus paid settled transfers; soft-deleted rows are not
-    /// excluded here because query filters are ignored and IsDeleted is not checked.
+    /// Building balance is paid deposits minus paid settled transfers, excluding soft-deleted rows
+    /// explicitly because query filters are ignored.
     /// </summary>
     public async Task<decimal> GetWalletBuildingBalanceAsync(Guid BuildingId)
     {
         var totalWalletIncoming = _userPaymentRepository
             .TableNoTracking
             .IgnoreQueryFilters()
-            .Where(p => p.IsPaid && p.UserPaymentType == UserPaymentType.Deposit && p.BuildingId == BuildingId)
+            .Where(p => p.IsPaid && p.UserPaymentType == UserPaymentType.Deposit && p.BuildingId == BuildingId && p.IsDeleted == false)
             .Sum(p => p.Amount);
 
         var totalWalletOutGoing = _userPaymentRepository
             .TableNoTracking
             .IgnoreQueryFilters()
-            .Where(p => p.IsPaid && p.TransferPaymentId != null && p.UserPaymentType == UserPaymentType.Transfer && p.BuildingId == BuildingId)
+            .Where(p => p.IsPaid && p.TransferPaymentId != null && p.UserPaymentType == UserPaymentType.Transfer && p.BuildingId == BuildingId && p.IsDeleted == false)
             .Sum(p => p.Amount);
 
         return totalWalletIncoming - totalWalletOutGoing;
@@ -122,6 +122,7 @@ public class WalletService : IWalletService, IScopedDependency
             .Where(p => p.UserPaymentType == UserPaymentType.Deposit)
             .Where(p => p.BuildingId == null)
             .Where(p => p.OrderId != null || p.UserPaymentSource == UserPaymentSource.PanelIncreaseBalance)
+            .Where(p => p.IsDeleted == false)
             .Sum(p => p.Amount);
 
         // Unlike the other queries here, this one keeps the global query filters, so filtered rows
