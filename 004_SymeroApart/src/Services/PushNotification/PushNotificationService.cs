@@ -61,6 +61,7 @@ public class PushNotificationService : IPushNotificationService, IScopedDependen
                         Title = title,
                         Body = body
                     },
+                    Data = data,
                 };
 
                 // A failure on one token is caught here so that the loop still tries the user's
