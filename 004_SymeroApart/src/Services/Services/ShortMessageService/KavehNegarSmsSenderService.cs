@@ -99,6 +99,7 @@ public class KavehNegarSmsSenderService : ISmsSender, IScopedDependency
                     UserId = userId,
                     BuildingId = Guid.Parse(buildingId),
                     ProductId = product.Id,
+                    RemainsCount = product.Count,
                     CreatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone),
                     Deadline = product.Deadline
                 };
