@@ -39,16 +39,16 @@ public class BuildingService : IBuildingService, IScopedDependency
         // rows match.
         decimal totaldepts = await _userPaymentRepository.TableNoTracking.Where(p => p.building.Id == building.Id && p.IsPaid == false).SumAsync(p => p.Amount);
         string chargeShareType = string.Empty;
-        // A loaded collection navigation is normally an empty collection rather than null, so this
-        // branch is taken for most buildings and the label is the fixed text.
-        if (building.CustomBuildingUnitsChargeInfos is not null)
+        // A building with any custom unit charge gets the fixed label; otherwise its building charge
+        // info gives the share type.
+        if (building.CustomBuildingUnitsChargeInfos.Any())
         {
             chargeShareType = "CustomBuildingUnitsCharge";
 
         }
-        else if (building.BuildingChargeInfos is not null)
+        else if (building.BuildingChargeInfos.Any())
         {
-            // Uses the last loaded charge info; Last throws on an empty collection.
+            // Uses the last loaded charge info.
             chargeShareType = building.BuildingChargeInfos.Last().ChargeShareType.ToString();
         }
 
@@ -111,8 +111,7 @@ public class BuildingService : IBuildingService, IScopedDependency
     public async Task<BuildingGetCostHistoriesServiceResponseModel> GetCostHistoriesAsync(GridifyQuery query, CancellationToken cancellationToken)
     {
         var res = await _userPaymentRepository.TableNoTracking.IgnoreQueryFilters()
-            .DefaultIfEmpty()
-            .Include(p => p.building).ThenInclude(p => p.Managers).ThenInclude(p => p.User)
+            .Include(p => p.building).ThenInclude(p => p.Managers.OrderBy(m => m.CreatedAtUtc)).ThenInclude(p => p.User)
             .Include(p => p.ExtraCost)
             .Include(p => p.BuildingChargeInfo).ThenInclude(p => p.CostTypeBuildingCharge).ThenInclude(p => p.CostType)
             .Include(p => p.CustomBuildingUnitsChargeInfo)
@@ -138,12 +137,12 @@ public class BuildingService : IBuildingService, IScopedDependency
 
                         Amount = item.Amount,
                         BuildingId = item.BuildingId,
-                        BuildingName = item.building.Name,
-                        ManagerFirstName = item.building.Managers.Last()?.User.FirstName,
-                        ManagerLastName = item.building.Managers.Last()?.User.LastName,
+                        BuildingName = item.building?.Name,
+                        ManagerFirstName = item.building?.Managers.LastOrDefault()?.User.FirstName,
+                        ManagerLastName = item.building?.Managers.LastOrDefault()?.User.LastName,
                         CreatedAtUtc = item.CreatedAtUtc,
                         UnitId = item.UnitId.GetValueOrDefault(),
-                        UnitName = item.Unit.Name,
+                        UnitName = item.Unit?.Name,
                         CostType = citem.CostType.Title
                     });
                 }
@@ -169,12 +168,12 @@ public class BuildingService : IBuildingService, IScopedDependency
 
                 Amount = item.Amount,
                 BuildingId = item.BuildingId,
-                BuildingName = item.building.Name,
-                ManagerFirstName = item.building.Managers.Last()?.User.FirstName,
-                ManagerLastName = item.building.Managers.Last()?.User.LastName,
+                BuildingName = item.building?.Name,
+                ManagerFirstName = item.building?.Managers.LastOrDefault()?.User.FirstName,
+                ManagerLastName = item.building?.Managers.LastOrDefault()?.User.LastName,
                 CreatedAtUtc = item.CreatedAtUtc,
                 UnitId = item.UnitId.GetValueOrDefault(),
-                UnitName = item.Unit.Name,
+                UnitName = item.Unit?.Name,
                 CostType = CostType
             });
 

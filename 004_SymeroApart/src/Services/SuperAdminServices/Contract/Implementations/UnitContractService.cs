@@ -56,10 +56,10 @@ public class UnitContractService : IUnitContractService, IScopedDependency
             {
                 returnModel.Contracts.Add(new UnitContractGetUnitContractByUserIdServiceReponseModel.UnitContract()
                 {
-                    OwnerFullName = unit.Owners.FirstOrDefault().User.FirstName + " " + unit.Owners.FirstOrDefault().User.LastName,
-                    OwnerNationalCode = unit.Owners.FirstOrDefault().User.NationalCode,
-                    ResidentFullName = unit.Residents.FirstOrDefault().User.FirstName + " " + unit.Residents.FirstOrDefault().User.LastName,
-                    ResidentNationalCode = unit.Residents.FirstOrDefault().User.NationalCode,
+                    OwnerFullName = unit.Owners.FirstOrDefault()?.User.FirstName + " " + unit.Owners.FirstOrDefault()?.User.LastName,
+                    OwnerNationalCode = unit.Owners.FirstOrDefault()?.User.NationalCode,
+                    ResidentFullName = unit.Residents.FirstOrDefault()?.User.FirstName + " " + unit.Residents.FirstOrDefault()?.User.LastName,
+                    ResidentNationalCode = unit.Residents.FirstOrDefault()?.User.NationalCode,
                     ContractFinishDateAtUtc = contract.ContractFinishDateAtUtc,
                     ContractStartDateAtUtc = contract.ContractStartDateAtUtc,
                     RentPaymentInToman = contract.RentPaymentInToman,
@@ -92,16 +92,16 @@ public class UnitContractService : IUnitContractService, IScopedDependency
         {
             returnModel.Data.Add(new UnitContractGetUnitContractServiceReponseModel.UnitContract()
             {
-                OwnerFirstName = contract.Unit.Owners.FirstOrDefault().User.FirstName,
-                OwnerLastName = contract.Unit.Owners.FirstOrDefault().User.LastName,
-                OwnerId = contract.Unit.Owners.FirstOrDefault().UserId,
-                OwnerPhoneNumber = contract.Unit.Owners.FirstOrDefault().User.UserName,
-                OwnerNationalCode = contract.Unit.Owners.FirstOrDefault().User.NationalCode,
-                ResidentId = contract.Unit.Residents.FirstOrDefault().UserId,
-                ResidentFirstName = contract.Unit.Residents.FirstOrDefault().User.FirstName,
-                ResidentLastName = contract.Unit.Residents.FirstOrDefault().User.LastName,
-                ResidentPhoneNumber = contract.Unit.Residents.FirstOrDefault().User.UserName,
-                ResidentNationalCode = contract.Unit.Residents.FirstOrDefault().User.NationalCode,
+                OwnerFirstName = contract.Unit.Owners.FirstOrDefault()?.User.FirstName,
+                OwnerLastName = contract.Unit.Owners.FirstOrDefault()?.User.LastName,
+                OwnerId = contract.Unit.Owners.FirstOrDefault()?.UserId ?? 0,
+                OwnerPhoneNumber = contract.Unit.Owners.FirstOrDefault()?.User.UserName,
+                OwnerNationalCode = contract.Unit.Owners.FirstOrDefault()?.User.NationalCode,
+                ResidentId = contract.Unit.Residents.FirstOrDefault()?.UserId ?? 0,
+                ResidentFirstName = contract.Unit.Residents.FirstOrDefault()?.User.FirstName,
+                ResidentLastName = contract.Unit.Residents.FirstOrDefault()?.User.LastName,
+                ResidentPhoneNumber = contract.Unit.Residents.FirstOrDefault()?.User.UserName,
+                ResidentNationalCode = contract.Unit.Residents.FirstOrDefault()?.User.NationalCode,
                 ContractFinishDateAtUtc = contract.ContractFinishDateAtUtc,
                 ContractStartDateAtUtc = contract.ContractStartDateAtUtc,
                 RentPaymentInToman = contract.RentPaymentInToman,

@@ -36,19 +36,19 @@ namespace Symero.Apart.Services.SuperAdminServices.Dashboard.Implementaions
 
         public async Task<DashboardGetLastWeekBuildingsServiceResponseModel> GetLastWeekBuildingsAsync(CancellationToken cancellationToken)
         {
-            // Rows are filtered by day-of-year only, and the year is ignored. The loop below then
-            // counts them per day.
-            var buidlings = await _buildingRepository.TableNoTracking.Where(p => p.CreatedAtUtc.DayOfYear > DateTime.UtcNow.AddDays(-7).DayOfYear).ToListAsync(cancellationToken);
+            // Rows of the last seven days are loaded by date, and the loop below then counts them
+            // per day.
+            var buidlings = await _buildingRepository.TableNoTracking.Where(p => p.CreatedAtUtc.Date > DateTime.UtcNow.AddDays(-7).Date).ToListAsync(cancellationToken);
 
             var result = new DashboardGetLastWeekBuildingsServiceResponseModel();
 
             // i runs 0, -1, ... -6, giving seven buckets with today first. For example, i = -2
-            // counts the rows whose day-of-year matches the day two days before now.
+            // counts the rows whose date matches the day two days before now.
             for (int i = 0; i >-7; i--)
             {
                 // The key is the current UTC time shifted by i days, not midnight. The time of day
                 // in each key is whenever the loop ran.
-                result.Buildings.Add(DateTime.UtcNow.AddDays(i), buidlings.Count(p => p.CreatedAtUtc.DayOfYear == DateTime.UtcNow.AddDays(i).DayOfYear));
+                result.Buildings.Add(DateTime.UtcNow.AddDays(i), buidlings.Count(p => p.CreatedAtUtc.Date == DateTime.UtcNow.AddDays(i).Date));
             }
 
             return result;
@@ -56,15 +56,15 @@ namespace Symero.Apart.Services.SuperAdminServices.Dashboard.Implementaions
 
         public async Task<DashboardGetLastWeekUsersServiceResponseModel> GetLastWeekUsersAsync(CancellationToken cancellationToken)
         {
-            // This uses the same day-of-year window and seven-bucket loop as
+            // This uses the same seven-day window and seven-bucket loop as
             // GetLastWeekBuildingsAsync, applied to users.
-            var users = await _userRepository.TableNoTracking.Where(p => p.CreatedAtUtc.DayOfYear > DateTime.UtcNow.AddDays(-7).DayOfYear).ToListAsync(cancellationToken);
+            var users = await _userRepository.TableNoTracking.Where(p => p.CreatedAtUtc.Date > DateTime.UtcNow.AddDays(-7).Date).ToListAsync(cancellationToken);
 
             var result = new DashboardGetLastWeekUsersServiceResponseModel();
 
             for (int i = 0; i > -7; i--)
             {
-                result.Users.Add(DateTime.UtcNow.AddDays(i), users.Count(p => p.CreatedAtUtc.DayOfYear == DateTime.UtcNow.AddDays(i).DayOfYear));
+                result.Users.Add(DateTime.UtcNow.AddDays(i), users.Count(p => p.CreatedAtUtc.Date == DateTime.UtcNow.AddDays(i).Date));
             }
 
             return result;
@@ -77,7 +77,7 @@ namespace Symero.Apart.Services.SuperAdminServices.Dashboard.Implementaions
             // matches a unit when any unit in the same building has an owner or resident with
             // exactly that value, so matches are building-wide rather than per unit. All matching
             // units are loaded before paging.
-            var units = await _unitRepository.TableNoTracking.DefaultIfEmpty()
+            var units = await _unitRepository.TableNoTracking
                 .Include(p => p.Building)
                 .ThenInclude(p => p.City)
                 .Include(p => p.Building)
@@ -116,9 +116,8 @@ namespace Symero.Apart.Services.SuperAdminServices.Dashboard.Implementaions
                     continue;
                 }
 
-                // Last() throws if the unit has no owners, so every unit reaching this point must
-                // have at least one owner.
-                var owner = unit.Owners.Last().User;
+                // A unit without owners leaves owner null.
+                var owner = unit.Owners.LastOrDefault()?.User;
 
                 result.Users.Add(new()
                 {
@@ -160,8 +159,8 @@ namespace Symero.Apart.Services.SuperAdminServices.Dashboard.Implementaions
 
             foreach (var building in buildings.Data)
             {
-                // Managers.Last() throws when a building has no manager. Debts are summed for that
-                // manager user with one query per building.
+                // A building without a manager leaves the manager fields null. Debts are summed for
+                // the last manager user with one query per building.
                 result.Data.Add(new()
                 {
                     BuildingId = building.Id,
@@ -170,10 +169,10 @@ namespace Symero.Apart.Services.SuperAdminServices.Dashboard.Implementaions
                     CityId = building.CityId,
                     ProviceId = building.ProvinceId,
                     Province = building.Province.Name,
-                    UserName = building.Managers.Last().User.UserName,
-                    FirstName = building.Managers.Last().User.FirstName,
-                    LastName = building.Managers.Last().User.LastName,
-                    TotalDebts = await _userPaymentRepository.TableNoTracking.Where(p => p.UserId == building.Managers.Last().User.Id && p.IsPaid == false).SumAsync(p => p.Amount, cancellationToken)
+                    UserName = building.Managers.LastOrDefault()?.User.UserName,
+                    FirstName = building.Managers.LastOrDefault()?.User.FirstName,
+                    LastName = building.Managers.LastOrDefault()?.User.LastName,
+                    TotalDebts = await _userPaymentRepository.TableNoTracking.Where(p => p.UserId == building.Managers.Select(m => m.UserId).LastOrDefault() && p.IsPaid == false).SumAsync(p => p.Amount, cancellationToken)
                 });
             }
 
@@ -207,7 +206,7 @@ namespace Symero.Apart.Services.SuperAdminServices.Dashboard.Implementaions
                     UnitsCount = building.Units.Count(),
                     Province = building.Province.Name,
                     City = building.City.Name,
-                    ManagerContactNumber = building.Managers.OrderBy(p => p.Id).Last().User.UserName,
+                    ManagerContactNumber = building.Managers.OrderBy(p => p.Id).LastOrDefault()?.User.UserName,
                     UnitsTotalDebts =
                         await _userPaymentRepository.TableNoTracking.Where(p => p.Unit.Building.Id == building.Id && p.IsPaid == false).SumAsync(p => p.Amount)
                 });
@@ -218,8 +217,7 @@ namespace Symero.Apart.Services.SuperAdminServices.Dashboard.Implementaions
 
         public async Task<DashboardUnitsServiceResponseModel> GetUnitsAsync(GridifyQuery query, CancellationToken cancellationToken)
         {
-            // Every unit on the page must have a building manager, at least one owner and at least
-            // one resident, or the Last() calls below throw.
+            // A unit without a building manager, owner or resident leaves that field null.
             var units = await _unitRepository.TableNoTracking.Include(p => p.Building).ThenInclude(p => p.Province).Include(p => p.Building).ThenInclude(p => p.City)
                 .Include(p => p.Building).ThenInclude(p => p.Managers).ThenInclude(p => p.User).Include(p => p.Owners).ThenInclude(p => p.User).Include(p => p.Residents).ThenInclude(p => p.User).GridifyAsync(query, cancellationToken);
 
@@ -236,11 +234,11 @@ namespace Symero.Apart.Services.SuperAdminServices.Dashboard.Implementaions
                     Name = unit.Name,
                     Province = unit.Building.Province.Name,
                     City = unit.Building.City.Name,
-                    ManagerContactNumber = unit.Building.Managers.OrderBy(p => p.Id).Last().User.UserName,
+                    ManagerContactNumber = unit.Building.Managers.OrderBy(p => p.Id).LastOrDefault()?.User.UserName,
                     UnitsTotalDebts = await _userPaymentRepository.TableNoTracking.Where(p => p.UnitId == unit.Id && p.IsPaid == false).SumAsync(p => p.Amount, cancellationToken),
                     BuildingName = unit.Building.Name,
-                    OwnerId = unit.Owners.Last().UserId,
-                    ResidentId = unit.Residents.Last().UserId,
+                    OwnerId = unit.Owners.LastOrDefault()?.UserId,
+                    ResidentId = unit.Residents.LastOrDefault()?.UserId,
                     Id = unit.Id
 
                 });

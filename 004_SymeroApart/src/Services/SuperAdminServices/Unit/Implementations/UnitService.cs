@@ -44,13 +44,13 @@ public class UnitService : IUnitService, Common.IScopedDependency
                 Id = unit.Id,
                 Meterage = unit.Meterage,
                 Name = unit.Name,
-                OwnerFirstName = unit.Owners.Last().User.FirstName,
-                OwnerLastName = unit.Owners.Last().User.LastName,
+                OwnerFirstName = unit.Owners.LastOrDefault()?.User.FirstName,
+                OwnerLastName = unit.Owners.LastOrDefault()?.User.LastName,
                 Floor = unit.Floor,
                 HasElevator = unit.Building.HasElevator,
                 HasLobby = unit.Building.HasLobby,
                 HasParking = unit.HasParking,
-                OwnerPhoneNumber = unit.Owners.Last().User.UserName,
+                OwnerPhoneNumber = unit.Owners.LastOrDefault()?.User.UserName,
             });
         }
 

@@ -25,7 +25,6 @@ public class UserPaymentService : IUserPaymentService, Common.IScopedDependency
         // Owner and building are loaded eagerly because the loop below reads their names after the
         // query has run.
         var payments = await _userPaymentRepository.TableNoTracking
-            .DefaultIfEmpty()
             .Include(p => p.User)
             .Include(p => p.building)
             .GridifyAsync(query);
