@@ -41,6 +41,7 @@ public class NotificationService: INotificationService, Common.IScopedDependency
                 BuidingName=item.Building.Name,
                 BuildingId=item.BuildingId,
                 CreatedAtUtc=item.CreatedAtUtc,
+                ExpiredAtUtc=item.ExpiredAtUtc,
                 CreatorFirstName=item.Creator.FirstName,
                 CreatorLastName=item.Creator.LastName,
                 UserId=item.CreatorId,

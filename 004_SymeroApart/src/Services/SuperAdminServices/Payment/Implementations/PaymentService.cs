@@ -40,6 +40,12 @@ public class PaymentService : IPaymentService, IScopedDependency
             .ThenInclude(p => p.building)
             .Include(p => p.Payment)
             .ThenInclude(p => p.Unit)
+            .Include(p => p.Payment)
+            .ThenInclude(p => p.CustomBuildingUnitsChargeInfo)
+            .Include(p => p.Payment)
+            .ThenInclude(p => p.ExtraCost)
+            .Include(p => p.Payment)
+            .ThenInclude(p => p.ResidentCostForUnit)
             .Where(p => p.Payment.UserId == id)
             .GridifyAsync(gridifyQuery, cancellationToken);
 

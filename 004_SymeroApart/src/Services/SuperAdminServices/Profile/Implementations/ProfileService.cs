@@ -1,7 +1,9 @@
 using Common;
+using Common.Exceptions;
 using Data.Repositories;
 using Entities;
 using Microsoft.EntityFrameworkCore;
+using Symero.Apart.Domain.Translation;
 using Symero.Apart.Services.SuperAdminServices.Profile.Contracts;
 using Symero.Apart.Services.SuperAdminServices.Profile.Models;
 
@@ -30,8 +32,8 @@ public class ProfileService : IProfileService, IScopedDependency
     /// </summary>
     public async Task<ProfileGetUserProfileServiceResponseModel> GetUserProfileAsync(int id, CancellationToken cancellationToken)
     {
-        // Returns null when no user has this id, and the mapping below then dereferences it.
         var user = await _userRepository.TableNoTracking.Where(p => p.Id == id).FirstOrDefaultAsync(cancellationToken);
+        if (user == null) throw new NotFoundException(Translate.user_not_found);
         return new ProfileGetUserProfileServiceResponseModel()
         {
             FirstName = user.FirstName,
