@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Symero.Apart.Data.Migrations {
   /// <inheritdoc />
-  [DbContext(typeof(ApplicationDbContext))]
-  [Migration("20240302070559_mig-00")]
   public partial class ApplicationDbContextMigration : Migration {
   }
 }
