@@ -99,7 +99,6 @@ public class KavehNegarSmsSenderService : ISmsSender, IScopedDependency
                     UserId = userId,
                     BuildingId = Guid.Parse(buildingId),
                     ProductId = product.Id,
-                    RemainsCount = product.Count,
                     CreatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone),
                     Deadline = product.Deadline
                 };
