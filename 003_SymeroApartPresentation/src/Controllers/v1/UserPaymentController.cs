@@ -84,14 +84,14 @@ public class UserPaymentController : BaseController
                 throw new BadRequestException("کد4-این شارژ قبلا پرداخت شده است");   
             }
             
-            // Only the caller's own payment of this unit is recorded, and only with a tracking number
-            // the gateway verified for it.
+            // Only the caller's own payment of this unit is recorded.
             var userPayment =
                 await _userPaymentRepository.Table.Where(p => p.Id == model.PaymentId && p.UnitId == model.UnitId && p.UserId == user.Id).FirstOrDefaultAsync();
-            if (userPayment is null || !await _internalPaymentRepository.TableNoTracking.AnyAsync(p => p.UserPaymentId == userPayment.Id && p.TrackingNumber == model.TrackingNumber && p.IsVerified, cancellationToken))
+            if (userPayment is null)
             {
                 throw new BadRequestException("کد1-عملیات مجاز نمی باشد");
             }
+            await EnsureVerifiedByGatewayAsync(p => p.UserPaymentId == userPayment.Id, model.TrackingNumber, cancellationToken);
             userPayment.UserPaymentType = UserPaymentType.Online;
             userPayment.TrackingNumber = model.TrackingNumber;
             userPayment.IsPaid = true;
@@ -117,10 +117,11 @@ public class UserPaymentController : BaseController
             
                 var userPayment =
                     await _userPaymentRepository.Table.Where(p => p.Id == model.PaymentId && p.UnitId == model.UnitId && p.UserId == user.Id && p.ExtraCostId == extraCost.Id).FirstOrDefaultAsync();
-                if (userPayment is null || !await _internalPaymentRepository.TableNoTracking.AnyAsync(p => p.UserPaymentId == userPayment.Id && p.TrackingNumber == model.TrackingNumber && p.IsVerified, cancellationToken))
+                if (userPayment is null)
                 {
                     throw new BadRequestException("کد1-عملیات مجاز نمی باشد");
                 }
+                await EnsureVerifiedByGatewayAsync(p => p.UserPaymentId == userPayment.Id, model.TrackingNumber, cancellationToken);
                 userPayment.UserPaymentType = UserPaymentType.Online;
                 userPayment.TrackingNumber = model.TrackingNumber;
                 userPayment.IsPaid = true;
@@ -145,12 +146,8 @@ public class UserPaymentController : BaseController
                 {
                     throw new BadRequestException("کد8-این شارژ قبلا پرداخت شده است");   
                 }
-                if (!await _internalPaymentRepository.TableNoTracking.AnyAsync(p => p.TrackingNumber == model.TrackingNumber && p.IsVerified &&
-                        p.Payment.UserId == user.Id && p.Payment.UnitId == model.UnitId &&
-                        p.Payment.CustomBuildingUnitsChargeInfoId == customBuildingUnitsChargeInfo.Id, cancellationToken))
-                {
-                    throw new BadRequestException("کد1-عملیات مجاز نمی باشد");
-                }
+                await EnsureVerifiedByGatewayAsync(p => p.Payment.UserId == user.Id && p.Payment.UnitId == model.UnitId &&
+                        p.Payment.CustomBuildingUnitsChargeInfoId == customBuildingUnitsChargeInfo.Id, model.TrackingNumber, cancellationToken);
                 var otherUserPayment = await _userPaymentRepository.Table
                     .Where(p => p.UnitId == model.UnitId)
                     .Where(p=> p.IsPaid == false)
@@ -178,6 +175,15 @@ public class UserPaymentController : BaseController
         
         return Ok();
     } 
+
+    /// <summary>A payment is recorded only with a tracking number the gateway verified for it.</summary>
+    private async Task EnsureVerifiedByGatewayAsync(System.Linq.Expressions.Expression<Func<Domain.InternalPayment, bool>> ofPayment, long trackingNumber, CancellationToken cancellationToken)
+    {
+        if (!await _internalPaymentRepository.TableNoTracking.Where(ofPayment).AnyAsync(p => p.TrackingNumber == trackingNumber && p.IsVerified, cancellationToken))
+        {
+            throw new BadRequestException("کد1-عملیات مجاز نمی باشد");
+        }
+    }
     
     
     
