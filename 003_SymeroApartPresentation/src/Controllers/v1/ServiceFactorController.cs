@@ -326,10 +326,6 @@ public partial class ServiceFactorController : BaseController
             await _notificationService.CreateNotificationAsync(2959, "خطا", ex.ToString());
             return BadRequest(ex.Message);
         }
-       
-        return Ok();
-
-
     }
     [HttpDelete("CancelFactor/{id}")]
     [SwaggerOperation(Summary = "حذف کردن فاکتور توسط کاربرتا قبل از تایید کردن توسط متخصص")]
