@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using NetTopologySuite.Geometries;
 using Newtonsoft.Json;
 using Symero.Apart.Domain.Base;
-using System;
 
 namespace Entities;
 

@@ -8,7 +8,6 @@ namespace Symero.Apart.Services.Fcm;
 
 public static class Fcm
 {
-
     /// <summary>
     /// FirebaseApp.Create may be called only once for the default app, so this method must run once
     /// per process.
@@ -26,7 +25,7 @@ public static class Fcm
 
         // DefaultInstance depends on the app created just above, so this registration must follow
         // Create.
-        _ = containerBuilder.RegisterInstance(FirebaseMessaging.DefaultInstance).As<FirebaseMessaging>()
+        containerBuilder.RegisterInstance(FirebaseMessaging.DefaultInstance).As<FirebaseMessaging>()
             .SingleInstance();
     }
 }

@@ -23,7 +23,7 @@ public static class ParbadExtensionMethods
         if (parbadSettings.UseSandBox)
         {
             // Tracking numbers are generated randomly with a floor of 1000.
-            IParbadBuilder parbadBuilder = ParbadBuilder.CreateDefaultBuilder(null).ConfigureAutoRandomTrackingNumber(options => { options.MinimumValue = 1000; }).ConfigureGateways(gateways =>
+            IParbadBuilder parbadBuilder = ParbadBuilder.CreateDefaultBuilder().ConfigureAutoRandomTrackingNumber(options => { options.MinimumValue = 1000; }).ConfigureGateways(gateways =>
             {
                 gateways.AddZarinPal()
                     .WithAccounts(accounts =>
@@ -42,10 +42,10 @@ public static class ParbadExtensionMethods
                 options.ConfigureDbContext = db => db
                     .UseNpgsql(parbadSettings.ParbadConnectionString, sql =>
                     {
-                        _ = sql.MigrationsAssembly(assemblyName);
+                        sql.MigrationsAssembly(assemblyName);
                         // A separate history table name keeps these migrations apart from any
                         // other context's history in the same database.
-                        _ = sql.MigrationsHistoryTable("MigrationsHistory");
+                        sql.MigrationsHistoryTable("MigrationsHistory");
                     });
             })).ConfigureHttpContext(builder => builder.UseDefaultAspNetCore());
 
@@ -55,7 +55,7 @@ public static class ParbadExtensionMethods
         }
         else
         {
-            IParbadBuilder parbadBuilder = ParbadBuilder.CreateDefaultBuilder(null).ConfigureAutoRandomTrackingNumber(options => { options.MinimumValue = 1000; })
+            IParbadBuilder parbadBuilder = ParbadBuilder.CreateDefaultBuilder().ConfigureAutoRandomTrackingNumber(options => { options.MinimumValue = 1000; })
                 .ConfigureGateways(gateways =>
                 {
                     gateways.AddZarinPal()
@@ -73,8 +73,8 @@ public static class ParbadExtensionMethods
                     options.ConfigureDbContext = db => db
                         .UseNpgsql(parbadSettings.ParbadConnectionString, sql =>
                         {
-                            _ = sql.MigrationsAssembly(assemblyName);
-                            _ = sql.MigrationsHistoryTable("MigrationsHistory");
+                            sql.MigrationsAssembly(assemblyName);
+                            sql.MigrationsHistoryTable("MigrationsHistory");
                         });
 
                 }))
