@@ -1,5 +1,5 @@
 // User, Role, Province, City and AspNetUserAddress live in the namespace Entities
-// (001_SymeroApart/src/Entities); this declaration only keeps the domain files'
+// (src/Entities); this declaration only keeps the domain files'
 // `using Symero.Apart.Domain.Entities;` lines valid.
 namespace Symero.Apart.Domain.Entities
 {
