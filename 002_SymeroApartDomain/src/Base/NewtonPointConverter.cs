@@ -18,9 +18,9 @@ public class NewtonPointConverter : JsonConverter
         if (reader.TokenType == JsonToken.Null)
             return null;
 
-        var obj = JObject.Load(reader);
-        var lat = obj.GetValue("lat", StringComparison.OrdinalIgnoreCase);
-        var lng = obj.GetValue("lng", StringComparison.OrdinalIgnoreCase);
+        var json = JObject.Load(reader);
+        var lat = json.GetValue("lat", StringComparison.OrdinalIgnoreCase);
+        var lng = json.GetValue("lng", StringComparison.OrdinalIgnoreCase);
         if (lat == null || lng == null || lat.Type == JTokenType.Null || lng.Type == JTokenType.Null)
             return null;
 

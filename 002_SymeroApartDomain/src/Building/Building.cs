@@ -1,6 +1,5 @@
 using Symero.Apart.Domain.Base;
 using Symero.Apart.Domain.Charge;
-using Symero.Apart.Domain.Entities;
 using Symero.Apart.Domain.ExtraCost;
 using Symero.Apart.Domain.Notification;
 using Microsoft.EntityFrameworkCore;
@@ -45,7 +44,7 @@ public class Building : BaseEntity<Guid>, ICreateAndUpdateDateTime, ISoftDelete
 
     public ICollection<BuildingManager> Managers { get; set; }
     public ICollection<Symero.Apart.Domain.Notification.Notification> Notifications { get; set; }
-    public ICollection<Symero.Apart.Domain.Charge.BuildingChargeInfo>? BuildingChargeInfos { get; set; }
+    public ICollection<BuildingChargeInfo>? BuildingChargeInfos { get; set; }
     public ICollection<Symero.Apart.Domain.ExtraCost.ExtraCost> ExtraCosts { get; set; }
     public ICollection<Unit> Units { get; set; }
     #region

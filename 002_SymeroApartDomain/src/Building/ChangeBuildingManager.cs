@@ -1,5 +1,4 @@
 using Symero.Apart.Domain.Base;
-using Symero.Apart.Domain.Entities;
 using System;
 
 namespace Symero.Apart.Domain.Building;
@@ -16,7 +15,7 @@ public class ChangeBuildingManager : BaseEntity<Guid>,  ICreateAndUpdateDateTime
     public int NewOwnerUserId { get; set; }
     public User NewOwnerUser { get; set; }
     public Guid BuildingId { get; set; }
-    public Domain.Building.Building Building { get; set; }
+    public Building Building { get; set; }
     public bool IsUsed { get; set; }
     public bool IsCancelled { get; set; }
 

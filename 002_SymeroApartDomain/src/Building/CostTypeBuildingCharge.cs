@@ -26,7 +26,7 @@ public class CostTypeBuildingCharge : BaseEntity<Guid>, ICreateAndUpdateDateTime
     public DateTime? DeletedAtUtc { get; set; }
 }
 
-public class CostyTypeBuildingChargeConfiguration : IEntityTypeConfiguration<CostTypeBuildingCharge>
+public class CostTypeBuildingChargeConfiguration : IEntityTypeConfiguration<CostTypeBuildingCharge>
 {
     public void Configure(EntityTypeBuilder<CostTypeBuildingCharge> builder)
     {

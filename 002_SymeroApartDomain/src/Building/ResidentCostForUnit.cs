@@ -1,5 +1,4 @@
 using Symero.Apart.Domain.Base;
-using Symero.Apart.Domain.Entities;
 using System;
 
 namespace Symero.Apart.Domain.Building;

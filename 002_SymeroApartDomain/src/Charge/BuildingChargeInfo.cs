@@ -36,10 +36,7 @@ public class BuildingChargeInfo : BaseEntity<Guid>, ICreateAndUpdateDateTime, IS
     public Guid? UnitId { get; set; }
     public List<CostTypeBuildingCharge>? CostTypeBuildingCharge { get; set; }
 }
-/// <summary>
-/// Despite its name this configures BuildingChargeInfo, not users.
-/// </summary>
-public class UserConfiguration : IEntityTypeConfiguration<BuildingChargeInfo>
+public class BuildingChargeInfoConfiguration : IEntityTypeConfiguration<BuildingChargeInfo>
 {
     public void Configure(EntityTypeBuilder<BuildingChargeInfo> builder)
     {

@@ -25,9 +25,9 @@ public class Device : BaseEntity<Guid>, ICreateAndUpdateDateTime, ISoftDelete
 }
 
 
-public class DeviceConfiguration : IEntityTypeConfiguration<Domain.Device.Device>
+public class DeviceConfiguration : IEntityTypeConfiguration<Device>
 {
-    public void Configure(EntityTypeBuilder<Domain.Device.Device> builder)
+    public void Configure(EntityTypeBuilder<Device> builder)
     {
         // Soft-deleted devices are invisible to normal queries, so lookups by DeviceId skip them.
         builder.HasQueryFilter(p => !p.IsDeleted);

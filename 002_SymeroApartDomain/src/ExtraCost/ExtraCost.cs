@@ -1,6 +1,5 @@
 using Symero.Apart.Domain.Base;
 using Symero.Apart.Domain.Building;
-using Symero.Apart.Domain.Entities;
 using Symero.Apart.Domain.Payments;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
@@ -34,7 +33,7 @@ public class ExtraCost : BaseEntity<Guid>, ICreateAndUpdateDateTime, ISoftDelete
     public string? Attachment { get; set; }
 }
 
-public class ExtraCostConfiguration : IEntityTypeConfiguration<Domain.ExtraCost.ExtraCost>
+public class ExtraCostConfiguration : IEntityTypeConfiguration<ExtraCost>
 {
     public void Configure(EntityTypeBuilder<ExtraCost> builder)
     {

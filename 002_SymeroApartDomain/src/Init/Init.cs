@@ -1,5 +1,4 @@
 using Symero.Apart.Domain.Base;
-using Symero.Apart.Domain.Payments;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using System;

@@ -2,11 +2,9 @@ using Symero.Apart.Domain.Base;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using Symero.Apart.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using NetTopologySuite.Geometries;
-using Point = NetTopologySuite.Geometries.Point;
 using Newtonsoft.Json;
 using System.ComponentModel.DataAnnotations.Schema;
 

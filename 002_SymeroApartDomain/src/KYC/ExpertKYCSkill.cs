@@ -1,8 +1,6 @@
 using Symero.Apart.Domain.Base;
-using Symero.Apart.Domain.Payments;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using Symero.Apart.Domain.KYC;
 using System;
 
 namespace Symero.Apart.Domain.KYC;

@@ -2,8 +2,6 @@ using Symero.Apart.Domain.Base;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using Symero.Apart.Domain.KYC;
-using Symero.Apart.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 
@@ -34,7 +32,7 @@ public class ExpertSkill : BaseEntity<Guid>, ICreateAndUpdateDateTime, ISoftDele
     public ICollection<ExpertKYCSkill> ExpertKYCSkills { get; set; }
 }
 
-public class ExpertConfiguration : IEntityTypeConfiguration<ExpertSkill>
+public class ExpertSkillConfiguration : IEntityTypeConfiguration<ExpertSkill>
 {
     public void Configure(EntityTypeBuilder<ExpertSkill> builder)
     {

@@ -1,6 +1,6 @@
 namespace Symero.Apart.Domain.KYC;
 
-// The KYC tables come from the expert flow before Workers; the enums have no named members.
+// The enums have no named members.
 
 public enum KycType
 {
