@@ -154,7 +154,7 @@ public class BillingTests(AppFixture app)
             units = new[] { new { unitId = units[1], amount = 75000 } }
         };
         Assert.Equal(HttpStatusCode.OK, (await manager.PutAsJsonAsync($"api/v1/ChargeInfo/CustomCharge/{id}", update)).StatusCode);
-        await app.InvokeAsync<CraeteUnpaidUserPaymentFromCustomChargeInfoSchedule>();
+        await app.InvokeAsync<CreateUnpaidUserPaymentFromCustomChargeInfoSchedule>();
 
         var bill = Assert.Single(await PaymentsAsync(buildingId));
         Assert.Equal((units[1], 75000m, false, id), (bill.UnitId!.Value, bill.Amount, bill.IsPaid, bill.BuildingChargeInfoId));
@@ -192,7 +192,7 @@ public class BillingTests(AppFixture app)
                 UserId = residentId, BuildingId = buildingId, UnitId = units[0], BuildingChargeInfoId = id, Amount = 60000, IsPaid = true, CreatedAtUtc = TehranToday.AddYears(-1)
             });
 
-        await app.InvokeAsync<CraeteUnpaidUserPaymentFromCustomChargeInfoSchedule>();
+        await app.InvokeAsync<CreateUnpaidUserPaymentFromCustomChargeInfoSchedule>();
 
         Assert.Single(await PaymentsAsync(buildingId), p => !p.IsPaid && p.BuildingChargeInfoId == id);
     }

@@ -95,7 +95,7 @@ public class MessageTests(AppFixture app)
         Assert.Equal(id, (Guid)Assert.Single(await AppFixture.JsonAsync(await resident.GetAsync("api/v1/Announcement/User")))["id"]);
         Assert.EndsWith(".png", (string)(await AppFixture.JsonAsync(await manager.GetAsync($"api/v1/Announcement/{id}")))["attachment"]);
 
-        await app.InvokeAsync<DeActiveAnnouncementsSchedule>();
+        await app.InvokeAsync<DeactivateAnnouncementsSchedule>();
         Assert.False((bool)(await AppFixture.JsonAsync(await manager.GetAsync($"api/v1/Announcement/{id}")))["isActive"]);
     }
 

@@ -139,7 +139,7 @@ public class ServicesTests(AppFixture app)
 
         var page = await app.NoRedirects().GetStringAsync(new Uri(link).AbsolutePath.Replace("/sl/p/", "/api/v1/Payment/Pay/"));
         await app.ReturnFromGatewayAsync(AppFixture.GatewayUrlIn(page), paid: true);
-        await app.InvokeAsync<GetFactorsFromPaymentPaidedSchedule>();
+        await app.InvokeAsync<GetFactorsFromPaidPaymentsSchedule>();
         Assert.Equal(0m, (decimal)await AppFixture.JsonAsync(await user.GetAsync("api/v1/Wallet/User/Balance")));
 
         Assert.Single(await ListAsync(expert, "/StatusFive"));

@@ -122,7 +122,7 @@ public class CreateUnpaidUserPaymentFromChargeInfoSchedule : IInvocable
                         long displayId = 0;
                         // "private" charges create no bill and send no message, yet their billing
                         // date still moves forward below.
-                        if (chargeInfo.ChargeShareType != "private")
+                        if (chargeInfo.ChargeShareType != ChargeShareType.UnitBasedCharge)
                         {
                             var createUserPayment = await _userPaymentRepository.AddAsync(
                                 new UserPayment
@@ -143,7 +143,7 @@ public class CreateUnpaidUserPaymentFromChargeInfoSchedule : IInvocable
                             displayId = createUserPayment.DisplayId;
                         }
 
-                        if (chargeInfo.ChargeShareType != "private")
+                        if (chargeInfo.ChargeShareType != ChargeShareType.UnitBasedCharge)
                         {
                             var message =
                                 $"یک صورتحساب جدید به مبلغ {(long)calculatePayment} با عنوان {chargeInfo.Title} برای شما در ساختمان {chargeInfo.Building.Name} ثبت شده است .\n{_shortLinkService.getShortLinkFromUserPayment(displayId)}";

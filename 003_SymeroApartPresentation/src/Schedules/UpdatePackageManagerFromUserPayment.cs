@@ -1,5 +1,6 @@
 using Coravel.Invocable;
 using Microsoft.EntityFrameworkCore;
+using Symero.Apart.Domain.Enums;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Presentation.EndUser.Services.Notification;
 using Symero.Apart.Domain.Package;
@@ -38,12 +39,12 @@ public class UpdatePackageManagerFromUserPayment : IInvocable
 
             foreach (var payment in allPayments)
             {
-               // Managers whose IsPackageActive is 2 are left untouched by this job.
-               var workManager = await _packageManagerRepository.Table.Where(f => f.IsPackageActive != 2).Where(f => f.Id == payment.PackageManagerId).FirstOrDefaultAsync();
+               // Managers whose IsPackageActive is DeActived are left untouched by this job.
+               var workManager = await _packageManagerRepository.Table.Where(f => f.IsPackageActive != (int)PackageActive.DeActived).Where(f => f.Id == payment.PackageManagerId).FirstOrDefaultAsync();
 
                 if (workManager != null)
                 {
-                    workManager.IsPackageActive = 1;
+                    workManager.IsPackageActive = (int)PackageActive.Actived;
                     // The update time takes the payment time rather than the time of this run.
                     workManager.UpdatedAtUtc = payment.PaymentAtUtc;
                     await _packageManagerRepository.UpdateAsync(workManager,CancellationToken.None,true);

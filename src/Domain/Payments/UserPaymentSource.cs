@@ -1,9 +1,8 @@
 namespace Symero.Apart.Domain.Payments;
 
 /// <summary>
-/// Where a payment came from. ManagerAccountantController matches the raw values 3 (Android,
-/// wallet purchases) and 6 (WalletTransfer), so those two numbers are fixed; the wallet reads the
-/// same two kinds as Payment and Settlement.
+/// Where a payment came from. Android marks wallet purchases; the wallet reads Android and
+/// WalletTransfer as Payment and Settlement.
 /// </summary>
 public enum UserPaymentSource
 {

@@ -5,6 +5,7 @@ using Symero.Apart.Domain.Building;
 using Symero.Apart.Domain.Charge;
 using Symero.Apart.Domain.ExtraCost;
 using Symero.Apart.Domain.Package;
+using Symero.Apart.Domain.Enums;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Domain.Sms;
 using Symero.Apart.Presentation.EndUser.Services.Building.Contracts;
@@ -174,7 +175,7 @@ var payments = await _userPaymentRepository.Table.Where(p => p.BuildingId == id)
         var count_unit=await _unitRepository.TableNoTracking.Where(p=>p.BuildingId == building_id).CountAsync();
         if(count_unit > 9)
         {
-                var count_package=await _packageManagerRepository.TableNoTracking.Where(p=>p.BuildingId==building_id && p.IsPackageActive==1).CountAsync();
+                var count_package=await _packageManagerRepository.TableNoTracking.Where(p=>p.BuildingId==building_id && p.IsPackageActive==(int)PackageActive.Actived).CountAsync();
                 if(count_package==0)
                 {
                                     return Json(new { status=false, message = "کاربر باید یک پکیج خریداری نماید"  });

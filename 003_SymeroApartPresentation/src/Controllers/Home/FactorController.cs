@@ -114,7 +114,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
         #region createFactor
 
         public async Task<IActionResult> CreateFactorAsync(
-            ServiceFactorCreateBySuppotTeam factor,
+            ServiceFactorCreateBySupportTeam factor,
             CancellationToken cancellationToken)
         {
 
@@ -126,7 +126,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
         #region saveFactor
 
         public async Task<IActionResult> SaveFactorAsync(
-            ServiceFactorCreateBySuppotTeam factor,
+            ServiceFactorCreateBySupportTeam factor,
             CancellationToken cancellationToken)
         {
             DateTime UTCTime = DateTime.UtcNow;
@@ -176,7 +176,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
         #region updateFactor
         public async Task<IActionResult> UpdateFactorAsync(
             [FromRoute] Guid id,
-            ServiceFactorCreateBySuppotTeam factor,
+            ServiceFactorCreateBySupportTeam factor,
             CancellationToken cancellationToken)
         {
             var oldFactor = await _serviceFactorRepository.TableNoTracking

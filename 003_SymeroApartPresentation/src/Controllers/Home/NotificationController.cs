@@ -124,7 +124,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
             var result = list.GroupBy(p => p.Token)
                           .Select(g => g.FirstOrDefault())
                           .Where(p => p != null)
-                          .Select(p => new PushNotificationListTokenAndDeviced
+                          .Select(p => new PushNotificationListTokenAndDevice
                           {
 
                               FullName = p.User.FirstName + " " + p.User.LastName,

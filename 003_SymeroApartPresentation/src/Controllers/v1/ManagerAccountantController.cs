@@ -94,15 +94,14 @@ public class ManagerAccountantController : BaseController
 
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
 
-        // Transactions are payments whose source casts to 3 or 6, matched on the raw integer
-        // value, so renumbering the UserPaymentSource enum silently changes what this returns.
+        // Transactions are wallet purchases (Android) and transfers (WalletTransfer).
         // Unlike deposits, TransferPaymentId is not filtered here.
         var userPayment = await _userPaymentRepository.TableNoTracking
             .Include(p => p.Order)
             .Include(p => p.TransferPayment)
             .Where(p => p.UserId == user.Id && p.IsPaid == true &&
-            ((int)p.UserPaymentSource == 3 ||
-            (int)p.UserPaymentSource == 6))
+            (p.UserPaymentSource == UserPaymentSource.Android ||
+            p.UserPaymentSource == UserPaymentSource.WalletTransfer))
             .OrderByDescending(p => p.CreatedAtUtc)
             .ToListAsync();
 
@@ -198,7 +197,7 @@ public class ManagerAccountantController : BaseController
             .Select(id => id)
             .ToListAsync();
 
-        // Building transactions match only source value 6, a narrower set than the user
+        // Building transactions match only WalletTransfer, a narrower set than the user
         // transactions endpoint. They still require a loaded building and a row not soft-deleted.
         var userPayment = await _userPaymentRepository.TableNoTracking
             .Include(p => p.building)
@@ -207,7 +206,7 @@ public class ManagerAccountantController : BaseController
             p.IsPaid == true &&
             p.building != null &&
             p.IsDeleted == false &&
-            ((int)p.UserPaymentSource == 6))
+            p.UserPaymentSource == UserPaymentSource.WalletTransfer)
             .OrderByDescending(p => p.CreatedAtUtc)
             .ToListAsync();
 

@@ -123,7 +123,7 @@ public class SmsController : WebFramework.Api.BaseController
     }
 
     [HttpPost("SmsPlan")]
-    public async Task<IActionResult> BuySmsPlan(SmsPurchasModel smsPurchasModel,
+    public async Task<IActionResult> BuySmsPlan(SmsPurchaseModel smsPurchasModel,
         CancellationToken cancellationToken)
     {
         try

@@ -11,7 +11,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
-using MyApi.Models;
+using Symero.Apart.Presentation.Models.Token;
 using Services;
 using System;
 using System.Threading;

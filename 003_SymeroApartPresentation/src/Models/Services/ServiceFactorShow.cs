@@ -29,7 +29,7 @@ public class ServiceFactorShow
 /// <summary>
 /// A service request the support team writes for a user, at one of the user's saved addresses.
 /// </summary>
-public class ServiceFactorCreateBySuppotTeam : ServiceFactorCreate
+public class ServiceFactorCreateBySupportTeam : ServiceFactorCreate
 {
     public int UserId { get; set; }
 }

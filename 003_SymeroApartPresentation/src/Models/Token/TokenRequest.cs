@@ -1,4 +1,4 @@
-namespace MyApi.Models;
+namespace Symero.Apart.Presentation.Models.Token;
 
 public class TokenRequest
 {

@@ -3,7 +3,7 @@ namespace Symero.Apart.Presentation.Models.PushNotification;
 /// <summary>
 /// A push token row of the panel's list: whose device it is and when it was registered.
 /// </summary>
-public class PushNotificationListTokenAndDeviced
+public class PushNotificationListTokenAndDevice
 {
     public string FullName { get; set; }
     public int UserId { get; set; }

@@ -6,7 +6,7 @@ using Symero.Apart.Services.ShortLink;
 
 namespace Symero.Apart.Presentation.Schedules
 {
-    public class CraeteUnpaidUserPaymentFromCustomChargeInfoSchedule : Coravel.Invocable.IInvocable
+    public class CreateUnpaidUserPaymentFromCustomChargeInfoSchedule : Coravel.Invocable.IInvocable
     {
         private readonly TimeZoneInfo _iranTimeZone;
 
@@ -17,7 +17,7 @@ namespace Symero.Apart.Presentation.Schedules
         private readonly ISmsSender _smsSender;
         private readonly IShortLinkService _shortLinkService;
 
-        public CraeteUnpaidUserPaymentFromCustomChargeInfoSchedule(
+        public CreateUnpaidUserPaymentFromCustomChargeInfoSchedule(
             IRepository<CustomBuildingUnitsChargeInfo> customBuildingUnitsChargeInfoRepository,
             IRepository<Entities.User> userRepository,
             IRepository<Domain.Payments.UserPayment> userPaymentRepository,

@@ -1,6 +1,6 @@
 namespace Symero.Apart.Presentation.Models.Sms;
 
-public class SmsPurchasModel
+public class SmsPurchaseModel
 {
     public Guid BuildingId { get; set; }
     public Guid ProductId { get; set; }

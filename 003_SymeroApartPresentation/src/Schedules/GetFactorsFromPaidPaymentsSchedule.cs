@@ -13,7 +13,7 @@ using Symero.Apart.Services.PushNotification;
 
 namespace Symero.Apart.Presentation.Schedules
 {
-    public class GetFactorsFromPaymentPaidedSchedule : IInvocable
+    public class GetFactorsFromPaidPaymentsSchedule : IInvocable
     {
         private readonly TimeZoneInfo _iranTimeZone;
         private readonly IRepository<ServiceFactor> _serviceFactorRepository;
@@ -28,7 +28,7 @@ namespace Symero.Apart.Presentation.Schedules
         private readonly IRepository<ServiceFactorStatus> _serviceFactorStatusRepository;
 
 
-        public GetFactorsFromPaymentPaidedSchedule(
+        public GetFactorsFromPaidPaymentsSchedule(
         IRepository<AspNetUserAddress> userAddressRepository,
         IRepository<Building> buildingRepository,
           IRepository<Symero.Apart.Domain.services.ServiceFactor> serviceFactorRepository,

@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Symero.Apart.Presentation.Schedules
 {
-    public partial class DeActiveAnnouncementsSchedule : IInvocable
+    public class DeactivateAnnouncementsSchedule : IInvocable
     {
         
         /// <summary>
@@ -22,7 +22,7 @@ namespace Symero.Apart.Presentation.Schedules
         /// <summary>
         /// All three dependencies are stored as given; nothing is checked for null here.
         /// </summary>
-        public DeActiveAnnouncementsSchedule(
+        public DeactivateAnnouncementsSchedule(
             TimeZoneInfo iranTimeZone,
             IRepository<Symero.Apart.Domain.Announcement.Announcement> announcementRepository,
             IRepository<User> userRepository)
