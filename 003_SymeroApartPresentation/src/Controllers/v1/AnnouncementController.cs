@@ -29,16 +29,16 @@ public class AnnouncementController : BaseController
     private readonly IRepository<User> _userRepository;
     private readonly IRepository<Building> _buildingRepository;
     private readonly IRepository<Unit> _unitRepository;
-    private readonly IRepository<UnitResident> _unitResident;
+    private readonly IRepository<UnitResident> _unitResidentRepository;
 
     public AnnouncementController(IRepository<Announcement> announcementRepository,
-       IRepository<User> userRepository, IRepository<Building> buildingRepository, IRepository<Unit> unitRepository, IRepository<UnitResident> unitResident)
+       IRepository<User> userRepository, IRepository<Building> buildingRepository, IRepository<Unit> unitRepository, IRepository<UnitResident> unitResidentRepository)
     {
         _announcementRepository = announcementRepository;
         _userRepository = userRepository;
         _buildingRepository = buildingRepository;
         _unitRepository = unitRepository;
-        _unitResident = unitResident;
+        _unitResidentRepository = unitResidentRepository;
     }
 
     [HttpGet("Manager")]
@@ -74,7 +74,7 @@ public class AnnouncementController : BaseController
             throw new BadRequestException(Translate.invalid_user_name);
         }
 
-        var unitResidents = await _unitResident.TableNoTracking
+        var unitResidents = await _unitResidentRepository.TableNoTracking
             .Where(u => u.UserId == user.Id)
             .ToListAsync(cancellationToken);
 
@@ -118,7 +118,7 @@ public class AnnouncementController : BaseController
             }
         }
 
-            return Ok(null);
+        return Ok(null);
     }
 
     [HttpPost]
@@ -128,8 +128,6 @@ public class AnnouncementController : BaseController
         var userId = HttpContext.User.Identity.GetUserId();
         var user = await _userRepository.Table
             .FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
-
-
 
         var building = await _buildingRepository.Table
             .Where(p => p.Id == model.BuildingId && p.Managers.Any(q => q.UserId == user.Id))
@@ -152,7 +150,7 @@ public class AnnouncementController : BaseController
         var newAnnouncement = await _announcementRepository.AddAsync(new Announcement
         {
             BuildingId = model.BuildingId,
-            UnitId = model.UnitId == null ? null : model.UnitId,
+            UnitId = model.UnitId,
             UserId = user.Id,
             Title = model.Title,
             Description = model.Description,
@@ -191,7 +189,7 @@ public class AnnouncementController : BaseController
                 var fileDirectory = Path.Combine("\\BmsStorage", "Content", "AnnouncementAttachments", $"{userId}");
 
                 if (!Directory.Exists(fileDirectory))
-                    Directory.CreateDirectory(fileDirectory!);
+                    Directory.CreateDirectory(fileDirectory);
 
 
                 if (file is null)
@@ -201,9 +199,9 @@ public class AnnouncementController : BaseController
 
                 var fileExtension = Path.GetExtension(file.FileName)?.ToLower();
 
-                var allowedSizes = new List<string>() { ".jpeg", ".jpg", ".png" };
+                var allowedExtensions = new List<string>() { ".jpeg", ".jpg", ".png" };
 
-                var isAllowed = allowedSizes.Contains(fileExtension);
+                var isAllowed = allowedExtensions.Contains(fileExtension);
                 if (!isAllowed)
                 {
                     return BadRequest(Translate.invalid_file_type);
@@ -213,7 +211,7 @@ public class AnnouncementController : BaseController
 
                 if (file.Length > 0)
                 {
-                    var newFileName = $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Symero.Apart.Utilities.Utilities.RandomGenerator.Generate(1000000, 9999999)}{fileExtension}";
+                    var newFileName = $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{RandomGenerator.Generate(1000000, 9999999)}{fileExtension}";
                     var filePath = Path.Combine(fileDirectory, newFileName);
 
                     using (var inputStream = new MemoryStream())
@@ -298,7 +296,7 @@ public class AnnouncementController : BaseController
         announcement.ExpiredAtUtc = model.ExpiredAtUtc;
 
 
-        await _announcementRepository.UpdateAsync(announcement, cancellationToken,true);
+        await _announcementRepository.UpdateAsync(announcement, cancellationToken);
 
         return Ok();
     }

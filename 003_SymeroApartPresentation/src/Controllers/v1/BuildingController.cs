@@ -69,7 +69,7 @@ public class BuildingController : BaseController
         // FirstAsync throws if no user matches the id from the identity, so the action fails
         // instead of continuing without a user.
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
-        var buildings = (await _buildingRepository.TableNoTracking
+        var buildings = await _buildingRepository.TableNoTracking
             .Include(p => p.Managers)
             .Include(p => p.BuildingChargeInfos)
                 .ThenInclude(bci => bci.CostTypeBuildingCharge)
@@ -78,7 +78,7 @@ public class BuildingController : BaseController
             .Include(p => p.ExtraCosts)
             .Include(b=>b.Province)
             .Include(b=>b.City)
-            .ToListAsync(cancellationToken));
+            .ToListAsync(cancellationToken);
 
         var result = new List<Domain.Building.Building>();
 
@@ -100,7 +100,7 @@ public class BuildingController : BaseController
     {
         var userId = HttpContext.User.Identity.GetUserId();
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
-        var building = (await _buildingRepository.Table
+        var building = await _buildingRepository.Table
             .Include(p => p.Managers)
             .Include(p => p.BuildingChargeInfos)
                 .ThenInclude(bci => bci.CostTypeBuildingCharge)
@@ -110,7 +110,7 @@ public class BuildingController : BaseController
             .Include(p => p.Units)
             .Include(b=>b.Province)
             .Include(b=>b.City)
-            .FirstOrDefaultAsync(p => p.Id == id, cancellationToken));
+            .FirstOrDefaultAsync(p => p.Id == id, cancellationToken);
 
         // Buildings are loaded by id first, and ownership is checked in memory against the loaded
         // managers.
@@ -127,11 +127,11 @@ public class BuildingController : BaseController
     {
         var userId = HttpContext.User.Identity.GetUserId();
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
-        var building = (await _buildingRepository.TableNoTracking
+        var building = await _buildingRepository.TableNoTracking
             .Include(p => p.BuildingChargeInfos)
             .Include(p => p.Managers)
             .Where(p => p.Id == id)
-            .FirstOrDefaultAsync(cancellationToken));
+            .FirstOrDefaultAsync(cancellationToken);
 
         if (building != null && building.Managers.Any(p => p.UserId.ToString() == userId))
         {
@@ -175,12 +175,12 @@ public class BuildingController : BaseController
     {
         var userId = HttpContext.User.Identity.GetUserId();
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
-        var buildings = (await _buildingRepository.Table
+        var buildings = await _buildingRepository.Table
             .Include(p => p.Managers)
                 .ThenInclude(p => p.User)
             .Include(p => p.Units)
             .Where(p => p.Managers.Any(q=>q.UserId.ToString() == userId))
-            .ToListAsync(cancellationToken));
+            .ToListAsync(cancellationToken);
 
         var result = new GetAllBuildingDetailsWithTotalDebtsApiResponseModel();
 

@@ -54,9 +54,9 @@ public class ChangeBuildingManagerController
         if (building is null)
             throw new BadRequestException(Translate.invalid_building);
         
-        var alreadyHasCode = await _changeBuildingManagerRepository.TableNoTracking.Where(p => p.BuildingId == building.Id &&
+        var pendingTransfer = await _changeBuildingManagerRepository.TableNoTracking.Where(p => p.BuildingId == building.Id &&
                                                                                       p.IsCancelled == false && p.IsUsed == false).FirstOrDefaultAsync(cancellationToken);
-        if (alreadyHasCode is not null)
+        if (pendingTransfer is not null)
             throw new BadRequestException(Translate.create_transfer_code_building);
 
         if (!model.NewUserMobileNumber.StartsWith("0098") || model.NewUserMobileNumber.Length != 14)
@@ -92,7 +92,7 @@ public class ChangeBuildingManagerController
             IsUsed = false,
             NewOwnerUser = newManagerUser,
             Otp = otp
-        }, cancellationToken, true);
+        }, cancellationToken);
             
         var msg = string.Format(Translate.login_manager_new_code, building.Name, otp);
         await _smsSender.SendAsync(newManagerUser.Id, "transferManager", newManagerUser.UserName, msg, building.Id.ToString());
@@ -118,17 +118,17 @@ public class ChangeBuildingManagerController
         var building = await _buildingRepository.Table.FirstOrDefaultAsync(p => p.Id == changeBuildingManager.BuildingId);
         var oldBuildingManager = await _buildingManagerRepository.Table.Where(p => p.BuildingId == building.Id && !p.IsDeleted).FirstOrDefaultAsync();
 
-        await _buildingManagerRepository.DeleteAsync(oldBuildingManager, cancellationToken, true);
+        await _buildingManagerRepository.DeleteAsync(oldBuildingManager, cancellationToken);
 
         await _buildingManagerRepository.AddAsync( new BuildingManager
         {
             User = user,
             Building = building,
             CreatedAtUtc = iranTime
-        }, CancellationToken.None, true);
+        });
 
         changeBuildingManager.IsUsed = true;
-        await _changeBuildingManagerRepository.UpdateAsync(changeBuildingManager, CancellationToken.None, true);
+        await _changeBuildingManagerRepository.UpdateAsync(changeBuildingManager);
 
         return Ok();
     }

@@ -38,7 +38,7 @@ public class ChargeInfoController : BaseController
 
     public ChargeInfoController(IRepository<BuildingChargeInfo> buildingChargeInfoRepository,
         IRepository<CustomBuildingUnitsChargeInfo> customBuildingUnitsChargeInfoRepository,
-        IRepository<CostTypeBuildingCharge> CostTypeBuildingChargeRepository,
+        IRepository<CostTypeBuildingCharge> costTypeBuildingChargeRepository,
         IRepository<CostType> costTypeRepository,
         IRepository<User> userRepository,
         IRepository<Building> buildingRepository,
@@ -47,7 +47,7 @@ public class ChargeInfoController : BaseController
     {
         _buildingChargeInfoRepository = buildingChargeInfoRepository;
         _customBuildingUnitsChargeInfoRepository = customBuildingUnitsChargeInfoRepository;
-        _costTypeBuildingChargeRepository = CostTypeBuildingChargeRepository;
+        _costTypeBuildingChargeRepository = costTypeBuildingChargeRepository;
         _costTypeRepository = costTypeRepository;
         _userRepository = userRepository;
         _buildingRepository = buildingRepository;
@@ -97,11 +97,9 @@ public class ChargeInfoController : BaseController
         string? deadlineAtUtc = null;
         string? monthlyPaymentAtUtc = null;
 
-        var isPerisan = GregorianDateConvert.IsPersianDate(model.DeadlineAtUtc.ToString());
+        var isPersian = GregorianDateConvert.IsPersianDate(model.DeadlineAtUtc.ToString());
 
-
-
-        if (isPerisan == "perisan")
+        if (isPersian == "perisan")
         {
             deadlineAtUtc = GregorianDateConvert.ToGregorianDateString(model.DeadlineAtUtc.ToString());
             monthlyPaymentAtUtc = GregorianDateConvert.ToGregorianDateString(model.MonthlyPaymentAtUtc.ToString());
@@ -116,7 +114,6 @@ public class ChargeInfoController : BaseController
 
         var deadlineAt = DateTime.Parse(deadlineAtUtc);
         var monthlyPaymentAt = DateTime.Parse(monthlyPaymentAtUtc);
-        var nowTime = DateTime.UtcNow;
 
         TimeSpan differenceOfTime = deadlineAt.Date - monthlyPaymentAt.Date;
         int differenceOfTimeDay = differenceOfTime.Days;
@@ -134,15 +131,15 @@ public class ChargeInfoController : BaseController
         buildingChargeInfo.differentOfTimeDay = differenceOfTimeDay;
         buildingChargeInfo.CostTypeBuildingCharge.Clear();
 
-        foreach (var costType in model.CostTypes)
+        foreach (var costTypeId in model.CostTypes)
         {
-            var costTyeBuildingCharge = await _costTypeRepository.Table
-                .FirstOrDefaultAsync(p => p.Id == costType);
-            if (costTyeBuildingCharge != null)
+            var costType = await _costTypeRepository.Table
+                .FirstOrDefaultAsync(p => p.Id == costTypeId);
+            if (costType != null)
             {
                 buildingChargeInfo.CostTypeBuildingCharge.Add(new()
                 {
-                    CostType = costTyeBuildingCharge,
+                    CostType = costType,
                 });
             }
                 
@@ -179,11 +176,9 @@ public class ChargeInfoController : BaseController
         string? deadlineAtUtc = null;
         string? monthlyPaymentAtUtc = null;
 
-        var isPerisan = GregorianDateConvert.IsPersianDate(model.DeadlineAtUtc.ToString());
+        var isPersian = GregorianDateConvert.IsPersianDate(model.DeadlineAtUtc.ToString());
 
-
-
-        if (isPerisan == "perisan")
+        if (isPersian == "perisan")
         {
             deadlineAtUtc = GregorianDateConvert.ToGregorianDateString(model.DeadlineAtUtc.ToString());
             monthlyPaymentAtUtc = GregorianDateConvert.ToGregorianDateString(model.MonthlyPaymentAtUtc.ToString());
@@ -198,7 +193,6 @@ public class ChargeInfoController : BaseController
 
         var deadlineAt = DateTime.Parse(deadlineAtUtc);
         var monthlyPaymentAt = DateTime.Parse(monthlyPaymentAtUtc);
-        var nowTime = DateTime.UtcNow;
 
         TimeSpan differenceOfTime = deadlineAt.Date - monthlyPaymentAt.Date;
         int differenceOfTimeDay = differenceOfTime.Days;
@@ -207,25 +201,25 @@ public class ChargeInfoController : BaseController
             Title = model.Title,
             Amount = model.Amount,
             BuildingId = building.Id,
-            MonthlyPaymentAtUtc = DateTime.Parse(monthlyPaymentAtUtc),
+            MonthlyPaymentAtUtc = monthlyPaymentAt,
             periodOfTime = model.periodOfTime,
             periodOfTimeAtUtc = monthlyPaymentAt,
             ChargeShareType = model.ChargeShareType,
-            DeadlineAtUtc = DateTime.Parse(deadlineAtUtc),
+            DeadlineAtUtc = deadlineAt,
             differentOfTimeDay = differenceOfTimeDay,
 
         };
         buildingChargeInfo.CostTypeBuildingCharge = new List<CostTypeBuildingCharge>();
 
-        foreach (var costType in model.CostTypes)
+        foreach (var costTypeId in model.CostTypes)
         {
-            var costTyeBuildingCharge = await _costTypeRepository.Table
-                .FirstOrDefaultAsync(p => p.Id == costType);
-            if (costTyeBuildingCharge != null)
+            var costType = await _costTypeRepository.Table
+                .FirstOrDefaultAsync(p => p.Id == costTypeId);
+            if (costType != null)
             {
                 buildingChargeInfo.CostTypeBuildingCharge.Add(new()
                 {
-                    CostType = costTyeBuildingCharge,
+                    CostType = costType,
                 });
             }
                 
@@ -277,11 +271,9 @@ public class ChargeInfoController : BaseController
         string? deadlineAtUtc = null;
         string? monthlyPaymentAtUtc = null;
 
-        var isPerisan = GregorianDateConvert.IsPersianDate(model.DeadlineAtUtc.ToString());
+        var isPersian = GregorianDateConvert.IsPersianDate(model.DeadlineAtUtc.ToString());
 
-
-
-        if (isPerisan == "perisan")
+        if (isPersian == "perisan")
         {
             deadlineAtUtc = GregorianDateConvert.ToGregorianDateString(model.DeadlineAtUtc.ToString());
             monthlyPaymentAtUtc = GregorianDateConvert.ToGregorianDateString(model.MonthlyPaymentAtUtc.ToString());
@@ -296,7 +288,6 @@ public class ChargeInfoController : BaseController
 
         var deadlineAt = DateTime.Parse(deadlineAtUtc);
         var monthlyPaymentAt = DateTime.Parse(monthlyPaymentAtUtc);
-        var nowTime = DateTime.UtcNow;
 
         TimeSpan differenceOfTime = deadlineAt.Date - monthlyPaymentAt.Date;
         int differenceOfTimeDay = differenceOfTime.Days;
@@ -315,15 +306,15 @@ public class ChargeInfoController : BaseController
         buildingChargeInfo.differentOfTimeDay = differenceOfTimeDay;
         buildingChargeInfo.CostTypeBuildingCharge.Clear();
 
-        foreach (var costType in model.CostTypes)
+        foreach (var costTypeId in model.CostTypes)
         {
-            var costTyeBuildingCharge = await _costTypeRepository.Table
-                .FirstOrDefaultAsync(p => p.Id == costType);
-            if (costTyeBuildingCharge != null)
+            var costType = await _costTypeRepository.Table
+                .FirstOrDefaultAsync(p => p.Id == costTypeId);
+            if (costType != null)
             {
                 buildingChargeInfo.CostTypeBuildingCharge.Add(new()
                 {
-                    CostType = costTyeBuildingCharge,
+                    CostType = costType,
                 });
             }
 
@@ -413,13 +404,13 @@ public class ChargeInfoController : BaseController
         // building with the same payment date would match the same rows.
         if (chargeInfo.ChargeShareType == ChargeShareType.UnitBasedCharge)
         {
-            var customChargeInfo = await _customBuildingUnitsChargeInfoRepository.Table
+            var customChargeInfos = await _customBuildingUnitsChargeInfoRepository.Table
             .Include(p => p.Unit)
             .Include(p => p.Building)
                        .Where(p => p.BuildingId == chargeInfo.BuildingId &&
                                     p.MonthlyPaymentAtUtc == chargeInfo.MonthlyPaymentAtUtc)
                        .ToListAsync(cancellationToken);
-            foreach (var custom in customChargeInfo)
+            foreach (var custom in customChargeInfos)
             {
                 await _customBuildingUnitsChargeInfoRepository.DeleteAsync(custom, cancellationToken);
             }

@@ -29,7 +29,6 @@ namespace Symero.Apart.Presentation.Controllers.v1
             _factorRepository = factorRepository;
             _userRepository = userRepository;
             _iranTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran");
-            _userRepository = userRepository;
         }
 
         [HttpGet("Comment/Worker/{workerId}")]
@@ -122,13 +121,13 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 throw new BadRequestException(Translate.invalid_factor_id);
             }
             #endregion
-            var utcTimeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
+            var iranNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
             var workerId=work.FactorStatus.Where(s=>s.IsTheLast).OrderByDescending(s=>s.CreatedAtUtc).Select(s=>s.WorkerId).FirstOrDefault();
             if (workerId == Guid.Empty)
             {
                 throw new BadRequestException(Translate.invalid_factor_status);
             }
-            var commentNow = new Comment()
+            var newComment = new Comment()
             {
                 UserId = user.Id,
                 WorkerId = workerId,
@@ -136,17 +135,17 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 Status = (short)Statuses.Sent,
                 Score = comment.Score,
                 Description = comment.Description,
-                CreatedAtUtc = utcTimeNow,
+                CreatedAtUtc = iranNow,
                 IsDeleted = false
             };
-            var commentId = await _commentRepository.AddAsync(commentNow, cancellationToken);
-            var score_list = await _commentRepository.TableNoTracking.Where(s => s.WorkerId == workerId).Select(s => s.Score).ToListAsync();
-        float averageScore = score_list.Average(s => (float)s);
+            var addedComment = await _commentRepository.AddAsync(newComment, cancellationToken);
+            var scores = await _commentRepository.TableNoTracking.Where(s => s.WorkerId == workerId).Select(s => s.Score).ToListAsync();
+            float averageScore = scores.Average(s => (float)s);
             var worker = await _workerRepository.Table.Where(s => s.Id == workerId).FirstOrDefaultAsync(cancellationToken);
             worker.ScoreAverage = averageScore;
          
             await _workerRepository.UpdateAsync(worker, cancellationToken);
-            return Ok(commentId);
+            return Ok(addedComment);
         }
 
         [HttpPut("Comment")]
@@ -158,32 +157,27 @@ namespace Symero.Apart.Presentation.Controllers.v1
             {
                 throw new BadRequestException(Translate.user_not_found);
             }
-            #region Check work
-            var work = await _commentRepository.Table.FirstOrDefaultAsync(f => f.Id == comment.Id && f.UserId == user.Id);
-            if (work == null)
+            #region Check comment
+            var storedComment = await _commentRepository.Table.FirstOrDefaultAsync(f => f.Id == comment.Id && f.UserId == user.Id);
+            if (storedComment == null)
             {
                 throw new BadRequestException(Translate.invalid_comment_id);
             }
             #endregion
-            var utcTimeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
-            var oldScore=work.Score ;
-            work.Score = comment.Score;
-            work.Description = comment.Description;
-            work.UpdatedAtUtc = utcTimeNow;
-            await _commentRepository.UpdateAsync(work, cancellationToken);
+            var iranNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
+            storedComment.Score = comment.Score;
+            storedComment.Description = comment.Description;
+            storedComment.UpdatedAtUtc = iranNow;
+            await _commentRepository.UpdateAsync(storedComment, cancellationToken);
 
-
-
-            var score_list = await _commentRepository.TableNoTracking.Where(s => s.WorkerId == work.WorkerId).Select(s => s.Score).ToListAsync();
-            float averageScore = score_list.Average(s => (float)s);
-            var worker = await _workerRepository.Table.Where(s => s.Id == work.WorkerId).FirstOrDefaultAsync(cancellationToken);
+            var scores = await _commentRepository.TableNoTracking.Where(s => s.WorkerId == storedComment.WorkerId).Select(s => s.Score).ToListAsync();
+            float averageScore = scores.Average(s => (float)s);
+            var worker = await _workerRepository.Table.Where(s => s.Id == storedComment.WorkerId).FirstOrDefaultAsync(cancellationToken);
             worker.ScoreAverage = averageScore;
 
             await _workerRepository.UpdateAsync(worker, cancellationToken);
 
-
-            
-            return Ok(work.Id);
+            return Ok(storedComment.Id);
         }
 
         
@@ -196,16 +190,16 @@ namespace Symero.Apart.Presentation.Controllers.v1
             {
                 throw new BadRequestException(Translate.user_not_found);
             }
-            #region Check work
-            var work = await _commentRepository.Table.FirstOrDefaultAsync(f => f.Id == id && f.UserId == user.Id);
-            if (work == null)
+            #region Check comment
+            var storedComment = await _commentRepository.Table.FirstOrDefaultAsync(f => f.Id == id && f.UserId == user.Id);
+            if (storedComment == null)
             {
                 throw new BadRequestException(Translate.invalid_comment_id);
             }
             #endregion
-            work.Status =status;
-            await _commentRepository.UpdateAsync(work, cancellationToken);
-            return Ok(work);
+            storedComment.Status =status;
+            await _commentRepository.UpdateAsync(storedComment, cancellationToken);
+            return Ok(storedComment);
         }
 
         [HttpDelete("Comment/{id}")]
@@ -217,27 +211,23 @@ namespace Symero.Apart.Presentation.Controllers.v1
             {
                 throw new BadRequestException(Translate.user_not_found);
             }
-            #region Check work
-            var work = await _commentRepository.Table.FirstOrDefaultAsync(f => f.Id == id && f.UserId == user.Id);
-            if (work == null)
+            #region Check comment
+            var storedComment = await _commentRepository.Table.FirstOrDefaultAsync(f => f.Id == id && f.UserId == user.Id);
+            if (storedComment == null)
             {
                 throw new BadRequestException(Translate.invalid_comment_id);
             }
             #endregion
-            var oldScore=work.Score;
-            await _commentRepository.DeleteAsync(work, cancellationToken);
+            await _commentRepository.DeleteAsync(storedComment, cancellationToken);
 
-
-
-
-            var score_list =await _commentRepository.TableNoTracking.Where(s=>s.WorkerId == work.WorkerId).Select(s=>s.Score).ToListAsync();
-            float averageScore = score_list.DefaultIfEmpty().Average(s => (float)s);
-            var worker = await _workerRepository.Table.Where(s => s.Id == work.WorkerId).FirstOrDefaultAsync(cancellationToken);
+            var scores =await _commentRepository.TableNoTracking.Where(s=>s.WorkerId == storedComment.WorkerId).Select(s=>s.Score).ToListAsync();
+            float averageScore = scores.DefaultIfEmpty().Average(s => (float)s);
+            var worker = await _workerRepository.Table.Where(s => s.Id == storedComment.WorkerId).FirstOrDefaultAsync(cancellationToken);
             worker.ScoreAverage = averageScore;
           
             await _workerRepository.UpdateAsync(worker, cancellationToken);
 
-            return Ok(work);
+            return Ok(storedComment);
         }
     }
 }

@@ -56,8 +56,6 @@ namespace Symero.Apart.Presentation.Controllers.v1
         [HttpPost]
         public async Task<IActionResult> CreateAsync(ExtraCostCreateApiRequestModel model, CancellationToken cancellationToken)
         {
-            var iranTime = DateTime.UtcNow;
-            var iranTimeZone = TimeZoneInfo.ConvertTimeFromUtc(iranTime, _iranTimeZone);
             // An empty selection is rejected here, before the per-unit split, which divides by the
             // unit count.
             if(model.Units.Length == 0)
@@ -163,7 +161,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     messageBody, building.Id.ToString());
 
                 await _notificationService.CreateNotificationAsync(userForMessage.Id, Translate.extracost_send_message_title,
-                    messageBody, building.Id, item.Id, default);
+                    messageBody, building.Id, item.Id);
 
             }
 
@@ -192,10 +190,10 @@ namespace Symero.Apart.Presentation.Controllers.v1
             }
 
             // Deletion is refused while any payment for this cost is still unpaid.
-            var isPaidList = await _userPaymentRepository.Table
+            var unpaidPayments = await _userPaymentRepository.Table
                 .Where(p => p.ExtraCostId == extraCost.Id && p.IsPaid == false)
                 .ToListAsync();
-            if (isPaidList.Count > 0)
+            if (unpaidPayments.Count > 0)
             {
                 throw new BadRequestException(Translate.alert_remove_building_user_payment);
             }
@@ -204,10 +202,10 @@ namespace Symero.Apart.Presentation.Controllers.v1
             // cancellation token, so a cancelled request does not stop halfway through.
             await _extraCostRepository.DeleteAsync(extraCost, CancellationToken.None);
 
-            var userPayment = await _userPaymentRepository.Table
+            var userPayments = await _userPaymentRepository.Table
                 .Where(p => p.ExtraCostId == extraCost.Id)
                 .ToListAsync();
-            await _userPaymentRepository.DeleteRangeAsync(userPayment, CancellationToken.None);
+            await _userPaymentRepository.DeleteRangeAsync(userPayments, CancellationToken.None);
 
             return Ok();
         }
@@ -234,10 +232,10 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 }
 
                 // Files are stored per uploading user. The folder is created on first upload.
-                var filePath = Path.Combine(@"\BmsStorage", "Content", "ExtraCostAttachments", userId);
-                if (!Directory.Exists(filePath))
+                var fileDirectory = Path.Combine(@"\BmsStorage", "Content", "ExtraCostAttachments", userId);
+                if (!Directory.Exists(fileDirectory))
                 {
-                    Directory.CreateDirectory(filePath);
+                    Directory.CreateDirectory(fileDirectory);
                 }
 
                 if (file == null)
@@ -250,9 +248,9 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 // Only the extension of the uploaded name is checked. Image.FromStream decides
                 // whether the content really is an image, and it throws into the catch below if
                 // not.
-                List<string> _extensions = new List<string> { ".jpeg", ".jpg", ".png" };
+                List<string> allowedExtensions = new List<string> { ".jpeg", ".jpg", ".png" };
 
-                if (!_extensions.Contains(ext))
+                if (!allowedExtensions.Contains(ext))
                 {
                     return BadRequest(Translate.invalid_file_type);
                 }
@@ -267,7 +265,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     // even though the bytes are saved as JPEG.
                     string fileName = $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{RandomGenerator.Generate(1000000, 9999999)}{ext}";
 
-                    var path = Path.Combine(filePath, fileName);
+                    var filePath = Path.Combine(fileDirectory, fileName);
 
                     using (var memoryStream = new MemoryStream())
                     {
@@ -281,17 +279,17 @@ namespace Symero.Apart.Presentation.Controllers.v1
                             // Attachments are bounded to 800x600 pixels.
                             using (Image resizedImage = this.ResizeImage(img, 800, 600))
                             {
-                                resizedImage.Save(path, ImageFormat.Jpeg);
+                                resizedImage.Save(filePath, ImageFormat.Jpeg);
                             }
                         }
                     }
 
-                       // The stored attachment path is relative to the storage folder, in the form
-                       // userId/fileName.
-                       result.fileName = $"{userId}/{fileName}";
-                       extraCost.Attachment = result.fileName;
-                       await _extraCostRepository.UpdateAsync(extraCost, cancellationToken);
-                       return Ok(result);
+                    // The stored attachment path is relative to the storage folder, in the form
+                    // userId/fileName.
+                    result.fileName = $"{userId}/{fileName}";
+                    extraCost.Attachment = result.fileName;
+                    await _extraCostRepository.UpdateAsync(extraCost, cancellationToken);
+                    return Ok(result);
                 }
                 else
                 {
@@ -358,27 +356,27 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 return img;
             }
 
-            Double xRatio = (double)img.Width / maxWidth;
-            Double yRatio = (double)img.Height / maxHeight;
-            Double ratio = Math.Max(xRatio, yRatio);
+            double xRatio = (double)img.Width / maxWidth;
+            double yRatio = (double)img.Height / maxHeight;
+            double ratio = Math.Max(xRatio, yRatio);
             // Scaling by the larger ratio keeps the aspect ratio and fits both limits. For
             // example, 1600x900 against 800x600 gives ratios 2 and 1.5, so it divides by 2 and
             // produces 800x450.
-            int nnx = (int)Math.Floor(img.Width / ratio);
-            int nny = (int)Math.Floor(img.Height / ratio);
+            int newWidth = (int)Math.Floor(img.Width / ratio);
+            int newHeight = (int)Math.Floor(img.Height / ratio);
             // A premultiplied 32-bit ARGB bitmap is the drawing target. The Save call in the
             // caller re-encodes it as JPEG anyway.
-            Bitmap cpy = new Bitmap(nnx, nny, PixelFormat.Format32bppPArgb);
-            using (Graphics gr = Graphics.FromImage(cpy))
+            Bitmap newImage = new Bitmap(newWidth, newHeight, PixelFormat.Format32bppPArgb);
+            using (Graphics gr = Graphics.FromImage(newImage))
             {
                 gr.CompositingQuality = CompositingQuality.HighQuality;
                 gr.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 gr.SmoothingMode = SmoothingMode.HighQuality;
-                gr.DrawImage(img, new Rectangle(0, 0, nnx, nny), new Rectangle(0, 0, img.Width, img.Height),
+                gr.DrawImage(img, new Rectangle(0, 0, newWidth, newHeight), new Rectangle(0, 0, img.Width, img.Height),
                     GraphicsUnit.Pixel);
             }
 
-            return cpy;
+            return newImage;
         }
     }
 }

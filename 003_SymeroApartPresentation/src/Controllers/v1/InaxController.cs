@@ -136,13 +136,13 @@ public class InaxController : BaseController
 
             if (response.IsSuccess())
             { 
-               await _orderService.CompleteOrder(order, JsonConvert.SerializeObject(response), cancellationToken);
+                await _orderService.CompleteOrder(order, JsonConvert.SerializeObject(response), cancellationToken);
                              
-             }
-             else
-             {
-                 await _orderService.FailOrder(order, userPayment, JsonConvert.SerializeObject(response), cancellationToken);
-             }
+            }
+            else
+            {
+                await _orderService.FailOrder(order, userPayment, JsonConvert.SerializeObject(response), cancellationToken);
+            }
              
             
             return Ok(response);
@@ -272,9 +272,7 @@ public class InaxController : BaseController
         }
 
         return Ok("");
-            
-        
-       
+
     }
     [HttpPost("bill/gateway")]
     public async Task<IActionResult> PayBillWithGateway(PayBillRequestModelGateway model, CancellationToken cancellationToken)
@@ -303,9 +301,7 @@ public class InaxController : BaseController
         }
 
         return Ok("");
-            
-        
-       
+
     }
     
     [HttpPost("directCharge/gateway")]
@@ -338,9 +334,6 @@ public class InaxController : BaseController
         return Ok("");
     }
 
-
-
-
     [HttpGet, HttpPost, AllowAnonymous,ApiExplorerSettings(IgnoreApi = true)]
     public async Task<IActionResult> VerifyOrderPayment(CancellationToken cancellationToken)
     {
@@ -355,24 +348,24 @@ public class InaxController : BaseController
             var verifyResult = await _onlinePayment.VerifyAsync(result, cancellationToken);
             if (verifyResult.IsSucceed && verifyResult.Status == PaymentVerifyResultStatus.Succeed)
             {
-                var (verify, order) =
+                var (isVerified, order) =
                         await _orderServiceWithGateway.VerifyOrderPayment(verifyResult.TrackingNumber, verifyResult.TransactionCode, verifyResult.Amount.Value, cancellationToken);
-                    //success user payment gateway
-                    if (verify)
+                //success user payment gateway
+                if (isVerified)
+                {
+                    var userBalanceAmount = await _walletService.GetWalletUserBalanceAsync(order.UserId);
+                    if (userBalanceAmount < order.Price)
                     {
-                        var userBalanceAmount = await _walletService.GetWalletUserBalanceAsync(order.UserId);
-                        if (userBalanceAmount < order.Price)
-                        {
-                            return Redirect(_failPageRedirectAddress);
-                        }
-                       await _orderServiceWithGateway.ProcessInaxOrderAfterGateway(order,cancellationToken);
-                       var bodyText = Translate.success_payment_body;
-                       var titleText = Translate.success_payment_title;
-                       
-                       await _pushNotificationService.SendNotificationToUserAsync(order.UserId, titleText, bodyText);
-                       await _notificationService.CreateNotificationAsync(order.UserId, titleText, bodyText);
-                        return Redirect(_successPageRedirectAddress);
+                        return Redirect(_failPageRedirectAddress);
                     }
+                    await _orderServiceWithGateway.ProcessInaxOrderAfterGateway(order,cancellationToken);
+                    var bodyText = Translate.success_payment_body;
+                    var titleText = Translate.success_payment_title;
+
+                    await _pushNotificationService.SendNotificationToUserAsync(order.UserId, titleText, bodyText);
+                    await _notificationService.CreateNotificationAsync(order.UserId, titleText, bodyText);
+                    return Redirect(_successPageRedirectAddress);
+                }
             }
         }else if (result.Status == PaymentFetchResultStatus.AlreadyProcessed)
         {
@@ -382,11 +375,11 @@ public class InaxController : BaseController
                         
             if (alreadyVerified)
             {
-                var titleText = Translate.success_payment_body;
-                var bodyText = Translate.success_payment_title;
+                var bodyText = Translate.success_payment_body;
+                var titleText = Translate.success_payment_title;
                                 
-                await _pushNotificationService.SendNotificationToUserAsync(order.UserId, bodyText, titleText);
-                await _notificationService.CreateNotificationAsync(order.UserId,bodyText, titleText);
+                await _pushNotificationService.SendNotificationToUserAsync(order.UserId, titleText, bodyText);
+                await _notificationService.CreateNotificationAsync(order.UserId,titleText, bodyText);
                                 
                                 
                 return Redirect(_successPageRedirectAddress);
@@ -406,11 +399,5 @@ public class InaxController : BaseController
         }
         return Redirect(_failPageRedirectAddress);
     }
-   
-  
-    
-    
-    
-    
-    
+
 }

@@ -85,7 +85,7 @@ public class InitController(
 									   })
 								   .ToListAsync();
 
-		var AddressUser = await _aspNetUserAddressRepository.TableNoTracking
+		var userAddresses = await _aspNetUserAddressRepository.TableNoTracking
 								   .Where(p => p.UserId == user.Id)
 								   .Where(p => p.IsDeleted == false)
 								   .Select(
@@ -104,21 +104,21 @@ public class InitController(
 								   .ToListAsync();
 
 		// Managed buildings come first, then saved addresses; either list may be empty.
-		var merg = buildingAddress.Select(b => new { b.AddressId, b.BuildingId,  b.BuildingTitle, b.BuildingAddress,  b.BuildingProvince,   b.BuildingCity,  b.BuildingGeolocation })
-								  .Concat(AddressUser.Select(b => new { b.AddressId, b.BuildingId, b.BuildingTitle, b.BuildingAddress, b.BuildingProvince, b.BuildingCity, b.BuildingGeolocation }))
+		var mergedAddresses = buildingAddress.Select(b => new { b.AddressId, b.BuildingId,  b.BuildingTitle, b.BuildingAddress,  b.BuildingProvince,   b.BuildingCity,  b.BuildingGeolocation })
+								  .Concat(userAddresses.Select(b => new { b.AddressId, b.BuildingId, b.BuildingTitle, b.BuildingAddress, b.BuildingProvince, b.BuildingCity, b.BuildingGeolocation }))
 								  .ToList();
 
 		var countUnpaid = await _userPaymentRepository.TableNoTracking
 						  .Where(p => p.UserId == user.Id && p.IsPaid == false)
 						  .CountAsync();
 
-		var worker = false;
+		var isWorker = false;
 		// Only whether a matching row exists matters here. It must have Status 1, must not be
 		// deleted, and must belong to this user.
 		var activeWorker = await _workerRepository.TableNoTracking.Where(p=> p.Status == 1 && p.IsDeleted == false).Where(p => p.UserId == user.Id)
 						   .FirstOrDefaultAsync();
 		if (activeWorker != null)
-			worker = true;
+			isWorker = true;
 
 		// Counts this user's service invoices whose IsDeleted is not true.
 		var countFactor = await _serviceFactorRepository.TableNoTracking.Where(p=>p.IsDeleted != true)
@@ -132,9 +132,9 @@ public class InitController(
 		{
 			{ "appVersion", dataInit?.AppVersion },
 			{ "updateMessage", dataInit?.UpdateMessage },
-			{ nameof(buildingAddress), merg },
+			{ nameof(buildingAddress), mergedAddresses },
 			{ nameof(countUnpaid), countUnpaid },
-			{ "workerValidate", worker },
+			{ "workerValidate", isWorker },
 			{ nameof(countFactor), countFactor }
 		};
 		return Ok(result);

@@ -48,7 +48,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             _workerExpertiseRepository = workerExpertiseRepository;
             _workerSkillRepository = workerSkillRepository;
 
-             _iranTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran");
+            _iranTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran");
         }
 
 
@@ -126,19 +126,15 @@ namespace Symero.Apart.Presentation.Controllers.v1
         catch (Exception ex)
         {
             
-             // Only the inner exception message is written. For exceptions without an inner one
-             // this prints an empty line before the rethrow.
-             var message = ex.InnerException?.Message;
-
-             Console.WriteLine(message);
-        throw;
+            // Only the inner exception message is written. For exceptions without an inner one
+            // this prints an empty line before the rethrow.
+            Console.WriteLine(ex.InnerException?.Message);
+            throw;
 
         }
       
 
     }
-
-
 
     [HttpPut("{id}")]
 
@@ -219,10 +215,8 @@ namespace Symero.Apart.Presentation.Controllers.v1
         return Ok();
     }
 
-
-
     [HttpGet("Expert/Me")]
-        public async Task<IActionResult> GetMyExpertKycAsync(CancellationToken cancellationToken)
+    public async Task<IActionResult> GetMyExpertKycAsync(CancellationToken cancellationToken)
     {
         var userId = HttpContext.User.Identity.GetUserId();
         if (string.IsNullOrEmpty(userId))
@@ -230,9 +224,9 @@ namespace Symero.Apart.Presentation.Controllers.v1
             throw new BadRequestException(Translate.user_not_found);
         }
 
-        var expertKycDto = await _workerRepository.Table
+        var worker = await _workerRepository.Table
             .Include(e => e.User)
-            .Include(e => e.User).Include(e => e.WorkerExpertise)
+            .Include(e => e.WorkerExpertise)
             .ThenInclude(we => we.WorkerSkill)
             .Include(e => e.BirthCity)
             .Include(e => e.BirthProvince)
@@ -240,17 +234,15 @@ namespace Symero.Apart.Presentation.Controllers.v1
             .FirstOrDefaultAsync(cancellationToken);
 
         // A caller with no record gets 200 with an empty body, not 404.
-        if (expertKycDto != null)
+        if (worker != null)
         {
-            var model = expertKycDto.ToKycWithExpertKycWithUserAndSkillsDto();
+            var model = worker.ToKycWithExpertKycWithUserAndSkillsDto();
             return Ok(model);
         }
 
         return Ok();
     }
 
-
-   
         [HttpPost("Upload")]
         public async Task<IActionResult> Upload(IFormFile file, CancellationToken cancellationToken)
         {
@@ -267,14 +259,14 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     Directory.CreateDirectory(path);
 
                 if (file == null)
-                    return BadRequest((Translate.file_not_found));
+                    return BadRequest(Translate.file_not_found);
 
                 var extension = Path.GetExtension(file.FileName)?.ToLower();
 
-                var allowfileExtensions = new List<string>() { ".jpeg", ".jpg", ".png" };
+                var allowedFileExtensions = new List<string>() { ".jpeg", ".jpg", ".png" };
                 
-                if (!allowfileExtensions.Contains(extension))
-                    return BadRequest((Translate.invalid_file_type));
+                if (!allowedFileExtensions.Contains(extension))
+                    return BadRequest(Translate.invalid_file_type);
 
                 var response = new UploadResponseModel();
 
@@ -288,7 +280,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
                     using var stream = new MemoryStream();
 
-                    await file.CopyToAsync(stream, default);
+                    await file.CopyToAsync(stream);
                     stream.Position = 0;
 
                     // Image.FromStream throws on bytes that are not a readable image. The catch
@@ -346,13 +338,9 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             return Ok(query);
 
-
         }
 
-
-
-
-   [HttpGet("Worker/Information/{id}")]
+    [HttpGet("Worker/Information/{id}")]
     public async Task<IActionResult> GetInformationWorker([FromRoute] Guid id, CancellationToken cancellationToken)
     {
         var userId = HttpContext.User.Identity.GetUserId();

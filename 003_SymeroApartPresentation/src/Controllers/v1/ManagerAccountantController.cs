@@ -50,7 +50,7 @@ public class ManagerAccountantController : BaseController
 
         // Deposits are paid charges tied to a building that did not come through a transfer, so
         // they do not overlap the transactions list built from transfer payments.
-        var userPayment = await _userPaymentRepository.TableNoTracking
+        var userPayments = await _userPaymentRepository.TableNoTracking
             .Include(p => p.building)
             .Include(p => p.BuildingChargeInfo)
             .Include(p => p.ExtraCost)
@@ -60,7 +60,7 @@ public class ManagerAccountantController : BaseController
             .OrderByDescending(p => p.CreatedAtUtc)
             .ToListAsync();
 
-        return Ok(userPayment);
+        return Ok(userPayments);
     }
 
     [HttpGet("User/Debts")]
@@ -72,7 +72,7 @@ public class ManagerAccountantController : BaseController
 
         // Unlike deposits, debts keep rows with a TransferPaymentId, whereas the building debts
         // query excludes them. Soft-deleted rows drop out of both through the payments' query filter.
-        var userPayment = await _userPaymentRepository.TableNoTracking
+        var userPayments = await _userPaymentRepository.TableNoTracking
             .Include(p => p.building)
             .Include(p => p.BuildingChargeInfo)
             .Include(p => p.ExtraCost)
@@ -83,7 +83,7 @@ public class ManagerAccountantController : BaseController
             .ToListAsync();
 
 
-        return Ok(userPayment);
+        return Ok(userPayments);
     }
 
     [HttpGet("User/Transactions")]
@@ -96,7 +96,7 @@ public class ManagerAccountantController : BaseController
 
         // Transactions are wallet purchases (Android) and transfers (WalletTransfer).
         // Unlike deposits, TransferPaymentId is not filtered here.
-        var userPayment = await _userPaymentRepository.TableNoTracking
+        var userPayments = await _userPaymentRepository.TableNoTracking
             .Include(p => p.Order)
             .Include(p => p.TransferPayment)
             .Where(p => p.UserId == user.Id && p.IsPaid == true &&
@@ -106,7 +106,7 @@ public class ManagerAccountantController : BaseController
             .ToListAsync();
 
 
-        return Ok(userPayment);
+        return Ok(userPayments);
     }
     #endregion
 
@@ -121,24 +121,23 @@ public class ManagerAccountantController : BaseController
 
         // Only live, non-deleted manager links count, and links with a null BuildingId are dropped
         // so the list holds plain ids usable in Contains.
-        var managerBuildings = await _buildingManagerRepository
+        var managedBuildingIds = await _buildingManagerRepository
             .TableNoTracking
             .Where(p=> p.UserId == user.Id && p.IsDeleted == false)
             .Select(bm => bm.BuildingId)
             .Where(id => id != null)
-            .Select(id => id)
             .ToListAsync();
         
         // BuildingId.Value is translated to SQL inside Contains rather than run in memory, so
         // payments with a null BuildingId are excluded instead of throwing. An empty
-        // managerBuildings list yields an empty result.
-        var userPayment = await _userPaymentRepository.TableNoTracking
+        // managedBuildingIds list yields an empty result.
+        var userPayments = await _userPaymentRepository.TableNoTracking
             .Include(p => p.building)
             .Include(p => p.BuildingChargeInfo)
             .Include(p => p.ExtraCost)
             .Include(p => p.Unit)
             .Include(p => p.CustomBuildingUnitsChargeInfo)
-            .Where(p => managerBuildings.Contains(p.BuildingId.Value) && 
+            .Where(p => managedBuildingIds.Contains(p.BuildingId.Value) && 
             p.IsDeleted == false &&
             p.IsPaid == true &&
             p.building != null &&
@@ -146,7 +145,7 @@ public class ManagerAccountantController : BaseController
             .OrderByDescending(p => p.CreatedAtUtc)
             .ToListAsync();
 
-        return Ok(userPayment);
+        return Ok(userPayments);
     }
 
     [HttpGet("Building/Debts")]
@@ -156,21 +155,20 @@ public class ManagerAccountantController : BaseController
 
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
 
-        var managerBuildings = await _buildingManagerRepository
+        var managedBuildingIds = await _buildingManagerRepository
             .TableNoTracking
             .Where(p => p.UserId == user.Id && p.IsDeleted == false)
             .Select(bm => bm.BuildingId)
             .Where(id => id != null)
-            .Select(id => id)
             .ToListAsync();
 
-        var userPayment = await _userPaymentRepository.TableNoTracking
+        var userPayments = await _userPaymentRepository.TableNoTracking
             .Include(p => p.building)
             .Include(p => p.BuildingChargeInfo)
             .Include(p => p.ExtraCost)
             .Include(p => p.Unit)
             .Include(p => p.CustomBuildingUnitsChargeInfo)
-            .Where(p => managerBuildings.Contains(p.BuildingId.Value) &&
+            .Where(p => managedBuildingIds.Contains(p.BuildingId.Value) &&
             p.IsPaid == false &&
             p.building != null &&
             p.IsDeleted == false &&
@@ -179,7 +177,7 @@ public class ManagerAccountantController : BaseController
             .ToListAsync();
 
 
-        return Ok(userPayment);
+        return Ok(userPayments);
     }
 
     [HttpGet("Building/Transactions")]
@@ -189,20 +187,19 @@ public class ManagerAccountantController : BaseController
 
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
 
-        var managerBuildings = await _buildingManagerRepository
+        var managedBuildingIds = await _buildingManagerRepository
             .TableNoTracking
             .Where(p => p.UserId == user.Id && p.IsDeleted == false)
             .Select(bm => bm.BuildingId)
             .Where(id => id != null)
-            .Select(id => id)
             .ToListAsync();
 
         // Building transactions match only WalletTransfer, a narrower set than the user
         // transactions endpoint. They still require a loaded building and a row not soft-deleted.
-        var userPayment = await _userPaymentRepository.TableNoTracking
+        var userPayments = await _userPaymentRepository.TableNoTracking
             .Include(p => p.building)
             .Include(p => p.TransferPayment)
-            .Where(p => managerBuildings.Contains(p.BuildingId.Value) &&
+            .Where(p => managedBuildingIds.Contains(p.BuildingId.Value) &&
             p.IsPaid == true &&
             p.building != null &&
             p.IsDeleted == false &&
@@ -211,7 +208,7 @@ public class ManagerAccountantController : BaseController
             .ToListAsync();
 
 
-        return Ok(userPayment);
+        return Ok(userPayments);
     }
     #endregion
 }

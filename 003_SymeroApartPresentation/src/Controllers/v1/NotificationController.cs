@@ -23,10 +23,10 @@ namespace Symero.Apart.Presentation.Controllers.v1
         private readonly IRepository<User> _userRepository;
         private readonly IRepository<Building> _buildingRepository;
         private readonly IRepository<Unit> _unitRepository;
-        private readonly INotificationService _NotificationService;
+        private readonly INotificationService _notificationService;
 
         public NotificationController(IRepository<Notification> notificationRepository,
-           INotificationService NotificationService
+           INotificationService notificationService
             , IRepository<User> userRepository
             , IRepository<Building> buildingRepository
             , IRepository<Unit> unitRepository
@@ -36,7 +36,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             _userRepository = userRepository;
             _buildingRepository = buildingRepository;
             _unitRepository = unitRepository;
-            _NotificationService = NotificationService;
+            _notificationService = notificationService;
         }
 
         [HttpGet("GetList")]
@@ -106,14 +106,14 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             // Loads every notification for the caller, including ones already seen, and updates
             // each one in turn.
-            var notification = await _notificationRepository.TableNoTracking.Where(p => p.UserId == user.Id).ToListAsync(cancellationToken);
-            foreach (var item in notification)
+            var notifications = await _notificationRepository.TableNoTracking.Where(p => p.UserId == user.Id).ToListAsync(cancellationToken);
+            foreach (var item in notifications)
             {
                 item.IsActive = false;
                 await _notificationRepository.UpdateAsync(item, cancellationToken);
 
             }
-            return Ok(notification);
+            return Ok(notifications);
         }
 
         
