@@ -129,9 +129,7 @@ public class PackageController : BaseController
     public virtual async Task<ActionResult> CreateManagerAsync([FromBody] PackageManagerCreateApiRequestModel model,
      CancellationToken cancellationToken)
     {
-        DateTime utcNow = DateTime.UtcNow;
-        DateTime iranTime = TimeZoneInfo.ConvertTimeFromUtc(utcNow, _iranTimeZone);
-         var userId = HttpContext.User.Identity.GetUserId();
+        var userId = HttpContext.User.Identity.GetUserId();
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
 
         var building = await _buildingRepository.Table.FirstOrDefaultAsync(p => p.Id == model.BuildingId);
@@ -154,18 +152,16 @@ public class PackageController : BaseController
         }
 
        
-        var isPackageManagerIsActive = await _packageManagerRepository.Table
+        var activePackageManager = await _packageManagerRepository.Table
             .Where(p => p.UserId == user.Id && p.BuildingId == building.Id)
             .Where(p => p.IsActive == true && p.IsPackageActive == 0)
             .FirstOrDefaultAsync();
 
-            if (isPackageManagerIsActive != null)
+        if (activePackageManager != null)
         {
             return BadRequest("امکان ثبت پکیج جدید نمی باشد ، پکیج فعال دارید");
 
         }
-     
-
 
        var newPackageManager = await _packageManagerRepository.AddAsync(new Symero.Apart.Domain.Package.PackageManager
         {
@@ -176,8 +172,6 @@ public class PackageController : BaseController
             IsActive = true,
             IsPackageActive = 0,
             ExpiredOfTimeAtUtc = DateTime.UtcNow.AddMonths(package.PeriodOfTime),
-
-
 
         }, cancellationToken);
 

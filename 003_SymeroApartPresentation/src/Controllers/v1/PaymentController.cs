@@ -76,7 +76,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
            
             if (requestResult.IsSucceed)
             {
-                var transporter = requestResult.GatewayTransporter.TransportToGateway();
+                requestResult.GatewayTransporter.TransportToGateway();
                 var redirectUrl = requestResult.GatewayTransporter.Descriptor.Url;
                 var htmlContent = $@"
 <html>
@@ -100,7 +100,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
         [AllowAnonymous]
 
         public virtual async Task<IActionResult> PayByFormData([FromForm]decimal price, [FromForm] string gateway, [FromForm] Guid paymentId)
-       {
+        {
             
 
             gateway = "ZarinPal";
@@ -121,7 +121,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 {
                     invoice
                         .UseAutoIncrementTrackingNumber()
-                        .SetAmount((Money)(payment.Amount * (decimal)10))
+                        .SetAmount((Money)(payment.Amount * 10))
                         .SetCallbackUrl(Url.Action("Verify", "Payment", null, Request.Scheme))
                         .SetGateway(gateway)
                         .SetZarinPalData(new ZarinPalInvoice(description: $"فاکتور {internalPaymentResponse.InternalPaymentId}"));
@@ -139,8 +139,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             if (requestResult.IsSucceed)
             {
-                var transporter = requestResult.GatewayTransporter.TransportToGateway();
-                return transporter;
+                return requestResult.GatewayTransporter.TransportToGateway();
             }
 
             return Redirect(_configuration.GetSection("SiteSettings").Get<SiteSettings>().ParbadSettings.FailPageRedirectAddress);
@@ -196,7 +195,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             if (requestResult.IsSucceed)
             {
-                var transporter = requestResult.GatewayTransporter.TransportToGateway();
+                requestResult.GatewayTransporter.TransportToGateway();
                 return Ok(requestResult.GatewayTransporter.Descriptor.Url);
             }
 
@@ -220,7 +219,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     UserPaymentSource = UserPaymentSource.PanelIncreaseBalance,
                     User = user,
                     UserPaymentType = UserPaymentType.IncreaseBalance,
-                }, cancellationToken,true);
+                }, cancellationToken);
 
             string gateway = "ZarinPal";
 
@@ -251,16 +250,13 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             if (requestResult.IsSucceed)
             {
-                var transporter = requestResult.GatewayTransporter.TransportToGateway();
+                requestResult.GatewayTransporter.TransportToGateway();
                 return Ok(requestResult.GatewayTransporter.Descriptor.Url);
             }
 
             return Redirect(_configuration.GetSection("SiteSettings").Get<SiteSettings>().ParbadSettings.FailPageRedirectAddress);
 
         }
-
-
-
 
         [HttpGet]
         [HttpPost]
@@ -304,8 +300,6 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             return Redirect(_configuration.GetSection("SiteSettings").Get<SiteSettings>().ParbadSettings.FailPageRedirectAddress + urlQueryParams);
         }
-
-
 
     }
 }

@@ -154,7 +154,7 @@ public class ProfileController : BaseController
                 response.fileName = userId + "/" + fileName;
                 // The previous picture file is not deleted, so each upload adds a new file to the
                 // folder.
-                user.ProfilePicture = fileName ?? "";
+                user.ProfilePicture = fileName;
                 await _userRepository.UpdateAsync(user, cancellationToken);
                 return Ok(response);
             }

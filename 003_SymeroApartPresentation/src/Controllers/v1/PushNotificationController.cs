@@ -185,7 +185,7 @@ public class PushNotificationController : BaseController
 
             // This is a test endpoint. It sends a fixed sample message to the caller and reports
             // any failure's message as a 400.
-            await _pushNotificationService.SendNotificationToUserAsync(user.Id, "سلام!", "سلام خوبی من برنامه نویس هشتم",null);
+            await _pushNotificationService.SendNotificationToUserAsync(user.Id, "سلام!", "سلام خوبی من برنامه نویس هشتم");
             return Ok();
         }
         catch (Exception e)
@@ -204,7 +204,7 @@ public class PushNotificationController : BaseController
 
             // This is a test endpoint that sends a fixed sample notification with an image URL to
             // the caller.
-            await _pushNotificationService.SendNotificationWithImageToUserAsync(user.Id, "سلام!", "ما میتوانیم تبلیغات هوشمند رسانه ای داشته باشیم", "https://media.example/storage/content/setting/categories/20250514-093521-3303807.jpg",null);
+            await _pushNotificationService.SendNotificationWithImageToUserAsync(user.Id, "سلام!", "ما میتوانیم تبلیغات هوشمند رسانه ای داشته باشیم", "https://media.example/storage/content/setting/categories/20250514-093521-3303807.jpg");
             return Ok();
         }
         catch (Exception e)

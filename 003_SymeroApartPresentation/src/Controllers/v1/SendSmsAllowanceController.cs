@@ -25,13 +25,13 @@ namespace Symero.Apart.Presentation.Controllers.v1
         private readonly TimeZoneInfo _iranTimeZone;
         private readonly IRepository<Building> _buildingRepository;
         private readonly IRepository<BuildingManager> _buildingManagerRepository;
-        private readonly IRepository<SendSmsAllowance> _sendSmsAllowance;
+        private readonly IRepository<SendSmsAllowance> _sendSmsAllowanceRepository;
 
         public SendSmsAllowanceController(
             IRepository<User> userRepository, 
             IRepository<Building> buildingRepository,
             IRepository<BuildingManager> buildingManagerRepository,
-            IRepository<SendSmsAllowance> sendSmsAllowance)
+            IRepository<SendSmsAllowance> sendSmsAllowanceRepository)
         {
             _userRepository = userRepository;
             // The zone id is an IANA name, so it resolves on hosts whose time zone data includes
@@ -39,7 +39,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             _iranTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran");
             _buildingRepository = buildingRepository;
             _buildingManagerRepository = buildingManagerRepository;
-            _sendSmsAllowance = sendSmsAllowance;
+            _sendSmsAllowanceRepository = sendSmsAllowanceRepository;
         }
         [HttpGet]
         public async Task<IActionResult> GetByManagerIAsync(CancellationToken cancellationToken)
@@ -56,7 +56,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             // Returns every consent of the caller across all buildings, including an empty list
             // when none exist.
-            var sendSmsAllowance = await _sendSmsAllowance.TableNoTracking.Where(s => s.UserId == user.Id).ToListAsync();
+            var sendSmsAllowance = await _sendSmsAllowanceRepository.TableNoTracking.Where(s => s.UserId == user.Id).ToListAsync();
 
             return Ok(sendSmsAllowance);
         }
@@ -82,8 +82,8 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             // Enforces one consent per manager per building; the check and the insert are separate
             // queries, so two simultaneous posts can both pass it.
-            var isExiste = await _sendSmsAllowance.TableNoTracking.FirstOrDefaultAsync(s => s.UserId == user.Id && s.BuildingId == data.buildingId, cancellationToken);
-            if(isExiste!=null)
+            var existingAllowance = await _sendSmsAllowanceRepository.TableNoTracking.FirstOrDefaultAsync(s => s.UserId == user.Id && s.BuildingId == data.buildingId, cancellationToken);
+            if(existingAllowance!=null)
                 throw new BadRequestException( Translate.alert_send_sms_is_exist);
 
             // The stored CreatedAtUtc holds Tehran local time, not UTC; readers of this column
@@ -100,7 +100,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             };
             try
             {
-                var result = await _sendSmsAllowance.AddAsync(modelAdd,  cancellationToken,true);
+                var result = await _sendSmsAllowanceRepository.AddAsync(modelAdd,  cancellationToken);
                 return Ok(result);
             }
             catch (Exception ex)
@@ -127,14 +127,14 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             // A caller can remove only their own consent for the given building; manager status is
             // not rechecked here.
-            var modelForDelete =await _sendSmsAllowance.TableNoTracking
+            var modelForDelete =await _sendSmsAllowanceRepository.TableNoTracking
                 .Where(b => b.UserId == user.Id && b.BuildingId == buildingId)
                 .FirstOrDefaultAsync();
             if (modelForDelete == null)
             {
                 return BadRequest(Translate.invalid_manager);
             }
-            await _sendSmsAllowance.DeleteAsync(modelForDelete, cancellationToken, true);
+            await _sendSmsAllowanceRepository.DeleteAsync(modelForDelete, cancellationToken);
 
             return Ok();
         }

@@ -38,8 +38,8 @@ public class SettingController : WebFramework.Api.BaseController
     [HttpGet("Header")]
     public async Task<IActionResult> HeaderGetAsync(CancellationToken cancellationToken)
     { 
-        var HeadersList = await _headerRepository.Table.Include(e => e.Category).Where(e => e.IsDeleted == false).ToListAsync(default);
-        HeadersList.ForEach(header =>
+        var headers = await _headerRepository.Table.Include(e => e.Category).Where(e => e.IsDeleted == false).ToListAsync();
+        headers.ForEach(header =>
         {
             if (!string.IsNullOrEmpty(header.picture1))
             {
@@ -83,15 +83,15 @@ public class SettingController : WebFramework.Api.BaseController
             }
         });
 
-        return Ok(HeadersList);
+        return Ok(headers);
         
     }
     
     [HttpGet("Header/{UniqWord}")]
     public async Task<IActionResult> HeaderGetWithUniqWordAsync(string UniqWord, CancellationToken cancellationToken)
     { 
-        var HeadersList = await _headerRepository.Table.Where(e => e.Category.UniqWord == UniqWord).Include(e => e.Category).Where(e => e.IsDeleted == false).ToListAsync(default);
-        HeadersList.ForEach(header =>
+        var headers = await _headerRepository.Table.Where(e => e.Category.UniqWord == UniqWord).Include(e => e.Category).Where(e => e.IsDeleted == false).ToListAsync();
+        headers.ForEach(header =>
         {
             if (!string.IsNullOrEmpty(header.picture1))
             {
@@ -135,7 +135,7 @@ public class SettingController : WebFramework.Api.BaseController
             }
         });
 
-        return Ok(HeadersList);
+        return Ok(headers);
         
     }
     
@@ -154,7 +154,7 @@ public class SettingController : WebFramework.Api.BaseController
              .ThenInclude(ctbc => ctbc.CostType)
              .Include(p => p.CustomBuildingUnitsChargeInfos)
              .Include(p => p.ExtraCosts)
-             .Where((p => p.Managers.Any(m => m.UserId.ToString() == userId)))
+             .Where(p => p.Managers.Any(m => m.UserId.ToString() == userId))
              .Select(p => new ResponseForDetailBuilding()
              {
                  BuildingId = p.Id,

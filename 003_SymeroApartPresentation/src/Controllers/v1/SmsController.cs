@@ -25,7 +25,7 @@ namespace Symero.Apart.Presentation.Controllers.v1;
 public class SmsController : WebFramework.Api.BaseController
 {
     private readonly IRepository<Product> _productRepository;
-    private readonly IRepository<SmsPurchase> _smsPurchasRepository;
+    private readonly IRepository<SmsPurchase> _smsPurchaseRepository;
     private readonly IRepository<Entities.User> _userRepository;
     private readonly TimeZoneInfo _iranTimeZone;
     private readonly IRepository<UserPayment> _userPaymentRepository;
@@ -38,7 +38,7 @@ public class SmsController : WebFramework.Api.BaseController
 
     public SmsController(IRepository<Entities.User> userRepository,
         IRepository<Product> productRepository,
-        IRepository<SmsPurchase> smsPurchasRepository,
+        IRepository<SmsPurchase> smsPurchaseRepository,
         IRepository<Building> buildingRepository,
         IRepository<UserPayment> userPaymentRepository, 
         IShortLinkService shortLinkService, 
@@ -50,7 +50,7 @@ public class SmsController : WebFramework.Api.BaseController
         _smsSender = smsSender;
         _shortLinkService = shortLinkService;
         _productRepository = productRepository;
-        _smsPurchasRepository = smsPurchasRepository;
+        _smsPurchaseRepository = smsPurchaseRepository;
         _userRepository = userRepository;
         _iranTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran");
         _buildingRepository = buildingRepository;
@@ -74,15 +74,15 @@ public class SmsController : WebFramework.Api.BaseController
     [HttpGet("SmsPlan/{id}")]
     public async Task<IActionResult> GetSmsPlanById([FromRoute] Guid id, CancellationToken cancellationToken)
     {
-        var plans =
+        var plan =
             await _productRepository.Table.FirstOrDefaultAsync(pr =>
                 pr.Id == id, cancellationToken);
-        if (plans == null)
+        if (plan == null)
         {
             throw new BadRequestException(Translate.invalid_plan_id);
         }
 
-        return Ok(plans);
+        return Ok(plan);
     }
 
     [HttpGet("SmsPlan/Building/{id}")]
@@ -91,7 +91,7 @@ public class SmsController : WebFramework.Api.BaseController
         try
         {
             var smsPurchase =
-                await _smsPurchasRepository.Table.FirstOrDefaultAsync(pr =>
+                await _smsPurchaseRepository.Table.FirstOrDefaultAsync(pr =>
                     pr.BuildingId == id, cancellationToken);
             if (smsPurchase == null)
             {
@@ -111,15 +111,15 @@ public class SmsController : WebFramework.Api.BaseController
     [HttpGet("SmsPlan/Building/GetAll/{id}")]
     public async Task<IActionResult> GetAllSmsPlanByBuildingId([FromRoute] Guid id, CancellationToken cancellationToken)
     {
-        var smsPurchase =
-            await _smsPurchasRepository.Table.Where(pr =>
+        var smsPurchases =
+            await _smsPurchaseRepository.Table.Where(pr =>
                 pr.BuildingId == id).ToListAsync(cancellationToken);
-        if (smsPurchase == null)
+        if (smsPurchases == null)
         {
             throw new BadRequestException(Translate.invalid_plan_id);
         }
 
-        return Ok(smsPurchase);
+        return Ok(smsPurchases);
     }
 
     [HttpPost("SmsPlan")]
@@ -162,8 +162,8 @@ public class SmsController : WebFramework.Api.BaseController
                 DeletedAtUtc = null,
                 IsDeleted = false
             };
-            var smsPurchase = await _smsPurchasRepository.AddAsync(model, cancellationToken);
-            long PaymentDisplayId = 0;
+            await _smsPurchaseRepository.AddAsync(model, cancellationToken);
+            long paymentDisplayId = 0;
             var userPayment = await _userPaymentRepository.AddAsync(new UserPayment()
             {
                 SmsPurchaseId = model.Id,
@@ -174,12 +174,12 @@ public class SmsController : WebFramework.Api.BaseController
                 UserPaymentSource = UserPaymentSource.SmsPurchase,
                 PayBy = PayBy.Shetab,
                 CreatedAtUtc = iranTime,
-                DeadlineAtUtc = iranTime.AddMonths((int)product.Deadline)
+                DeadlineAtUtc = iranTime.AddMonths(product.Deadline)
             });
 
-            PaymentDisplayId = userPayment.DisplayId;
+            paymentDisplayId = userPayment.DisplayId;
 
-            var link = _shortLinkService.getShortLinkFromUserPayment(PaymentDisplayId) ??
+            var link = _shortLinkService.getShortLinkFromUserPayment(paymentDisplayId) ??
                        string.Empty;
 
             var message = $"یک صورتحساب جدید به مبلغ {(int)product.Price} با عنوان خرید بسته پیامکی برای شما در ساختمان {building.Name} ثبت شده است .\n{link}";

@@ -134,7 +134,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     Description = model.Description,
                     User = user,
                     Ticket = ticket
-                }, CancellationToken.None);
+                });
             }
 
             return Ok(ticket);
@@ -176,7 +176,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 throw new NotFoundException(Translate.invalid_id);
             }
             ticket.ReadByManager = true;
-            await _ticketRepository.UpdateAsync(ticket, CancellationToken.None);
+            await _ticketRepository.UpdateAsync(ticket);
 
             return Ok(ticket);
         }
@@ -214,14 +214,14 @@ namespace Symero.Apart.Presentation.Controllers.v1
             if (ticket != null)
             {
                 ticket.ReadByManager = true;
-                await _ticketRepository.UpdateAsync(ticket, CancellationToken.None);
+                await _ticketRepository.UpdateAsync(ticket);
 
                 await _ticketDetailsRepository.AddAsync(new TicketDetail()
                 {
                     Description = model.Description,
                     User = user,
                     Ticket = ticket
-                }, CancellationToken.None);
+                });
             }
 
             return Ok(ticket);

@@ -191,7 +191,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
                     };
 
-                    var res = _userManager.CreateAsync(newUser, "Placeholder#Pass1").GetAwaiter().GetResult();
+                    _userManager.CreateAsync(newUser, "Placeholder#Pass1").GetAwaiter().GetResult();
 
 
                 }
@@ -208,15 +208,15 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     }
                 }
 
-                var supportMessage = string.Format(Symero.Apart.Domain.Translation.Translate.login_otp_template, otp, _baseUrl, rawOtp);
+                var otpMessage = string.Format(Translate.login_otp_template, otp, _baseUrl, rawOtp);
 
-                await _smsSender.SendAsync(2959, "SendOtp", username, supportMessage, null);
+                await _smsSender.SendAsync(2959, "SendOtp", username, otpMessage);
 
                 return Ok();
             }
             catch (Exception)
             {
-                throw new BadRequestException(string.Format(Symero.Apart.Domain.Translation.Translate.user_restrictions));
+                throw new BadRequestException(Translate.user_restrictions);
             }
 
 
@@ -254,7 +254,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
                     };
 
-                    var res = _userManager.CreateAsync(newUser, "Placeholder#Pass1").GetAwaiter().GetResult();
+                    _userManager.CreateAsync(newUser, "Placeholder#Pass1").GetAwaiter().GetResult();
                     user = newUser;
 
 
@@ -279,15 +279,15 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     }
                 }
 
-                var supportMessage = string.Format(Symero.Apart.Domain.Translation.Translate.login_otp_template, otp, _baseUrl, rawOtp);
+                var otpMessage = string.Format(Translate.login_otp_template, otp, _baseUrl, rawOtp);
 
-                await _smsSender.SendAsync(user.Id, "SendKycOtp", request.username, supportMessage, null);
+                await _smsSender.SendAsync(user.Id, "SendKycOtp", request.username, otpMessage);
 
                 return Ok();
             }
             catch (Exception)
             {
-                throw new BadRequestException(string.Format(Translate.user_restrictions));
+                throw new BadRequestException(Translate.user_restrictions);
             }
 
 

@@ -192,11 +192,11 @@ public class UnitController : BaseController
             .Include(p => p.Units).ThenInclude(p => p.Contracts)
             .ToListAsync(cancellationToken);
 
-        var distinctedBuildings = buildings.GroupBy(b => b.Id)
+        var distinctBuildings = buildings.GroupBy(b => b.Id)
             .Select(g => g.First())
             .ToList();
 
-        foreach (var building in distinctedBuildings)
+        foreach (var building in distinctBuildings)
         {
             foreach (var unit in building.Units)
             {
@@ -269,8 +269,6 @@ public class UnitController : BaseController
             var user = await _userRepository.Table
                 .FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
 
-
-
             var building = await _buildingRepository.Table.Include(p => p.Managers)
                 .Include(p => p.Units)
                 .Where(p => p.Id == model.BuildingId && p.Managers.Any(m => m.UserId.ToString() == userId))
@@ -299,12 +297,12 @@ public class UnitController : BaseController
             }
             else
             {
-                var packageManagers = await _packageManagerRepository.Table
+                var packageManager = await _packageManagerRepository.Table
                     .Where(p => p.UserId == user.Id && p.BuildingId == building.Id && p.IsPackageActive == (int)PackageActive.Actived && p.UnitCount > 0 && p.ExpiredOfTimeAtUtc > iranTime).FirstOrDefaultAsync();
 
-                if (packageManagers != null)
+                if (packageManager != null)
                 {
-                    if(packageManagers.UnitCount == 0)
+                    if(packageManager.UnitCount == 0)
                         throw new BadRequestException(Translate.alert_no_valid_package_manager);
                     
                     var unit = await _unitRepository.AddAsync(new Unit()
@@ -318,13 +316,13 @@ public class UnitController : BaseController
                         Name = model.Name
                     }, cancellationToken);
 
-                    packageManagers.UnitCount--;
-                    if (packageManagers.UnitCount == 0)
+                    packageManager.UnitCount--;
+                    if (packageManager.UnitCount == 0)
                     {
-                        packageManagers.IsPackageActive = (int)PackageActive.DeActived;
+                        packageManager.IsPackageActive = (int)PackageActive.DeActived;
                     }
 
-                    await _packageManagerRepository.UpdateAsync(packageManagers, cancellationToken);
+                    await _packageManagerRepository.UpdateAsync(packageManager, cancellationToken);
                     
                     return Ok(new UnitCreateApiResponseModel() { CreatedUnitId = unit.Id });
                 }
@@ -405,21 +403,21 @@ public class UnitController : BaseController
         
         var iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
 
-        var soruceUser = await _userRepository.Table.FirstOrDefaultAsync(p => p.UserName == mobile, CancellationToken.None);
+        var sourceUser = await _userRepository.Table.FirstOrDefaultAsync(p => p.UserName == mobile, CancellationToken.None);
         
-        if (soruceUser == null) 
+        if (sourceUser == null) 
         {
-            soruceUser = new User()
+            sourceUser = new User()
             {
                 UserName = mobile,
                 NormalizedUserName = mobile,
                 CreatedAtUtc = iranTime
             }; 
-            var calResult = _userManager.CreateAsync(soruceUser,
+            var createAwaiter = _userManager.CreateAsync(sourceUser,
                 GenerateStrongPassword()).GetAwaiter();
-            if (!calResult.GetResult().Succeeded)
+            if (!createAwaiter.GetResult().Succeeded)
                 throw new BadRequestException(Translate.invalid_user_name);
-            soruceUser = await _userRepository.Table.FirstOrDefaultAsync(p => p.UserName == mobile, cancellationToken);
+            sourceUser = await _userRepository.Table.FirstOrDefaultAsync(p => p.UserName == mobile, cancellationToken);
 
         }
 
@@ -428,20 +426,20 @@ public class UnitController : BaseController
             
         await _unitOwnerRepository.DeleteRangeAsync(unitOwners, cancellationToken);
 
-        var sms_text = $"شماره همراه شما توسط مدیر ساختمان {unit.Building.Name} در نرم افزار سهیم ثبت شد."
+        var smsText = $"شماره همراه شما توسط مدیر ساختمان {unit.Building.Name} در نرم افزار سهیم ثبت شد."
                        + "\r\nجهت استفاده ، نرم‌افزار سهیم را نصب نمایید.\r\nhttps://mobile-app.example/link";
         
-        await _smsSender.SendAsync(user_id: soruceUser.Id, action: "createUnitOwner", destination: soruceUser.UserName,
-            message: sms_text, buildingId: unit.Building.Id.ToString()
+        await _smsSender.SendAsync(user_id: sourceUser.Id, action: "createUnitOwner", destination: sourceUser.UserName,
+            message: smsText, buildingId: unit.Building.Id.ToString()
             );
         
-        await _notificationService.CreateNotificationAsync(soruceUser.Id,
-            $"افزودن واحد برای ساختمان{unit.Building.Name}", sms_text, unit.Building.Id, unit.Id);
+        await _notificationService.CreateNotificationAsync(sourceUser.Id,
+            $"افزودن واحد برای ساختمان{unit.Building.Name}", smsText, unit.Building.Id, unit.Id);
         
-        var unitOwner = await _unitOwnerRepository.AddAsync(new UnitOwner()
+        await _unitOwnerRepository.AddAsync(new UnitOwner()
         {
             Unit = unit,
-            User = soruceUser,
+            User = sourceUser,
         }, cancellationToken);
 
         return Ok();
@@ -485,21 +483,21 @@ public class UnitController : BaseController
 
         var iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
 
-        var soruceUser = await _userRepository.Table.FirstOrDefaultAsync(p => p.UserName == model.Mobile, CancellationToken.None);
+        var sourceUser = await _userRepository.Table.FirstOrDefaultAsync(p => p.UserName == model.Mobile, CancellationToken.None);
         
-        if (soruceUser == null) 
+        if (sourceUser == null) 
         {
-            soruceUser = new User()
+            sourceUser = new User()
             {
                 UserName = model.Mobile,
                 NormalizedUserName = model.Mobile,
                 CreatedAtUtc = iranTime
             }; 
-            var calResult = _userManager.CreateAsync(soruceUser,
+            var createAwaiter = _userManager.CreateAsync(sourceUser,
                 GenerateStrongPassword()).GetAwaiter();
-            if (!calResult.GetResult().Succeeded)
+            if (!createAwaiter.GetResult().Succeeded)
                 throw new BadRequestException(Translate.invalid_user_name);
-            soruceUser = await _userRepository.Table.FirstOrDefaultAsync(p => p.UserName == model.Mobile, cancellationToken);
+            sourceUser = await _userRepository.Table.FirstOrDefaultAsync(p => p.UserName == model.Mobile, cancellationToken);
 
         }
 
@@ -507,22 +505,22 @@ public class UnitController : BaseController
 
         await _unitResidentRepository.DeleteRangeAsync(unitResidents, cancellationToken);
 
-        if (unit.Owners.LastOrDefault()?.User.Id != soruceUser!.Id)
+        if (unit.Owners.LastOrDefault()?.User.Id != sourceUser!.Id)
         {
-            var sms_text = $"شماره همراه شما توسط مدیر ساختمان {unit.Building.Name} در نرم افزار سهیم ثبت شد."
+            var smsText = $"شماره همراه شما توسط مدیر ساختمان {unit.Building.Name} در نرم افزار سهیم ثبت شد."
                            + "\r\nجهت استفاده ، نرم‌افزار سهیم را نصب نمایید.\r\nhttps://mobile-app.example/link";
-            await _smsSender.SendAsync(user_id: soruceUser.Id, action: "createUnitResident", destination: soruceUser.UserName,
-                message: sms_text, buildingId: unit.Building.Id.ToString()
+            await _smsSender.SendAsync(user_id: sourceUser.Id, action: "createUnitResident", destination: sourceUser.UserName,
+                message: smsText, buildingId: unit.Building.Id.ToString()
             );
             
-            await _notificationService.CreateNotificationAsync(soruceUser.Id,
-                $"افزودن واحد برای ساختمان{unit.Building.Name}", sms_text, unit.Building.Id, unit.Id);
+            await _notificationService.CreateNotificationAsync(sourceUser.Id,
+                $"افزودن واحد برای ساختمان{unit.Building.Name}", smsText, unit.Building.Id, unit.Id);
         }
         
-        var unitResident = await _unitResidentRepository.AddAsync(new UnitResident()
+        await _unitResidentRepository.AddAsync(new UnitResident()
         {
             Unit = unit,
-            User = soruceUser,
+            User = sourceUser,
             TotalResidentsInUnit = model.TotalResidentsInUnit
         }, cancellationToken);
 
@@ -564,7 +562,7 @@ public class UnitController : BaseController
             ContractPaymentAt = model.ContractPaymentAt,
             ContractFinishDateAtUtc = model.ContractFinishDateAtUtc,
             ContractStartDateAtUtc = model.ContractStartDateAtUtc
-        }, CancellationToken.None);
+        });
         
         return Ok();
     }

@@ -163,24 +163,24 @@ public class UserAccountantController : BaseController
              userAddress.CityId = model.CityId;
              userAddress.UpdatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
              userAddress.GeoLocation = model.GeoLocation;
-             await _userAddressRepository.UpdateAsync(userAddress, cancellationToken, true);
+             await _userAddressRepository.UpdateAsync(userAddress, cancellationToken);
             return Ok(userAddress);
         }
 
         // A building counts as the caller's only when one of its Managers has the caller's id. The
         // string comparison mirrors how the id comes from the identity.
-        var address = await _buildingRepository.Table.FirstOrDefaultAsync(
+        var building = await _buildingRepository.Table.FirstOrDefaultAsync(
             p => p.Id == id && p.Managers.Any(m => m.UserId.ToString() == userId));
-        if (address != null)
+        if (building != null)
         {
-            address.Address = model.Address;
-            address.Name = model.AddressName;
-            address.ProvinceId = model.ProvinceId;
-            address.CityId = model.CityId;
-            address.UpdatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
-            address.GeoLocation = model.GeoLocation;
-            await _buildingRepository.UpdateAsync(address, cancellationToken, true);
-            return Ok(address);
+            building.Address = model.Address;
+            building.Name = model.AddressName;
+            building.ProvinceId = model.ProvinceId;
+            building.CityId = model.CityId;
+            building.UpdatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
+            building.GeoLocation = model.GeoLocation;
+            await _buildingRepository.UpdateAsync(building, cancellationToken);
+            return Ok(building);
         }
 
         throw new BadRequestException(Translate.invalid_address_id);
@@ -199,10 +199,10 @@ public class UserAccountantController : BaseController
         {
             // Deletion is refused while any service factor points at this address through
             // AddressId. Building usage is checked separately through BuildingId below.
-            var usedAddress = await _serviceFactorRepository.Table
+            var serviceFactorsUsingAddress = await _serviceFactorRepository.Table
                 .Where(p => p.AddressId == id)
                 .ToListAsync();
-            if (usedAddress.Count > 0)
+            if (serviceFactorsUsingAddress.Count > 0)
             {
                 throw new BadRequestException("به علت ثبت سرویس امکان حذف نیست");
             }
@@ -210,27 +210,27 @@ public class UserAccountantController : BaseController
             // earlier can still reference it.
             userAddress.IsDeleted = true;
             userAddress.DeletedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
-            await _userAddressRepository.UpdateAsync(userAddress, cancellationToken, true);
+            await _userAddressRepository.UpdateAsync(userAddress, cancellationToken);
             return Ok(userAddress);
         }
 
         // Same fallback order as the update. A saved address with this id always wins over a
         // building with the same id.
-        var address = await _buildingRepository.Table.FirstOrDefaultAsync(
+        var building = await _buildingRepository.Table.FirstOrDefaultAsync(
             p => p.Id == id && p.Managers.Any(m => m.UserId.ToString() == userId));
-        if (address != null)
+        if (building != null)
         {
-            var usedAddress = await _serviceFactorRepository.Table
+            var serviceFactorsUsingBuilding = await _serviceFactorRepository.Table
                 .Where(p => p.BuildingId == id)
                 .ToListAsync();
-            if (usedAddress.Count > 0)
+            if (serviceFactorsUsingBuilding.Count > 0)
             {
                 throw new BadRequestException("به علت ثبت سرویس امکان حذف نیست");
             }
-            address.IsDeleted = true;
-            address.DeletedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
-            await _buildingRepository.UpdateAsync(address, cancellationToken, true);
-            return Ok(address);
+            building.IsDeleted = true;
+            building.DeletedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
+            await _buildingRepository.UpdateAsync(building, cancellationToken);
+            return Ok(building);
         }
 
         throw new BadRequestException(Translate.invalid_address_id);

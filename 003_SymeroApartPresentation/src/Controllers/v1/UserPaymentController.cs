@@ -26,7 +26,7 @@ public class UserPaymentController : BaseController
     private readonly IRepository<Domain.Building.Building> _buildingRepository;
     private readonly IRepository<Unit> _unitRepository;
     private readonly IRepository<BuildingChargeInfo> _buildingChargeInfoRepository;
-    private readonly IRepository<Symero.Apart.Domain.ExtraCost.ExtraCost> _extraCostController;
+    private readonly IRepository<Symero.Apart.Domain.ExtraCost.ExtraCost> _extraCostRepository;
     private readonly IRepository<CustomBuildingUnitsChargeInfo> _customBuildingUnitsChargeInfoRepository;
     private readonly IRepository<UserPayment> _userPaymentRepository;
     private readonly IRepository<Domain.InternalPayment> _internalPaymentRepository;
@@ -34,7 +34,7 @@ public class UserPaymentController : BaseController
         IRepository<Domain.Building.Building> buildingRepository,
         IRepository<Unit> unitRepository,
         IRepository<BuildingChargeInfo> buildingChargeInfoRepository,
-        IRepository<Symero.Apart.Domain.ExtraCost.ExtraCost> extraCostController,
+        IRepository<Symero.Apart.Domain.ExtraCost.ExtraCost> extraCostRepository,
         IRepository<CustomBuildingUnitsChargeInfo> customBuildingUnitsChargeInfoRepository,
         IRepository<UserPayment> userPaymentRepository,
         IRepository<Domain.InternalPayment> internalPaymentRepository)
@@ -43,7 +43,7 @@ public class UserPaymentController : BaseController
         _buildingRepository = buildingRepository;
         _unitRepository = unitRepository;
         _buildingChargeInfoRepository = buildingChargeInfoRepository;
-        _extraCostController = extraCostController;
+        _extraCostRepository = extraCostRepository;
         _customBuildingUnitsChargeInfoRepository = customBuildingUnitsChargeInfoRepository;
         _userPaymentRepository = userPaymentRepository;
         _internalPaymentRepository = internalPaymentRepository;
@@ -104,7 +104,7 @@ public class UserPaymentController : BaseController
             {
                 //extra cost
                 var extraCost =
-                    await _extraCostController.Table.Where(p => p.Id == model.ExtraCostId).FirstOrDefaultAsync(cancellationToken: cancellationToken);
+                    await _extraCostRepository.Table.Where(p => p.Id == model.ExtraCostId).FirstOrDefaultAsync(cancellationToken: cancellationToken);
                 if (extraCost is null)
                 {
                     throw new BadRequestException("کد5-شناسه هزینه معتبر نمی باشد");   
@@ -185,9 +185,6 @@ public class UserPaymentController : BaseController
         }
     }
     
-    
-    
-    
     [HttpGet("Own/All")]
     public async Task<IActionResult> GetUserAllPayments(CancellationToken cancellationToken)
     {
@@ -263,34 +260,34 @@ public class UserPaymentController : BaseController
         //dashboard manager - managers total debts
         var userId = HttpContext.User.Identity.GetUserId();
         var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken: cancellationToken);
-        var userManagerTotalDebtsPaymentsFilter = await _userPaymentRepository.TableNoTracking
-            .Include(bmbc => bmbc.BuildingChargeInfo)
+        var unpaidManagedPayments = await _userPaymentRepository.TableNoTracking
+            .Include(p => p.BuildingChargeInfo)
             .ThenInclude(bci => bci.Building)
             .ThenInclude(b => b.Units)
-            .Include(bmbc => bmbc.BuildingChargeInfo)
+            .Include(p => p.BuildingChargeInfo)
             .ThenInclude(bci => bci.Building)
-            .ThenInclude(bm => bm.Managers)
+            .ThenInclude(b => b.Managers)
             .Where(p=> p.IsPaid == false && p.UserId.ToString() == userId)
-            .Where(bpc=>
-                bpc.BuildingChargeInfo.Building.Managers.Any(bm=>bm.UserId == user.Id))
+            .Where(p=>
+                p.BuildingChargeInfo.Building.Managers.Any(bm=>bm.UserId == user.Id))
             .ToListAsync(cancellationToken: cancellationToken);
-        var unitsWithDebtsCount = userManagerTotalDebtsPaymentsFilter.Select(p => p.UnitId).Distinct().Count();
+        var unitsWithDebtsCount = unpaidManagedPayments.Select(p => p.UnitId).Distinct().Count();
         
-        var buildingsCountFilter = await _buildingRepository.TableNoTracking
-            .Where(bm=>
-                bm.Managers.Any(o=>o.UserId == user.Id)).CountAsync(cancellationToken: cancellationToken);
+        var buildingsCount = await _buildingRepository.TableNoTracking
+            .Where(b=>
+                b.Managers.Any(o=>o.UserId == user.Id)).CountAsync(cancellationToken: cancellationToken);
         
-        var unitsCountFilter = await _unitRepository.TableNoTracking
-            .Where(bm=>
-                bm.Building.Managers.Any(o=>o.UserId == user.Id)).CountAsync(cancellationToken: cancellationToken);
+        var unitsCount = await _unitRepository.TableNoTracking
+            .Where(u=>
+                u.Building.Managers.Any(o=>o.UserId == user.Id)).CountAsync(cancellationToken: cancellationToken);
 
         var result = new UserPaymentGetUnitsWithTotalDebtsApiResponseModel()
         {
             
-            TotalDebts = userManagerTotalDebtsPaymentsFilter.Sum(p => p.Amount),
+            TotalDebts = unpaidManagedPayments.Sum(p => p.Amount),
             UnitWithDebtsCount = unitsWithDebtsCount,
-            BuildingsCount = buildingsCountFilter,
-            UnitsCount = unitsCountFilter
+            BuildingsCount = buildingsCount,
+            UnitsCount = unitsCount
         };
         
         return Ok(result);

@@ -32,7 +32,7 @@ public class WalletController(IRepository<User> userRepository,
     IRepository<TransferPayment> transferPaymentRepository,
     IRepository<BuildingManager> buildingManagerRepository,
     IRepository<UserPayment> userPaymentRepository,
-    IRepository<WithdrawRequest> WithdrawRequestRepository,
+    IRepository<WithdrawRequest> withdrawRequestRepository,
     IWalletService walletService,
     IConfiguration configuration,
     ISmsSender smsSender,
@@ -56,7 +56,7 @@ public class WalletController(IRepository<User> userRepository,
     /// missing, because Get returns null and AdminMobileNumbers is then read on null.
     /// </summary>
     private readonly string[] _adminMobileNumbers = configuration.GetSection("SiteSettings").Get<SiteSettings>().AdminMobileNumbers;
-    private readonly IRepository<WithdrawRequest> _WithdrawRequestRepository = WithdrawRequestRepository;
+    private readonly IRepository<WithdrawRequest> _withdrawRequestRepository = withdrawRequestRepository;
 
     [HttpGet("WithdrawRequestsList")]
     public async Task<IActionResult> GetWithdrawRequestsListAsync(CancellationToken cancellationToken)
@@ -168,7 +168,7 @@ public class WalletController(IRepository<User> userRepository,
         }
 
         // Only the request is recorded here, so the wallet balance is not reduced by this call.
-        await _WithdrawRequestRepository.AddAsync(new WithdrawRequest
+        await _withdrawRequestRepository.AddAsync(new WithdrawRequest
         {
             UserId = user.Id,
             Price = model.Price,

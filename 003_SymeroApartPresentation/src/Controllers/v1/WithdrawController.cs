@@ -38,16 +38,16 @@ namespace Symero.Apart.Presentation.Controllers.v1
     public class WithdrawController : BaseController
     {
         private readonly IRepository<User> _userRepository;
-        private readonly IRepository<WithdrawRequestInformation> _WithdrawRequestInformationRepository;
-        private readonly IRepository<WithdrawRequest> _WithdrawRequestRepository;
+        private readonly IRepository<WithdrawRequestInformation> _withdrawRequestInformationRepository;
+        private readonly IRepository<WithdrawRequest> _withdrawRequestRepository;
         private readonly TimeZoneInfo _iranTimeZone;
         private readonly UserManager<Entities.User> _userManager;
 
-        public WithdrawController(IRepository<User> userRepository, IRepository<WithdrawRequestInformation> WithdrawRequestInformationRepository, IRepository<WithdrawRequest> WithdrawRequestRepository)
+        public WithdrawController(IRepository<User> userRepository, IRepository<WithdrawRequestInformation> withdrawRequestInformationRepository, IRepository<WithdrawRequest> withdrawRequestRepository)
         {
             _userRepository = userRepository;
-            _WithdrawRequestInformationRepository = WithdrawRequestInformationRepository;
-            _WithdrawRequestRepository = WithdrawRequestRepository;
+            _withdrawRequestInformationRepository = withdrawRequestInformationRepository;
+            _withdrawRequestRepository = withdrawRequestRepository;
         }
 
         [HttpGet("Information")]
@@ -56,7 +56,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             var userId = HttpContext.User.Identity.GetUserId();
 
             var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
-            var model = await _WithdrawRequestInformationRepository.TableNoTracking.Include(p => p.User)
+            var model = await _withdrawRequestInformationRepository.TableNoTracking.Include(p => p.User)
                          .Where(p => p.UserId == user.Id)
                          .Where(p => p.IsDeleted == false)
                          .ToListAsync(cancellationToken);
@@ -69,7 +69,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
         {
             var userId = HttpContext.User.Identity.GetUserId();
             var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
-            var selectedInfo = await _WithdrawRequestInformationRepository.TableNoTracking
+            var selectedInfo = await _withdrawRequestInformationRepository.TableNoTracking
                             .Where(p => p.UserId == user.Id)
                             .Where(p => p.IsDeleted == false)
                             .ToListAsync(cancellationToken);
@@ -93,34 +93,34 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 throw new BadRequestException("شماره شبا معتبر نمی باشد");
             }
            
-            var workRequestInformation = new WithdrawRequestInformation
+            var withdrawRequestInformation = new WithdrawRequestInformation
             {
-               Title = model.Title,
-               UserId = user.Id,
-               IBan = model.IBan,
-               CardNumber = model.CardNumber,
-               PhoneNumnber = model.PhoneNumnber,
-               NationalCode = model.NationalCode,
-           };
-            await _WithdrawRequestInformationRepository.AddAsync(workRequestInformation, cancellationToken, true);
+                Title = model.Title,
+                UserId = user.Id,
+                IBan = model.IBan,
+                CardNumber = model.CardNumber,
+                PhoneNumnber = model.PhoneNumnber,
+                NationalCode = model.NationalCode,
+            };
+            await _withdrawRequestInformationRepository.AddAsync(withdrawRequestInformation, cancellationToken);
             
             user.FirstName = model.FirstName;
             user.LastName = model.LastName;
             user.CardNumber = model.CardNumber;
             user.IBan = model.IBan;
             user.NationalCode = model.NationalCode;
-            await _userRepository.UpdateAsync(user, cancellationToken, true);
+            await _userRepository.UpdateAsync(user, cancellationToken);
 
-            return Ok(new ExtraCostCreateApiResponseModel { NewInsertedId = workRequestInformation.Id });
-            }
+            return Ok(new ExtraCostCreateApiResponseModel { NewInsertedId = withdrawRequestInformation.Id });
+        }
 
         [HttpPut("Information/{id}")]
         public virtual async Task<ActionResult> UpdateAsync([FromRoute] Guid id, WithdrawRequestInformationApiRequestModel model, CancellationToken cancellationToken)
         {
             var userId = HttpContext.User.Identity.GetUserId();
             var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
-            var model2 = await _WithdrawRequestInformationRepository.TableNoTracking.Where(p => p.Id == id && p.UserId == user.Id).FirstOrDefaultAsync(cancellationToken);
-            if (model2 == null)
+            var withdrawInformation = await _withdrawRequestInformationRepository.TableNoTracking.Where(p => p.Id == id && p.UserId == user.Id).FirstOrDefaultAsync(cancellationToken);
+            if (withdrawInformation == null)
             {
                 throw new BadRequestException("کارت بانکی ثبت شده معتبر نیست");
             }
@@ -139,25 +139,25 @@ namespace Symero.Apart.Presentation.Controllers.v1
             {
                 throw new BadRequestException("شماره شبا معتبر نمی باشد");
             }
-            if (model2.IBan != model.IBan || model2.CardNumber != model.CardNumber)
+            if (withdrawInformation.IBan != model.IBan || withdrawInformation.CardNumber != model.CardNumber)
             {
-                model2.CurrentStep = 0;
+                withdrawInformation.CurrentStep = 0;
             }
-            model2.Title = model.Title;
-            model2.IBan = model.IBan;
-            model2.CardNumber = model.CardNumber;
-            model2.NationalCode = model.NationalCode;
-            model2.PhoneNumnber = model.PhoneNumnber;
-            model2.Reason = model.Reason;
+            withdrawInformation.Title = model.Title;
+            withdrawInformation.IBan = model.IBan;
+            withdrawInformation.CardNumber = model.CardNumber;
+            withdrawInformation.NationalCode = model.NationalCode;
+            withdrawInformation.PhoneNumnber = model.PhoneNumnber;
+            withdrawInformation.Reason = model.Reason;
 
-            await _WithdrawRequestInformationRepository.UpdateAsync(model2, cancellationToken, true);
+            await _withdrawRequestInformationRepository.UpdateAsync(withdrawInformation, cancellationToken);
 
             user.FirstName = model.FirstName;
             user.LastName = model.LastName;
             user.CardNumber = model.CardNumber;
             user.IBan = model.IBan;
             user.NationalCode = model.NationalCode;
-            await _userRepository.UpdateAsync(user, cancellationToken, true);
+            await _userRepository.UpdateAsync(user, cancellationToken);
             return Ok();
         }
 
@@ -166,19 +166,19 @@ namespace Symero.Apart.Presentation.Controllers.v1
         {
             var userId = HttpContext.User.Identity.GetUserId();
             var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
-            var model = await _WithdrawRequestInformationRepository.TableNoTracking.Where(p => p.UserId == user.Id).ToListAsync(cancellationToken);
-            var selectedItems = false;
+            var model = await _withdrawRequestInformationRepository.TableNoTracking.Where(p => p.UserId == user.Id).ToListAsync(cancellationToken);
+            var hasVerifiedInformation = false;
             foreach (var item in model)
             {
                 if (item.CurrentStep == 1)
                 {
-                    selectedItems = true;
+                    hasVerifiedInformation = true;
                     break;
                 }
 
 
             }
-            return Ok(selectedItems);
+            return Ok(hasVerifiedInformation);
         }
         [HttpPost("Information/{id}/upload")]
         public async Task<IActionResult> Upload(IFormFile file, [FromRoute] Guid id, CancellationToken cancellationToken)
@@ -187,7 +187,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             {
                 var userId = HttpContext.User.Identity.GetUserId();
                 var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
-                var withdrawInformation = await _WithdrawRequestInformationRepository.Table.FirstOrDefaultAsync(p => p.Id == id && p.UserId == user.Id, cancellationToken);
+                var withdrawInformation = await _withdrawRequestInformationRepository.Table.FirstOrDefaultAsync(p => p.Id == id && p.UserId == user.Id, cancellationToken);
                 if (withdrawInformation == null)
                 {
                     throw new BadRequestException("کارت بانکی ثبت شده معتبر نیست");
@@ -229,7 +229,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     }
                     response.fileName = userId + @"/" + filename;
                     withdrawInformation.picture1 = userId + @"/" + filename;
-                    await _WithdrawRequestInformationRepository.UpdateAsync(withdrawInformation, cancellationToken, true);
+                    await _withdrawRequestInformationRepository.UpdateAsync(withdrawInformation, cancellationToken);
                     return Ok(response);
                 }
             }
@@ -245,14 +245,14 @@ namespace Symero.Apart.Presentation.Controllers.v1
         {
             var userId = HttpContext.User.Identity.GetUserId();
             var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
-            var info = await _WithdrawRequestInformationRepository.Table.FirstOrDefaultAsync(p => p.Id == id && p.UserId == user.Id, cancellationToken);
+            var info = await _withdrawRequestInformationRepository.Table.FirstOrDefaultAsync(p => p.Id == id && p.UserId == user.Id, cancellationToken);
 
             if (info == null)
             {
                 throw new BadRequestException("اطلاعات کارت معتبر نیست، اطلاعات درست بفرستید");
             }
           
-            await _WithdrawRequestInformationRepository.DeleteAsync(info, CancellationToken.None, true);
+            await _withdrawRequestInformationRepository.DeleteAsync(info);
 
             return Ok();
         }
@@ -264,22 +264,22 @@ namespace Symero.Apart.Presentation.Controllers.v1
             double xRatio = (double)img.Width / maxWidth;
             double yRatio = (double)img.Height / maxHeight;
             double ratio = Math.Max(xRatio, yRatio);
-            int nnx = (int)Math.Floor(img.Width / ratio);
-            int nny = (int)Math.Floor(img.Height / ratio);
-            Bitmap cpy = new Bitmap(nnx, nny, PixelFormat.Format24bppRgb);
-            using (Graphics gr = Graphics.FromImage(cpy))
+            int newWidth = (int)Math.Floor(img.Width / ratio);
+            int newHeight = (int)Math.Floor(img.Height / ratio);
+            Bitmap newImage = new Bitmap(newWidth, newHeight, PixelFormat.Format24bppRgb);
+            using (Graphics graphics = Graphics.FromImage(newImage))
             {
                 // This is said to give best quality when resizing images
-                gr.CompositingQuality = CompositingQuality.HighQuality;
-                gr.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                gr.SmoothingMode = SmoothingMode.HighQuality;
+                graphics.CompositingQuality = CompositingQuality.HighQuality;
+                graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                graphics.SmoothingMode = SmoothingMode.HighQuality;
                
-                gr.DrawImage(img,
-                    new Rectangle(0, 0, nnx, nny),
+                graphics.DrawImage(img,
+                    new Rectangle(0, 0, newWidth, newHeight),
                     new Rectangle(0, 0, img.Width, img.Height),
                     GraphicsUnit.Pixel);
             }
-            return cpy;
+            return newImage;
         }
 
         #region Amount Section
@@ -290,7 +290,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             var userId = HttpContext.User.Identity.GetUserId();
             var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId);
             
-            var selectedInfo = await _WithdrawRequestInformationRepository.TableNoTracking
+            var selectedInfo = await _withdrawRequestInformationRepository.TableNoTracking
                             .Where(p => p.Id.ToString() == model.CardId)
                             .Where(p => p.UserId.ToString() == userId)
                             .Where(p=>p.CurrentStep == 1)
@@ -298,18 +298,18 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             if(selectedInfo.Count > 0)
             {
-                var withdrawRequest = await _WithdrawRequestRepository.TableNoTracking
+                var openWithdrawRequests = await _withdrawRequestRepository.TableNoTracking
                                       .Where(p => p.UserId == user.Id).Where(p=>p.IsPaid == false).Where(p=>p.IsDeleted == false)
                                       .ToListAsync(cancellationToken);
 
-                if(withdrawRequest.Count > 0) { return BadRequest("شما یک درخواست باز دارید"); }
-                await _WithdrawRequestRepository.AddAsync(new WithdrawRequest
+                if(openWithdrawRequests.Count > 0) { return BadRequest("شما یک درخواست باز دارید"); }
+                await _withdrawRequestRepository.AddAsync(new WithdrawRequest
                 {
                     Price = model.Price,
                     UserId = user.Id,
                     IBan = selectedInfo.First().IBan,
                     CardNumber = selectedInfo.First().CardNumber
-                },cancellationToken,true);
+                },cancellationToken);
             }
             else
             {
