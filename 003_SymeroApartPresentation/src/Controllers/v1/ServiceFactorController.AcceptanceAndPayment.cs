@@ -41,8 +41,8 @@ namespace Symero.Apart.Presentation.Controllers.v1
             try
             {
                 var userId = HttpContext.User.Identity.GetUserId();
-            var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(usr => usr.Id.ToString() == userId, cancellationToken);
-            if (user == null) throw new BadRequestException(Translate.user_restrictions);
+                var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(usr => usr.Id.ToString() == userId, cancellationToken);
+                if (user == null) throw new BadRequestException(Translate.user_restrictions);
             
 
                 // یافتن وضعیت فاکتور بر اساس فاکتور و شماره کارگر
@@ -52,7 +52,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 if (factorStatus == null) throw new BadRequestException(Translate.invalid_factor_status);
 
                 factorStatus.IsTheLast = false;
-                await _serviceFactorStatusRepository.UpdateAsync(factorStatus, cancellationToken, true);
+                await _serviceFactorStatusRepository.UpdateAsync(factorStatus, cancellationToken);
 
                 var factor = await _serviceFactorRepository.Table
                     .Include(f => f.Category).Include(f => f.User).Where(f => f.Id == data.factorId).OrderByDescending(f => f.UpdatedAtUtc).FirstOrDefaultAsync(cancellationToken);
@@ -64,18 +64,18 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     factorStatus.Id = Guid.Empty;
                     factorStatus.CreatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
                     factorStatus.IsTheLast = true;
-                    await _serviceFactorStatusRepository.AddAsync(factorStatus, cancellationToken, true);
+                    await _serviceFactorStatusRepository.AddAsync(factorStatus, cancellationToken);
 
                     factor.Status = "3"; // تغییر وضعیت فاکتور
-                    await _serviceFactorRepository.UpdateAsync(factor, cancellationToken, true);
+                    await _serviceFactorRepository.UpdateAsync(factor, cancellationToken);
 
-                    var by = factor.User.FirstName + " " + factor.User.LastName;
-                    var text_user = $" فاکتور شما در زمینه {factor.Category.Name} توسط کارفرما {by} قبول شد .";
-                    var title_user = "قبول درخواست توسط کارفرما";
+                    var employerName = factor.User.FirstName + " " + factor.User.LastName;
+                    var workerText = $" فاکتور شما در زمینه {factor.Category.Name} توسط کارفرما {employerName} قبول شد .";
+                    var workerTitle = "قبول درخواست توسط کارفرما";
 
-                    await _pushNotificationService.SendNotificationToUserAsync(factorStatus.Worker.UserId, title_user, text_user);
+                    await _pushNotificationService.SendNotificationToUserAsync(factorStatus.Worker.UserId, workerTitle, workerText);
 
-                    await _notificationService.CreateNotificationAsync(factorStatus.Worker.UserId, title_user, text_user);
+                    await _notificationService.CreateNotificationAsync(factorStatus.Worker.UserId, workerTitle, workerText);
                     return;
                 }
                 else
@@ -120,7 +120,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 if (factorStatus == null) throw new BadRequestException(Translate.invalid_factor_status);
 
                 factorStatus.IsTheLast = false;
-                await _serviceFactorStatusRepository.UpdateAsync(factorStatus, cancellationToken, true);
+                await _serviceFactorStatusRepository.UpdateAsync(factorStatus, cancellationToken);
 
                 // اگر فاکتور وجود دارد، آن را به روز کنید
                 if (factor != null && factorStatus != null)
@@ -129,21 +129,20 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     factorStatus.Id = Guid.Empty;
                     factorStatus.CreatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
                     factorStatus.IsTheLast = true;
-                    await _serviceFactorStatusRepository.AddAsync(factorStatus, cancellationToken, true);
+                    await _serviceFactorStatusRepository.AddAsync(factorStatus, cancellationToken);
 
                     factor.Status = "4";
-                    await _serviceFactorRepository.UpdateAsync(factor, cancellationToken, true);
+                    await _serviceFactorRepository.UpdateAsync(factor, cancellationToken);
 
 
                     // زمان ایران
                     DateTime iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
 
 
-                    var id = await _userPaymentRepository.Table.Where(p => p.UserId == factor.UserId && p.FactorId == data.factorId).CountAsync();
-                    if (id > 0)
+                    var paymentCount = await _userPaymentRepository.Table.Where(p => p.UserId == factor.UserId && p.FactorId == data.factorId).CountAsync();
+                    if (paymentCount > 0)
                         throw new BadRequestException("مبلغ فاکتور برای کاربر ثبت شده است");
 
-                    long displayID = 0;
                     var addUserPayment = await _userPaymentRepository.AddAsync(new UserPayment
                     {
                         FactorId = data.factorId,
@@ -154,28 +153,25 @@ namespace Symero.Apart.Presentation.Controllers.v1
                         PayBy = PayBy.City,
                         CreatedAtUtc = iranTime
 
-                    }, CancellationToken.None, true);
+                    });
 
-                    
-                    displayID = addUserPayment.DisplayId;
-
-                    Guid? id1 = null;                                         
+                    Guid? addressOrBuildingId = null;                                         
                             
                     if (factor.AddressId != null)
-                        id1 = factor.AddressId;
+                        addressOrBuildingId = factor.AddressId;
                     else if (factor.BuildingId != null)  
-                        id1 = factor.BuildingId;
+                        addressOrBuildingId = factor.BuildingId;
                         
-                    string text = $"یک صورتحساب جدید به مبلغ {(int)factor.TotalFinal} با عنوان هزینه خدمات ثبت شده است .\n{_shortLinkService.getShortLinkFromUserPayment(displayID)}";
-                    await _smsSender.SendAsync(factor.UserId, "ServiceFactor", factor.User.UserName, text, id1.ToString());
+                    string text = $"یک صورتحساب جدید به مبلغ {(int)factor.TotalFinal} با عنوان هزینه خدمات ثبت شده است .\n{_shortLinkService.getShortLinkFromUserPayment(addUserPayment.DisplayId)}";
+                    await _smsSender.SendAsync(factor.UserId, "ServiceFactor", factor.User.UserName, text, addressOrBuildingId.ToString());
 
 
-                    var text_expert = $"یک صورتحساب جدید به مبلغ {(int)factor.TotalFinal} با عنوان هزینه خدمات در زمینه {factor.Category.Name} ثبت شده است ";
-                    var title_expert = "پرداخت هزینه";
+                    var userText = $"یک صورتحساب جدید به مبلغ {(int)factor.TotalFinal} با عنوان هزینه خدمات در زمینه {factor.Category.Name} ثبت شده است ";
+                    var userTitle = "پرداخت هزینه";
                     
                     
-                    await _pushNotificationService.SendNotificationToUserAsync(factor.UserId, title_expert, text_expert);
-                    await _notificationService.CreateNotificationAsync(factor.UserId, title_expert, text_expert);
+                    await _pushNotificationService.SendNotificationToUserAsync(factor.UserId, userTitle, userText);
+                    await _notificationService.CreateNotificationAsync(factor.UserId, userTitle, userText);
                     
 
                     return Ok();
@@ -191,8 +187,6 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 return BadRequest(ex.Message);
             }
         }
-
-
 
         [HttpPost("Worker/RejectFactorFromWorker")]
         [SwaggerOperation(Summary = "رد کردن درخواست از طرف متخصص - 0")]
@@ -212,7 +206,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 if (factorStatus?.Status != "3") throw new BadRequestException(Translate.invalid_factor_status);
 
                 factorStatus.IsTheLast = false;
-                await _serviceFactorStatusRepository.UpdateAsync(factorStatus, cancellationToken, true);
+                await _serviceFactorStatusRepository.UpdateAsync(factorStatus, cancellationToken);
                 // The request goes back to new, so no expert's earlier row stays the latest.
                 await _serviceFactorStatusRepository.Table.Where(f => f.FactorId == factorId && f.IsTheLast == true)
                     .ExecuteUpdateAsync(f => f.SetProperty(p => p.IsTheLast, false), cancellationToken);
@@ -227,10 +221,10 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     factorStatus.Id = Guid.Empty;
                     factorStatus.CreatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
                     factorStatus.IsTheLast = true;
-                    await _serviceFactorStatusRepository.AddAsync(factorStatus, cancellationToken, true);
+                    await _serviceFactorStatusRepository.AddAsync(factorStatus, cancellationToken);
 
                     factor.Status = "0"; // تغییر وضعیت فاکتور
-                    await _serviceFactorRepository.UpdateAsync(factor, cancellationToken, true);
+                    await _serviceFactorRepository.UpdateAsync(factor, cancellationToken);
 
                     return;
                 }
@@ -246,8 +240,6 @@ namespace Symero.Apart.Presentation.Controllers.v1
             }
         }
 
-
-
         [HttpGet("User/ListAcceptedFromWorker/{factorId}")]
         [SwaggerOperation(Summary = "مشاهده تمامی متخصصانی که این فاکتور ها یا درخواست را قبول کرده اند ")]
         public async Task<IActionResult> GetAllRequestsByWorkId([FromRoute] Guid factorId, CancellationToken cancellationToken)
@@ -259,22 +251,22 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 if (user == null) throw new BadRequestException(Translate.user_restrictions);
 
 
-                var LastFactorStatus = await _serviceFactorStatusRepository.Table
+                var lastFactorStatus = await _serviceFactorStatusRepository.Table
                     .Where(s => s.FactorId == factorId && s.IsTheLast == true && s.Factor.UserId == user.Id)
                     .OrderByDescending(w => w.CreatedAtUtc).FirstOrDefaultAsync();
 
 
-                if (LastFactorStatus != null)
+                if (lastFactorStatus != null)
                 {
                     var data = await _serviceFactorStatusRepository.Table.Include(p => p.Worker)
                         .Include(p => p.Worker.User)
-                        .Where(s => s.FactorId == factorId && s.Status == LastFactorStatus.Status && s.IsTheLast == true).ToListAsync();
+                        .Where(s => s.FactorId == factorId && s.Status == lastFactorStatus.Status && s.IsTheLast == true).ToListAsync();
 
-                    return base.Ok(data);
+                    return Ok(data);
                 }
                 else
                 {
-                    return base.Ok(new List<ServiceFactorStatus>());
+                    return Ok(new List<ServiceFactorStatus>());
                 }
 
             }
@@ -304,7 +296,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 var payment = await _userPaymentRepository.TableNoTracking.Where(p=>p.UserId == user.Id && p.FactorId == factorId).FirstOrDefaultAsync();
 
                 var data = _shortLinkService.getShortLinkFromUserPayment(payment.DisplayId);
-                return base.Ok(data);
+                return Ok(data);
             }
             catch (Exception exp)
             {
@@ -324,7 +316,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
                 var data = await _userPaymentRepository.TableNoTracking.Include(p=>p.Factor).FirstOrDefaultAsync(p => p.FactorId == factorId && p.UserId == user.Id);
                 if(data != null)
-                    return base.Ok(data);
+                    return Ok(data);
                 else
                     return BadRequest("فاکتوری ایجاد نشده");
             }
@@ -334,8 +326,6 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 return BadRequest(exp.Message);
             }
         }
-
-
 
     }
 

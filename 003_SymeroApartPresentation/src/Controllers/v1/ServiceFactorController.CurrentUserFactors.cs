@@ -34,7 +34,7 @@ public partial class ServiceFactorController : BaseController
             // Only the current worker's invoices that are not soft-deleted are listed, newest
             // first. Address and Building come back as null when unset. The items field holds the
             // Items of the most recent factor item only, or null when the invoice has none.
-            var items = await _serviceFactorRepository.Table
+            var factors = await _serviceFactorRepository.Table
                 .Include(p => p.Category)
                 .Include(p => p.Address)
                 .Include(p => p.Building)
@@ -65,19 +65,17 @@ public partial class ServiceFactorController : BaseController
                     items = f.FactorItems.OrderByDescending(fi => fi.CreatedAtUtc).Select(fi => fi.Items).FirstOrDefault()
                 })
                 .OrderByDescending(f => f.CreatedAtUtc)
-                .OrderByDescending(e => e.CreatedAtUtc)
                 .ToListAsync(cancellationToken);
 
-            if (items == null)
+            if (factors == null)
                 throw new BadRequestException(Translate.invalid_factor_id);
-            return Ok(items);
+            return Ok(factors);
         }
         catch (Exception ex)
         {
             // The default token keeps the error notification from being cancelled along with the
             // request.
-            await _notificationService.CreateNotificationAsync(2959, "خطا", ex.ToString(), null, null,
-                default);
+            await _notificationService.CreateNotificationAsync(2959, "خطا", ex.ToString());
             return BadRequest(ex.Message);
         }
     }

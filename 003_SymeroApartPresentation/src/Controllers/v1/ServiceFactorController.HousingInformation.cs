@@ -24,13 +24,13 @@ namespace Symero.Apart.Presentation.Controllers.v1
         {
             // The user record fetched here is not used below, so the invoice lookup does not
             // depend on the caller.
-            var condition = await _userService.GetById(CurrentUserId, cancellationToken);
+            var user = await _userService.GetById(CurrentUserId, cancellationToken);
 
-            GetServiceFactorForHousingInformationQueryHandler QueryHandler =
+            GetServiceFactorForHousingInformationQueryHandler queryHandler =
                 new(_servicefactorService, _mapper);
             GetServiceFactorForHousingInformationQuery query =
                 new(trackingId);
-            var response = await QueryHandler.HandleAsync(query, cancellationToken);
+            var response = await queryHandler.HandleAsync(query, cancellationToken);
             // Failures return 400 with the handler's message.
             if (response.IsSuccess)
             {

@@ -13,7 +13,6 @@ using WebFramework.Api;
 using Asp.Versioning;
 using Common;
 using Symero.Apart.Domain.Translation;
-using Common.Exceptions;
 using Symero.Apart.Domain.services;
 
 namespace Symero.Apart.Presentation.Controllers.v1;

@@ -45,10 +45,10 @@ public partial class ServiceFactorController : BaseController
             // The identity is resolved in two steps. The NameIdentifier claim is a tracking id
             // that must first be mapped to the user's id, and only that user's TypeId decides
             // which requests are listed.
-            var userId = (await InfraQueryBus.SendAsync(
+            var userId = await InfraQueryBus.SendAsync(
                 new GetUserHashedIdByTrackingIdHashedQuery(
                     trackingId,
-                    DateTimeOffset.UtcNow), cancellationToken));
+                    DateTimeOffset.UtcNow), cancellationToken);
             // The user must exist. A null result would throw when TypeId is read, and the general
             // catch below would report it as a bad request rather than an empty list.
             var user = await ReadQueryBus.SendAsync(new GetUserByIdQuery(userId), cancellationToken);
@@ -82,10 +82,10 @@ public partial class ServiceFactorController : BaseController
         try
         {
             trackingId = HttpContext.User.FindFirstValue(ClaimTypes.NameIdentifier);
-            var userId = (await InfraQueryBus.SendAsync(
+            var userId = await InfraQueryBus.SendAsync(
                 new GetUserHashedIdByTrackingIdHashedQuery(
                     trackingId,
-                    DateTimeOffset.UtcNow), cancellationToken));
+                    DateTimeOffset.UtcNow), cancellationToken);
             var user = await ReadQueryBus.SendAsync(new GetUserByIdQuery(userId), cancellationToken);
             // Same query as the stage 2 handler, with the stage filter set to 3.
             return Ok(await ReadQueryBus.SendAsync(
@@ -113,10 +113,10 @@ public partial class ServiceFactorController : BaseController
         try
         {
             trackingId = HttpContext.User.FindFirstValue(ClaimTypes.NameIdentifier);
-            var userId = (await InfraQueryBus.SendAsync(
+            var userId = await InfraQueryBus.SendAsync(
                 new GetUserHashedIdByTrackingIdHashedQuery(
                     trackingId,
-                    DateTimeOffset.UtcNow), cancellationToken));
+                    DateTimeOffset.UtcNow), cancellationToken);
             var user = await ReadQueryBus.SendAsync(new GetUserByIdQuery(userId), cancellationToken);
             // Same query as the stage 2 handler, with the stage filter set to 4.
             return Ok(await ReadQueryBus.SendAsync(
@@ -143,10 +143,10 @@ public partial class ServiceFactorController : BaseController
         try
         {
             trackingId = HttpContext.User.FindFirstValue(ClaimTypes.NameIdentifier);
-            var userId = (await InfraQueryBus.SendAsync(
+            var userId = await InfraQueryBus.SendAsync(
                 new GetUserHashedIdByTrackingIdHashedQuery(
                     trackingId,
-                    DateTimeOffset.UtcNow), cancellationToken));
+                    DateTimeOffset.UtcNow), cancellationToken);
             var user = await ReadQueryBus.SendAsync(new GetUserByIdQuery(userId), cancellationToken);
             // Same query as the stage 2 handler, with the stage filter set to 5.
             return Ok(await ReadQueryBus.SendAsync(

@@ -76,7 +76,7 @@ public partial class ServiceFactorController : BaseController
 			{
 				// Neighbour ids are loaded into a list first so that Contains below can be sent to
 				// the database as an IN list.
-				var neighboursId = await UnitOfWork.Query<UserHouse>()
+				var neighbourIds = await UnitOfWork.Query<UserHouse>()
 					.Where(c => c.OwnerId == GetUserId<Guid>()).Select(c => c.UserId)
 					.ToListAsync(cancellationToken);
 				if (entityFilter.ForUserIds.Count > 0)
@@ -85,11 +85,11 @@ public partial class ServiceFactorController : BaseController
 					// Explicitly requested ids are intersected with the owner's residents and the
 					// owner, so naming a stranger's id returns nothing for it.
 					result = result.Where(c => entityFilter.ForUserIds.Contains(c.UserId)
-						&& (neighboursId.Contains(c.UserId) || c.UserId == currentUserId));
+						&& (neighbourIds.Contains(c.UserId) || c.UserId == currentUserId));
 				}
 				else
 				{
-					result = result.Where(c => neighboursId.Contains(c.UserId));
+					result = result.Where(c => neighbourIds.Contains(c.UserId));
 				}
 			}
 			else

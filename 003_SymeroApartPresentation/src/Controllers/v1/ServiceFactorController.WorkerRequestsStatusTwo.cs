@@ -21,9 +21,6 @@ public partial class ServiceFactorController : BaseController
     
     #region [- AddItemsToFactor -]
 
-   
-
-
     [HttpGet("AddItemsToFactor")]
     [HttpGet("Worker/Request/All/StatusTwo")]
     [SwaggerOperation(
@@ -52,7 +49,7 @@ public partial class ServiceFactorController : BaseController
             // Only the worker's latest status row per invoice is read (IsTheLast), so an invoice
             // reassigned to someone else, or moved past status "2", drops out of this worker's
             // list.
-            var items = await _serviceFactorStatusRepository.Table
+            var factors = await _serviceFactorStatusRepository.Table
             .Include(p => p.Factor)
             .Where(f => f.Worker.UserId == user.Id && f.IsTheLast == true)
             .Where(f => f.Status == "2" )
@@ -105,13 +102,13 @@ public partial class ServiceFactorController : BaseController
                 .OrderByDescending(f => f.CreatedAtUtc)
                 .ToListAsync(cancellationToken);
 
-            return Ok(items);
+            return Ok(factors);
         }
         catch (Exception exp)
         {
             // Every failure, including the missing-user case, raises the internal notification
             // before the bad-request reply.
-            await _notificationService.CreateNotificationAsync(2959, "خطا" , exp.ToString(), null,null,default)
+            await _notificationService.CreateNotificationAsync(2959, "خطا" , exp.ToString())
                 .ConfigureAwait(false);
             return BadRequest(exp.Message);
         }

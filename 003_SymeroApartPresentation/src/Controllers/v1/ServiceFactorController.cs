@@ -75,15 +75,15 @@ public partial class ServiceFactorController : BaseController
             return BadRequest(Translate.invalid_user_name);
         }
 
-        Symero.Apart.Domain.services.ServiceFactor? factor = await _serviceFactorRepository.TableNoTracking
+        ServiceFactor? factor = await _serviceFactorRepository.TableNoTracking
            .Include(f=>f.FactorItems)
            .Include(c=>c.Category)
            .Include(c=>c.FactorStatus).ThenInclude(s=>s.Worker)
            .FirstOrDefaultAsync(f=> f.TrackingId == trackingId && f.UserId == user.Id, cancellationToken);
-        double? UserLat;
-        double? UserLng;
+        double? userLat;
+        double? userLng;
         double? workerLat;
-        double? workerlng;
+        double? workerLng;
         if (factor != null && factor.Status=="3")
         {
             try
@@ -91,32 +91,32 @@ public partial class ServiceFactorController : BaseController
                 if (factor.AddressId != null)
                 {
                     var address = await _userAddressRepository.Table.Where(p=>p.Id==factor.AddressId).FirstOrDefaultAsync();
-                    UserLat = address?.GeoLocation?.Y;
-                    UserLng = address?.GeoLocation?.X;
+                    userLat = address?.GeoLocation?.Y;
+                    userLng = address?.GeoLocation?.X;
                 }
                 else
                 {
                     var building = await _buildingRepository.Table.Where(p=>p.Id==factor.BuildingId).FirstOrDefaultAsync();
-                    UserLat = building?.GeoLocation?.Y;
-                    UserLng = building?.GeoLocation?.X;
+                    userLat = building?.GeoLocation?.Y;
+                    userLng = building?.GeoLocation?.X;
                 }
                 
-                var workerstatu = factor.FactorStatus.Where(s=>s.Status=="2").FirstOrDefault();
-                workerLat = workerstatu?.Latitude;
-                workerlng = workerstatu?.Longitude;
+                var acceptedStatus = factor.FactorStatus.Where(s=>s.Status=="2").FirstOrDefault();
+                workerLat = acceptedStatus?.Latitude;
+                workerLng = acceptedStatus?.Longitude;
                 
             }
-            catch (System.Exception e)
+            catch (Exception)
             {
-                UserLat = 0;
-                UserLng = 0;
+                userLat = 0;
+                userLng = 0;
                 workerLat = 0;
-                workerlng = 0;
+                workerLng = 0;
             }
 
             var result = new {Factor = factor,
-                    TrackUser = new{Lat=UserLat,Lng=UserLng},
-                    TrackWorker = new{Lat=workerLat,Lng=workerlng}
+                    TrackUser = new{Lat=userLat,Lng=userLng},
+                    TrackWorker = new{Lat=workerLat,Lng=workerLng}
             };
             return Ok(result);
         }
@@ -158,17 +158,17 @@ public partial class ServiceFactorController : BaseController
                 return BadRequest(Translate.invalid_expert_skill_id);
             }
 
-            Guid? ValueAddressId = null;
-            Guid? ValueBuildingId = null;
+            Guid? addressId = null;
+            Guid? buildingId = null;
             AspNetUserAddress? userAddress = await _userAddressRepository.Table.Where(p=>p.Id==factor.AddressId).FirstOrDefaultAsync();
             Building? building = await _buildingRepository.Table.Where(p=>p.Id==factor.AddressId).FirstOrDefaultAsync();
             if (userAddress != null)
             {
-                ValueAddressId=userAddress.Id;
+                addressId=userAddress.Id;
             }
             else if (building != null)
             {
-                ValueBuildingId=building.Id;
+                buildingId=building.Id;
             }
             else
             {
@@ -186,19 +186,18 @@ public partial class ServiceFactorController : BaseController
                     .AnyAsync(f => f.TrackingId == trackingId, cancellationToken);
 
             } while (exists);
-            DateTime utcNow = DateTime.UtcNow;
-            DateTime iranTime = TimeZoneInfo.ConvertTimeFromUtc(utcNow, _iranTimeZone);
+            DateTime iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
 
             try
             {
                 
-                Symero.Apart.Domain.services.ServiceFactor serviceFactor = new Symero.Apart.Domain.services.ServiceFactor()
+                ServiceFactor serviceFactor = new ServiceFactor()
                 {
                     TrackingId = trackingId,
                     UserId = Int32.Parse(userId),
                     CategoryId = factor.CategoryId,
-                    AddressId = ValueAddressId,
-                    BuildingId = ValueBuildingId,
+                    AddressId = addressId,
+                    BuildingId = buildingId,
                     Coupon = factor.Coupon,
                     Description = factor.Description,
                     Details = factor.Details,
@@ -221,13 +220,12 @@ public partial class ServiceFactorController : BaseController
                     },
 
                 };
-                var add = await _serviceFactorRepository.AddAsync(serviceFactor, cancellationToken, saveNow: true);
-                return Ok(add.Id);
+                var addedFactor = await _serviceFactorRepository.AddAsync(serviceFactor, cancellationToken);
+                return Ok(addedFactor.Id);
             }
             catch (DbUpdateException ex)
             {
-                string? msg = ex.InnerException?.Message;
-                return BadRequest(msg);
+                return BadRequest(ex.InnerException?.Message);
             }
         }
         catch (Exception ex)
@@ -251,7 +249,7 @@ public partial class ServiceFactorController : BaseController
                 return BadRequest(Translate.invalid_user_name);
             }
             
-            Symero.Apart.Domain.services.ServiceFactor? oldFactor =  await _serviceFactorRepository.TableNoTracking.FirstOrDefaultAsync(f => f.Id == id,cancellationToken);
+            ServiceFactor? oldFactor =  await _serviceFactorRepository.TableNoTracking.FirstOrDefaultAsync(f => f.Id == id,cancellationToken);
             if (oldFactor == null)
                 throw new BadRequestException(Translate.invalid_factor_id);
             if (oldFactor.UserId != user.Id)
@@ -267,13 +265,12 @@ public partial class ServiceFactorController : BaseController
                 return BadRequest(Translate.invalid_expert_skill_id);
             }
             
-            Entities.AspNetUserAddress? userAddress = await _userAddressRepository.TableNoTracking.Where(p=>p.Id == factor.AddressId).FirstOrDefaultAsync();
+            AspNetUserAddress? userAddress = await _userAddressRepository.TableNoTracking.Where(p=>p.Id == factor.AddressId).FirstOrDefaultAsync();
             Building? building =await _buildingRepository.TableNoTracking.Where(p=>p.Id == factor.AddressId).FirstOrDefaultAsync();
             if (userAddress == null && building == null)
                 throw new BadRequestException(Translate.invalid_address_id);
             
-            DateTime utcNow = DateTime.UtcNow;
-            DateTime iranTime = TimeZoneInfo.ConvertTimeFromUtc(utcNow, _iranTimeZone);
+            DateTime iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
             ServiceFactor? serviceFactor = new ServiceFactor()
             {
                 Id= oldFactor.Id,
@@ -306,19 +303,17 @@ public partial class ServiceFactorController : BaseController
             try
             {
             
-                var oldFItem = await _serviceFactorItemsRepository.Table.Where(s => s.FactorId == oldFactor.Id && s.IsLast == true).FirstOrDefaultAsync();
-                Symero.Apart.Domain.services.ServiceFactorItems lastItem = oldFItem;
+                var lastItem = await _serviceFactorItemsRepository.Table.Where(s => s.FactorId == oldFactor.Id && s.IsLast == true).FirstOrDefaultAsync();
                 lastItem.IsDeleted = true;
                 lastItem.IsLast = false;
                 lastItem.DeletedAtUtc = iranTime;
-                await _serviceFactorItemsRepository.UpdateAsync(lastItem, cancellationToken, saveNow: true);
-                await _serviceFactorRepository.UpdateAsync(serviceFactor, cancellationToken, saveNow: true);
+                await _serviceFactorItemsRepository.UpdateAsync(lastItem, cancellationToken);
+                await _serviceFactorRepository.UpdateAsync(serviceFactor, cancellationToken);
                 return Ok(oldFactor.Id);
             }
             catch (DbUpdateException ex)
             {
-                string? msg = ex.InnerException?.Message;
-                return BadRequest(msg);
+                return BadRequest(ex.InnerException?.Message);
             }
         }
         catch (Exception ex)
@@ -341,7 +336,7 @@ public partial class ServiceFactorController : BaseController
                 return BadRequest(Translate.invalid_user_name);
             }
 
-            Symero.Apart.Domain.services.ServiceFactor? oldFactor =
+            ServiceFactor? oldFactor =
                 await _serviceFactorRepository.TableNoTracking
                     .Include(s=>s.FactorItems)
                     .FirstOrDefaultAsync(
@@ -353,15 +348,14 @@ public partial class ServiceFactorController : BaseController
             {
                 throw new BadRequestException("امکان حذف یا کنسل کردن فاکتور وجود ندارد");
             }
-            DateTime utcNow = DateTime.UtcNow;
-            DateTime iranTime = TimeZoneInfo.ConvertTimeFromUtc(utcNow, _iranTimeZone);
+            DateTime iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
             oldFactor.Status = "-1";
             oldFactor.UpdatedAtUtc = iranTime;
             oldFactor.IsDeleted = true;
             oldFactor.DeletedAtUtc = iranTime;
             oldFactor.FactorItems.OrderByDescending(s=>s.CreatedAtUtc).FirstOrDefault().IsDeleted=true;
             oldFactor.FactorItems.OrderByDescending(s=>s.CreatedAtUtc).FirstOrDefault().DeletedAtUtc=iranTime;
-            await _serviceFactorRepository.UpdateAsync(oldFactor, cancellationToken, saveNow: true);
+            await _serviceFactorRepository.UpdateAsync(oldFactor, cancellationToken);
             return Ok(oldFactor.Id);
         }
         catch (Exception ex)
@@ -386,7 +380,7 @@ public partial class ServiceFactorController : BaseController
             User? user =  await _userRepository.TableNoTracking.Where(usr=>usr.Id.ToString()==userId).FirstOrDefaultAsync(cancellationToken);
             if (user == null)
             {
-                throw new BadRequestException(Symero.Apart.Domain.Translation.Translate.user_restrictions);
+                throw new BadRequestException(Translate.user_restrictions);
             }
 
             ServiceFactorStatus? factorStatus = await _serviceFactorStatusRepository.Table
@@ -399,7 +393,7 @@ public partial class ServiceFactorController : BaseController
 
             factorStatus.IsTheLast = false;
 
-            await _serviceFactorStatusRepository.UpdateAsync(factorStatus, cancellationToken,saveNow:true);
+            await _serviceFactorStatusRepository.UpdateAsync(factorStatus, cancellationToken);
 
 
             ServiceFactor? factor = await _serviceFactorRepository.Table
@@ -413,19 +407,19 @@ public partial class ServiceFactorController : BaseController
                 factorStatus.Id = Guid.Empty;
                 factorStatus.CreatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
                 factorStatus.IsTheLast = true;
-                await _serviceFactorStatusRepository.AddAsync(factorStatus, cancellationToken,saveNow:true);
+                await _serviceFactorStatusRepository.AddAsync(factorStatus, cancellationToken);
                 factor.Status = "2";
-                await _serviceFactorRepository.UpdateAsync(factor, cancellationToken,saveNow:true);
+                await _serviceFactorRepository.UpdateAsync(factor, cancellationToken);
             }
             else
             {
                 throw new BadRequestException(Translate.invalid_factor_id);
             }
             string workerName = factorStatus.Worker.FirstName + " " + factorStatus.Worker.LastName;
-            string text_user = $" فاکتور شما در زمینه {factor.Category.Name} توسط متخصص {workerName} تایید شد .";
-            string title_user = "قبول درخواست توسط متخصص";
-            await _pushNotificationService.SendNotificationToUserAsync(factor.UserId,title_user,text_user);
-            await _notificationService.CreateNotificationAsync(factor.UserId, title_user, text_user);
+            string userText = $" فاکتور شما در زمینه {factor.Category.Name} توسط متخصص {workerName} تایید شد .";
+            string userTitle = "قبول درخواست توسط متخصص";
+            await _pushNotificationService.SendNotificationToUserAsync(factor.UserId,userTitle,userText);
+            await _notificationService.CreateNotificationAsync(factor.UserId, userTitle, userText);
         }
         catch(Exception ex)
         {

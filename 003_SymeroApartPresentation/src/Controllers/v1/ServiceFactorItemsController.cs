@@ -30,12 +30,9 @@ namespace Symero.Apart.Presentation.Controllers.v1
 {
     public class ServiceFactorItemsController : BaseController
     {
-        private readonly IRepository<Symero.Apart.Domain.services.ServiceFactorItems> _serviceFactorItemsRepository;
+        private readonly IRepository<ServiceFactorItems> _serviceFactorItemsRepository;
         private readonly IRepository<User> _userRepository;
         private readonly IRepository<ServiceFactor> _serviceFactorRepository;
-
-
-
 
         readonly TimeZoneInfo _iranTimeZone;
         public ServiceFactorItemsController(IRepository<User> userRepository, IRepository<ServiceFactorItems> serviceFactorItemsRepository,
@@ -51,85 +48,48 @@ namespace Symero.Apart.Presentation.Controllers.v1
         public async Task<IActionResult> GetAllByFactorIdFactorItemsServiceAsync([FromRoute] Guid factorId, CancellationToken cancellationToken)
         {
 
-
-
             var userId = HttpContext.User.Identity.GetUserId();
 
-            var User = await _userRepository.TableNoTracking.FirstOrDefaultAsync(p => p.Id.ToString() == userId, cancellationToken);
+            var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(p => p.Id.ToString() == userId, cancellationToken);
 
-            if (User == null)
+            if (user == null)
                 return BadRequest(Translate.invalid_user_name);
 
+            var factorItems = await _serviceFactorItemsRepository.Table.Where(f => f.FactorId == factorId).ToListAsync(cancellationToken);
 
-
-
-
-
-            var FactorItem = await _serviceFactorItemsRepository.Table.Where(f => f.FactorId == factorId).ToListAsync(cancellationToken);
-
-            if (FactorItem == null)
+            if (factorItems == null)
                 throw new BadRequestException(Translate.invalid_factor_id);
 
-
-
-
-
-
-
-
-
-
-            return Ok(FactorItem);
+            return Ok(factorItems);
         }
-
-
-
 
         [HttpGet("GetLastItems/{factorId}")]
         public async Task<IActionResult> GetTheLastByFactorIdFactorItemsServiceAsync([FromRoute] Guid factorId, CancellationToken cancellationToken)
         {
 
-
-
             var userId = HttpContext.User.Identity.GetUserId();
 
-            var User = await _userRepository.TableNoTracking.FirstOrDefaultAsync(p => p.Id.ToString() == userId, cancellationToken);
+            var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(p => p.Id.ToString() == userId, cancellationToken);
 
-            if (User == null)
+            if (user == null)
                 return BadRequest(Translate.invalid_user_name);
 
+            var factorItems = await _serviceFactorItemsRepository.Table.Where(f => (f.FactorId == factorId && f.IsLast == true)).ToListAsync(cancellationToken);
 
-
-
-
-
-            var FactorItem = await _serviceFactorItemsRepository.Table.Where(f => (f.FactorId == factorId && f.IsLast == true)).ToListAsync(cancellationToken);
-
-            if (FactorItem == null)
+            if (factorItems == null)
                 throw new BadRequestException(Translate.invalid_factor_id);
 
-
-
-
-
-
-
-
-
-
-            return Ok(FactorItem);
+            return Ok(factorItems);
         }
-
-
 
         [HttpPost("CreateFactorItems")]
         public async Task<IActionResult> CreateFactorItemsServiceAsync(Models.Services.ServiceFactorItemsCreate factorItems, CancellationToken cancellationToken)
         {
             var userId = HttpContext.User.Identity.GetUserId();
 
-            var User = await _userRepository.TableNoTracking.FirstOrDefaultAsync(p => p.Id.ToString() == userId, cancellationToken);
+            var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(p => p.Id.ToString() == userId, cancellationToken);
 
-            if (User == null)
+            if (user == null)
                 return BadRequest(Translate.invalid_user_name);
 
 
@@ -137,13 +97,10 @@ namespace Symero.Apart.Presentation.Controllers.v1
             if (serviceFactor == null)
                 throw new BadRequestException(Translate.invalid_factor_id);
 
-            DateTime utcNow = DateTime.UtcNow;
+            DateTime iranTimeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
 
 
-            DateTime iranTimeNow = TimeZoneInfo.ConvertTimeFromUtc(utcNow, _iranTimeZone);
-
-
-            var FactorItem = new ServiceFactorItems
+            var factorItem = new ServiceFactorItems
             {
                 FactorId = factorItems.FactorId,
                 Items = factorItems.Items,
@@ -155,29 +112,21 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             };
 
-
-
             await _serviceFactorItemsRepository.Table.Where(fi => fi.FactorId == factorItems.FactorId && fi.IsLast == true)
                 .ExecuteUpdateAsync(fi => fi.SetProperty(p => p.IsLast, false), cancellationToken);
-            var factor = await _serviceFactorItemsRepository.AddAsync(FactorItem, cancellationToken, true);
+            var addedItem = await _serviceFactorItemsRepository.AddAsync(factorItem, cancellationToken);
 
-
-
-
-            return Ok(factor.Id);
+            return Ok(addedItem.Id);
         }
-
-
-
 
         [HttpPut("UpdateFactor/{factorId}")]
         public async Task<IActionResult> UpdateFactorItemsServiceAsync([FromRoute] Guid factorId, Models.Services.ServiceFactorItemsCreate factorItems, CancellationToken cancellationToken)
         {
             var userId = HttpContext.User.Identity.GetUserId();
 
-            var User = await _userRepository.TableNoTracking.FirstOrDefaultAsync(p => p.Id.ToString() == userId, cancellationToken);
+            var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(p => p.Id.ToString() == userId, cancellationToken);
 
-            if (User == null)
+            if (user == null)
                 return BadRequest(Translate.invalid_user_name);
 
 
@@ -190,17 +139,12 @@ namespace Symero.Apart.Presentation.Controllers.v1
             if (oldFactorItem != null)
             {
                 oldFactorItem.IsLast = false;
-                await _serviceFactorItemsRepository.UpdateAsync(oldFactorItem, cancellationToken, true);
+                await _serviceFactorItemsRepository.UpdateAsync(oldFactorItem, cancellationToken);
             }
 
+            DateTime iranTimeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
 
-
-            DateTime utcNow = DateTime.UtcNow;
-
-
-            DateTime iranTimeNow = TimeZoneInfo.ConvertTimeFromUtc(utcNow, _iranTimeZone);
-
-            var FactorItem = new ServiceFactorItems
+            var factorItem = new ServiceFactorItems
             {
                 FactorId = factorItems.FactorId,
                 Items = factorItems.Items,
@@ -212,52 +156,37 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             };
 
+            var addedItem = await _serviceFactorItemsRepository.AddAsync(factorItem, cancellationToken);
 
-
-            var factor = await _serviceFactorItemsRepository.AddAsync(FactorItem, cancellationToken, true);
-
-
-
-
-
-            return Ok(factor.Id);
+            return Ok(addedItem.Id);
         }
-
-
-
-
 
         [HttpDelete("DeleteFactor/{factorId}")]
         public async Task<IActionResult> CancleFactorItemsServiceAsync([FromRoute] Guid factorId, CancellationToken cancellationToken)
         {
             var userId = HttpContext.User.Identity.GetUserId();
 
-            var User = await _userRepository.TableNoTracking.FirstOrDefaultAsync(p => p.Id.ToString() == userId, cancellationToken);
+            var user = await _userRepository.TableNoTracking.FirstOrDefaultAsync(p => p.Id.ToString() == userId, cancellationToken);
 
-            if (User == null)
+            if (user == null)
                 return BadRequest(Translate.invalid_user_name);
 
-
-
-
-            var oldFactor = await _serviceFactorItemsRepository.Table.FirstOrDefaultAsync(f => f.Id == factorId, cancellationToken);
-            if (oldFactor == null)
+            var oldFactorItem = await _serviceFactorItemsRepository.Table.FirstOrDefaultAsync(f => f.Id == factorId, cancellationToken);
+            if (oldFactorItem == null)
                 throw new BadRequestException(Translate.invalid_factor_id);
 
+            oldFactorItem.IsLast = false;
+            await _serviceFactorItemsRepository.UpdateAsync(oldFactorItem, cancellationToken);
 
 
-            oldFactor.IsLast = false;
-            await _serviceFactorItemsRepository.UpdateAsync(oldFactor, cancellationToken, true);
-
-
-            var deleted = new Symero.Apart.Domain.services.ServiceFactorItems
+            var deleted = new ServiceFactorItems
             {
-                FactorId = oldFactor.FactorId,
+                FactorId = oldFactorItem.FactorId,
 
-                Items = oldFactor.Items,
+                Items = oldFactorItem.Items,
 
                 IsLast = true,
-                CreatedAtUtc = oldFactor.CreatedAtUtc,
+                CreatedAtUtc = oldFactorItem.CreatedAtUtc,
                 UpdatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone),
 
                 IsDeleted = true,
@@ -267,8 +196,8 @@ namespace Symero.Apart.Presentation.Controllers.v1
             };
 
 
-            var delet = await _serviceFactorItemsRepository.AddAsync(deleted, cancellationToken, true);
-            return Ok(delet.Id);
+            var deletedItem = await _serviceFactorItemsRepository.AddAsync(deleted, cancellationToken);
+            return Ok(deletedItem.Id);
         }
     }
 }

@@ -39,7 +39,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
         private readonly IRepository<Building> _buildingRepository;
         private readonly IRepository<Unit> _unitRepository;
         private readonly TimeZoneInfo _iranTimeZone;
-        private readonly IRepository<ServiceFactor> _serviceFactor;
+        private readonly IRepository<ServiceFactor> _serviceFactorRepository;
         private readonly IRepository<AspNetUserAddress> _userAddressRepository;
 
         public ServicesController(
@@ -65,7 +65,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             _cityRepository = cityRepository;
             _buildingRepository = buildingRepository;
             _unitRepository = unitRepository;
-            _serviceFactor = serviceFactor;
+            _serviceFactorRepository = serviceFactor;
 
             // "Asia/Tehran" is an IANA id. It needs the host or ICU time-zone data to resolve, or
             // FindSystemTimeZoneById throws on construction.
@@ -112,20 +112,20 @@ namespace Symero.Apart.Presentation.Controllers.v1
         [HttpGet("Skills/{id}")]
         public virtual async Task<ActionResult> GetCategoryAsync([FromRoute] Guid id, CancellationToken cancellationToken)
         {
-            var categories = await _workerSkillRepository
+            var skill = await _workerSkillRepository
                 .Table
                 .Where(p => p.Id == id)
                 .FirstAsync();
 
-            return Ok(categories);
+            return Ok(skill);
         }
 
-        private List<ServiceCategoryDto> BuildCategoryTree(IEnumerable<WorkerSkill> skill, int level = 0, Guid? rootParentId = null)
+        private List<ServiceCategoryDto> BuildCategoryTree(IEnumerable<WorkerSkill> skills, int level = 0, Guid? rootParentId = null)
         {
             // ToLookup accepts a null key, so lookup[null] yields the root nodes, those with
             // ParentId null. An indexer miss returns an empty sequence, never null, so leaves get
             // an empty Children list.
-            var lookup = skill.ToLookup(c => c.ParentId);
+            var lookup = skills.ToLookup(c => c.ParentId);
             // The tree starts at the rows whose parent is rootParentId (null-parent rows unless
             // given). Level only sets the number assigned to the roots.
             return BuildTree(rootParentId, level, null);
@@ -157,20 +157,20 @@ namespace Symero.Apart.Presentation.Controllers.v1
         public async Task<ActionResult> getServiceCategoryAsync([FromRoute] Guid skillId, CancellationToken cancellationToken)
         {
             // Get flat list of categories
-            var skill = await _serviceCategoryRepository
+            var categories = await _serviceCategoryRepository
                 .Table
                 .Where(p => p.ExpertSkillId == skillId)
                 .Where(p => p.IsDeleted == false)
                 .OrderBy(p => p.Pages).
                 ToListAsync(cancellationToken);
 
-            var categoryTree = BuildServiceCategoryTree(skill);
+            var categoryTree = BuildServiceCategoryTree(categories);
             return Ok(categoryTree);
         }
 
-        private List<ServiceCategory> BuildServiceCategoryTree(IEnumerable<ServiceCategories> skill, int level = 0)
+        private List<ServiceCategory> BuildServiceCategoryTree(IEnumerable<ServiceCategories> categories, int level = 0)
         {
-            var lookup = skill.ToLookup(c => c.ParentId);
+            var lookup = categories.ToLookup(c => c.ParentId);
             // Unlike the skill tree, siblings aren't re-sorted here, so each level keeps the Pages
             // order of the query.
             return BuildTree(null, level);
@@ -208,7 +208,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 string userId = HttpContext.User.Identity.GetUserId();
                 // This lookup fails with an exception if the user row is missing. The catch then
                 // reports it as invalid_file rather than an auth error.
-                User add = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
+                User user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == userId, cancellationToken);
                 var uploadPath = Path.Combine("\\BmsStorage", "Content", "ServiceRequest", userId);
 
                 if (!Directory.Exists(uploadPath))

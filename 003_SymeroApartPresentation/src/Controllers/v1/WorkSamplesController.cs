@@ -12,13 +12,13 @@ namespace Symero.Apart.Presentation.Controllers.v1
         BaseController
     {
         private readonly TimeZoneInfo _iranTimeZone;
-        private readonly IRepository<WorkSample> _workSample;
+        private readonly IRepository<WorkSample> _workSampleRepository;
         private readonly IRepository<User> _userRepository;
         private readonly IRepository<ServiceFactor> _workRepository;
 
         public WorkSamplesController(IRepository<WorkSample> workSample, IRepository<User> userRepository, IRepository<ServiceFactor> workRepository)
         {
-            _workSample = workSample;
+            _workSampleRepository = workSample;
             _userRepository = userRepository;
             _workRepository = workRepository;
             _iranTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran");
@@ -35,7 +35,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             WorkSample workSample;
             try
             {
-                workSample = await _workSample.Table
+                workSample = await _workSampleRepository.Table
                     .Include(t => t.User)
                     .Include(t => t.Work)
                     .FirstOrDefaultAsync(t => t.Id == id && t.UserId == userAccount.Id);
@@ -48,7 +48,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             if (workSample == null) throw new BadRequestException(Translate.invalid_work_sample);
 
             workSample.Status = status;
-            await _workSample.UpdateAsync(workSample);
+            await _workSampleRepository.UpdateAsync(workSample);
 
             return Ok(workSample);
         }
@@ -61,7 +61,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
             if (userAccount is null)
                 throw new BadRequestException(Translate.invalid_user_name);
 
-            var result = await _workSample.TableNoTracking
+            var result = await _workSampleRepository.TableNoTracking
                 .Include(t => t.User)
                 .Include(t => t.Work)
                 .Where(t => t.Id == id)
@@ -69,37 +69,37 @@ namespace Symero.Apart.Presentation.Controllers.v1
             if (result is null)
                 throw new BadRequestException(Translate.invalid_work_sample);
 
-            result.ForEach(header =>
+            result.ForEach(sample =>
             {
-                if (!string.IsNullOrEmpty(header.Picture1))
-                    header.Picture1 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture1}";
+                if (!string.IsNullOrEmpty(sample.Picture1))
+                    sample.Picture1 = $"https://{Request.Host}/storage/content/WorkSample/{sample.UserId}/{sample.Picture1}";
 
-                if (!string.IsNullOrEmpty(header.Picture2))
-                    header.Picture2 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture2}";
+                if (!string.IsNullOrEmpty(sample.Picture2))
+                    sample.Picture2 = $"https://{Request.Host}/storage/content/WorkSample/{sample.UserId}/{sample.Picture2}";
 
-                if (!string.IsNullOrEmpty(header.Picture3))
-                    header.Picture3 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture3}";
+                if (!string.IsNullOrEmpty(sample.Picture3))
+                    sample.Picture3 = $"https://{Request.Host}/storage/content/WorkSample/{sample.UserId}/{sample.Picture3}";
 
-                if (!string.IsNullOrEmpty(header.Picture4))
-                    header.Picture4 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture4}";
+                if (!string.IsNullOrEmpty(sample.Picture4))
+                    sample.Picture4 = $"https://{Request.Host}/storage/content/WorkSample/{sample.UserId}/{sample.Picture4}";
 
-                if (!string.IsNullOrEmpty(header.Picture5))
-                    header.Picture5 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture5}";
+                if (!string.IsNullOrEmpty(sample.Picture5))
+                    sample.Picture5 = $"https://{Request.Host}/storage/content/WorkSample/{sample.UserId}/{sample.Picture5}";
 
-                if (!string.IsNullOrEmpty(header.Picture6))
-                    header.Picture6 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture6}";
+                if (!string.IsNullOrEmpty(sample.Picture6))
+                    sample.Picture6 = $"https://{Request.Host}/storage/content/WorkSample/{sample.UserId}/{sample.Picture6}";
 
-                if (!string.IsNullOrEmpty(header.Picture7))
-                    header.Picture7 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture7}";
+                if (!string.IsNullOrEmpty(sample.Picture7))
+                    sample.Picture7 = $"https://{Request.Host}/storage/content/WorkSample/{sample.UserId}/{sample.Picture7}";
 
-                if (!string.IsNullOrEmpty(header.Picture8))
-                    header.Picture8 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture8}";
+                if (!string.IsNullOrEmpty(sample.Picture8))
+                    sample.Picture8 = $"https://{Request.Host}/storage/content/WorkSample/{sample.UserId}/{sample.Picture8}";
 
-                if (!string.IsNullOrEmpty(header.Picture9))
-                    header.Picture9 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture9}";
+                if (!string.IsNullOrEmpty(sample.Picture9))
+                    sample.Picture9 = $"https://{Request.Host}/storage/content/WorkSample/{sample.UserId}/{sample.Picture9}";
 
-                if (!string.IsNullOrEmpty(header.Picture10))
-                    header.Picture10 = $"https://{Request.Host}/storage/content/WorkSample/{header.UserId}/{header.Picture10}";
+                if (!string.IsNullOrEmpty(sample.Picture10))
+                    sample.Picture10 = $"https://{Request.Host}/storage/content/WorkSample/{sample.UserId}/{sample.Picture10}";
 
             });
             return Ok(result);
@@ -118,41 +118,41 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 throw new BadRequestException(Translate.invalid_expert_id);
 
 
-            var result = await _workSample.TableNoTracking.Where(t => t.UserId == id).ToListAsync();
+            var result = await _workSampleRepository.TableNoTracking.Where(t => t.UserId == id).ToListAsync();
             if (result is null)
                 throw new BadRequestException(Translate.invalid_work_sample);
 
-            result.ForEach(header =>
+            result.ForEach(sample =>
             {
-                if (!string.IsNullOrEmpty(header.Picture1))
-                    header.Picture1 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture1}";
+                if (!string.IsNullOrEmpty(sample.Picture1))
+                    sample.Picture1 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{sample.Picture1}";
 
-                if (!string.IsNullOrEmpty(header.Picture2))
-                    header.Picture2 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture2}";
+                if (!string.IsNullOrEmpty(sample.Picture2))
+                    sample.Picture2 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{sample.Picture2}";
 
-                if (!string.IsNullOrEmpty(header.Picture3))
-                    header.Picture3 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture3}";
+                if (!string.IsNullOrEmpty(sample.Picture3))
+                    sample.Picture3 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{sample.Picture3}";
 
-                if (!string.IsNullOrEmpty(header.Picture4))
-                    header.Picture4 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture4}";
+                if (!string.IsNullOrEmpty(sample.Picture4))
+                    sample.Picture4 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{sample.Picture4}";
 
-                if (!string.IsNullOrEmpty(header.Picture5))
-                    header.Picture5 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture5}";
+                if (!string.IsNullOrEmpty(sample.Picture5))
+                    sample.Picture5 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{sample.Picture5}";
 
-                if (!string.IsNullOrEmpty(header.Picture6))
-                    header.Picture6 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture6}";
+                if (!string.IsNullOrEmpty(sample.Picture6))
+                    sample.Picture6 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{sample.Picture6}";
 
-                if (!string.IsNullOrEmpty(header.Picture7))
-                    header.Picture7 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture7}";
+                if (!string.IsNullOrEmpty(sample.Picture7))
+                    sample.Picture7 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{sample.Picture7}";
 
-                if (!string.IsNullOrEmpty(header.Picture8))
-                    header.Picture8 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture8}";
+                if (!string.IsNullOrEmpty(sample.Picture8))
+                    sample.Picture8 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{sample.Picture8}";
 
-                if (!string.IsNullOrEmpty(header.Picture9))
-                    header.Picture9 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture9}";
+                if (!string.IsNullOrEmpty(sample.Picture9))
+                    sample.Picture9 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{sample.Picture9}";
 
-                if (!string.IsNullOrEmpty(header.Picture10))
-                    header.Picture10 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{header.Picture10}";
+                if (!string.IsNullOrEmpty(sample.Picture10))
+                    sample.Picture10 = $"https://{Request.Host}/storage/content/WorkSample/{userAccountExpert.Id}/{sample.Picture10}";
             });
             return Ok(result);
         }
@@ -204,7 +204,6 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     {
                         string fileName =
                             $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Utilities.Utilities.RandomGenerator.Generate(1000000, 9999999)}{ext}";
-                        string filePath = Path.Combine(uploads, fileName);
     
                         if (allowedImageExtensions.Contains(ext))
                         {
@@ -235,7 +234,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     }
                 }
     
-                var result = await _workSample.AddAsync(sampleWork);
+                var result = await _workSampleRepository.AddAsync(sampleWork);
                 return Ok(result);
             }
             catch (Exception e)
@@ -254,7 +253,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 throw new BadRequestException(Translate.invalid_user_name);
             
             var work = await _workRepository.TableNoTracking.FirstOrDefaultAsync(w => w.Id == workSampleModel.WorkId);
-            var currentSample = await _workSample.Table.FirstOrDefaultAsync(t => t.Id == workSampleModel.Id && t.UserId == userAccount.Id);
+            var currentSample = await _workSampleRepository.Table.FirstOrDefaultAsync(t => t.Id == workSampleModel.Id && t.UserId == userAccount.Id);
 
             if (currentSample == null)
                 throw new BadRequestException(Translate.invalid_work_sample);
@@ -282,7 +281,6 @@ namespace Symero.Apart.Presentation.Controllers.v1
                 {
                     string fileName =
                         $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Utilities.Utilities.RandomGenerator.Generate(1000000, 9999999)}{ext}";
-                    string filePath = Path.Combine(uploads, fileName);
 
                     if (allowedImageExtensions.Contains(ext))
                     { 
@@ -300,7 +298,7 @@ namespace Symero.Apart.Presentation.Controllers.v1
                     }
                 }
                 
-                await _workSample.UpdateAsync(currentSample);
+                await _workSampleRepository.UpdateAsync(currentSample);
                 return Ok();
             }
             catch (Exception e)
@@ -313,12 +311,12 @@ namespace Symero.Apart.Presentation.Controllers.v1
         public async Task<IActionResult> DeleteWorkSample([FromRoute] Guid id)
         {
             var userId = HttpContext.User.Identity.GetUserId();
-            var workSampleModel = await _workSample.TableNoTracking.FirstOrDefaultAsync(t => t.Id == id && t.UserId.ToString() == userId);
+            var workSample = await _workSampleRepository.TableNoTracking.FirstOrDefaultAsync(t => t.Id == id && t.UserId.ToString() == userId);
 
-            if (workSampleModel == null)
+            if (workSample == null)
                 throw new BadRequestException(Translate.invalid_work_sample);
 
-            await _workSample.DeleteAsync(workSampleModel);
+            await _workSampleRepository.DeleteAsync(workSample);
 
             return Ok(id);
         }
@@ -358,12 +356,12 @@ namespace Symero.Apart.Presentation.Controllers.v1
         {
             if (img.Height < maxHeight && img.Width < maxWidth) return img;
 
-            var imgRatio = (double)img.Width / maxWidth;
-            var scaleRatio = (double)img.Height / maxHeight;
-            var scaleDownRatio = Math.Max(imgRatio, scaleRatio);
+            var widthRatio = (double)img.Width / maxWidth;
+            var heightRatio = (double)img.Height / maxHeight;
+            var scaleFactor = Math.Max(widthRatio, heightRatio);
 
-            var newWidth = (int)Math.Floor(img.Width / scaleDownRatio);
-            var newHeight = (int)Math.Floor(img.Height / scaleDownRatio);
+            var newWidth = (int)Math.Floor(img.Width / scaleFactor);
+            var newHeight = (int)Math.Floor(img.Height / scaleFactor);
 
             var bitmap = new Bitmap( newWidth, newHeight , System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             using (var graphics = Graphics.FromImage(bitmap))
