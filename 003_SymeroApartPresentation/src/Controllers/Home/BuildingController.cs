@@ -85,11 +85,11 @@ public class BuildingController:Controller
         [HttpGet("home/buildings/{id}/show")]
     public async Task<IActionResult> getBuildingGetByIdDetail([FromRoute]Guid id)
     {
-        var BuildingManager = await _buildingManagerRepository.Table.Where(e=>e.BuildingId==id).Include(e => e.Building).Include(e=>e.User).Include(e=>e.Building.City).Include(e=>e.Building.Province).Where(e=>e.IsDeleted==false).FirstAsync();
-        ViewBag.detailBuildings=BuildingManager;
+        var buildingManager = await _buildingManagerRepository.Table.Where(e=>e.BuildingId==id).Include(e => e.Building).Include(e=>e.User).Include(e=>e.Building.City).Include(e=>e.Building.Province).Where(e=>e.IsDeleted==false).FirstAsync();
+        ViewBag.detailBuildings=buildingManager;
 
         var unit_list=await _unitRepository.Table.Include(e=>e.Residents).ThenInclude(r=>r.User).Where(e=>e.BuildingId==id).OrderBy(e=>e.Name.Length).ThenBy(e=>e.Name)
-        .Select(e=>new AdminListResidentBuildings{UnitId=e.Id,Mobile=e.Residents.FirstOrDefault().User.UserName,UnitName=e.Name.ToString(),
+        .Select(e=>new AdminListResidentBuildings{UnitId=e.Id,Mobile=e.Residents.FirstOrDefault().User.UserName,UnitName=e.Name,
         CreatedAtUtc=e.CreatedAtUtc,
         TotalResidentsInUnit=(int?)e.Residents.FirstOrDefault().TotalResidentsInUnit ?? 0,
         FullName=e.Residents.FirstOrDefault().User.FirstName+" "+e.Residents.FirstOrDefault().User.LastName
@@ -110,13 +110,11 @@ var payments = await _userPaymentRepository.Table.Where(p => p.BuildingId == id)
             }).ToListAsync();
         ViewBag.listPaymentforBuilding=payments;
 
-
-
-        var sharge_list= await _buildingChargeInfoRepository.Table.Where(e=>e.BuildingId==id).Select(e=>new AdminListChargeCustomCharge{
+        var charge_list= await _buildingChargeInfoRepository.Table.Where(e=>e.BuildingId==id).Select(e=>new AdminListChargeCustomCharge{
             Title=e.Title,Amount=e.Amount,ChargeShareType=e.ChargeShareType,
             PeriodOfTime=e.periodOfTime,PeriodOfTimeAtUtc=e.periodOfTimeAtUtc,CreatedAtUtc=e.CreatedAtUtc
         }).ToListAsync();
-        ViewBag.listChargeCustomCharge=sharge_list;
+        ViewBag.listChargeCustomCharge=charge_list;
 
         var sms_list=await _sendSmsRepository.TableNoTracking.Where(p => p.BuildingId == id.ToString()).OrderByDescending(i => i.CreatedAtUtc).ToListAsync();
         ViewBag.detailBuildingsSms=sms_list;
@@ -138,9 +136,9 @@ var payments = await _userPaymentRepository.Table.Where(p => p.BuildingId == id)
     [HttpPost("home/buildings/create/unit")]
     public async Task<IActionResult> saveCreateUnitBuilding(Guid building_id, int meterage_unit,int floor_unit,bool HasWarehouse,string type_position,string name,bool is_parking,int count_resident,int status,string phone_resident,string phone_owner,CancellationToken cancellationToken)
     {
-         // بiran time
-        var now_iran = DateTime.UtcNow;
-        DateTime iranTime = TimeZoneInfo.ConvertTimeFromUtc(now_iran, _iranTimeZone);
+         // iran time
+        var utcNow = DateTime.UtcNow;
+        DateTime iranTime = TimeZoneInfo.ConvertTimeFromUtc(utcNow, _iranTimeZone);
 
         var UserOwnerId=-1;
         var UserResidentId=-1;
@@ -183,7 +181,7 @@ var payments = await _userPaymentRepository.Table.Where(p => p.BuildingId == id)
         }
 
 
-        var UnitId= await _unitRepository.AddAsync(new Unit 
+        var unit= await _unitRepository.AddAsync(new Unit 
         {
             BuildingId=building_id,
             Floor=floor_unit,
@@ -194,18 +192,18 @@ var payments = await _userPaymentRepository.Table.Where(p => p.BuildingId == id)
             Name=name
         },cancellationToken);
 
-        var UnitResidentAdded= await _unitResidentRepository.AddAsync(new UnitResident{
+        await _unitResidentRepository.AddAsync(new UnitResident{
             UserId=UserResidentId,
-            UnitId=UnitId.Id,
+            UnitId=unit.Id,
             TotalResidentsInUnit=count_resident,
             CreatedAtUtc=iranTime,
             IsDeleted=false},
             cancellationToken
             );
 
-        var UnitOwner=await _unitOwnerRepository.AddAsync(new UnitOwner{
+        await _unitOwnerRepository.AddAsync(new UnitOwner{
             UserId=UserOwnerId,
-            UnitId=UnitId.Id,
+            UnitId=unit.Id,
             CreatedAtUtc=iranTime,
             IsDeleted=false},
             cancellationToken
@@ -221,8 +219,8 @@ var payments = await _userPaymentRepository.Table.Where(p => p.BuildingId == id)
     public async Task<IActionResult> GetListOwnerUnits()
     {
         var list_owners=await _unitRepository.Table.Include(e=>e.Owners).ThenInclude(r=>r.User).Where(e=>e.IsDeleted==false).OrderByDescending(i => i.CreatedAtUtc)
-        .Select(e=>new AdminListOwnerInfo{BuildingId=e.Building.Id.ToString(),BuildingName=e.Building.Name.ToString(),Mobile=e.Owners.FirstOrDefault().User.UserName,UserId=e.Owners.FirstOrDefault().UserId.ToString(),
-        UnitId=e.Id.ToString(),UnitName=e.Name.ToString(),CreatedAtUtc=e.CreatedAtUtc,
+        .Select(e=>new AdminListOwnerInfo{BuildingId=e.Building.Id.ToString(),BuildingName=e.Building.Name,Mobile=e.Owners.FirstOrDefault().User.UserName,UserId=e.Owners.FirstOrDefault().UserId.ToString(),
+        UnitId=e.Id.ToString(),UnitName=e.Name,CreatedAtUtc=e.CreatedAtUtc,
         FullName=e.Owners.FirstOrDefault().User.FirstName+" "+e.Owners.FirstOrDefault().User.LastName
         }).ToListAsync();
         
@@ -233,13 +231,13 @@ var payments = await _userPaymentRepository.Table.Where(p => p.BuildingId == id)
         [HttpGet("home/buildings/Unit/Residents")]
     public async Task<IActionResult> GetListResidentUnits()
     {
-        var list_owners=await _unitRepository.Table.Include(e=>e.Owners).ThenInclude(r=>r.User).Where(e=>e.IsDeleted==false).OrderByDescending(i => i.CreatedAtUtc)
-        .Select(e=>new AdminListOwnerInfo{BuildingId=e.Building.Id.ToString(),BuildingName=e.Building.Name.ToString(),Mobile=e.Residents.FirstOrDefault().User.UserName,UserId=e.Residents.FirstOrDefault().UserId.ToString(),
-        UnitId=e.Id.ToString(),UnitName=e.Name.ToString(),CreatedAtUtc=e.CreatedAtUtc,
+        var list_residents=await _unitRepository.Table.Include(e=>e.Owners).ThenInclude(r=>r.User).Where(e=>e.IsDeleted==false).OrderByDescending(i => i.CreatedAtUtc)
+        .Select(e=>new AdminListOwnerInfo{BuildingId=e.Building.Id.ToString(),BuildingName=e.Building.Name,Mobile=e.Residents.FirstOrDefault().User.UserName,UserId=e.Residents.FirstOrDefault().UserId.ToString(),
+        UnitId=e.Id.ToString(),UnitName=e.Name,CreatedAtUtc=e.CreatedAtUtc,
         FullName=e.Residents.FirstOrDefault().User.FirstName+" "+e.Residents.FirstOrDefault().User.LastName
         }).ToListAsync();
         
-        ViewBag.list_units = list_owners;
+        ViewBag.list_units = list_residents;
         return View("~/Views/Home/Building/Residents.cshtml");
     }
 
@@ -261,9 +259,9 @@ var payments = await _userPaymentRepository.Table.Where(p => p.BuildingId == id)
     public async Task<IActionResult> getViewCreateShargeBuilding([FromRoute]Guid id)
     {
 
-        var charges=await _buildingRepository.Table.Where(e => e.Id == id).Where(e=>e.IsDeleted==false).ToListAsync();
+        var buildings=await _buildingRepository.Table.Where(e => e.Id == id).Where(e=>e.IsDeleted==false).ToListAsync();
 
-        ViewBag.detailBuilding = charges;
+        ViewBag.detailBuilding = buildings;
         ViewBag.costTypes = await _costTypeRepository.TableNoTracking.ToListAsync();
         return View("~/Views/Home/Building/CreateCharge.cshtml");
     }
@@ -277,7 +275,7 @@ var payments = await _userPaymentRepository.Table.Where(p => p.BuildingId == id)
             [HttpGet("home/buildings/ExtraCharges")]
     public async Task<IActionResult> GetListExtraCharges()
     {
-        var list_extra_charge=await _buildingExtraChargeInfoRepository.Table.Include(e=>e.Building).Include(e=>e.User).Where(e=>e.IsDeleted==false).Where(e=>e.IsDeleted==false)
+        var list_extra_charge=await _buildingExtraChargeInfoRepository.Table.Include(e=>e.Building).Include(e=>e.User).Where(e=>e.IsDeleted==false)
         .OrderByDescending(i => i.CreatedAtUtc)
         .Select(e=>new AdminListExtraCharges{Title=e.Title,BuildingName=e.Building.Name,
         Amount=e.Amount,

@@ -25,10 +25,9 @@ public class CategoryController : Controller
     [NonAction]
     public async Task<IActionResult> ListCategories()
     {
-        var expertSkill = await _expertSkillsRepository.Table.OrderBy(i => i.CreatedAtUtc).ToListAsync();
-        var categories = expertSkill;
+        var categories = await _expertSkillsRepository.Table.OrderBy(i => i.CreatedAtUtc).ToListAsync();
 
-        var categoryTree = BuildCategoryTree(categories, 0);
+        var categoryTree = BuildCategoryTree(categories);
 
         var flatCategoryList = FlattenCategoryTree(categoryTree);
 
@@ -140,14 +139,13 @@ public class CategoryController : Controller
         string? logoUrl = null;
         if (cat_file != null)
         {
-            var fileName = await UploadImageAsync(cat_file);
-            logoUrl = fileName;
+            logoUrl = await UploadImageAsync(cat_file);
         }
 
-        Guid? Subscribe = null;
-        if (!string.IsNullOrEmpty(cat_subscribe) && Guid.TryParse(cat_subscribe, out var subscribe))
+        Guid? parentId = null;
+        if (!string.IsNullOrEmpty(cat_subscribe) && Guid.TryParse(cat_subscribe, out var parsedParentId))
         {
-            Subscribe = subscribe;
+            parentId = parsedParentId;
         }
 
         var category = new ExpertSkill
@@ -159,7 +157,7 @@ public class CategoryController : Controller
             CreatedAtUtc = iranTime,
             IsDeleted = false,
             Order = 1,
-            ParentId = Subscribe,
+            ParentId = parentId,
             statusServices = cat_statusServices,
             statusResident = cat_statusResident,
             Logo = logoUrl,
@@ -215,8 +213,7 @@ public class CategoryController : Controller
         string? logoUrl = null;
         if (cat_file != null)
         {
-            var fileName = await UploadImageAsync(cat_file);
-            logoUrl = fileName;
+            logoUrl = await UploadImageAsync(cat_file);
         }
 
         if (!string.IsNullOrEmpty(cat_subscribe))
@@ -256,8 +253,8 @@ public class CategoryController : Controller
             return NotFound("دسته‌بندی یافت نشد.");
         }
 
-        var d = await _expertSkillsRepository.Table.Where(c => c.ParentId == category.Id).ToListAsync(cancellationToken);
-        if (d.Count > 0)
+        var children = await _expertSkillsRepository.Table.Where(c => c.ParentId == category.Id).ToListAsync(cancellationToken);
+        if (children.Count > 0)
         {
             return Ok(new { success = "این دسته بندی دارای تعدادی زیر مجموعه است ، باید ابتدا آنها را حذف کنید" });
         }
@@ -281,10 +278,9 @@ public class CategoryController : Controller
         category.Logo = "";
         await _expertSkillsRepository.UpdateAsync(category, cancellationToken);
 
-        var expertSkill = await _expertSkillsRepository.Table.OrderByDescending(i => i.CreatedAtUtc).ToListAsync();
-        var categories = expertSkill;
+        var categories = await _expertSkillsRepository.Table.OrderByDescending(i => i.CreatedAtUtc).ToListAsync();
 
-        var categoryTree = BuildCategoryTree(categories, 0);
+        var categoryTree = BuildCategoryTree(categories);
         var flatCategoryList = FlattenCategoryTree(categoryTree);
 
         ViewBag.CategorySelectList = flatCategoryList;
@@ -340,20 +336,20 @@ public class CategoryController : Controller
         var yRatio = (double)img.Height / maxHeight;
         var ratio = Math.Max(xRatio, yRatio);
 
-        var nnx = (int)Math.Floor(img.Width / ratio);
-        var nny = (int)Math.Floor(img.Height / ratio);
+        var newWidth = (int)Math.Floor(img.Width / ratio);
+        var newHeight = (int)Math.Floor(img.Height / ratio);
 
-        var bmp = new System.Drawing.Bitmap(nnx, nny, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+        var newImage = new System.Drawing.Bitmap(newWidth, newHeight, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
 
-        using (var gr = System.Drawing.Graphics.FromImage(bmp))
+        using (var gr = System.Drawing.Graphics.FromImage(newImage))
         {
             gr.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
             gr.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             gr.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
-            gr.DrawImage(img, new System.Drawing.Rectangle(0, 0, nnx, nny), new System.Drawing.Rectangle(0, 0, img.Width, img.Height), System.Drawing.GraphicsUnit.Pixel);
+            gr.DrawImage(img, new System.Drawing.Rectangle(0, 0, newWidth, newHeight), new System.Drawing.Rectangle(0, 0, img.Width, img.Height), System.Drawing.GraphicsUnit.Pixel);
         }
 
-        return bmp;
+        return newImage;
     }
 
 

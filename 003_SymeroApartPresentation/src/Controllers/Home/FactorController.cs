@@ -162,13 +162,12 @@ namespace Symero.Apart.Presentation.Controllers.Home
 
             try
             {
-                var newEntity = await _serviceFactorRepository.AddAsync(entity, cancellationToken, true);
+                var newEntity = await _serviceFactorRepository.AddAsync(entity, cancellationToken);
                 return Ok(newEntity.Id);
             }
             catch (DbUpdateException ex)
             {
-                var response = ex.InnerException?.Message;
-                return BadRequest(response);
+                return BadRequest(ex.InnerException?.Message);
             }
         }
         #endregion
@@ -228,14 +227,13 @@ namespace Symero.Apart.Presentation.Controllers.Home
                     oldFactorItem.DeletedAtUtc = iranTime;
                     entity.FactorItems.Add(oldFactorItem);
                 }
-                await _serviceFactorRepository.UpdateAsync(entity, cancellationToken, true);
+                await _serviceFactorRepository.UpdateAsync(entity, cancellationToken);
 
                 return Ok(oldFactor.Id);
             }
             catch (DbUpdateException ex)
             {
-                var response = ex.InnerException?.Message;
-                return BadRequest(response);
+                return BadRequest(ex.InnerException?.Message);
             }
         }
 
@@ -273,12 +271,12 @@ namespace Symero.Apart.Presentation.Controllers.Home
 
             try
             {
-                await _serviceFactorRepository.UpdateAsync(oldFactor, cancellationToken, true);
+                await _serviceFactorRepository.UpdateAsync(oldFactor, cancellationToken);
                 return Json(new { success = true, message = "عملیات با موفقیت انجام شد!" });
             }
             catch (DbUpdateConcurrencyException ex)
             {
-                return Json(new { success = false, message = "خطایی رخ داده است. با پشتیبانی تماس بگیرید." + ex.Message.ToString() });
+                return Json(new { success = false, message = "خطایی رخ داده است. با پشتیبانی تماس بگیرید." + ex.Message });
             }
         }
 

@@ -60,15 +60,15 @@ namespace Symero.Apart.Presentation.Controllers.Home
         public async Task<IActionResult> getListSms(int page = 1, int pageSize = 10)
         {
             var query = _sendSmsRepository.Table
-                      .Join(_userRepository.Table, SendSms => SendSms.Reciver, users => users.UserName, (SendSms, users) => new { SendSms, users })
-                      .OrderByDescending(p => p.SendSms.CreatedAtUtc)
+                      .Join(_userRepository.Table, sms => sms.Reciver, user => user.UserName, (sms, user) => new { sms, user })
+                      .OrderByDescending(p => p.sms.CreatedAtUtc)
                       .Select(p => new SendSmsPanelAdminRequestModel
                       {
-                          FullName = p.users.FirstName + " " + p.users.LastName,
-                          Reciver = p.SendSms.Reciver,
-                          Message = p.SendSms.Message,
-                          BuildingId = p.SendSms.BuildingId,
-                          CreatedAtUtc = p.SendSms.CreatedAtUtc,
+                          FullName = p.user.FirstName + " " + p.user.LastName,
+                          Reciver = p.sms.Reciver,
+                          Message = p.sms.Message,
+                          BuildingId = p.sms.BuildingId,
+                          CreatedAtUtc = p.sms.CreatedAtUtc,
                       });
 
             var totalCount = await query.CountAsync();
@@ -134,16 +134,16 @@ namespace Symero.Apart.Presentation.Controllers.Home
 
                           });
 
-            var TotalCount = result.Count();
+            var totalCount = result.Count();
 
-            var test = result.Skip((page - 1) * pageSize)
+            var pageItems = result.Skip((page - 1) * pageSize)
                 .Take(pageSize).ToList();
 
-            ViewBag.TotalCount = TotalCount;
+            ViewBag.TotalCount = totalCount;
             ViewBag.CurrentPage = page;
             ViewBag.PageSize = pageSize;
-            ViewBag.TotalPages = (int)Math.Ceiling(TotalCount / (double)pageSize);
-            ViewBag.detailListNotificationToken = test;
+            ViewBag.TotalPages = (int)Math.Ceiling(totalCount / (double)pageSize);
+            ViewBag.detailListNotificationToken = pageItems;
 
             return View("~/Views/Home/Notification/PushNotificationToken.cshtml");
 
@@ -186,15 +186,13 @@ namespace Symero.Apart.Presentation.Controllers.Home
                     {
                         return Json(new { result = false, message = resultUploadFile.ErrorMessage });
                     }
-                    var file_image = _baseApiUrl + $"/storage/content/Setting/Notification/" + resultUploadFile.FileName;
+                    var imageUrl = _baseApiUrl + "/storage/content/Setting/Notification/" + resultUploadFile.FileName;
 
 
                     foreach (var item in list_notification_push)
                     {
-                        string text_expert = text_notification;
-                        string title_expert = title_notification;
-                        await _pushNotificationService.SendNotificationWithImageToUserAsync(item.UserId, title_expert, text_expert, file_image);
-                        await _notificationService.CreateNotificationAsync(item.UserId, title_expert, text_expert, null, null, default);
+                        await _pushNotificationService.SendNotificationWithImageToUserAsync(item.UserId, title_notification, text_notification, imageUrl);
+                        await _notificationService.CreateNotificationAsync(item.UserId, title_notification, text_notification);
                     }
 
 
@@ -206,11 +204,8 @@ namespace Symero.Apart.Presentation.Controllers.Home
 
                     foreach (var item in list_notification_push)
                     {
-                        string text_expert = title_notification;
-                        string title_expert = text_notification;
-
-                        await _pushNotificationService.SendNotificationToUserAsync(item.UserId, text_expert, title_expert);
-                        await _notificationService.CreateNotificationAsync(item.UserId, text_expert, title_expert, null, null, default);
+                        await _pushNotificationService.SendNotificationToUserAsync(item.UserId, title_notification, text_notification);
+                        await _notificationService.CreateNotificationAsync(item.UserId, title_notification, text_notification);
                     }
 
                     return Json(new { result = true, message = "نوتیفیکیشن با موفقیت ارسال شد" });

@@ -43,14 +43,14 @@ public class PaymentController : Controller
     [HttpGet("home/accounting/building/charges")]
     public async Task<IActionResult> getListPaymentCharges()
     {
-        List<Symero.Apart.Presentation.Models.Payment.AdminListAccountingPayments> list_payment_charges = await _userPaymentRepository.Table
+        List<AdminListAccountingPayments> list_payment_charges = await _userPaymentRepository.Table
             .Include(e => e.building)
             .Include(e => e.Unit)
             .Include(e => e.BuildingChargeInfo)
             .Where(e => e.IsDeleted == false)
             .Where(e => e.BuildingChargeInfoId != null)
             .OrderByDescending(i => i.CreatedAtUtc)
-            .Select(e => new Symero.Apart.Presentation.Models.Payment.AdminListAccountingPayments
+            .Select(e => new AdminListAccountingPayments
             {
                 Title = e.BuildingChargeInfo.Title,
                 BuildingId = e.BuildingId,
@@ -73,14 +73,14 @@ public class PaymentController : Controller
     [HttpGet("home/accounting/building/extracost")]
     public async Task<IActionResult> getListPaymentExtraCost()
     {
-        List<Symero.Apart.Presentation.Models.Payment.AdminListAccountingPayments> list_payment_extracost = await _userPaymentRepository.Table
+        List<AdminListAccountingPayments> list_payment_extracost = await _userPaymentRepository.Table
             .Include(e => e.building)
             .Include(e => e.User)
             .Include(e => e.ExtraCost)
             .Where(e => e.IsDeleted == false)
             .Where(e => e.ExtraCostId != null)
             .OrderByDescending(i => i.CreatedAtUtc)
-            .Select(e => new Symero.Apart.Presentation.Models.Payment.AdminListAccountingPayments
+            .Select(e => new AdminListAccountingPayments
             {
                 Title = e.ExtraCost.Title,
                 BuildingId = e.BuildingId,
@@ -102,12 +102,12 @@ public class PaymentController : Controller
     [HttpGet("home/accounting/building/bill_charge_internet")]
     public async Task<IActionResult> getListPaymentOrder()
     {
-        List<Symero.Apart.Presentation.Models.Payment.AdminListAccountingPayments> list_payment_order = await _userPaymentRepository.Table
+        List<AdminListAccountingPayments> list_payment_order = await _userPaymentRepository.Table
             .Include(e => e.Order)
             .Where(e => e.IsDeleted == false)
             .Where(e => e.OrderId != null)
             .OrderByDescending(i => i.CreatedAtUtc)
-            .Select(e => new Symero.Apart.Presentation.Models.Payment.AdminListAccountingPayments
+            .Select(e => new AdminListAccountingPayments
             {
                 Title = e.Order.Product.Name,
                 FullName = e.User.FirstName + " " + e.User.LastName,
@@ -127,12 +127,12 @@ public class PaymentController : Controller
     [HttpGet("home/accounting/building/deposit_building_user")]
     public async Task<IActionResult> getListPaymentDepositBuildingUser()
     {
-        List<Symero.Apart.Presentation.Models.Payment.AdminListAccountingPayments> list_payment_transferpayment = await _userPaymentRepository.Table
+        List<AdminListAccountingPayments> list_payment_transferpayment = await _userPaymentRepository.Table
             .Include(e => e.TransferPayment)
             .Where(e => e.IsDeleted == false)
             .Where(e => e.TransferPaymentId != null)
             .OrderByDescending(i => i.CreatedAtUtc)
-            .Select(e => new Symero.Apart.Presentation.Models.Payment.AdminListAccountingPayments
+            .Select(e => new AdminListAccountingPayments
             {
                 Title = e.ExtraCost.Title,
                 BuildingId = e.BuildingId,
@@ -201,7 +201,7 @@ public class PaymentController : Controller
     [HttpDelete("home/payment/delete/{buildingId}")]
     public async Task<IActionResult> deletePayment([FromRoute] Guid buildingId, CancellationToken cancellationToken)
     {
-        var deletePayment = await _userPaymentRepository.DeleteEntitiesAsync<UserPayment>(predicate: p => p.BuildingId == buildingId, onDbContextConnection: db => db.UserPayment);
+        await _userPaymentRepository.DeleteEntitiesAsync<UserPayment>(predicate: p => p.BuildingId == buildingId, onDbContextConnection: db => db.UserPayment);
 
         return Ok(new { success = true });
     }

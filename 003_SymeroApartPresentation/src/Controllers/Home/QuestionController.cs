@@ -35,15 +35,15 @@ public class QuestionController : Controller
     {
         var allCategories = await _workerSkillRepository.Table.OrderBy(i => i.CreatedAtUtc).ToListAsync();
         var categoryTree = BuildCategoryTree(allCategories);
-        var flatenItem = FlattenCategoryTree(categoryTree);
-        return Ok(flatenItem);
+        var flatCategories = FlattenCategoryTree(categoryTree);
+        return Ok(flatCategories);
     }
 
 
     [NonAction]
-    public List<ServiceCategoryDto> BuildCategoryTree(IEnumerable<WorkerSkill> skill, int level = 0)
+    public List<ServiceCategoryDto> BuildCategoryTree(IEnumerable<WorkerSkill> skills, int level = 0)
     {
-        var lookup = skill.ToLookup(c => c.ParentId);
+        var lookup = skills.ToLookup(c => c.ParentId);
 
         List<ServiceCategoryDto> BuildTree(Guid? parentId, int currentLevel, string? parentName)
         {
@@ -132,8 +132,6 @@ public class QuestionController : Controller
             return StatusCode(500, "خطا در دریافت لیست دسته‌بندی‌ها");
     }
 
-
-
     [HttpPost("home/services/questions/create")]
     public async Task<IActionResult> createQuestionsPostAsync(
         IFormFile question_file,
@@ -151,7 +149,7 @@ public class QuestionController : Controller
 
         if (string.IsNullOrEmpty(question_name) || string.IsNullOrEmpty(question_name_short))
         {
-            return Json(new { success = false, message = $"عنوان سوال و عنوان کوتاه شده را پر کنید" });
+            return Json(new { success = false, message = "عنوان سوال و عنوان کوتاه شده را پر کنید" });
         }
 
         var count = await _serviceCategoriesRepository.TableNoTracking
@@ -161,7 +159,7 @@ public class QuestionController : Controller
 
         if (count > 0)
         {
-            return Json(new { success = false, message = $"این دسته بندی و سوال قبلا ثبت شده است ، لطفا بر روی خود دسته بندی کلیک کنید" });
+            return Json(new { success = false, message = "این دسته بندی و سوال قبلا ثبت شده است ، لطفا بر روی خود دسته بندی کلیک کنید" });
 
         }
 
@@ -171,7 +169,7 @@ public class QuestionController : Controller
 
         if (skill == null)
         {
-            return Json(new { success = false, message = $"دسته بندی اصلی را نمی توانید انتخاب کنید" });
+            return Json(new { success = false, message = "دسته بندی اصلی را نمی توانید انتخاب کنید" });
         }
 
 
@@ -179,7 +177,7 @@ public class QuestionController : Controller
         if (question_file is not null)
         {
             var uploadRes =
-                await UploadImageAsync(question_file, question_skillId.ToString());
+                await UploadImageAsync(question_file, question_skillId);
             if (!uploadRes.Success)
             {
                 return Json(new { success = false, message = uploadRes.ErrorMessage });
@@ -206,15 +204,10 @@ public class QuestionController : Controller
 
         };
 
+        await _serviceCategoriesRepository.AddAsync(category, cancellationToken);
 
-
-
-        await _serviceCategoriesRepository.AddAsync(category, cancellationToken, true);
-
-        return Json(new { success = true, message = $"عملیات با موفقیت انجام شد!" });
+        return Json(new { success = true, message = "عملیات با موفقیت انجام شد!" });
     }
-
-
 
     [HttpGet("home/services/questions/{id}/add")]
     public async Task<IActionResult> showQuestionAndAnswer(Guid id, CancellationToken cancellationToken)
@@ -227,24 +220,24 @@ public class QuestionController : Controller
 
         var allCategories = await _workerSkillRepository.Table.OrderBy(i => i.CreatedAtUtc).ToListAsync();
         var categoryTree = BuildCategoryTree(allCategories);
-        var flatenItem = FlattenCategoryTree(categoryTree);
+        var flatCategories = FlattenCategoryTree(categoryTree);
 
 
-        ViewBag.CategorySelectList = flatenItem;
+        ViewBag.CategorySelectList = flatCategories;
         ViewBag.CategoryEdit = category;
 
-        var ServiceCategoryQueryable = await _serviceCategoriesRepository.Table
+        var questions = await _serviceCategoriesRepository.Table
             .Where(p => p.ExpertSkillId == id)
             .Where(p => !p.IsDeleted)
             .OrderBy(p => p.Pages)
             .ToListAsync();
 
-        var ServiceCategory = BuildServiceCategoryQuestionTree(ServiceCategoryQueryable);
-        var flatenItem2 = FlattenServiceCategoryQuestionTree(ServiceCategory);
+        var questionTree = BuildServiceCategoryQuestionTree(questions);
+        var flatQuestions = FlattenServiceCategoryQuestionTree(questionTree);
 
-        ViewBag.ServiceCategorySelectList = flatenItem2;
+        ViewBag.ServiceCategorySelectList = flatQuestions;
 
-        var ServiceCategoryList = await _serviceCategoriesRepository.TableNoTracking
+        var rootQuestions = await _serviceCategoriesRepository.TableNoTracking
            .Where(p => p.ExpertSkillId == id)
            .Where(p => !p.IsDeleted)
            .Where(p => p.ParentId == null)
@@ -252,11 +245,9 @@ public class QuestionController : Controller
            .ToListAsync();
 
 
-        ViewBag.ServiceCategoryListQuestion = ServiceCategoryList;
+        ViewBag.ServiceCategoryListQuestion = rootQuestions;
 
         return View("~/Views/Home/Question/QuestionAndAnswerAdd.cshtml");
-
-
 
     }
 
@@ -283,7 +274,7 @@ public class QuestionController : Controller
 
         if (string.IsNullOrEmpty(question_name) && string.IsNullOrEmpty(question_name_short))
         {
-            return Json(new { success = false, message = $"وارد کردن عنوان ضروری است" });
+            return Json(new { success = false, message = "وارد کردن عنوان ضروری است" });
         }
 
         string? fileName = null;
@@ -300,21 +291,20 @@ public class QuestionController : Controller
             fileName = uploadRes.FileName;
 
         }
-        decimal? p = null;
+        decimal? price = null;
 
-        p = question_price;
         if (question_price_select == -1)
-            p = price_select;
+            price = price_select;
         else
-            p = question_price;
+            price = question_price;
 
 
-        string? cat_Id = question_parentId;
+        string? parentId = question_parentId;
         string? page = null;
         string? option = null;
         if (question_parentId == "question")
         {
-            cat_Id = null;
+            parentId = null;
             page = question_page;
             option = question_option;
         }
@@ -324,7 +314,7 @@ public class QuestionController : Controller
         {
             Id = Guid.NewGuid(),
             ExpertSkillId = id,
-            ParentId = !string.IsNullOrEmpty(cat_Id) ? Guid.Parse(cat_Id) : null,
+            ParentId = !string.IsNullOrEmpty(parentId) ? Guid.Parse(parentId) : null,
             Name = question_name,
             DetailTitle = question_name_short,
             Description = question_description,
@@ -334,17 +324,13 @@ public class QuestionController : Controller
             Pages = page,
             Option = option,
             Image = fileName,
-            Price = p
+            Price = price
         };
 
+        await _serviceCategoriesRepository.AddAsync(category, cancellationToken);
 
-
-        await _serviceCategoriesRepository.AddAsync(category, cancellationToken, true);
-
-        return Json(new { success = true, message = $"عملیات با موفقیت انجام شد!" });
+        return Json(new { success = true, message = "عملیات با موفقیت انجام شد!" });
     }
-
-
 
     [HttpGet("home/services/questions/{id}/edit")]
     public async Task<IActionResult> editSubCategoryQuestionAndAnswer(Guid id, CancellationToken cancellationToken)
@@ -404,21 +390,20 @@ public class QuestionController : Controller
 
         }
 
-        decimal? p = null;
+        decimal? price = null;
 
-        p = question_price;
         if (question_price_select == -2)
-            p = price_unknown;
+            price = price_unknown;
         else if (question_price_select == -1)
-            p = price_select;
+            price = price_select;
         else
-            p = question_price;
+            price = question_price;
 
         serviceCategory.Image = fileName ?? serviceCategory.Image;
-        serviceCategory.Price = p;
-        await _serviceCategoriesRepository.UpdateAsync(serviceCategory, cancellationToken, true);
+        serviceCategory.Price = price;
+        await _serviceCategoriesRepository.UpdateAsync(serviceCategory, cancellationToken);
 
-        return Json(new { success = true, message = $"ویرایش با موفقیت انجام شد!" });
+        return Json(new { success = true, message = "ویرایش با موفقیت انجام شد!" });
 
     }
     [HttpPost("home/services/questions/{id}/delete")]
@@ -431,29 +416,27 @@ public class QuestionController : Controller
         var utcNow = DateTime.UtcNow;
         var iranTime = TimeZoneInfo.ConvertTimeFromUtc(utcNow, _iranTimeZone);
 
-        var entity = await _serviceCategoriesRepository.Table.Where(p => p.Id == id && p.IsDeleted == false).FirstOrDefaultAsync(cancellationToken);
-
-        var serviceCategory = entity;
+        var serviceCategory = await _serviceCategoriesRepository.Table.Where(p => p.Id == id && p.IsDeleted == false).FirstOrDefaultAsync(cancellationToken);
 
         if (serviceCategory.ParentId == null)
         {
             var categories = await _serviceCategoriesRepository.Table.Where(c => c.ParentId == serviceCategory.Id && c.IsDeleted == false).ToListAsync(cancellationToken);
 
             if (categories.Count > 0)
-                return Json(new { success = false, message = $"این سوال دارای تعدادی زیر مجموعه است ، باید ابتدا آنها را حذف کنید" });
+                return Json(new { success = false, message = "این سوال دارای تعدادی زیر مجموعه است ، باید ابتدا آنها را حذف کنید" });
         }
         serviceCategory.IsDeleted = true;
         serviceCategory.DeletedAtUtc = iranTime;
 
-        await _serviceCategoriesRepository.UpdateAsync(serviceCategory, cancellationToken, true);
+        await _serviceCategoriesRepository.UpdateAsync(serviceCategory, cancellationToken);
 
-        return Json(new { success = true, message = $"عملیات حذف با موفقیت انجام شد!" });
+        return Json(new { success = true, message = "عملیات حذف با موفقیت انجام شد!" });
     }
 
     [NonAction]
-    public List<ServiceCategoryQuestionDto> BuildServiceCategoryQuestionTree(IEnumerable<ServiceCategories> ServiceCategory, int level = 0)
+    public List<ServiceCategoryQuestionDto> BuildServiceCategoryQuestionTree(IEnumerable<ServiceCategories> serviceCategories, int level = 0)
     {
-        var lookup = ServiceCategory.ToLookup(c => c.ParentId);
+        var lookup = serviceCategories.ToLookup(c => c.ParentId);
 
         List<ServiceCategoryQuestionDto> BuildTree(Guid? parentId, int currentLevel, string? parentName)
         {

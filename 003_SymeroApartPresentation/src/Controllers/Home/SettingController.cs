@@ -34,8 +34,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
         [HttpGet("home/settings/banner/create")]
         public async Task<IActionResult> createBanner()
         {
-            var CategorySelectList = await _headerCategoriesRepository.Table.ToListAsync();
-            ViewBag.CategorySelectList = CategorySelectList;
+            ViewBag.CategorySelectList = await _headerCategoriesRepository.Table.ToListAsync();
             return View("~/Views/Home/Settings/Banner/Create.cshtml");
         }
 
@@ -60,8 +59,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
         {
             try
             {
-                var CategorySelectList = await _headerCategoriesRepository.Table.ToListAsync();
-                ViewBag.CategorySelectList = CategorySelectList;
+                ViewBag.CategorySelectList = await _headerCategoriesRepository.Table.ToListAsync();
 
                 if (string.IsNullOrEmpty(cat_title) || string.IsNullOrEmpty(cat_description))
                 {
@@ -126,8 +124,8 @@ namespace Symero.Apart.Presentation.Controllers.Home
         {
             var list_header_category = await _headerCategoriesRepository.Table.ToListAsync();
             ViewBag.list_header_category = list_header_category;
-            var cat = await _headerRepository.Table.Where(e => e.Id == id).FirstOrDefaultAsync();
-            return View("~/Views/Home/Settings/Banner/Edit.cshtml", cat);
+            var header = await _headerRepository.Table.Where(e => e.Id == id).FirstOrDefaultAsync();
+            return View("~/Views/Home/Settings/Banner/Edit.cshtml", header);
         }
 
         [HttpPost("home/settings/banner/{id}/update")]
@@ -150,8 +148,7 @@ namespace Symero.Apart.Presentation.Controllers.Home
         string? cat_link,
         CancellationToken cancellationToken)
         {
-            var CategorySelectList = await _headerCategoriesRepository.Table.ToListAsync();
-            ViewBag.CategorySelectList = CategorySelectList;
+            ViewBag.CategorySelectList = await _headerCategoriesRepository.Table.ToListAsync();
 
             var header = await _headerRepository.Table.Where(e => e.Id== id).FirstAsync();
            
@@ -263,28 +260,26 @@ namespace Symero.Apart.Presentation.Controllers.Home
                 throw new BadRequestException("نوع فایل مجاز نمی باشد");
             }
 
-            UploadResponseModel model = new UploadResponseModel();
-
             if (file_image.Length > 0)
             {
-                var uploadDocumentFileName = $"{DateTime.UtcNow.ToString("yyyyMMdd-HHmmss")}-{RandomGenerator.Generate(1000000, 9999999)}{extension}";
+                var fileName = $"{DateTime.UtcNow.ToString("yyyyMMdd-HHmmss")}-{RandomGenerator.Generate(1000000, 9999999)}{extension}";
 
-                var filePath = Path.Combine(storagePath, uploadDocumentFileName);
+                var filePath = Path.Combine(storagePath, fileName);
 
                 using (var stream = new MemoryStream())
                 {
                     await file_image.CopyToAsync(stream);
                     stream.Position = 0; 
-                    using (var shareMapAreaImg = System.Drawing.Image.FromStream(stream))
+                    using (var sourceImage = System.Drawing.Image.FromStream(stream))
                     {
-                        using (var image = ResizeImage(shareMapAreaImg, 800, 600))
+                        using (var image = ResizeImage(sourceImage, 800, 600))
                         {
                             image.Save(filePath, ImageFormat.Jpeg);
                         }
                     }
                 }
 
-                return uploadDocumentFileName;
+                return fileName;
             }
 
             return "";

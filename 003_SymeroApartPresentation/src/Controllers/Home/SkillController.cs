@@ -30,8 +30,8 @@ public class SkillController :Controller
         IConfiguration configuration,IRepository<WorkerSkill> workerSkillRepository)
     {
         _workerSkillRepository = workerSkillRepository;
-        SiteSettings _siteSettings = configuration.GetSection("SiteSettings").Get<SiteSettings>();
-        _baseApiUrl = _siteSettings.BaseApiUrl;
+        SiteSettings siteSettings = configuration.GetSection("SiteSettings").Get<SiteSettings>();
+        _baseApiUrl = siteSettings.BaseApiUrl;
         _iranTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran");
     }
 
@@ -113,7 +113,7 @@ public class SkillController :Controller
             parentId = parsedId;
         }
 
-        var defaultSkill = new WorkerSkill()
+        var skill = new WorkerSkill()
         {
             Id = Guid.NewGuid(),
             Name = skill_name,
@@ -127,7 +127,7 @@ public class SkillController :Controller
             statusResident = skillStatusResident.ToString(),
             Logo = logoFormUpload
         };
-        await _workerSkillRepository.AddAsync(defaultSkill,cancellationToken);
+        await _workerSkillRepository.AddAsync(skill,cancellationToken);
         return Json(new { success = true, message = "عملیات با موفقیت انجام شد!" });
     }
     
@@ -198,31 +198,31 @@ public class SkillController :Controller
         var utcNow = DateTime.UtcNow;
         var iranTime = TimeZoneInfo.ConvertTimeFromUtc(utcNow, _iranTimeZone);
 
-        WorkerSkill serviceCategory =
+        WorkerSkill skill =
             await _workerSkillRepository.Table.Where(p => p.Id == id && p.IsDeleted == false)
                 .FirstOrDefaultAsync(cancellationToken);
 
-        if (serviceCategory == null)
+        if (skill == null)
         {
             return Json(new { success = false, message = "این مهارت یافت نشد" });
         }
 
         var childCategories = await _workerSkillRepository.Table
-            .Where(c => c.ParentId == serviceCategory.Id && c.IsDeleted == false).ToListAsync(cancellationToken);
+            .Where(c => c.ParentId == skill.Id && c.IsDeleted == false).ToListAsync(cancellationToken);
         if (childCategories.Count > 0)
         {
             return Json(new { success = false, message = "این دسته بندی دارای تعدادی زیر مجموعه است ، باید ابتدا آنها را حذف کنید" });
         }
         
-        serviceCategory.IsDeleted = true;
-        serviceCategory.DeletedAtUtc = iranTime;
-        await _workerSkillRepository.UpdateAsync(serviceCategory, cancellationToken);
+        skill.IsDeleted = true;
+        skill.DeletedAtUtc = iranTime;
+        await _workerSkillRepository.UpdateAsync(skill, cancellationToken);
         return Json(new { success = true, message = "عملیات حذف با موفقیت انجام شد!" });
     }
 
-    private List<ServiceCategoryDto> BuildCategoryTree(IEnumerable<WorkerSkill> skill, int level = 0)
+    private List<ServiceCategoryDto> BuildCategoryTree(IEnumerable<WorkerSkill> skills, int level = 0)
     {
-        var lookup = skill.ToLookup(c => c.ParentId);
+        var lookup = skills.ToLookup(c => c.ParentId);
 
         List<ServiceCategoryDto> Build(Guid? parentId, int currentLevel, string parentName)
         {
@@ -284,7 +284,7 @@ public class SkillController :Controller
             return new UploadResponse
             {
                 Success = false,
-                ErrorMessage = $"(png,jpg,jpeg)نوع تصویر ارسالی مجاز نمی باشد"
+                ErrorMessage = "(png,jpg,jpeg)نوع تصویر ارسالی مجاز نمی باشد"
             };
         }
         if (file_image.Length > 0)

@@ -3,7 +3,6 @@ using Symero.Apart.Domain.Sms;
 using Entities;
 using Symero.Apart.Presentation.Models.Sms;
 using Microsoft.AspNetCore.Mvc;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 
 namespace Symero.Apart.Presentation.Controllers.Home;
 
@@ -24,22 +23,22 @@ public class SmsController : Controller
 
         var messageList = _sendSmsRepository.Table
             .Join(_userRepository.Table,
-                SendSms => SendSms.Reciver,
-                users => users.UserName,
-                (SendSms, users) => new
+                sms => sms.Reciver,
+                user => user.UserName,
+                (sms, user) => new
                 {
-                    SendSms,
-                    users
+                    sms,
+                    user
                 })
 
-            .OrderByDescending(h => h.SendSms.CreatedAtUtc)
+            .OrderByDescending(h => h.sms.CreatedAtUtc)
             .Select(h => new SendSmsPanelAdminRequestModel
             {
-                FirstName=h.users.FirstName,
-                LastName=h.users.LastName,
-                Reciver=h.SendSms.Reciver,
-                Message=h.SendSms.Message,
-                CreatedAtUtc=h.SendSms.CreatedAtUtc
+                FirstName=h.user.FirstName,
+                LastName=h.user.LastName,
+                Reciver=h.sms.Reciver,
+                Message=h.sms.Message,
+                CreatedAtUtc=h.sms.CreatedAtUtc
             }).ToList();
 
         

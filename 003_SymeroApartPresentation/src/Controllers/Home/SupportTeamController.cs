@@ -39,10 +39,10 @@ public class SupportTeamController : Controller
     [HttpGet("home/supportteam/member/{id}")]
     public async Task<ActionResult<Domain.Admin.Admin>> GetAdminById(Guid id)
     {
-        var Admin = await _adminRepository.TableNoTracking.FirstOrDefaultAsync(a => a.Id == id);
-        if (Admin is null)
+        var admin = await _adminRepository.TableNoTracking.FirstOrDefaultAsync(a => a.Id == id);
+        if (admin is null)
             return new JsonResult(new { success = false, message = Translate.invalid_admin_id, id });
-        ViewBag.Admin = Admin;
+        ViewBag.Admin = admin;
         return View("~/Views/Home/SupportTeam/Edit.cshtml");
     }
 
@@ -75,7 +75,7 @@ public class SupportTeamController : Controller
             CreatedAtUtc = iranDate,
             IsDeleted = false
         };
-        var result = await _adminRepository.AddAsync(admin, CancellationToken.None, true);
+        await _adminRepository.AddAsync(admin);
         return new JsonResult(new { success = true, message = "عملیات با موفقیت انجام شد!" });
     }
 
@@ -112,7 +112,7 @@ public class SupportTeamController : Controller
             admin.Claims = adminModel.Claims;
             admin.UpdatedAtUtc = DateTime.UtcNow;
 
-            await _adminRepository.UpdateAsync(admin, CancellationToken.None, true);
+            await _adminRepository.UpdateAsync(admin);
             return Json(new { success = true, message = "عملیات با موفقیت انجام شد!" });
         }
         catch (Exception ex)
@@ -135,7 +135,7 @@ public class SupportTeamController : Controller
         adminExist.DeletedAtUtc = DateTime.UtcNow;
         try
         {
-            await _adminRepository.UpdateAsync(adminExist, CancellationToken.None, true);
+            await _adminRepository.UpdateAsync(adminExist);
             return Json(new { success = true, message = "عملیات با موفقیت انجام شد!" });
         }
         catch (DbUpdateConcurrencyException ex)

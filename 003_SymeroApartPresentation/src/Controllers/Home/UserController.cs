@@ -68,8 +68,8 @@ public class UserController : Controller
                         Email = user.Email,
                         UserName = user.UserName,
                         CreatedAtUtc = user.CreatedAtUtc,
-                        UpdatedAtUtc = user.UpdatedAtUtc ?? null,
-                        LastLoginAtUtc = user.LastLoginAtUtc ?? null,
+                        UpdatedAtUtc = user.UpdatedAtUtc,
+                        LastLoginAtUtc = user.LastLoginAtUtc,
                         TotalBuildings = managerBuildings.Count(),
                     });
 
@@ -94,7 +94,7 @@ public class UserController : Controller
     public async Task<IActionResult> getListDeleteUser()
     {
         List<Entities.User> list_users_deleted = await _userRepository.TableNoTracking.IgnoreQueryFilters()
-            .Where(p => (p.IsDeleted)).ToListAsync();
+            .Where(p => p.IsDeleted).ToListAsync();
 
         ViewBag.list_users_deleted = list_users_deleted;
 
@@ -124,8 +124,8 @@ public class UserController : Controller
                         Email = e.User.Email,
                         UserName = e.User.UserName,
                         CreatedAtUtc = e.User.CreatedAtUtc,
-                        UpdatedAtUtc = e.User.UpdatedAtUtc ?? null,
-                        LastLoginAtUtc = e.User.LastLoginAtUtc ?? null,
+                        UpdatedAtUtc = e.User.UpdatedAtUtc,
+                        LastLoginAtUtc = e.User.LastLoginAtUtc,
                         TotalBuildings = userBuildingCounts.ContainsKey(e.User.Id)
                             ? userBuildingCounts[e.User.Id]
                             : 0
@@ -170,8 +170,8 @@ public class UserController : Controller
                 Email = e.Email,
                 UserName = e.UserName,
                 CreatedAtUtc = e.CreatedAtUtc,
-                UpdatedAtUtc = e.UpdatedAtUtc ?? null,
-                LastLoginAtUtc = e.LastLoginAtUtc ?? null,
+                UpdatedAtUtc = e.UpdatedAtUtc,
+                LastLoginAtUtc = e.LastLoginAtUtc,
             });
         var list_users_building_resident_orderByDescending = await list_users_building_resident
             .OrderByDescending(e => e.CreatedAtUtc).ToListAsync();
@@ -201,9 +201,9 @@ public class UserController : Controller
             .ToListAsync();
 
         // فقط کاربرانی که داخل ساختمان، ساکن، یا مالک نیستند
-        var validUserIds = residentUserIds.Union(ownerUserIds).Union(buildingUserIds);
+        var excludedUserIds = residentUserIds.Union(ownerUserIds).Union(buildingUserIds);
         var list_users_building_new_user = _userRepository.Table
-            .Where(p => !p.IsDeleted && !validUserIds.Contains(p.Id))
+            .Where(p => !p.IsDeleted && !excludedUserIds.Contains(p.Id))
             .Select(e => new ListUserPanelAdmin()
             {
                 Id = e.Id,
@@ -213,8 +213,8 @@ public class UserController : Controller
                 Email = e.Email,
                 UserName = e.UserName,
                 CreatedAtUtc = e.CreatedAtUtc,
-                UpdatedAtUtc = e.UpdatedAtUtc ?? null,
-                LastLoginAtUtc = e.LastLoginAtUtc ?? null,
+                UpdatedAtUtc = e.UpdatedAtUtc,
+                LastLoginAtUtc = e.LastLoginAtUtc,
             });
         var list_users_building_new_user_orderByDescending = await list_users_building_new_user
             .OrderByDescending(e => e.CreatedAtUtc).ToListAsync();
@@ -227,7 +227,7 @@ public class UserController : Controller
     [HttpGet("home/users/{id}/show")]
     public async Task<IActionResult> userDetails(int id, CancellationToken cancellationToken)
     {
-        var users = await _userRepository.TableNoTracking.Where(p => p.Id == id).FirstOrDefaultAsync();
+        var user = await _userRepository.TableNoTracking.Where(p => p.Id == id).FirstOrDefaultAsync();
         var query_buildings = _buildingManagerRepository.Table.Include(e => e.Building).Include(e => e.User)
             .Include(e => e.Building.City).Include(e => e.Building.Province)
             .Where(e => e.IsDeleted == false).Where(e => e.UserId == id).Select(e => new AdminListBuildingInfo
@@ -260,9 +260,9 @@ public class UserController : Controller
 
         var list_payment = await query_payments.ToListAsync();
 
-        var wallet_credit = await _walletService.GetWalletUserBalanceAsync(users!.Id);
+        var wallet_credit = await _walletService.GetWalletUserBalanceAsync(user!.Id);
 
-        ViewBag.profileUser = users;
+        ViewBag.profileUser = user;
         ViewBag.list_building = list_buildings;
         ViewBag.list_payment = list_payment;
         ViewBag.wallet_credit = wallet_credit;
@@ -279,11 +279,11 @@ public class UserController : Controller
         if (buildings.Count > 0)
             return Ok(new { message = "این کاربر دارای تعدادی ساختمان می‌باشد. لطفا ابتدا آنها را حذف کنید." });
 
-        var users = await _userRepository.Table.FirstOrDefaultAsync(c => c.Id == id);
-        users!.IsDeleted = true;
-        users!.DeletedAtUtc = DateTime.UtcNow;
+        var user = await _userRepository.Table.FirstOrDefaultAsync(c => c.Id == id);
+        user!.IsDeleted = true;
+        user!.DeletedAtUtc = DateTime.UtcNow;
 
-        await _userRepository.UpdateAsync(users!, cancellationToken);
+        await _userRepository.UpdateAsync(user!, cancellationToken);
         return Ok(new { message = "کاربر با موفقیت حذف شد." });
     }
 

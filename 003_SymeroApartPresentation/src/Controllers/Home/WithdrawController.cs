@@ -138,19 +138,19 @@ public class WithdrawController : Controller
         // before UpdateAsync, so if saving fails the user has already been told.
         if (model.CurrentStep == 1)
         {
-            string text_expert = ".کاربر گرامی کارت بانکی شما تایید شد \n نرم افزار مدیریت ساختمان سهیم";
-            string title_expert = "تایید کارت بانکی";
+            string text = ".کاربر گرامی کارت بانکی شما تایید شد \n نرم افزار مدیریت ساختمان سهیم";
+            string title = "تایید کارت بانکی";
 
             await _pushNotificationService.SendNotificationToUserAsync(
                 withdrawInformation.UserId,
-                title_expert,
-                text_expert
+                title,
+                text
             );
 
             await _notificationService.CreateNotificationAsync(
                 withdrawInformation.UserId,
-                title_expert,
-                text_expert
+                title,
+                text
             );
         }
         

@@ -24,17 +24,17 @@ public class WorkerController : Controller
 {
     #region ctor
 
-    private readonly IRepository<Symero.Apart.Domain.Worker.Workers> _workerRepository;
+    private readonly IRepository<Workers> _workerRepository;
     private readonly IRepository<Entities.User> _userRepository;
     private readonly IRepository<Entities.Province> _provinceRepository;
     private readonly IRepository<WorkerSkill> _workerSkillRepository;
-    private readonly IRepository<Symero.Apart.Domain.Worker.WorkerExpertise> _workerExpertiseRepository;
+    private readonly IRepository<WorkerExpertise> _workerExpertiseRepository;
     public WorkerController(
-        IRepository<Symero.Apart.Domain.Worker.Workers> workerRepository,
+        IRepository<Workers> workerRepository,
         IRepository<Entities.Province> provinceRepository,
         IRepository<Entities.User> userRepository,
         IRepository<WorkerSkill> workerSkillRepository,
-         IRepository<Symero.Apart.Domain.Worker.WorkerExpertise> workerExpertiseRepository)
+         IRepository<WorkerExpertise> workerExpertiseRepository)
     {
         _workerRepository = workerRepository;
         _userRepository = userRepository;
@@ -78,10 +78,10 @@ public class WorkerController : Controller
 
         var list_provinces = await _provinceRepository.TableNoTracking.ToListAsync();
 
-        var list_skills = _workerSkillRepository.Table.OrderBy(e => e.Code).ToList();
-        var List_skills = BuildCategoryTree(list_skills);
-        var list_skills1 = FlattenCategoryTree(List_skills);
-        ViewBag.List_skills = list_skills1;
+        var skills = _workerSkillRepository.Table.OrderBy(e => e.Code).ToList();
+        var skillTree = BuildCategoryTree(skills);
+        var flatSkills = FlattenCategoryTree(skillTree);
+        ViewBag.List_skills = flatSkills;
         ViewBag.List_User = list_users;
         ViewBag.List_Province = list_provinces;
 
@@ -111,11 +111,11 @@ public class WorkerController : Controller
         IFormFile worker_image_emza,
         CancellationToken cancellationToken)
     {
-        var workers = await _workerRepository.TableNoTracking.Where(p => p.UserId == worker_userId).FirstOrDefaultAsync();
+        var existingWorker = await _workerRepository.TableNoTracking.Where(p => p.UserId == worker_userId).FirstOrDefaultAsync();
 
-        if (workers != null)
+        if (existingWorker != null)
         {
-            return Json(new MessageModel<bool, string>(false, $"این متخصص قبلا ثبت نام کرده است"));
+            return Json(new MessageModel<bool, string>(false, "این متخصص قبلا ثبت نام کرده است"));
         }
 
         if (worker_image_personal == null
@@ -127,33 +127,33 @@ public class WorkerController : Controller
             || worker_image_sana == null
             || worker_image_emza == null)
         {
-            return Json(new MessageModel<bool, string>(false, $"لطفا  تصاویر را به طور کامل وارد کنید"));
+            return Json(new MessageModel<bool, string>(false, "لطفا  تصاویر را به طور کامل وارد کنید"));
         }
 
         if (worker_skills == null)
         {
-            return Json(new MessageModel<bool, string>(false, $"یک یا چند مهارت را وارد کنید"));
+            return Json(new MessageModel<bool, string>(false, "یک یا چند مهارت را وارد کنید"));
         }
 
 
         var worker_image_personal_upload = await UploadImageAsync(worker_image_personal, worker_userId);
         if (!worker_image_personal_upload.Success)
         {
-            return Json(new MessageModel<bool, string>(false, $"{worker_image_personal_upload.ErrorMessage}"));
+            return Json(new MessageModel<bool, string>(false, worker_image_personal_upload.ErrorMessage));
         }
         var image_worker_image_personal = worker_image_personal_upload.FileName;
 
         var worker_image_card_meli_upload = await UploadImageAsync(worker_image_card_meli, worker_userId);
         if (!worker_image_card_meli_upload.Success)
         {
-            return Json(new MessageModel<bool, string>(false, $"{worker_image_card_meli_upload.ErrorMessage}"));
+            return Json(new MessageModel<bool, string>(false, worker_image_card_meli_upload.ErrorMessage));
         }
         var image_worker_image_card_meli = worker_image_card_meli_upload.FileName;
 
         var worker_image_shenasname_upload = await UploadImageAsync(worker_image_shenasname, worker_userId);
         if (!worker_image_shenasname_upload.Success)
         {
-            return Json(new MessageModel<bool, string>(false, $"{worker_image_shenasname_upload.ErrorMessage}"));
+            return Json(new MessageModel<bool, string>(false, worker_image_shenasname_upload.ErrorMessage));
         }
         var image_worker_image_shenasname = worker_image_shenasname_upload.FileName;
 
@@ -161,7 +161,7 @@ public class WorkerController : Controller
         var worker_image_mahal_sokonat_upload = await UploadImageAsync(worker_image_mahal_sokonat, worker_userId);
         if (!worker_image_mahal_sokonat_upload.Success)
         {
-            return Json(new MessageModel<bool, string>(false, $"{worker_image_mahal_sokonat_upload.ErrorMessage}"));
+            return Json(new MessageModel<bool, string>(false, worker_image_mahal_sokonat_upload.ErrorMessage));
         }
         var image_worker_image_mahal_sokonat = worker_image_mahal_sokonat_upload.FileName;
 
@@ -169,7 +169,7 @@ public class WorkerController : Controller
         var worker_image_ghabz_ab_upload = await UploadImageAsync(worker_image_ghabz_ab, worker_userId);
         if (!worker_image_ghabz_ab_upload.Success)
         {
-            return Json(new MessageModel<bool, string>(false, $"{worker_image_ghabz_ab_upload.ErrorMessage}"));
+            return Json(new MessageModel<bool, string>(false, worker_image_ghabz_ab_upload.ErrorMessage));
         }
         var image_worker_image_ghabz_ab = worker_image_ghabz_ab_upload.FileName;
 
@@ -177,7 +177,7 @@ public class WorkerController : Controller
         var worker_image_kasbkar_upload = await UploadImageAsync(worker_image_kasbkar, worker_userId);
         if (!worker_image_kasbkar_upload.Success)
         {
-            return Json(new MessageModel<bool, string>(false, $"{worker_image_kasbkar_upload.ErrorMessage}"));
+            return Json(new MessageModel<bool, string>(false, worker_image_kasbkar_upload.ErrorMessage));
         }
         var image_worker_image_kasbkar = worker_image_kasbkar_upload.FileName;
 
@@ -185,7 +185,7 @@ public class WorkerController : Controller
         var worker_image_sana_upload = await UploadImageAsync(worker_image_sana, worker_userId);
         if (!worker_image_sana_upload.Success)
         {
-            return Json(new MessageModel<bool, string>(false, $"{worker_image_sana_upload.ErrorMessage}"));
+            return Json(new MessageModel<bool, string>(false, worker_image_sana_upload.ErrorMessage));
         }
         var image_worker_image_sana = worker_image_sana_upload.FileName;
 
@@ -193,7 +193,7 @@ public class WorkerController : Controller
         var worker_image_emza_upload = await UploadImageAsync(worker_image_emza, worker_userId);
         if (!worker_image_emza_upload.Success)
         {
-            return Json(new MessageModel<bool, string>(false, $"{worker_image_emza_upload.ErrorMessage}"));
+            return Json(new MessageModel<bool, string>(false, worker_image_emza_upload.ErrorMessage));
         }
         var image_worker_image_emza = worker_image_emza_upload.FileName;
 
@@ -201,7 +201,7 @@ public class WorkerController : Controller
         var user = await _userRepository.TableNoTracking.Where(p => p.Id == worker_userId).FirstOrDefaultAsync();
 
 
-        var workerExport = new Symero.Apart.Domain.Worker.Workers
+        var worker = new Workers
         {
             UserId = worker_userId,
             CityId = worker_residence_city_id,
@@ -227,21 +227,21 @@ public class WorkerController : Controller
             IsDeleted = false
         };
 
-        var worker_add_Export = await _workerRepository.AddAsync(workerExport, cancellationToken, true);
+        var addedWorker = await _workerRepository.AddAsync(worker, cancellationToken);
 
-        var worker_add_Skill = JsonConvert.DeserializeObject<List<WorkerSkillModel>>(worker_skills);
+        var selectedSkills = JsonConvert.DeserializeObject<List<WorkerSkillModel>>(worker_skills);
 
-        foreach (var item in worker_add_Skill)
+        foreach (var item in selectedSkills)
         {
-            var workerSkill = new WorkerExpertise
+            var workerExpertise = new WorkerExpertise
             {
-                WorkerId = worker_add_Export.Id,
+                WorkerId = addedWorker.Id,
                 WorkerSkillId = item.Id
             };
-            await _workerExpertiseRepository.AddAsync(workerSkill, cancellationToken, true);
+            await _workerExpertiseRepository.AddAsync(workerExpertise, cancellationToken);
         }
 
-        return Json(new MessageModel<bool, string>(true, $"اطلاعات متخصص با موفقیت ذخیره شد!"));
+        return Json(new MessageModel<bool, string>(true, "اطلاعات متخصص با موفقیت ذخیره شد!"));
 
     }
 
@@ -249,12 +249,12 @@ public class WorkerController : Controller
     public async Task<IActionResult> ShowWorkerDetail(Guid id, CancellationToken cancellationToken)
     {
         var worker = await _workerRepository.TableNoTracking.Include(p => p.City).Include(p => p.BirthCity).Where(p => p.Id == id).FirstOrDefaultAsync();
-        var workerExperience = await _workerExpertiseRepository.TableNoTracking.Include(p => p.WorkerSkill).Where(p => p.WorkerSkill != null && p.WorkerId == id).ToListAsync();
+        var workerExpertise = await _workerExpertiseRepository.TableNoTracking.Include(p => p.WorkerSkill).Where(p => p.WorkerSkill != null && p.WorkerId == id).ToListAsync();
         var list_provinces = await _provinceRepository.TableNoTracking.ToListAsync();
 
         ViewBag.List_Province = list_provinces;
         ViewBag.show_worker = worker;
-        ViewBag.show_worker_experience = workerExperience;
+        ViewBag.show_worker_experience = workerExpertise;
         return View("~/Views/Home/Workers/Show.cshtml");
     }
 
@@ -265,15 +265,15 @@ public class WorkerController : Controller
 
         if (worker_status != 1 && string.IsNullOrWhiteSpace(worker_reason))
         {
-            return Json(new MessageModel<bool, string>(false, $"لطفا دلیل رد شدن یا تایید نکردن را بنویسید"));
+            return Json(new MessageModel<bool, string>(false, "لطفا دلیل رد شدن یا تایید نکردن را بنویسید"));
         }
 
         worker.Status = worker_status;
         worker.RejectionReason = worker_reason;
 
-        await _workerRepository.UpdateAsync(worker, cancellationToken, true);
+        await _workerRepository.UpdateAsync(worker, cancellationToken);
 
-        return Json(new MessageModel<bool, string>(true, $"اطلاعات بروز رسانی شد"));
+        return Json(new MessageModel<bool, string>(true, "اطلاعات بروز رسانی شد"));
     }
 
     [HttpGet("home/services/workers/{id}/edit")]
@@ -358,16 +358,16 @@ public class WorkerController : Controller
         worker.MarriageStatus = worker_marriage;
         worker.Gender = worker_gender;
 
-        await _workerRepository.UpdateAsync(worker, cancellationToken, true);
+        await _workerRepository.UpdateAsync(worker, cancellationToken);
 
         return Json(new MessageModel<bool, string>(true, "اطلاعات متخصص به روز شد"));
     }
 
 
     [NonAction]
-    public async Task<UploadResponse> UploadImageAsync(IFormFile file_image, int UserId)
+    public async Task<UploadResponse> UploadImageAsync(IFormFile file_image, int userId)
     {
-        var uploadPath = Path.Combine("\\BmsStorage", "Content", "KycAttachments", UserId.ToString());
+        var uploadPath = Path.Combine("\\BmsStorage", "Content", "KycAttachments", userId.ToString());
 
 
         if (!Directory.Exists(uploadPath))
@@ -411,7 +411,7 @@ public class WorkerController : Controller
             return new UploadResponse
             {
                 Success = true,
-                FileName = UserId.ToString() + '/' + fileName
+                FileName = userId.ToString() + '/' + fileName
             };
         }
 
@@ -453,9 +453,9 @@ public class WorkerController : Controller
         return bitmap;
     }
 
-    private List<ServiceCategoryDto> BuildCategoryTree(IEnumerable<WorkerSkill> skill, int level = 0)
+    private List<ServiceCategoryDto> BuildCategoryTree(IEnumerable<WorkerSkill> skills, int level = 0)
     {
-        var lookup = skill.ToLookup(c => c.ParentId);
+        var lookup = skills.ToLookup(c => c.ParentId);
         List<ServiceCategoryDto> BuildTree(Guid? parentId, int currentLevel, string? parentName)
         {
             return lookup[parentId]?.OrderBy(c => c.Order)
