@@ -23,11 +23,11 @@ public class CreateUnpaidUserPaymentFromChargeInfoSchedule : IInvocable
     private readonly INotificationService _notificationService;
 
     public CreateUnpaidUserPaymentFromChargeInfoSchedule(IRepository<UserPayment> userPaymentRepository,
-        IRepository<BuildingChargeInfo> buildingChargeInroRepository, IShortLinkService shortLinkService,
+        IRepository<BuildingChargeInfo> buildingChargeInfoRepository, IShortLinkService shortLinkService,
         INotificationService notificationService, ISmsSender smsSender)
     {
         _userPaymentRepository = userPaymentRepository;
-        _buildingChargeInfoRepository = buildingChargeInroRepository;
+        _buildingChargeInfoRepository = buildingChargeInfoRepository;
         _smsSender = smsSender;
         _shortLinkService = shortLinkService;
         _notificationService = notificationService;
@@ -42,7 +42,7 @@ public class CreateUnpaidUserPaymentFromChargeInfoSchedule : IInvocable
             // date, not UTC, so a job run near midnight UTC still matches the building's local
             // billing day.
             var iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
-            var usersBasedOnRoles = await _buildingChargeInfoRepository.Table
+            var dueChargeInfos = await _buildingChargeInfoRepository.Table
                 .Where(p => p.IsDeleted == false && p.periodOfTimeAtUtc != null)
                 .Where(p => p.periodOfTimeAtUtc.Value.Day == iranTime.Day &&
                             p.periodOfTimeAtUtc.Value.Month == iranTime.Month &&
@@ -53,7 +53,7 @@ public class CreateUnpaidUserPaymentFromChargeInfoSchedule : IInvocable
                 .ThenInclude(p => p.User)
                 .ToListAsync();
 
-            foreach (var chargeInfo in usersBasedOnRoles)
+            foreach (var chargeInfo in dueChargeInfos)
             {
                 foreach (var unit in chargeInfo.Building.Units)
                 {
@@ -79,59 +79,58 @@ public class CreateUnpaidUserPaymentFromChargeInfoSchedule : IInvocable
                         .FirstOrDefaultAsync();
                     if (userPayment is null)
                     {
-                        var calculatePayment = decimal.Zero;
+                        var paymentAmount = decimal.Zero;
                         if (chargeInfo.ChargeShareType == "equal")
                         {
                             // The divisor counts every unit, including units skipped for having no
                             // resident. For example, 1,000,000 over 4 units gives 250,000 per
                             // unit.
-                            calculatePayment = chargeInfo.Amount / chargeInfo.Building.Units.Count;
+                            paymentAmount = chargeInfo.Amount / chargeInfo.Building.Units.Count;
                         }
                         else if (chargeInfo.ChargeShareType == "person")
                         {
                             var totalResidents = 0; // تعریف متغیر برای جمع کردن تعداد ساکنان
-                            foreach (var p in chargeInfo.Building.Units)
+                            foreach (var buildingUnit in chargeInfo.Building.Units)
                             {
                                 // TotalResidentsInUnit is summed over all residents of every unit,
                                 // so it is the building's head count.
-                                totalResidents = totalResidents + p.Residents.Sum(p => p.TotalResidentsInUnit);
+                                totalResidents = totalResidents + buildingUnit.Residents.Sum(p => p.TotalResidentsInUnit);
                             }
 
-                            var p1 = chargeInfo.Amount * totalResidents; // محاسبه number1
-                            var p2 = totalResidents; // محاسبه number2
+                            var amountForAllResidents = chargeInfo.Amount * totalResidents;
                             // This works out to Amount whenever the head count is non-zero. A head
                             // count of zero throws DivideByZeroException, which the outer catch
                             // turns into an error notification, ending the run.
-                            var p3 = p1 / p2; // محاسبه پرداختی نهایی
+                            var amountPerResident = amountForAllResidents / totalResidents; // محاسبه پرداختی نهایی
 
                             // The unit pays Amount once for each person in it, e.g. 3 people at
                             // 200,000 gives 600,000.
-                            calculatePayment = p3 * unit.Residents.Sum(p => p.TotalResidentsInUnit);
+                            paymentAmount = amountPerResident * unit.Residents.Sum(p => p.TotalResidentsInUnit);
                         }
                         else if (chargeInfo.ChargeShareType == "square")
                         {
                             // Amount is treated as a per-area rate, e.g. 5,000 × 80 gives 400,000.
-                            calculatePayment = chargeInfo.Amount * unit.Meterage;
+                            paymentAmount = chargeInfo.Amount * unit.Meterage;
                         }
 
                         // The share is scaled by the number of months in the period, and the cast
                         // drops any fraction. For example, 250,000 × 3 gives 750,000, and
                         // 333,333.33 × 1 gives 333,333.
-                        calculatePayment = (long)(calculatePayment * chargeInfo.periodOfTime);
+                        paymentAmount = (long)(paymentAmount * chargeInfo.periodOfTime);
 
                         long displayId = 0;
                         // "private" charges create no bill and send no message, yet their billing
                         // date still moves forward below.
                         if (chargeInfo.ChargeShareType != ChargeShareType.UnitBasedCharge)
                         {
-                            var createUserPayment = await _userPaymentRepository.AddAsync(
+                            var createdUserPayment = await _userPaymentRepository.AddAsync(
                                 new UserPayment
                                 {
                                     BuildingChargeInfo = chargeInfo,
                                     IsPaid = false,
                                     Unit = unit,
                                     User = unitResident.User,
-                                    Amount = calculatePayment,
+                                    Amount = paymentAmount,
                                     building = chargeInfo.Building,
                                     UserPaymentSource = UserPaymentSource.ScheduleChargeInfo,
                                     PayBy = PayBy.None,
@@ -140,13 +139,13 @@ public class CreateUnpaidUserPaymentFromChargeInfoSchedule : IInvocable
                                 });
                             // The payment link in the message is built from this DisplayId, so the
                             // bill must be saved first.
-                            displayId = createUserPayment.DisplayId;
+                            displayId = createdUserPayment.DisplayId;
                         }
 
                         if (chargeInfo.ChargeShareType != ChargeShareType.UnitBasedCharge)
                         {
                             var message =
-                                $"یک صورتحساب جدید به مبلغ {(long)calculatePayment} با عنوان {chargeInfo.Title} برای شما در ساختمان {chargeInfo.Building.Name} ثبت شده است .\n{_shortLinkService.getShortLinkFromUserPayment(displayId)}";
+                                $"یک صورتحساب جدید به مبلغ {(long)paymentAmount} با عنوان {chargeInfo.Title} برای شما در ساختمان {chargeInfo.Building.Name} ثبت شده است .\n{_shortLinkService.getShortLinkFromUserPayment(displayId)}";
                             
                             // A message that fails for one resident is reported and does not stop the
                             // other units' bills or the date moving on.
@@ -169,13 +168,13 @@ public class CreateUnpaidUserPaymentFromChargeInfoSchedule : IInvocable
 
                 try
                 {
-                    var edit = await _buildingChargeInfoRepository.Table
+                    var chargeInfoToUpdate = await _buildingChargeInfoRepository.Table
                         .FirstOrDefaultAsync(p => p.Id == chargeInfo.Id);
 
                     // Moving the date forward by periodOfTime months keeps this charge from
                     // matching again until its next period begins.
-                    edit.periodOfTimeAtUtc = edit.periodOfTimeAtUtc?.AddMonths(chargeInfo.periodOfTime);
-                    await _buildingChargeInfoRepository.UpdateAsync(edit);
+                    chargeInfoToUpdate.periodOfTimeAtUtc = chargeInfoToUpdate.periodOfTimeAtUtc?.AddMonths(chargeInfo.periodOfTime);
+                    await _buildingChargeInfoRepository.UpdateAsync(chargeInfoToUpdate);
                 }
                 catch (Exception e)
                 {

@@ -21,7 +21,7 @@ namespace Symero.Apart.Presentation.Schedules
             IRepository<CustomBuildingUnitsChargeInfo> customBuildingUnitsChargeInfoRepository,
             IRepository<Entities.User> userRepository,
             IRepository<Domain.Payments.UserPayment> userPaymentRepository,
-            IRepository<Domain.Charge.BuildingChargeInfo> buildingChargeInroRepository,
+            IRepository<Domain.Charge.BuildingChargeInfo> buildingChargeInfoRepository,
             ISmsSender smsSender,
             IShortLinkService shortLinkService
             )
@@ -29,7 +29,7 @@ namespace Symero.Apart.Presentation.Schedules
             _customBuildingUnitsChargeInfoRepository = customBuildingUnitsChargeInfoRepository;
             _userRepository = userRepository;
             _userPaymentRepository = userPaymentRepository;
-            _buildingChargeInfoRepository = buildingChargeInroRepository;
+            _buildingChargeInfoRepository = buildingChargeInfoRepository;
             _smsSender = smsSender;
             _shortLinkService = shortLinkService;
             // "Asia/Tehran" is an IANA id. FindSystemTimeZoneById throws TimeZoneNotFoundException
@@ -48,13 +48,13 @@ namespace Symero.Apart.Presentation.Schedules
                 // Due day is matched against the Tehran calendar day, not the UTC day, so a charge
                 // due on the 5th is billed on the Tehran 5th even while UTC is still the 4th. A
                 // due day of 31 never matches in shorter months.
-                var customChargeInfoes = await _customBuildingUnitsChargeInfoRepository.Table.Where(p => p.MonthlyPaymentAtUtc.Day == iranTime.Day)
+                var customChargeInfos = await _customBuildingUnitsChargeInfoRepository.Table.Where(p => p.MonthlyPaymentAtUtc.Day == iranTime.Day)
                     .Include(p => p.Building)
                     .ThenInclude(p => p.Units)
                     .ThenInclude(p => p.Residents)
                     .ThenInclude(p => p.User)
                     .ToListAsync();
-                foreach(var customChargeInfo in customChargeInfoes)
+                foreach(var customChargeInfo in customChargeInfos)
                 {
                     // The resident with the highest Id is taken as the current occupant. A unit
                     // with no residents gets no bill.

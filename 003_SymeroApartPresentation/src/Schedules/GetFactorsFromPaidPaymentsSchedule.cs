@@ -82,7 +82,7 @@ namespace Symero.Apart.Presentation.Schedules
                                 // The old row is saved as no longer the latest before the new one is
                                 // added, so at most one row per factor stays marked latest.
                                 factorStatus.IsTheLast = false;
-                                await _serviceFactorStatusRepository.UpdateAsync(factorStatus, CancellationToken.None, true);
+                                await _serviceFactorStatusRepository.UpdateAsync(factorStatus);
 
                                 factorStatus.Status = "5";
                                 // Clearing the id lets the same tracked object be inserted as a
@@ -90,13 +90,13 @@ namespace Symero.Apart.Presentation.Schedules
                                 factorStatus.Id = Guid.Empty;
                                 factorStatus.CreatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
                                 factorStatus.IsTheLast = true;
-                                await _serviceFactorStatusRepository.AddAsync(factorStatus, CancellationToken.None, true);
+                                await _serviceFactorStatusRepository.AddAsync(factorStatus);
 
                                 factor.Status = "5";
-                                await _serviceFactorRepository.UpdateAsync(factor, CancellationToken.None, true);
-                                var _fullname = factor.User.FirstName + " " + factor.User.LastName;
+                                await _serviceFactorRepository.UpdateAsync(factor);
+                                var fullName = factor.User.FirstName + " " + factor.User.LastName;
 
-                                string text_expert = $"درخواست شما به شماره فاکتور {factor.TrackingId} در زمینه {factor.Category.Name} توسط کارفرما {_fullname} پرداخت گردید. ";
+                                string text_expert = $"درخواست شما به شماره فاکتور {factor.TrackingId} در زمینه {factor.Category.Name} توسط کارفرما {fullName} پرداخت گردید. ";
                                 string title_expert = "پرداخت هزینه توسط کارفرما";
                                 // ارسال نوتیفیکیشن
                                 await _pushNotificationService.SendNotificationToUserAsync(factorStatus.Worker.UserId, title_expert, text_expert);

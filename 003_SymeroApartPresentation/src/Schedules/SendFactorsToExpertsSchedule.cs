@@ -54,32 +54,32 @@ namespace Symero.Apart.Presentation.Schedules
                 
                 // Only factors still in status "0" are read; once a factor is set to "1" below,
                 // later runs skip it.
-                var Factors = await _serviceFactorRepository.Table.Include(x => x.Category).Where(f => f.Status == "0")
+                var factors = await _serviceFactorRepository.Table.Include(x => x.Category).Where(f => f.Status == "0")
                                                                                                        .ToListAsync();
 
-                foreach (var factor in Factors)
+                foreach (var factor in factors)
                 {
-                    Guid? ProvinceId = null;
-                    Guid? CityId = null;
+                    Guid? provinceId = null;
+                    Guid? cityId = null;
                     // The user address takes precedence over the building; with neither, or with
                     // its row missing (a deleted building), province and city stay null and the
                     // expert match runs with null location values.
                     if (factor.AddressId != null)
                     {
                         var userAddress = await _userAddressRepository.Table.Where(p => p.Id == factor.AddressId).FirstOrDefaultAsync();
-                        ProvinceId = userAddress?.ProvinceId;
-                        CityId = userAddress?.CityId;
+                        provinceId = userAddress?.ProvinceId;
+                        cityId = userAddress?.CityId;
                     }
                     else if (factor.BuildingId != null)
                     {
                         var building = await _buildingRepository.Table.Where(p => p.Id == factor.BuildingId).FirstOrDefaultAsync();
-                        ProvinceId = building?.ProvinceId;
-                        CityId = building?.CityId;
+                        provinceId = building?.ProvinceId;
+                        cityId = building?.CityId;
                     }
                     // Experts must hold the factor's category as a skill, have worker status 1,
                     // and sit in the same province and city.
                     var experts = await _workerExpertiseRepository.Table.Include(ex => ex.Worker).Include(ex => ex.Worker.User).Include(ex => ex.WorkerSkill).Where(ex => ex.WorkerSkillId == factor.CategoryId && ex.Worker.Status == 1 &&
-                    ex.Worker.ProvinceId == ProvinceId && ex.Worker.CityId == CityId).ToListAsync();
+                    ex.Worker.ProvinceId == provinceId && ex.Worker.CityId == cityId).ToListAsync();
                     foreach (var expert in experts)
                     {
                         // The requesting user is never sent their own request when they are also
@@ -98,11 +98,11 @@ namespace Symero.Apart.Presentation.Schedules
                                 IsDeleted = false
                             };
                             Domain.services.ServiceFactorStatus changeStatus=new Domain.services.ServiceFactorStatus();
-                            var factorChange = await _factorStatusRepository.AddAsync(factorStatus, CancellationToken.None, true);
+                            await _factorStatusRepository.AddAsync(factorStatus);
                             // The factor moves to "1" once per expert; with no matching experts it
                             // stays at "0" and is processed again next run.
                             factor.Status = "1";
-                            await _serviceFactorRepository.UpdateAsync(factor, CancellationToken.None, true);
+                            await _serviceFactorRepository.UpdateAsync(factor);
 
                             // ارسال نوتیفیکیشن
                             if (changeStatus != null)

@@ -21,17 +21,17 @@ public class SendNotificationForDelayedUserPaymentSchedule : IInvocable
         private readonly ISmsSender _smsSender;
         private readonly IShortLinkService _shortLinkService;
         private readonly INotificationService _notificationService;
-        private readonly IRepository<SendSmsAllowance> _sendSmsAllowance;
+        private readonly IRepository<SendSmsAllowance> _sendSmsAllowanceRepository;
             
         public SendNotificationForDelayedUserPaymentSchedule(IRepository<UserPayment> userPaymentRepository,
             ISmsSender smsSender, IShortLinkService shortLinkService, INotificationService notificationService,
-            IRepository<SendSmsAllowance> sendSmsAllowance)
+            IRepository<SendSmsAllowance> sendSmsAllowanceRepository)
         {
             _userPaymentRepository = userPaymentRepository;
             _smsSender = smsSender;
             _shortLinkService = shortLinkService;
             _notificationService = notificationService;
-            _sendSmsAllowance = sendSmsAllowance;
+            _sendSmsAllowanceRepository = sendSmsAllowanceRepository;
         }
 
         public async Task Invoke()
@@ -68,7 +68,7 @@ public class SendNotificationForDelayedUserPaymentSchedule : IInvocable
                     // The text is sent before the in-app notification, so a failure in the sender
                     // stops the notification for this payment and for every later payment in the
                     // run.
-                    await IsAllowance(item.UserId, item.User.UserName, text, item.building.Id);
+                    await SendSmsIfAllowedAsync(item.UserId, item.User.UserName, text, item.building.Id);
 
                     await _notificationService.CreateNotificationAsync(item.User.Id, "پیام یاداوری جهت شارژ های ماهانه",
                         text, item.BuildingId, item.UnitId);
@@ -105,12 +105,12 @@ public class SendNotificationForDelayedUserPaymentSchedule : IInvocable
         /// Sends the text only when an allowance row exists for this exact building and user pair;
         /// with no such row nothing is sent.
         /// </summary>
-        private async Task IsAllowance(int userId, string phoneNumber, string text, Guid buildingId)
+        private async Task SendSmsIfAllowedAsync(int userId, string phoneNumber, string text, Guid buildingId)
         {
-            var sendSmsaAllowance = await _sendSmsAllowance.TableNoTracking
+            var sendSmsAllowance = await _sendSmsAllowanceRepository.TableNoTracking
                 .Where(b=>b.BuildingId==buildingId  &&  b.UserId==userId)
                 .FirstOrDefaultAsync();
-            if (sendSmsaAllowance is not null)
+            if (sendSmsAllowance is not null)
             {
                 await _smsSender.SendAsync(userId, "delayedUserPayment", phoneNumber,
                     text, buildingId.ToString());

@@ -39,15 +39,15 @@ public class UpdatePackageManagerFromUserPayment : IInvocable
 
             foreach (var payment in allPayments)
             {
-               // Managers whose IsPackageActive is DeActived are left untouched by this job.
-               var workManager = await _packageManagerRepository.Table.Where(f => f.IsPackageActive != (int)PackageActive.DeActived).Where(f => f.Id == payment.PackageManagerId).FirstOrDefaultAsync();
+                // Managers whose IsPackageActive is DeActived are left untouched by this job.
+                var packageManager = await _packageManagerRepository.Table.Where(f => f.IsPackageActive != (int)PackageActive.DeActived).Where(f => f.Id == payment.PackageManagerId).FirstOrDefaultAsync();
 
-                if (workManager != null)
+                if (packageManager != null)
                 {
-                    workManager.IsPackageActive = (int)PackageActive.Actived;
+                    packageManager.IsPackageActive = (int)PackageActive.Actived;
                     // The update time takes the payment time rather than the time of this run.
-                    workManager.UpdatedAtUtc = payment.PaymentAtUtc;
-                    await _packageManagerRepository.UpdateAsync(workManager,CancellationToken.None,true);
+                    packageManager.UpdatedAtUtc = payment.PaymentAtUtc;
+                    await _packageManagerRepository.UpdateAsync(packageManager);
                 }
             }
         }

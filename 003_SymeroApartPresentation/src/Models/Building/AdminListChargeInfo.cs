@@ -1,7 +1,7 @@
 namespace Symero.Apart.Presentation.Models.Building
 {
     /// <summary>
-    /// Row for the admin charge list; Mobile is explicitly initialised to null.
+    /// Row for the admin charge list.
     /// </summary>
     public class AdminListChargeInfo
     {
@@ -9,7 +9,7 @@ namespace Symero.Apart.Presentation.Models.Building
 
         public string BuildingName { get; set; }
         public decimal Amount { get; set; }
-        public string Mobile { get; set; } = null;
+        public string Mobile { get; set; }
         public string ChargeShareType { get; set; }
 
         public string? FullName { get; set; }

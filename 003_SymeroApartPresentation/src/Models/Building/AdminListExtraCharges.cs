@@ -11,7 +11,7 @@ namespace Symero.Apart.Presentation.Models.Building
 
         public string BuildingName { get; set; }
         public decimal Amount { get; set; }
-        public string Mobile { get; set; } = null;
+        public string Mobile { get; set; }
         public string ChargeShareType { get; set; }
 
         public string? FullName { get; set; }

@@ -12,12 +12,12 @@ public class UserProfileRequestModel
     public string profilePicture { get; set; }
     public string nationalCode { get; set; }
         
-    public List<BuildingModelForBuildingUser> Buildings { get; set; }  = new List < BuildingModelForBuildingUser >() ;
+    public List<BuildingModelForBuildingUser> Buildings { get; set; } = new List<BuildingModelForBuildingUser>();
     /// <summary>
     /// Holds one inner list of units per building; the lists are never null because both start out
     /// empty.
     /// </summary>
-    public List<List<UnitModelForUnitUser>> Units { get; set; }  = new List <List <UnitModelForUnitUser >>();
+    public List<List<UnitModelForUnitUser>> Units { get; set; } = new List<List<UnitModelForUnitUser>>();
 }
 
 /// <summary>
