@@ -7,7 +7,6 @@ using Symero.Apart.Domain.Services;
 using Symero.Apart.Domain.Sms;
 using Symero.Apart.Domain.Worker;
 using Symero.Apart.WebInfra.Filters;
-using Data.Repositories;
 using Entities;
 
 namespace Symero.Apart.Presentation.Controllers;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Coravel.Invocable;
-using Data.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Symero.Apart.Domain.Building;
 using Symero.Apart.Domain.Charge;

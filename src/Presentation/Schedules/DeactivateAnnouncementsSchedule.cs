@@ -1,6 +1,5 @@
 using Coravel.Invocable;
 using Common.Exceptions;
-using Data.Repositories;
 using Symero.Apart.Domain.Announcement;
 using Symero.Apart.Domain.services;
 using Symero.Apart.Domain.Translation;

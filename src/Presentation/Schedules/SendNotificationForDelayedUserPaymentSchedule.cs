@@ -1,6 +1,5 @@
 using Coravel.Invocable;
 using Microsoft.EntityFrameworkCore;
-using Symero.Apart.Domain.FeatureAllowance.CustomSms;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Domain.Sms;
 using Symero.Apart.Services.Services.ShortMessageService;

@@ -1,4 +1,3 @@
-using Services.Common;
 
 namespace Services.DataInitializer
 {

@@ -1,10 +1,8 @@
 using Common;
-using Data.Repositories;
 using Entities;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 using Microsoft.Extensions.Configuration;
-using Services.Common;
 using System.Net.Http;
 
 namespace Services.DataInitializer

@@ -8,7 +8,6 @@ using Symero.Apart.Domain;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Services.Common;
 using Symero.Apart.Services.Models.InternalPayment;
-using Symero.Apart.Utility.Extentions;
 
 namespace Symero.Apart.Services.InternalPayment;
 

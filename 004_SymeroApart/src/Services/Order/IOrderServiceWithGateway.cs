@@ -4,9 +4,7 @@ using System.Threading;
 using Symero.Apart.Domain.Order;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Domain.Product;
-using Symero.Apart.Services.Models.PaymentGateway;
 using Symero.Apart.Services.PaymentGateway;
-using static Symero.Apart.Services.Setting.SiteSetting;
 
 namespace Symero.Apart.Services.Order
 {

@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Data.Repositories;
 using Symero.Apart.Services.Inax;
 using Symero.Apart.Services.InternalPayment;
 using Symero.Apart.Services.PaymentGateway;

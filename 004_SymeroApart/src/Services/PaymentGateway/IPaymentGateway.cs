@@ -1,8 +1,6 @@
 using Parbad;
 using Parbad.Gateway.ZarinPal;
 using System.ComponentModel.DataAnnotations;
-using Symero.Apart.Services.Models.PaymentGateway;
-using static Symero.Apart.Services.Setting.SiteSetting;
 
 namespace Symero.Apart.Services.PaymentGateway
 {

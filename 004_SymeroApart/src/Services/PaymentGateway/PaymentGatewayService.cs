@@ -6,7 +6,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Parbad;
 using Symero.Apart.Domain.Payments;
-using Data.Repositories;
 using Parbad.AspNetCore;
 using Parbad.Gateway.ZarinPal;
 using Parbad.InvoiceBuilder;

@@ -1,5 +1,4 @@
 using Symero.Apart.Domain.Order;
-using Symero.Apart.Services.ShortLink.Models;
 
 namespace Symero.Apart.Services.ShortLink
 {

@@ -1,6 +1,5 @@
 using Asp.Versioning;
 using Common.Exceptions;
-using Data.Repositories;
 using Entities;
 using Symero.Apart.Domain.Building;
 using Symero.Apart.Domain.services;

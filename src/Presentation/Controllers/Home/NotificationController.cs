@@ -17,7 +17,6 @@ using Symero.Apart.Presentation.EndUser.Services.Notification;
 using Symero.Apart.Presentation.Models.PushNotification;
 using Symero.Apart.Presentation.Models.Sms;
 using Symero.Apart.Presentation.Models.Upload;
-using Symero.Apart.Presentation.Models.User;
 using Symero.Apart.Services.PushNotification;
 using Symero.Apart.Utilities.Utilities;
 using static System.Net.WebRequestMethods;

@@ -1,7 +1,6 @@
 using Asp.Versioning;
 using Common;
 using Common.Exceptions;
-using Data.Repositories;
 using Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;

@@ -1,7 +1,6 @@
 using Asp.Versioning;
 using Common;
 using Common.Exceptions;
-using Data.Repositories;
 using Symero.Apart.Presentation.EndUser.Services.Notification;
 using Symero.Apart.Presentation.EndUser.Services.Building.Contracts;
 using Entities;

@@ -1,4 +1,3 @@
-using Data.Repositories;
 using Symero.Apart.Domain.Building;
 using Symero.Apart.Domain.Base;
 using Symero.Apart.Presentation.Models.ChangeBuildingManager;

@@ -2,7 +2,6 @@ using Asp.Versioning;
 using WebFramework.Api;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Data.Repositories;
 namespace Symero.Apart.Presentation.Controllers.v1
 {
     [ApiVersion("1")]

@@ -5,7 +5,6 @@ using WebFramework.Api;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Data.Repositories;
 using Symero.Apart.Domain.Worker;
 using Symero.Apart.Presentation.Models.Worker;
 using Symero.Apart.Domain.Translation;

@@ -1,7 +1,6 @@
 using Asp.Versioning;
 using Common;
 using Common.Exceptions;
-using Common.Extensions;
 using Entities;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;

@@ -1,6 +1,5 @@
 using Asp.Versioning;
 using Common;
-using Data.Repositories;
 using Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -11,7 +10,6 @@ using Symero.Apart.Domain.Order;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Domain.Product;
 using Symero.Apart.Domain.Translation;
-using Symero.Apart.Domain.Wallet;
 using Symero.Apart.Presentation.EndUser.Services.Notification;
 using Symero.Apart.Presentation.EndUser.Services.Wallet;
 using Symero.Apart.Presentation.Models.Inax;

@@ -1,8 +1,6 @@
 using Asp.Versioning;
 using Common;
-using Data.Repositories;
 using Entities;
-using Entities.DTOs.Building;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -14,7 +12,6 @@ using Symero.Apart.Domain.services;
 using Symero.Apart.Domain.Worker;
 using WebFramework.Api;
 using Symero.Apart.Domain.Init;
-using Symero.Apart.Services.Dtos;
 
 namespace Symero.Apart.Presentation.Controllers.v1;
 

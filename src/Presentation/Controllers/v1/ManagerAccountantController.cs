@@ -1,8 +1,6 @@
 using Asp.Versioning;
 using Common;
-using Data.Repositories;
 using Entities;
-using Infrastructure;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;

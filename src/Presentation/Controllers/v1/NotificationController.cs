@@ -1,4 +1,3 @@
-using Data.Repositories;
 using Entities;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;

@@ -1,5 +1,4 @@
 using Asp.Versioning;
-using Data.Repositories;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System;

@@ -1,5 +1,4 @@
 using Common;
-using Data.Repositories;
 using Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

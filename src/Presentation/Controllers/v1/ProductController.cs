@@ -1,4 +1,3 @@
-using Data.Repositories;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Symero.Apart.Domain.Product;

@@ -1,7 +1,6 @@
 using Asp.Versioning;
 using Common.Exceptions;
 using Common;
-using Common.Utilities;
 using Entities;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -10,7 +9,6 @@ using Microsoft.EntityFrameworkCore;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using Data.Repositories;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Domain.Translation;
 using Symero.Apart.WebInfra.ValidateNationalCode;

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using WebFramework.Api;
-using Data.Repositories;
 using Symero.Apart.Presentation.Models;
 using Symero.Apart.Presentation.Models.Sms;
 using Symero.Apart.Domain.Building;

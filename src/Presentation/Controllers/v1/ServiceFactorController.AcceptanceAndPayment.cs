@@ -12,7 +12,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Data.Repositories;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Domain.services;
 using Symero.Apart.Domain.Translation;
@@ -26,7 +25,6 @@ using Entities;
 using Symero.Apart.Domain.Worker;
 using System.Linq.Expressions;
 using Common;
-using Common.Utilities;
 using NetTopologySuite.Geometries;
 
 

@@ -1,7 +1,6 @@
 using Asp.Versioning;
 using Common;
 using Common.Exceptions;
-using Common.Utilities;
 using Entities;
 using WebFramework.Api;
 using Symero.Apart.Domain.services;

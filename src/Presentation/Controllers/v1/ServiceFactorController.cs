@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Common;
 using WebFramework.Api;
 using Symero.Apart.Services.Services.ShortMessageService;
-using Data.Repositories;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Domain.Translation;
 using Symero.Apart.Services.ShortLink;

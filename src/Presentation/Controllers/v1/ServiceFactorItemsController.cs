@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using Autofac.Extensions.DependencyInjection;
 using Common;
 using Common.Exceptions;
-using Data.Repositories;
 using Entities;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

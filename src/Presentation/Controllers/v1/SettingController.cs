@@ -2,7 +2,6 @@ using System.Security.Principal;
 using Asp.Versioning;
 using Common;
 using Common.Exceptions;
-using Data.Repositories;
 using Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

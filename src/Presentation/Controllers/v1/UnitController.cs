@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using Asp.Versioning;
 using Common;
 using Common.Exceptions;
-using Data.Repositories;
 using Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;

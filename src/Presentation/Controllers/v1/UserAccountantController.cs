@@ -1,22 +1,17 @@
 using Asp.Versioning;
 using Common;
 using Common.Exceptions;
-using Common.ListFilter;
-using Common.Paging;
-using Common.WebApplicationFramework;
 using Entities;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Data.Repositories;
 using Symero.Apart.Domain;
 using Symero.Apart.Domain.Building;
 using Symero.Apart.Domain.Charge;
 using Symero.Apart.Domain.ExtraCost;
 using Symero.Apart.Domain.services;
 using Symero.Apart.Domain.Translation;
-using Symero.Apart.Domain.Wallet;
 using Symero.Apart.Presentation.Models.Users;
 using WebFramework.Api;
 

@@ -1,8 +1,6 @@
 using Asp.Versioning;
 using Common;
 using Common.Exceptions;
-using Data.Contracts;
-using Data.Repositories;
 using Entities;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;

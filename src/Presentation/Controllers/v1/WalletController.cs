@@ -8,7 +8,6 @@ using Asp.Versioning;
 using Common;
 using Common.Exceptions;
 using Data;
-using Data.Repositories;
 using Entities;
 using Symero.Apart.Presentation.EndUser.Services.Wallet;
 using Symero.Apart.Presentation.EndUser.Services.Wallet.Models;

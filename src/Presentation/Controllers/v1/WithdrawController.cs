@@ -3,7 +3,6 @@ using Common;
 using Common.Exceptions;
 using Coravel.Queuing.Interfaces;
 using Data;
-using Data.Repositories;
 using Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;

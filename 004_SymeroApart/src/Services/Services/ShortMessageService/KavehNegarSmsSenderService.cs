@@ -1,6 +1,5 @@
 using Common;
 using Common.Exceptions;
-using Data.Repositories;
 using Kavenegar;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;

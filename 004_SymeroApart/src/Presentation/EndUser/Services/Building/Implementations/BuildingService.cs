@@ -1,6 +1,5 @@
 using Common;
 using Microsoft.EntityFrameworkCore;
-using Data.Repositories;
 using Symero.Apart.Domain.Building;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Presentation.EndUser.Services.Building.Contracts;

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations;
 using Common;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using Data.Repositories;
 using Symero.Apart.Domain.Building;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Presentation.EndUser.Services.Unit.Contracts;

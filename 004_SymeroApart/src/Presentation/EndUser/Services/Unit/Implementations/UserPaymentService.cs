@@ -1,5 +1,4 @@
 using Common;
-using Data.Repositories;
 using Symero.Apart.Domain.Payments;
 using Symero.Apart.Presentation.EndUser.Services.Unit.Contracts;
 using Symero.Apart.Presentation.EndUser.Services.Unit.Models.UserPayment;
