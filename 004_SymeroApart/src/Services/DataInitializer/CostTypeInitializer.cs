@@ -32,7 +32,7 @@ public class CostTypeInitializer : IDataInitializer, ITransientDependency
         foreach (var costType in costTypes)
         {
             if (!_costTypeRepository.Table.Any(p => p.masterKey == costType.Key))
-                _costTypeRepository.Add(new CostType { masterKey = costType.Key, Title = costType.Value }, true);
+                _costTypeRepository.Add(new CostType { masterKey = costType.Key, Title = costType.Value });
         }
         return Task.CompletedTask;
     }

@@ -20,7 +20,7 @@ public class HeaderCategoryInitializer : IDataInitializer, ITransientDependency
     public Task InitializeData()
     {
         if (!_headerCategoryRepository.Table.Any(p => p.UniqWord == "home"))
-            _headerCategoryRepository.Add(new HeaderCategory { UniqWord = "home" }, true);
+            _headerCategoryRepository.Add(new HeaderCategory { UniqWord = "home" });
         return Task.CompletedTask;
     }
 }

@@ -23,7 +23,7 @@ public class PackageInitializer : IDataInitializer, ITransientDependency
         foreach (var (name, price, periodOfTime) in new[] { ("پکیج سه ماهه", 20000f, 3), ("پکیج شش ماهه", 35000f, 6), ("پکیج یک ساله", 60000f, 12) })
         {
             if (!_packageRepository.Table.Any(p => p.Name == name))
-                _packageRepository.Add(new Packages { Name = name, Price = price, PeriodOfTime = periodOfTime }, true);
+                _packageRepository.Add(new Packages { Name = name, Price = price, PeriodOfTime = periodOfTime });
         }
         return Task.CompletedTask;
     }

@@ -26,10 +26,10 @@ namespace Services.DataInitializer
 
         public async Task InitializeData()
         {
-            await ProviceSeedTask();
+            await SeedProvincesAsync();
         }
 
-        private async Task ProviceSeedTask()
+        private async Task SeedProvincesAsync()
         {
             // Any existing province skips the whole seed, cities included, so provinces and cities
             // are only ever inserted together.
@@ -44,10 +44,10 @@ namespace Services.DataInitializer
             // the dynamic access fails at runtime.
             dynamic provinces = JArray.Parse(json);
 
-            var insertionProvince = new List<Province>();
+            var provincesToInsert = new List<Province>();
             foreach (var province in provinces)
             {
-                insertionProvince.Add(new Province()
+                provincesToInsert.Add(new Province()
                 {
                     Code = (string)province.id,
                     Name = (string)province.name
@@ -56,8 +56,8 @@ namespace Services.DataInitializer
 
             // Provinces are added before any city so that the lookup below can find each one by
             // Code.
-            await _provinceRepository.AddRangeAsync(insertionProvince);
-            List<City> insertionCurrentProvinceCities = new List<City>();
+            await _provinceRepository.AddRangeAsync(provincesToInsert);
+            List<City> citiesToInsert = new List<City>();
 
             // This counter only feeds console output. For example, two provinces with three cities
             // each print 0 to 5, yet 8 City rows are inserted.
@@ -74,17 +74,17 @@ namespace Services.DataInitializer
                     string cityCode = city.id;
                     string cityName = city.name;
 
-                    insertionCurrentProvinceCities.Add(new City() { Province = currentProvince, Code = cityCode, Name = cityName });
+                    citiesToInsert.Add(new City() { Province = currentProvince, Code = cityCode, Name = cityName });
                     Console.WriteLine("------------ Seed City:" + cityCount++);
                 }
 
                 // Every province gets one extra city with a fixed code and name, so no province is
                 // left without a city, even one with an empty list.
-                insertionCurrentProvinceCities.Add(new City() { Province = currentProvince, Code = "سایر", Name = "سایر" });
+                citiesToInsert.Add(new City() { Province = currentProvince, Code = "سایر", Name = "سایر" });
             }
 
             // All cities are added in one batch after every province has been processed.
-            await _cityRepository.AddRangeAsync(insertionCurrentProvinceCities);
+            await _cityRepository.AddRangeAsync(citiesToInsert);
 
         }
 

@@ -100,8 +100,7 @@ public class InaxService : IInaxService, ISingletonDependency
         var jsonResult = await response.Content.ReadAsStringAsync();
         // DeserializeObject yields null for an empty body; callers should check the result before
         // IsSuccess().
-        var responseResult = JsonConvert.DeserializeObject<BuyDirectChargeResponse>(jsonResult);
-        return responseResult;
+        return JsonConvert.DeserializeObject<BuyDirectChargeResponse>(jsonResult);
     }
 
     public async Task<BuyInternetResponse> BuyInternet(BuyInternetInput input)
@@ -121,8 +120,7 @@ public class InaxService : IInaxService, ISingletonDependency
 
         var response = await SendRequestAsync(body);
         var jsonResult = await response.Content.ReadAsStringAsync();
-        var responseResult = JsonConvert.DeserializeObject<BuyInternetResponse>(jsonResult);
-        return responseResult;
+        return JsonConvert.DeserializeObject<BuyInternetResponse>(jsonResult);
     }
 
     /// <summary>
@@ -141,8 +139,7 @@ public class InaxService : IInaxService, ISingletonDependency
 
         var response = await SendRequestAsync(body);
         var jsonResult = await response.Content.ReadAsStringAsync();
-        var responseResult = JsonConvert.DeserializeObject<CheckBillResponse>(jsonResult);
-        return responseResult;
+        return JsonConvert.DeserializeObject<CheckBillResponse>(jsonResult);
     }
 
     /// <summary>
@@ -165,8 +162,7 @@ public class InaxService : IInaxService, ISingletonDependency
 
         var response = await SendRequestAsync(body);
         var jsonResult = await response.Content.ReadAsStringAsync();
-        var responseResult = JsonConvert.DeserializeObject<PayBillResponse>(jsonResult);
-        return responseResult;
+        return JsonConvert.DeserializeObject<PayBillResponse>(jsonResult);
     }
 
     /// <summary>
@@ -229,8 +225,7 @@ public class InaxService : IInaxService, ISingletonDependency
 
         var response = await SendRequestAsync(body);
         var jsonResult = await response.Content.ReadAsStringAsync();
-        var responseResult = JsonConvert.DeserializeObject<GetInaxCreditResponse>(jsonResult);
-        return responseResult;
+        return JsonConvert.DeserializeObject<GetInaxCreditResponse>(jsonResult);
     }
 
     /// <summary>
@@ -247,8 +242,7 @@ public class InaxService : IInaxService, ISingletonDependency
 
         var response = await SendRequestAsync(body);
         var jsonResult = await response.Content.ReadAsStringAsync();
-        var responseResult = JsonConvert.DeserializeObject<GetProductsResponse>(jsonResult);
-        return responseResult;
+        return JsonConvert.DeserializeObject<GetProductsResponse>(jsonResult);
     }
     
 }

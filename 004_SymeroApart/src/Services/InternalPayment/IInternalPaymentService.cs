@@ -6,7 +6,7 @@ namespace Symero.Apart.Services.InternalPayment
     public interface IInternalPaymentService
     {
         Task<InternalPaymentPayResponseDto> PayAsync(InternalPaymentPayRequestDto requestDto, CancellationToken cancellationToken);
-        Task UpdateRequestResultAsync(Guid internalPaymntId, bool success, long tackingNumber, string status, string message, CancellationToken cancellationToken);
+        Task UpdateRequestResultAsync(Guid internalPaymentId, bool success, long trackingNumber, string status, string message, CancellationToken cancellationToken);
         /// <summary>
         /// Returns only the outcome. The WithResponse variant also returns the matching
         /// UserPayment.

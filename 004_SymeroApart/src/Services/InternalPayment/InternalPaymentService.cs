@@ -53,15 +53,15 @@ public class InternalPaymentService : IInternalPaymentService, IScopedDependency
         };
     }
 
-    public async Task UpdateRequestResultAsync(Guid internalPaymntId, bool success, long tackingNumber, string status,
+    public async Task UpdateRequestResultAsync(Guid internalPaymentId, bool success, long trackingNumber, string status,
         string message,
         CancellationToken cancellationToken)
     {
         // An unknown id leaves internalPayment null, and the first assignment below throws.
         var internalPayment =
-            await _internalPaymentRepository.Table.FirstOrDefaultAsync(p => p.Id == internalPaymntId);
+            await _internalPaymentRepository.Table.FirstOrDefaultAsync(p => p.Id == internalPaymentId);
 
-        internalPayment.TrackingNumber = tackingNumber;
+        internalPayment.TrackingNumber = trackingNumber;
         internalPayment.RequestResultMessage = message;
         internalPayment.RequestResultStatus = status;
         internalPayment.RequestResultIsSucceed = success;
@@ -73,10 +73,9 @@ public class InternalPaymentService : IInternalPaymentService, IScopedDependency
     public async Task<bool> VerifyPaymentAsync(long trackingNumber, string transactionCode,
         decimal verifiedPrice, CancellationToken cancellationToken)
     {
-        var date = DateTime.UtcNow;
         // "Asia/Tehran" is an IANA id; FindSystemTimeZoneById throws if the host has no zone with
         // that id.
-        var iranTime = TimeZoneInfo.ConvertTimeFromUtc(date, TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran"));
+        var iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran"));
 
         // Gateway amounts are ten times Price, so a Price of 50000 matches a verifiedPrice of
         // 500000. Price is truncated to int, and an amount not divisible by ten, such as 500005
@@ -105,7 +104,7 @@ public class InternalPaymentService : IInternalPaymentService, IScopedDependency
             return false;
 
         userPayment.IsPaid = true;
-        // This field receives Tehran local time, not the UTC value in date.
+        // This field receives Tehran local time, not UTC.
         userPayment.PaymentAtUtc = iranTime;
         userPayment.TrackingNumber = trackingNumber;
         userPayment.UserPaymentType = UserPaymentType.Virtual;
@@ -118,8 +117,7 @@ public class InternalPaymentService : IInternalPaymentService, IScopedDependency
         string transactionCode,
         decimal verifiedPrice, CancellationToken cancellationToken)
     {
-        var date = DateTime.UtcNow;
-        var iranTime = TimeZoneInfo.ConvertTimeFromUtc(date, TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran"));
+        var iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran"));
 
         // Same ten-to-one amount match as VerifyPaymentAsync; keep both in step.
         var internalPayment = await _internalPaymentRepository.Table

@@ -32,7 +32,7 @@ namespace Symero.Apart.Services.Order
         /// <summary>
         /// Returns the outcome with the order, so the caller can complete or fail that order.
         /// </summary>
-        Task<(bool IsSuccessfull, Domain.Order.Order Order)> VerifyOrderPayment(
+        Task<(bool IsSuccessful, Domain.Order.Order Order)> VerifyOrderPayment(
             long trackingNumber,
             string transactionCode,
             decimal verifiedPrice,
@@ -56,7 +56,7 @@ namespace Symero.Apart.Services.Order
         /// <summary>
         /// Unlike VerifyOrderPayment, this takes no transaction code and no cancellation token.
         /// </summary>
-        Task<(bool IsSuccessfull, Domain.Order.Order Order)> GetVerifiedOrderPayment(
+        Task<(bool IsSuccessful, Domain.Order.Order Order)> GetVerifiedOrderPayment(
     long trackingNumber, decimal verifiedPrice);
 
         Task ProcessInaxOrderAfterGateway(Domain.Order.Order order, CancellationToken cancellationToken);

@@ -71,7 +71,7 @@ public class OrderService : IOrderServiceWithGateway, IOrderService, IScopedDepe
             throw new BadRequestException("شناسه کاربر معتبر نیست.");
         }
         var walletUserAmount = await _walletService.GetWalletUserBalanceAsync(userIdInt);
-        if (walletUserAmount - 0m < amount)
+        if (walletUserAmount < amount)
         {
             throw new BadRequestException("موجود کافی نیست.");
         }
@@ -113,8 +113,8 @@ public class OrderService : IOrderServiceWithGateway, IOrderService, IScopedDepe
 
         };
 
-        order = await _orderRepository.AddAsync(order, cancellationToken, true);
-        userPayment = await _userPaymentRepository.AddAsync(userPayment, cancellationToken, true);
+        order = await _orderRepository.AddAsync(order, cancellationToken);
+        userPayment = await _userPaymentRepository.AddAsync(userPayment, cancellationToken);
         return (order, userPayment);
     }
     public async Task<OrderServiceModel.CreateOrderGatewayOutput> CreateOrderWithGateWay(string userId, Guid productId, decimal amount, decimal payAmount, string GatewayCallbackUrl,
@@ -124,8 +124,6 @@ public class OrderService : IOrderServiceWithGateway, IOrderService, IScopedDepe
         {
             throw new BadRequestException("شناسه کاربر معتبر نیست.");
         }
-
-
 
         var user = await _userRepository.Table.FirstOrDefaultAsync(p => p.Id.ToString() == userId, cancellationToken);
         if (user == null)
@@ -165,8 +163,8 @@ public class OrderService : IOrderServiceWithGateway, IOrderService, IScopedDepe
 
         };
 
-        order = await _orderRepository.AddAsync(order, cancellationToken, true);
-        userPayment = await _userPaymentRepository.AddAsync(userPayment, cancellationToken, true);
+        order = await _orderRepository.AddAsync(order, cancellationToken);
+        userPayment = await _userPaymentRepository.AddAsync(userPayment, cancellationToken);
 
         var gatewayInput = new CreateTransactionInput()
         {
@@ -177,12 +175,11 @@ public class OrderService : IOrderServiceWithGateway, IOrderService, IScopedDepe
         };
         var gatewayOutput = await _paymentGatewayService.CreateTransaction(gatewayInput, cancellationToken);
 
-        var output = new OrderServiceModel.CreateOrderGatewayOutput()
+        return new OrderServiceModel.CreateOrderGatewayOutput()
         {
             IsSuccess = gatewayOutput.IsSuccess,
             RedirectUrl = gatewayOutput.RedirectUrl
         };
-        return output;
     }
     public async Task ProcessInaxOrderAfterGateway(Domain.Order.Order order, CancellationToken cancellationToken)
     {
@@ -275,11 +272,11 @@ public class OrderService : IOrderServiceWithGateway, IOrderService, IScopedDepe
     {
         order.ResponseJson = ResponseJson;
         order.Status = OrderStatus.Completed;
-        await _orderRepository.UpdateAsync(order, cancellationToken, true);
+        await _orderRepository.UpdateAsync(order, cancellationToken);
     }
     public async Task CompleteGatewayOrder(Domain.Order.Order order, string ResponseJson, CancellationToken cancellationToken)
     { 
-        var user =  await _userRepository.Table.FirstAsync(p => p.Id.ToString() == order.UserId.ToString(), cancellationToken);
+        var user =  await _userRepository.Table.FirstAsync(p => p.Id == order.UserId, cancellationToken);
         var userPayment = new UserPayment()
         {
 
@@ -294,17 +291,17 @@ public class OrderService : IOrderServiceWithGateway, IOrderService, IScopedDepe
 
         };
 
-        userPayment = await _userPaymentRepository.AddAsync(userPayment, cancellationToken, true);
+        await _userPaymentRepository.AddAsync(userPayment, cancellationToken);
         order.ResponseJson = ResponseJson;
         order.Status = OrderStatus.Completed;
-        await _orderRepository.UpdateAsync(order, cancellationToken, true);
+        await _orderRepository.UpdateAsync(order, cancellationToken);
     }
     public async Task FailGatewayOrder(Domain.Order.Order order, string ResponseJson, CancellationToken cancellationToken)
     {
        
         order.ResponseJson = ResponseJson;
         order.Status = OrderStatus.Failed;
-        await _orderRepository.UpdateAsync(order, cancellationToken, true);
+        await _orderRepository.UpdateAsync(order, cancellationToken);
     }
     public async Task FailOrder(Domain.Order.Order order, UserPayment userPayment, string ResponseJson, CancellationToken cancellationToken)
     {
@@ -312,7 +309,7 @@ public class OrderService : IOrderServiceWithGateway, IOrderService, IScopedDepe
         order.Status = OrderStatus.Failed;
         userPayment.IsDeleted = true;
         userPayment.DeletedAtUtc = DateTime.UtcNow;
-        await _userPaymentRepository.UpdateAsync(userPayment, cancellationToken, true);
-        await _orderRepository.UpdateAsync(order, cancellationToken, true);
+        await _userPaymentRepository.UpdateAsync(userPayment, cancellationToken);
+        await _orderRepository.UpdateAsync(order, cancellationToken);
     }
 }

@@ -41,7 +41,7 @@ public class PaymentGatewayService : IPaymentGateway, IScopedDependency
     }
     public async Task<CreateTransactionOutput> CreateTransaction(CreateTransactionInput input, CancellationToken cancellationToken)
     {
-        var user = await _userRepository.Table.FirstAsync(p => p.Id.ToString() == input.UserId, cancellationToken);
+        await _userRepository.Table.FirstAsync(p => p.Id.ToString() == input.UserId, cancellationToken);
 
         const string gateway = "ZarinPal";
 
@@ -64,7 +64,7 @@ public class PaymentGatewayService : IPaymentGateway, IScopedDependency
        
         //بروز رسانی درگاه پرداخت و تراکنش داخلی
         await _internalPaymentService.UpdateRequestResultAsync(internalPaymentResponse.InternalPaymentId,
-            success: requestResult.IsSucceed, tackingNumber: requestResult.TrackingNumber,
+            success: requestResult.IsSucceed, trackingNumber: requestResult.TrackingNumber,
             status: requestResult.Status.ToString(), message: requestResult.Message,
             cancellationToken: cancellationToken);
         if (requestResult.IsSucceed)

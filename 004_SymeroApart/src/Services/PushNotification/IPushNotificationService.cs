@@ -8,6 +8,6 @@ namespace Symero.Apart.Services.PushNotification
         /// </summary>
         Task SendNotificationToUserAsync(int userId, string title, string body, Dictionary<string, string> data = null);
 
-        Task SendNotificationWithImageToUserAsync(int userId, string title, string body, string ImageNotif, Dictionary<string, string> data = null);
+        Task SendNotificationWithImageToUserAsync(int userId, string title, string body, string imageNotif, Dictionary<string, string> data = null);
     }
 }

@@ -70,24 +70,24 @@ public class PushNotificationService : IPushNotificationService, IScopedDependen
                 {
                     await FirebaseMessaging.DefaultInstance.SendAsync(message);
                 }
-                catch (FirebaseMessagingException ae)
+                catch (FirebaseMessagingException messagingException)
                 {
                     // These two codes add a report that carries the failing token so support can
                     // trace the device. The general report below still runs, so these codes
                     // produce two notifications.
-                    if (ae.MessagingErrorCode == MessagingErrorCode.Unregistered ||
-                        ae.MessagingErrorCode == MessagingErrorCode.InvalidArgument)
+                    if (messagingException.MessagingErrorCode == MessagingErrorCode.Unregistered ||
+                        messagingException.MessagingErrorCode == MessagingErrorCode.InvalidArgument)
                     {
                         await _notificationService.CreateNotificationAsync(
                             user_id: 2959,
-                            title: $"{nameof(FirebaseMessagingException)}",
-                            description: $"{ae.Message} - Code: {ae.MessagingErrorCode} - Token: {currentToken}");
+                            title: nameof(FirebaseMessagingException),
+                            description: $"{messagingException.Message} - Code: {messagingException.MessagingErrorCode} - Token: {currentToken}");
                     }
 
                     await _notificationService.CreateNotificationAsync(
                         user_id: 2959,
-                        title: $"{nameof(FirebaseMessagingException)}",
-                        description: $"{ae.Message} - Code: {ae.MessagingErrorCode}");
+                        title: nameof(FirebaseMessagingException),
+                        description: $"{messagingException.Message} - Code: {messagingException.MessagingErrorCode}");
                 }
             }
         }
@@ -170,21 +170,21 @@ public class PushNotificationService : IPushNotificationService, IScopedDependen
                     // method.
                     await FirebaseMessaging.DefaultInstance.SendAsync(message);
                 }
-                catch (FirebaseMessagingException ae)
+                catch (FirebaseMessagingException messagingException)
                 {
-                    if (ae.MessagingErrorCode == MessagingErrorCode.Unregistered ||
-                        ae.MessagingErrorCode == MessagingErrorCode.InvalidArgument)
+                    if (messagingException.MessagingErrorCode == MessagingErrorCode.Unregistered ||
+                        messagingException.MessagingErrorCode == MessagingErrorCode.InvalidArgument)
                     {
                         await _notificationService.CreateNotificationAsync(
                             user_id: 2959,
-                            title: $"{nameof(FirebaseMessagingException)}",
-                            description: $"{ae.Message} - Code: {ae.MessagingErrorCode} - Token: {group.Key.Token}");
+                            title: nameof(FirebaseMessagingException),
+                            description: $"{messagingException.Message} - Code: {messagingException.MessagingErrorCode} - Token: {group.Key.Token}");
                     }
 
                     await _notificationService.CreateNotificationAsync(
                         user_id: 2959,
-                        title: $"{nameof(FirebaseMessagingException)}",
-                        description: $"{ae.Message} - Code: {ae.MessagingErrorCode}");
+                        title: nameof(FirebaseMessagingException),
+                        description: $"{messagingException.Message} - Code: {messagingException.MessagingErrorCode}");
                 }
             }
         }

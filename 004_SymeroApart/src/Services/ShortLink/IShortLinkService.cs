@@ -7,6 +7,6 @@ namespace Symero.Apart.Services.ShortLink
        /// <summary>
        /// Builds the link from the payment's numeric display id.
        /// </summary>
-       string getShortLinkFromUserPayment(long userPaymentdisplayId );
+       string getShortLinkFromUserPayment(long userPaymentDisplayId );
     }
 }

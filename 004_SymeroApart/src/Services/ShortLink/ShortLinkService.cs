@@ -21,8 +21,8 @@ public class ShortLinkService : IShortLinkService, ISingletonDependency
     /// <summary>
     /// For example, display id 42 gives "{BaseApiUrl}/sl/p/42".
     /// </summary>
-    public string getShortLinkFromUserPayment(long userPaymentdisplayId)
+    public string getShortLinkFromUserPayment(long userPaymentDisplayId)
     {
-        return $"{_baseApiUrl}/sl/p/{userPaymentdisplayId}";
+        return $"{_baseApiUrl}/sl/p/{userPaymentDisplayId}";
     }
 }

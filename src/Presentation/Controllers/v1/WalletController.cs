@@ -135,7 +135,7 @@ public class WalletController(IRepository<User> userRepository,
                 p.Building.Name,
                 balance = await _walletService.GetWalletBuildingBalanceAsync(p.BuildingId),
                 balanceForTotalOnline = await _walletService.GetWalletBuildingBalanceForTotalOnlineAsync(p.BuildingId),
-                balanceForTotalCache = await _walletService.GetWalletBuildingBalanceForTotalCacheAsync(p.BuildingId),
+                balanceForTotalCache = await _walletService.GetWalletBuildingBalanceForTotalCashAsync(p.BuildingId),
                 balanceForTotalDebit = await _walletService.GetWalletBuildingBalanceForTotalDebitAsync(p.BuildingId),
                 balanceForTotalTransfer =
                     await _walletService.GetWalletBuildingBalanceForTotalTransferAsync(p.BuildingId)

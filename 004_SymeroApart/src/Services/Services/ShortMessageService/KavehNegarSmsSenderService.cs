@@ -62,9 +62,7 @@ public class KavehNegarSmsSenderService : ISmsSender, IScopedDependency
             Sender = _senderLine,
             Reciver = destination,
             Message = message
-        }, CancellationToken.None);
-
-
+        });
 
         return true;
     }
@@ -93,7 +91,7 @@ public class KavehNegarSmsSenderService : ISmsSender, IScopedDependency
             {
                 var product = await _productRepository.TableNoTracking.Where(p => p.Desc == "Gift").FirstOrDefaultAsync();
                 if (product is null) throw new BadRequestException(Translate.invalid_product_id);
-                var smspuchase = new SmsPurchase()
+                var smsPurchase = new SmsPurchase()
                 {
                     UserId = userId,
                     BuildingId = Guid.Parse(buildingId),
@@ -101,7 +99,7 @@ public class KavehNegarSmsSenderService : ISmsSender, IScopedDependency
                     CreatedAtUtc = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone),
                     Deadline = product.Deadline
                 };
-                await _smsPurchaseRepository.AddAsync(smspuchase, CancellationToken.None);
+                await _smsPurchaseRepository.AddAsync(smsPurchase);
                 return true;
             }
 
@@ -114,7 +112,7 @@ public class KavehNegarSmsSenderService : ISmsSender, IScopedDependency
             if (lastSmsPurchase.RemainsCount != 0 && isExpired == false)
             {
                 lastSmsPurchase.RemainsCount -= 1;
-                await _smsPurchaseRepository.UpdateAsync(lastSmsPurchase, CancellationToken.None);
+                await _smsPurchaseRepository.UpdateAsync(lastSmsPurchase);
                 return true;
             }
             else
@@ -125,7 +123,7 @@ public class KavehNegarSmsSenderService : ISmsSender, IScopedDependency
                 return false;
             }
         }
-        catch (Exception exp)
+        catch (Exception)
         {
             return false;
         }

@@ -9,13 +9,13 @@ public interface IWalletService
     Task<decimal> GetWalletUserBalanceAsync(int userId);
 
     /// <summary>
-    /// A building's balance also has separate totals for online, cache, debit and transfer.
+    /// A building's balance also has separate totals for online, cash, debit and transfer.
     /// </summary>
     Task<decimal> GetWalletBuildingBalanceAsync(Guid BuildingId);
 
     Task<decimal> GetWalletBuildingBalanceForTotalOnlineAsync(Guid BuildingId);
 
-    Task<decimal> GetWalletBuildingBalanceForTotalCacheAsync(Guid BuildingId);
+    Task<decimal> GetWalletBuildingBalanceForTotalCashAsync(Guid BuildingId);
 
     Task<decimal> GetWalletBuildingBalanceForTotalDebitAsync(Guid BuildingId);
 

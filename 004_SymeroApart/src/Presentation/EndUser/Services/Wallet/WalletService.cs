@@ -12,13 +12,13 @@ public class WalletService : IWalletService, IScopedDependency
 {
     private readonly IRepository<UserPayment> _userPaymentRepository;
     private readonly IRepository<WithdrawRequest> _withdrawRequestRepository;
-    private readonly IRepository<Entities.User> _userRepositry;
+    private readonly IRepository<Entities.User> _userRepository;
 
-    public WalletService(IRepository<UserPayment> userPaymentRepository, IRepository<WithdrawRequest> withdrawRequestRepository, IRepository<Entities.User> userRepositry)
+    public WalletService(IRepository<UserPayment> userPaymentRepository, IRepository<WithdrawRequest> withdrawRequestRepository, IRepository<Entities.User> userRepository)
     {
         _userPaymentRepository = userPaymentRepository;
         _withdrawRequestRepository = withdrawRequestRepository;
-        _userRepositry = userRepositry;
+        _userRepository = userRepository;
     }
 
     /// <summary>
@@ -48,28 +48,24 @@ public class WalletService : IWalletService, IScopedDependency
     /// </summary>
     public async Task<decimal> GetWalletBuildingBalanceForTotalOnlineAsync(Guid BuildingId)
     {
-        var totalWalletIncoming = _userPaymentRepository
+        return _userPaymentRepository
             .TableNoTracking
             .IgnoreQueryFilters()
             .Where(p => p.IsPaid == true && p.UserPaymentType == UserPaymentType.Deposit)
             .Where(p => p.BuildingId == BuildingId)
             .Where(p => p.IsDeleted == false)
             .Sum(p => p.Amount);
-
-        return totalWalletIncoming;
     }
 
-    public async Task<decimal> GetWalletBuildingBalanceForTotalCacheAsync(Guid BuildingId)
+    public async Task<decimal> GetWalletBuildingBalanceForTotalCashAsync(Guid BuildingId)
     {
-        var totalWalletIncoming = _userPaymentRepository
+        return _userPaymentRepository
               .TableNoTracking
               .IgnoreQueryFilters()
               .Where(p => p.IsPaid == true && p.UserPaymentType == UserPaymentType.Cash)
               .Where(p => p.BuildingId == BuildingId)
               .Where(p => p.IsDeleted == false)
               .Sum(p => p.Amount);
-
-        return totalWalletIncoming;
     }
 
 
@@ -209,16 +205,16 @@ public class WalletService : IWalletService, IScopedDependency
 
         // The request copies the user's bank details at filing time, so later changes to the user
         // do not alter a request already filed.
-        var User = await _userRepositry.Table.Where(p => p.Id == model.UserId).FirstOrDefaultAsync();
+        var user = await _userRepository.Table.Where(p => p.Id == model.UserId).FirstOrDefaultAsync();
 
         await _withdrawRequestRepository.AddAsync(new WithdrawRequest
         {
             IsPaid = false,
             Price = balance - 10000,
             UserId = model.UserId,
-            IBan = User.IBan,
-            CardNumber = User.CardNumber
-        }, CancellationToken.None, true);
+            IBan = user.IBan,
+            CardNumber = user.CardNumber
+        });
 
         return balance - 10000;
     }

@@ -37,7 +37,7 @@ public class BuildingService : IBuildingService, IScopedDependency
         if (building == null) throw new BadRequestException("شماره ساختمان معتبر نمی باشد");
         // Summed in the database over unpaid payments only; the sum comes back as zero when no
         // rows match.
-        decimal totaldepts = await _userPaymentRepository.TableNoTracking.Where(p => p.building.Id == building.Id && p.IsPaid == false).SumAsync(p => p.Amount);
+        decimal totalDebts = await _userPaymentRepository.TableNoTracking.Where(p => p.building.Id == building.Id && p.IsPaid == false).SumAsync(p => p.Amount);
         string chargeShareType = string.Empty;
         // A building with any custom unit charge gets the fixed label; otherwise its building charge
         // info gives the share type.
@@ -68,7 +68,7 @@ public class BuildingService : IBuildingService, IScopedDependency
             Direction = building.Direction,
             HasRamp = building.HasRamp,
             RealUnitsCount = building.Units.Count(),
-            TotalDebts = totaldepts,
+            TotalDebts = totalDebts,
             ChargeShareType = chargeShareType
         };
     }
@@ -86,18 +86,18 @@ public class BuildingService : IBuildingService, IScopedDependency
         // Each pass re-sorts the whole page, so the work grows with the square of the page size.
         for (int i = 0; i < res.Data.Count(); i++)
         {
-            var FirstM = res.Data.OrderBy(p => p.CreatedAtUtc).Skip(i).FirstOrDefault();
+            var manager = res.Data.OrderBy(p => p.CreatedAtUtc).Skip(i).FirstOrDefault();
             // The last record has no successor, so its FinishAtUtc stays null, meaning that tenure
             // is open within this page.
-            var EndM = res.Data.OrderBy(p => p.CreatedAtUtc).Skip(i + 1)?.FirstOrDefault();
+            var nextManager = res.Data.OrderBy(p => p.CreatedAtUtc).Skip(i + 1)?.FirstOrDefault();
 
             model.Changes.Add(new BuildingGetManagerChangesHistoriesServiceResponseModel.ManagerChange
             {
-                FirstName = FirstM.User.FirstName,
-                LastName = FirstM.User.LastName,
-                UserId = FirstM.User.Id,
-                StartAtUtc = FirstM.CreatedAtUtc,
-                FinishAtUtc = EndM?.CreatedAtUtc
+                FirstName = manager.User.FirstName,
+                LastName = manager.User.LastName,
+                UserId = manager.User.Id,
+                StartAtUtc = manager.CreatedAtUtc,
+                FinishAtUtc = nextManager?.CreatedAtUtc
             });
 
         }
@@ -125,12 +125,12 @@ public class BuildingService : IBuildingService, IScopedDependency
         // resident cost; with none, CostType stays empty.
         foreach (var item in res.Data)
         {
-            string? CostType = string.Empty;
+            string? costType = string.Empty;
             if (item.BuildingChargeInfo != null)
             {
                 // A building charge adds one row per cost type, each carrying the full payment
                 // amount, so summing rows can count a payment more than once.
-                foreach (var citem in item.BuildingChargeInfo.CostTypeBuildingCharge)
+                foreach (var costTypeLink in item.BuildingChargeInfo.CostTypeBuildingCharge)
                 {
                     model.Costs.Add(new BuildingGetCostHistoriesServiceResponseModel.Cost
                     {
@@ -143,7 +143,7 @@ public class BuildingService : IBuildingService, IScopedDependency
                         CreatedAtUtc = item.CreatedAtUtc,
                         UnitId = item.UnitId.GetValueOrDefault(),
                         UnitName = item.Unit?.Name,
-                        CostType = citem.CostType.Title
+                        CostType = costTypeLink.CostType.Title
                     });
                 }
                 // Rows for this payment are already added; skip the generic row below.
@@ -151,16 +151,16 @@ public class BuildingService : IBuildingService, IScopedDependency
             }
             else if (item.CustomBuildingUnitsChargeInfo != null)
             {
-                CostType = "CustomBuildingUnitsChargeInfo";
+                costType = "CustomBuildingUnitsChargeInfo";
 
             }
             else if (item.ExtraCost != null)
             {
-                CostType = "ExtraCost";
+                costType = "ExtraCost";
             }
             else if (item.ResidentCostForUnit != null)
             {
-                CostType = "ResidentCostForUnit";
+                costType = "ResidentCostForUnit";
             }
 
             model.Costs.Add(new BuildingGetCostHistoriesServiceResponseModel.Cost
@@ -174,7 +174,7 @@ public class BuildingService : IBuildingService, IScopedDependency
                 CreatedAtUtc = item.CreatedAtUtc,
                 UnitId = item.UnitId.GetValueOrDefault(),
                 UnitName = item.Unit?.Name,
-                CostType = CostType
+                CostType = costType
             });
 
         }

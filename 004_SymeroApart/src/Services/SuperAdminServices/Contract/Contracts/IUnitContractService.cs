@@ -8,7 +8,7 @@ namespace Symero.Apart.Services.SuperAdminServices.Contract.Contracts
     /// </summary>
     public interface IUnitContractService
     {
-        Task<UnitContractGetUnitContractByUserIdServiceReponseModel> GetUnitContractByUserIdAsync(int id, CancellationToken cancellationToken);
-        Task<UnitContractGetUnitContractServiceReponseModel> GetUnitContractAsync(GridifyQuery query, CancellationToken cancellationToken);
+        Task<UnitContractGetUnitContractByUserIdServiceResponseModel> GetUnitContractByUserIdAsync(int id, CancellationToken cancellationToken);
+        Task<UnitContractGetUnitContractServiceResponseModel> GetUnitContractAsync(GridifyQuery query, CancellationToken cancellationToken);
     }
 }

@@ -27,7 +27,7 @@ public class UnitContractService : IUnitContractService, IScopedDependency
     /// A user who is both owner and resident of the same unit still yields that unit once, because
     /// the filter is a single predicate per unit.
     /// </summary>
-    public async Task<UnitContractGetUnitContractByUserIdServiceReponseModel> GetUnitContractByUserIdAsync(int id,
+    public async Task<UnitContractGetUnitContractByUserIdServiceResponseModel> GetUnitContractByUserIdAsync(int id,
         CancellationToken cancellationToken)
 
     {
@@ -38,7 +38,7 @@ public class UnitContractService : IUnitContractService, IScopedDependency
             .Where(p => p.Residents.Any(p => p.UserId == id) || p.Owners.Any(p => p.UserId == id))
             .ToListAsync(cancellationToken);
 
-        var returnModel = new UnitContractGetUnitContractByUserIdServiceReponseModel();
+        var returnModel = new UnitContractGetUnitContractByUserIdServiceResponseModel();
 
         // One extra query runs per matched unit, so a user linked to N units costs N + 1 round
         // trips.
@@ -54,7 +54,7 @@ public class UnitContractService : IUnitContractService, IScopedDependency
             // of units the user belongs to.
             if (contract is not null)
             {
-                returnModel.Contracts.Add(new UnitContractGetUnitContractByUserIdServiceReponseModel.UnitContract()
+                returnModel.Contracts.Add(new UnitContractGetUnitContractByUserIdServiceResponseModel.UnitContract()
                 {
                     OwnerFullName = unit.Owners.FirstOrDefault()?.User.FirstName + " " + unit.Owners.FirstOrDefault()?.User.LastName,
                     OwnerNationalCode = unit.Owners.FirstOrDefault()?.User.NationalCode,
@@ -74,7 +74,7 @@ public class UnitContractService : IUnitContractService, IScopedDependency
         return returnModel;
     }
 
-    public async Task<UnitContractGetUnitContractServiceReponseModel> GetUnitContractAsync(GridifyQuery query,
+    public async Task<UnitContractGetUnitContractServiceResponseModel> GetUnitContractAsync(GridifyQuery query,
         CancellationToken cancellationToken)
     {
         // Gridify applies the query's filter, sort and paging on the server and returns only the
@@ -86,11 +86,11 @@ public class UnitContractService : IUnitContractService, IScopedDependency
             .GridifyAsync(query, cancellationToken);
 
 
-        var returnModel = new UnitContractGetUnitContractServiceReponseModel();
+        var returnModel = new UnitContractGetUnitContractServiceResponseModel();
 
         foreach (var contract in paging.Data)
         {
-            returnModel.Data.Add(new UnitContractGetUnitContractServiceReponseModel.UnitContract()
+            returnModel.Data.Add(new UnitContractGetUnitContractServiceResponseModel.UnitContract()
             {
                 OwnerFirstName = contract.Unit.Owners.FirstOrDefault()?.User.FirstName,
                 OwnerLastName = contract.Unit.Owners.FirstOrDefault()?.User.LastName,

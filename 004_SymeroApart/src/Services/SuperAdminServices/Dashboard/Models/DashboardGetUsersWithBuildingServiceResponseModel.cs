@@ -10,12 +10,12 @@ namespace Symero.Apart.Services.SuperAdminServices.Dashboard.Models
     {
         public DashboardGetUsersWithBuildingServiceResponseModel()
         {
-            Data = new List<UserBuidling>();
+            Data = new List<UserBuilding>();
         }
 
         public int Count { get; set; }
-        public List<UserBuidling> Data { get; set; }
-        public class UserBuidling
+        public List<UserBuilding> Data { get; set; }
+        public class UserBuilding
         {
             public string UserName { get; set; }
             public string FirstName { get; set; }

@@ -36,9 +36,7 @@ namespace Symero.Apart.Services.SuperAdminServices.Init.Implementations
                 throw new NotFoundException("مقادیر اولیه یافت نشد");
 
             }
-            var model = new GetInitApiResponseModel(init);
-
-            return model;
+            return new GetInitApiResponseModel(init);
 
         }
         public async Task<GetInitApiResponseModel> UpsertInitAsync(UpsertInitDto dto, System.Threading.CancellationToken cancellationToken)
@@ -72,8 +70,7 @@ namespace Symero.Apart.Services.SuperAdminServices.Init.Implementations
                 await _initRepository.UpdateAsync(initEntity, cancellationToken, true);
             }
 
-            var model = new GetInitApiResponseModel(initEntity);
-            return model;
+            return new GetInitApiResponseModel(initEntity);
         }
 
 

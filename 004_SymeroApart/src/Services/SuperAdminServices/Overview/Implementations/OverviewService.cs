@@ -22,21 +22,21 @@ namespace Symero.Apart.Services.SuperAdminServices.Overview.Implementations
         private readonly IRepository<Unit> _unitRepository;
         private readonly IRepository<Building> _buildingRepository;
         private readonly IRepository<BuildingManager> _buildingManagersRepository;
-        private readonly IRepository<UnitOwner> _unitOwnerRepositry;
-        private readonly IRepository<UnitResident> _unitResidetnRepository;
+        private readonly IRepository<UnitOwner> _unitOwnerRepository;
+        private readonly IRepository<UnitResident> _unitResidentRepository;
         private readonly IRepository<WithdrawRequest> _withdrawRequestRepository;
         private readonly IRepository<UserPayment> _userPaymentRepository;
         public OverviewService(IRepository<Entities.User> userRepository,IRepository<Unit> unitRepository,
             IRepository<Building> buildingRepository,IRepository<BuildingManager> buildingManagersRepository,
-            IRepository<UnitOwner> unitOwnerRepositry,IRepository<UnitResident> unitResidetnRepository,
+            IRepository<UnitOwner> unitOwnerRepository,IRepository<UnitResident> unitResidentRepository,
             IRepository<WithdrawRequest> withdrawRequestRepository,IRepository<UserPayment> userPaymentRepository)
         {
             _userRepository = userRepository;
             _unitRepository = unitRepository;
             _buildingRepository = buildingRepository;
             _buildingManagersRepository = buildingManagersRepository;
-            _unitOwnerRepositry = unitOwnerRepositry;
-            _unitResidetnRepository = unitResidetnRepository;
+            _unitOwnerRepository = unitOwnerRepository;
+            _unitResidentRepository = unitResidentRepository;
             _withdrawRequestRepository = withdrawRequestRepository;
             _userPaymentRepository = userPaymentRepository;
         }
@@ -50,8 +50,8 @@ namespace Symero.Apart.Services.SuperAdminServices.Overview.Implementations
                 AllUnitsCount = await _unitRepository.TableNoTracking.CountAsync(),
                 AllBuildingsCount = await _buildingRepository.TableNoTracking.CountAsync(),
                 AllBuildingManagersCount = await _buildingManagersRepository.TableNoTracking.CountAsync(),
-                AllUnitOwnersCount = await _unitOwnerRepositry.TableNoTracking.CountAsync(),
-                AllUnitResidentsCount = await _unitResidetnRepository.TableNoTracking.CountAsync(),
+                AllUnitOwnersCount = await _unitOwnerRepository.TableNoTracking.CountAsync(),
+                AllUnitResidentsCount = await _unitResidentRepository.TableNoTracking.CountAsync(),
                 AllWithdrawRequestsCount = await _withdrawRequestRepository.TableNoTracking.CountAsync(),
             };
         }

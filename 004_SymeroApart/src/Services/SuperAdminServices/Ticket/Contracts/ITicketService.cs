@@ -8,9 +8,9 @@ public interface ITicketService
     /// <summary>
     /// Narrows tickets to one user's, then applies the GridifyQuery paging and filtering.
     /// </summary>
-    Task<TicketGetTicketsByUserIdServiceResposeModel> GetTicketsByUserIdAsync(int id, GridifyQuery query, CancellationToken cancellationToken);
+    Task<TicketGetTicketsByUserIdServiceResponseModel> GetTicketsByUserIdAsync(int id, GridifyQuery query, CancellationToken cancellationToken);
     /// <summary>
     /// Lists all tickets across users.
     /// </summary>
-    Task<TicketGetTicketsServiceResposeModel> GetTicketsAsync(GridifyQuery query, CancellationToken cancellationToken);
+    Task<TicketGetTicketsServiceResponseModel> GetTicketsAsync(GridifyQuery query, CancellationToken cancellationToken);
 }

@@ -30,7 +30,7 @@ public class TicketService : ITicketService, IScopedDependency
     /// Pages the tickets of one user, marking for each whether the user or someone else wrote the
     /// latest reply.
     /// </summary>
-    public async Task<TicketGetTicketsByUserIdServiceResposeModel> GetTicketsByUserIdAsync(int id, GridifyQuery query, CancellationToken cancellationToken)
+    public async Task<TicketGetTicketsByUserIdServiceResponseModel> GetTicketsByUserIdAsync(int id, GridifyQuery query, CancellationToken cancellationToken)
     {
         // Global query filters are switched off, and soft-deleted rows are then excluded by hand
         // through IsDeleted.
@@ -41,7 +41,7 @@ public class TicketService : ITicketService, IScopedDependency
             .Include(p => p.Details)
             .GridifyAsync(query, cancellationToken);
 
-        var result = new TicketGetTicketsByUserIdServiceResposeModel();
+        var result = new TicketGetTicketsByUserIdServiceResponseModel();
         // Total matching tickets before paging, not the size of this page.
         result.TicketsCount = tickets.Count;
 
@@ -58,7 +58,7 @@ public class TicketService : ITicketService, IScopedDependency
             else
                 lastReplyBy = LastReplyBy.Admin;
 
-            result.Tickets.Add(new TicketGetTicketsByUserIdServiceResposeModel.Ticket
+            result.Tickets.Add(new TicketGetTicketsByUserIdServiceResponseModel.Ticket
             {
                 Id = item.Id,
                 TicketType = item.TicketType.Title,
@@ -76,7 +76,7 @@ public class TicketService : ITicketService, IScopedDependency
     /// <summary>
     /// Pages tickets of all users and adds building and unit ids to each row.
     /// </summary>
-    public async Task<TicketGetTicketsServiceResposeModel> GetTicketsAsync(GridifyQuery query, CancellationToken cancellationToken)
+    public async Task<TicketGetTicketsServiceResponseModel> GetTicketsAsync(GridifyQuery query, CancellationToken cancellationToken)
     {
         var tickets = await _ticketRepository.TableNoTracking.IgnoreQueryFilters().Where(p => !p.IsDeleted)
             .Include(p => p.TicketType)
@@ -85,7 +85,7 @@ public class TicketService : ITicketService, IScopedDependency
             .Include(p => p.Details)
             .GridifyAsync(query, cancellationToken);
 
-        var result = new TicketGetTicketsServiceResposeModel();
+        var result = new TicketGetTicketsServiceResponseModel();
         result.TicketsCount = tickets.Count;
 
         foreach (var item in tickets.Data)
@@ -99,7 +99,7 @@ public class TicketService : ITicketService, IScopedDependency
             else
                 lastReplyBy = LastReplyBy.Admin;
 
-            result.Tickets.Add(new TicketGetTicketsServiceResposeModel.Ticket
+            result.Tickets.Add(new TicketGetTicketsServiceResponseModel.Ticket
             {
                 Id = item.Id,
                 TicketType = item.TicketType.Title,

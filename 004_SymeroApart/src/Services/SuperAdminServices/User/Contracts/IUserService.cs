@@ -8,5 +8,5 @@ public interface IUserService
     /// <summary>
     /// Lists users with GridifyQuery paging and filtering.
     /// </summary>
-    Task<UserGetUserServiceResponseModel> GetUsersAsync(GridifyQuery qusery,CancellationToken cancellationToken);
+    Task<UserGetUserServiceResponseModel> GetUsersAsync(GridifyQuery query,CancellationToken cancellationToken);
 }

@@ -15,11 +15,11 @@ public class UserService : IUserService, Common.IScopedDependency
         _userRepository = userRepository;
     }
 
-    public async Task<UserGetUserServiceResponseModel> GetUsersAsync(GridifyQuery qusery, CancellationToken cancellationToken)
+    public async Task<UserGetUserServiceResponseModel> GetUsersAsync(GridifyQuery query, CancellationToken cancellationToken)
     {
         // No-tracking read; Gridify applies filter, sort and paging in the database and returns
         // the total count with the page.
-        var users = await _userRepository.TableNoTracking.GridifyAsync(qusery, cancellationToken);
+        var users = await _userRepository.TableNoTracking.GridifyAsync(query, cancellationToken);
         var result = new UserGetUserServiceResponseModel()
         {
             Count = users.Count

@@ -37,8 +37,7 @@ public class BuildingService : IBuildingService, IScopedDependency
 
     public async Task DeleteBuildingAsync(Guid id, string managerUserId, CancellationToken cancellationToken)
     {
-        DateTime utcNow = DateTime.UtcNow;
-        DateTime iranTime = TimeZoneInfo.ConvertTimeFromUtc(utcNow, _iranTimeZone);
+        DateTime iranTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _iranTimeZone);
         var building = await _buildingRepository.Table.Include(p => p.Managers).FirstOrDefaultAsync(p => p.Id == id, cancellationToken);
 
         // A missing building and a building the caller does not manage give the same error, so the
@@ -51,18 +50,18 @@ public class BuildingService : IBuildingService, IScopedDependency
         // Deletion is refused while any payment for the building is unpaid. This check runs before
         // the unit check, so a building with both unpaid payments and units reports the payment
         // message.
-        var userPaymentToDeleteWithNoIsPaid = await _userPaymentRepository.Table.Where(p => p.BuildingId == id && p.IsPaid == false).ToListAsync();
+        var unpaidUserPayments = await _userPaymentRepository.Table.Where(p => p.BuildingId == id && p.IsPaid == false).ToListAsync();
 
-        if (userPaymentToDeleteWithNoIsPaid.Count > 0)
+        if (unpaidUserPayments.Count > 0)
         {
             throw new BadRequestException(Translate.alert_remove_building_user_payment);
         }
 
         // Any unit at all blocks deletion, whatever its payment state. A building can only reach
         // the soft delete below once it has no units.
-        var unitToDeleteWithNoIsPaid = await _unitRepository.Table.Where(p => p.BuildingId == id).ToListAsync();
+        var buildingUnits = await _unitRepository.Table.Where(p => p.BuildingId == id).ToListAsync();
 
-        if (unitToDeleteWithNoIsPaid.Count > 0)
+        if (buildingUnits.Count > 0)
         {
             throw new BadRequestException(Translate.alert_remove_building_unit_user_payment);
         }

@@ -48,13 +48,11 @@ public class ChargeInfoService : IChargeInfoService, IScopedDependency
         // Only the deadline string is checked for the Persian calendar, and the answer then
         // applies to both dates. A Persian deadline paired with a Gregorian payment date would
         // send a Gregorian string to the Persian converter.
-        var isPerisan = GregorianDateConvert.IsPersianDate(model.DeadlineAtUtc.ToString());
-
-
+        var isPersian = GregorianDateConvert.IsPersianDate(model.DeadlineAtUtc.ToString());
 
         // The flag is a string compared to the exact literal "perisan". Any other value, including
         // a different spelling, falls through to the Gregorian branch.
-        if (isPerisan == "perisan")
+        if (isPersian == "perisan")
         {
             deadlineAtUtc = GregorianDateConvert.ToGregorianDateString(model.DeadlineAtUtc.ToString());
             monthlyPaymentAtUtc = GregorianDateConvert.ToGregorianDateString(model.MonthlyPaymentAtUtc.ToString());
@@ -71,7 +69,6 @@ public class ChargeInfoService : IChargeInfoService, IScopedDependency
         // cannot read, so a bad date fails the request rather than returning a validation error.
         var deadlineAt = DateTime.Parse(deadlineAtUtc);
         var monthlyPaymentAt = DateTime.Parse(monthlyPaymentAtUtc);
-        var nowTime = DateTime.UtcNow;
 
         // Only whole dates are compared, so times of day are ignored. For example, a deadline of
         // 2024-03-20 and a payment date of 2024-03-05 give 15. A deadline before the payment date
@@ -83,11 +80,11 @@ public class ChargeInfoService : IChargeInfoService, IScopedDependency
             Title = model.Title,
             Amount = model.Amount,
             BuildingId = building.Id,
-            MonthlyPaymentAtUtc = DateTime.Parse(monthlyPaymentAtUtc),
+            MonthlyPaymentAtUtc = monthlyPaymentAt,
             periodOfTime = model.periodOfTime,
             periodOfTimeAtUtc = monthlyPaymentAt,
             ChargeShareType = model.ChargeShareType,
-            DeadlineAtUtc = DateTime.Parse(deadlineAtUtc),
+            DeadlineAtUtc = deadlineAt,
             differentOfTimeDay = differenceOfTimeDay,
 
         };
@@ -96,15 +93,15 @@ public class ChargeInfoService : IChargeInfoService, IScopedDependency
         // Ids with no matching cost type are skipped. If every id is unknown, the charge is still
         // saved with no cost types, even though an empty list was rejected earlier. A repeated id
         // adds the same cost type twice.
-        foreach (var costType in model.CostTypes)
+        foreach (var costTypeId in model.CostTypes)
         {
-            var costTyeBuildingCharge = await _costTypeRepository.Table
-                .FirstOrDefaultAsync(p => p.Id == costType);
-            if (costTyeBuildingCharge != null)
+            var costType = await _costTypeRepository.Table
+                .FirstOrDefaultAsync(p => p.Id == costTypeId);
+            if (costType != null)
             {
                 buildingChargeInfo.CostTypeBuildingCharge.Add(new()
                 {
-                    CostType = costTyeBuildingCharge,
+                    CostType = costType,
                 });
             }
                 

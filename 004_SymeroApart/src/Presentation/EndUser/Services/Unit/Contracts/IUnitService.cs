@@ -31,14 +31,14 @@ namespace Symero.Apart.Presentation.EndUser.Services.Unit.Contracts
         /// <summary>
         /// Both reads take a userId, so results are scoped to that user.
         /// </summary>
-        Task<List<GetResidentCostForUnitServiceRequest>> GetAllResidentCostForUnitAsync(
+        Task<List<GetResidentCostForUnitServiceResponse>> GetAllResidentCostForUnitAsync(
                     int userId,
                     CancellationToken cancellationToken);
 
         /// <summary>
         /// Returns one item, using the same model as the list call.
         /// </summary>
-        Task<GetResidentCostForUnitServiceRequest>
+        Task<GetResidentCostForUnitServiceResponse>
             GetResidentCostForUnitByIdAsync(
                     int userId,
                     Guid id,

@@ -14,19 +14,19 @@ namespace Symero.Apart.Presentation.EndUser.Services.Unit.Implementations;
 public class UnitService : IUnitService, IScopedDependency
 {
     private readonly IRepository<ResidentCostForUnit> _residentCostForUnitRepository;
-    private readonly IRepository<Domain.Building.Unit> _unitRepositry;
+    private readonly IRepository<Domain.Building.Unit> _unitRepository;
     private readonly IRepository<UserPayment> _userPaymentRepository;
 
-    public UnitService(IRepository<ResidentCostForUnit> residentCostForUnitRepository, IRepository<Domain.Building.Unit> unitRepositry, IRepository<UserPayment> userPaymentRepository)
+    public UnitService(IRepository<ResidentCostForUnit> residentCostForUnitRepository, IRepository<Domain.Building.Unit> unitRepository, IRepository<UserPayment> userPaymentRepository)
     {
         _residentCostForUnitRepository = residentCostForUnitRepository;
-        _unitRepositry = unitRepositry;
+        _unitRepository = unitRepository;
         _userPaymentRepository = userPaymentRepository;
     }
 
     public async Task<Guid> SetResidentCostForUnitAsync(SetResidentCostForUnitAsyncServiceRequest model, CancellationToken cancellationToken)
     {
-        var unit = await _unitRepositry.Table.Include(p=>p.Building)
+        var unit = await _unitRepository.Table.Include(p=>p.Building)
             .ThenInclude(p=>p.Managers).Include(p => p.Residents).ThenInclude(p => p.User).Where(p => p.Id ==model.UnitId).FirstOrDefaultAsync(cancellationToken);
         
         if (unit is null || unit.Residents.All(p => p.UserId != model.UserId))
@@ -51,14 +51,14 @@ public class UnitService : IUnitService, IScopedDependency
        return residentCostForUnit.Id;
     }
 
-    public async Task<List<GetResidentCostForUnitServiceRequest>> GetAllResidentCostForUnitAsync(int userId, CancellationToken cancellationToken)
+    public async Task<List<GetResidentCostForUnitServiceResponse>> GetAllResidentCostForUnitAsync(int userId, CancellationToken cancellationToken)
     {
         var costs = await _residentCostForUnitRepository.TableNoTracking.Where(p=>p.UserId==userId).ToListAsync(cancellationToken);
-        var model = new List<GetResidentCostForUnitServiceRequest>();
+        var model = new List<GetResidentCostForUnitServiceResponse>();
 
         foreach (var cost in costs)
         {
-            model.Add(new GetResidentCostForUnitServiceRequest
+            model.Add(new GetResidentCostForUnitServiceResponse
             {
                 Id = cost.Id,
                 Description = cost.Description,
@@ -77,7 +77,7 @@ public class UnitService : IUnitService, IScopedDependency
    
     }
     
-    public async Task<GetResidentCostForUnitServiceRequest> GetResidentCostForUnitByIdAsync(int userId, Guid id, CancellationToken cancellationToken)
+    public async Task<GetResidentCostForUnitServiceResponse> GetResidentCostForUnitByIdAsync(int userId, Guid id, CancellationToken cancellationToken)
     {
         var cost = await
             _residentCostForUnitRepository.TableNoTracking.Where(p => p.UserId == userId && p.Id==id).FirstOrDefaultAsync(cancellationToken);
@@ -87,7 +87,7 @@ public class UnitService : IUnitService, IScopedDependency
             throw new Common.Exceptions.BadRequestException("شماره هزینه معتبر نمی باشد");
         }
 
-        var model = new GetResidentCostForUnitServiceRequest
+        return new GetResidentCostForUnitServiceResponse
         {
             Id = cost.Id,
             Description = cost.Description,
@@ -100,10 +100,6 @@ public class UnitService : IUnitService, IScopedDependency
             AttachmentAddress = cost.AttachementAddress == null ? null : "BmsStorage/Content/ResidentCostForUnitAttachments/" + cost.AttachementAddress
 
         };
-        
-
-
-        return model;
 
     }
     
@@ -119,7 +115,7 @@ public class UnitService : IUnitService, IScopedDependency
                throw new Common.Exceptions.BadRequestException("شماره هزینه معتبر نمی باشد");
            }
 
-           var unit = await _unitRepositry.Table.Include(p => p.Building).ThenInclude(p=>p.Managers).Include(p => p.Residents).ThenInclude(p => p.User).Where(p => p.Id == residentCostForUnit.UnitId).FirstOrDefaultAsync(cancellationToken);
+           var unit = await _unitRepository.Table.Include(p => p.Building).ThenInclude(p=>p.Managers).Include(p => p.Residents).ThenInclude(p => p.User).Where(p => p.Id == residentCostForUnit.UnitId).FirstOrDefaultAsync(cancellationToken);
         
            if (unit is null || unit.Residents.All(p => p.UserId != userId))
            {
@@ -136,8 +132,8 @@ public class UnitService : IUnitService, IScopedDependency
 
            if (file is not null)
            {
-               var allowedExtentions = new List<string>() { ".jpeg", ".jpg", ".png" };
-               if (!allowedExtentions.Contains(ext.ToLower()))
+               var allowedExtensions = new List<string>() { ".jpeg", ".jpg", ".png" };
+               if (!allowedExtensions.Contains(ext.ToLower()))
                {
                    throw new Common.Exceptions.BadRequestException("نوع فایل مجاز نمی باشد");
 
@@ -166,7 +162,7 @@ public class UnitService : IUnitService, IScopedDependency
            public async Task<Guid> GetBuildingIdByUnitIdAsync(Guid unitId,
                CancellationToken cancellationToken)
            {
-               var unit = await _unitRepositry.TableNoTracking.Where(p => p.Id == unitId)
+               var unit = await _unitRepository.TableNoTracking.Where(p => p.Id == unitId)
                    .FirstOrDefaultAsync(cancellationToken);
 
                return unit.BuildingId;
@@ -174,7 +170,7 @@ public class UnitService : IUnitService, IScopedDependency
 
     public async Task DeleteUnitAsync(Guid id, string managerUserId, CancellationToken cancellationToken)
     {
-        var unit = await _unitRepositry.Table.Include(p => p.Building).ThenInclude(p => p.Managers)
+        var unit = await _unitRepository.Table.Include(p => p.Building).ThenInclude(p => p.Managers)
             .Where(p => p.Id == id)
             .FirstOrDefaultAsync(cancellationToken);
 
@@ -186,7 +182,7 @@ public class UnitService : IUnitService, IScopedDependency
         if (paymentsUnit.IsAny())
             await _userPaymentRepository.DeleteRangeAsync(paymentsUnit, cancellationToken);
         
-        await _unitRepositry.DeleteAsync(unit, cancellationToken);
+        await _unitRepository.DeleteAsync(unit, cancellationToken);
     }
  
 }

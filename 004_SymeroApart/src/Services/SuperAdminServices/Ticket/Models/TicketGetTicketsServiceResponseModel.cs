@@ -5,9 +5,9 @@ namespace Symero.Apart.Services.SuperAdminServices.Ticket.Models;
 /// <summary>
 /// Ticket list for the admin view; unlike the per-user model it also carries BuildingId and UnitId.
 /// </summary>
-public class TicketGetTicketsServiceResposeModel
+public class TicketGetTicketsServiceResponseModel
 {
-    public TicketGetTicketsServiceResposeModel()
+    public TicketGetTicketsServiceResponseModel()
     {
         // Starts as an empty list, so callers can add items without a null check.
         Tickets = new List<Ticket>();

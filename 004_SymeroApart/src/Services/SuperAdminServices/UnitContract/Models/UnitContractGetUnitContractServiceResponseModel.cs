@@ -4,9 +4,9 @@ namespace Symero.Apart.Services.SuperAdminServices.UnitContract.Models;
 /// One page of unit contracts with owner, resident, unit and building details flattened into each
 /// row.
 /// </summary>
-public class UnitContractGetUnitContractServiceReponseModel
+public class UnitContractGetUnitContractServiceResponseModel
 {
-    public UnitContractGetUnitContractServiceReponseModel()
+    public UnitContractGetUnitContractServiceResponseModel()
     {
         Data = [];
     }
@@ -22,8 +22,7 @@ public class UnitContractGetUnitContractServiceReponseModel
         public string? OwnerFirstName { get; set; }
         public string? OwnerLastName { get; set; }
         /// <summary>
-        /// Phone numbers probably hold the users' login names, as they do elsewhere in these
-        /// services.
+        /// Filled from the users' UserName.
         /// </summary>
         public string? OwnerPhoneNumber { get; set; }
         public string? OwnerNationalCode { get; set; }

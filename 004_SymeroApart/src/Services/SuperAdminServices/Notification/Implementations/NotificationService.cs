@@ -9,17 +9,17 @@ using Symero.Apart.Domain.Notification;
 using Symero.Apart.Services.SuperAdminServices.Notification.Contracts;
 using Symero.Apart.Services.SuperAdminServices.Notification.Models;
 
-namespace Symero.Apart.Services.SuperAdminServices.Notification.Implementaions;
+namespace Symero.Apart.Services.SuperAdminServices.Notification.Implementations;
 
 /// <summary>
 /// Serves top-level administrators, listing notices across all buildings.
 /// </summary>
 public class NotificationService: INotificationService, Common.IScopedDependency
 {
-    private readonly IRepository<Domain.Notification.Notification> _notificationService;
-    public NotificationService(IRepository<Domain.Notification.Notification> notificationService)
+    private readonly IRepository<Domain.Notification.Notification> _notificationRepository;
+    public NotificationService(IRepository<Domain.Notification.Notification> notificationRepository)
     {
-        _notificationService = notificationService;
+        _notificationRepository = notificationRepository;
     }
 
     public async Task<NotificationGetNotificationsServiceResponseModel> GetNotificationsAsync([FromQuery] GridifyQuery query, CancellationToken cancellationToken)
@@ -28,15 +28,15 @@ public class NotificationService: INotificationService, Common.IScopedDependency
         // applies the query's filter, sort and paging in the database. The Include calls load
         // Building and Creator in the same query, so reading their names below needs no further
         // round trips, and with no tracking the entities are read-only.
-        var res = await _notificationService.TableNoTracking
+        var res = await _notificationRepository.TableNoTracking
            .Include(p => p.Building)
            .Include(p => p.Creator).GridifyAsync(query, cancellationToken);
-        var resmodel = new NotificationGetNotificationsServiceResponseModel();
-        resmodel.Count = res.Count;
+        var result = new NotificationGetNotificationsServiceResponseModel();
+        result.Count = res.Count;
         // Output keeps the page order Gridify returned.
         foreach (var item in res.Data)
         {
-            resmodel.Notifications.Add(new NotificationGetNotificationsServiceResponseModel.Notification
+            result.Notifications.Add(new NotificationGetNotificationsServiceResponseModel.Notification
             {
                 BuidingName=item.Building.Name,
                 BuildingId=item.BuildingId,
@@ -52,7 +52,7 @@ public class NotificationService: INotificationService, Common.IScopedDependency
             });
         }
 
-        return resmodel;
+        return result;
     }
 
 

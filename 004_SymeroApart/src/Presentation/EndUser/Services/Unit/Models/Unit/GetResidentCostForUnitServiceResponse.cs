@@ -1,6 +1,6 @@
 namespace Symero.Apart.Presentation.EndUser.Services.Unit.Models.Unit;
 
-public class GetResidentCostForUnitServiceRequest
+public class GetResidentCostForUnitServiceResponse
 {
     public Guid Id { get; set; }
     public Guid UnitId { get; set; }

@@ -12,11 +12,11 @@ namespace  Symero.Apart.Services.DataInitializer;
 /// Idempotent seeding: each support ticket category is added only if no row with the same title
 /// exists, so it is safe on every startup.
 /// </summary>
-public class ITicketTypeInitializer : IDataInitializer, ITransientDependency
+public class TicketTypeInitializer : IDataInitializer, ITransientDependency
 {
     private readonly IRepository<TicketType> _ticketTypeRepository;
 
-    public ITicketTypeInitializer(IRepository<TicketType> ticketTypeRepository)
+    public TicketTypeInitializer(IRepository<TicketType> ticketTypeRepository)
     {
         _ticketTypeRepository = ticketTypeRepository;
     }
@@ -25,12 +25,10 @@ public class ITicketTypeInitializer : IDataInitializer, ITransientDependency
     {
         if (!_ticketTypeRepository.Table.Any(p => p.Title == "پشتیبانی فنی"))
         {
-            // The true argument is passed so each category is committed right away, before the
-            // next existence check runs.
             _ticketTypeRepository.Add(new TicketType
             {
                 Title = "پشتیبانی فنی"
-            }, true);
+            });
         }
 
         if (!_ticketTypeRepository.Table.Any(p => p.Title == "پشتیبانی مالی"))
@@ -38,7 +36,7 @@ public class ITicketTypeInitializer : IDataInitializer, ITransientDependency
             _ticketTypeRepository.Add(new TicketType
             {
                 Title = "پشتیبانی مالی"
-            }, true);
+            });
         }
     }
 }

@@ -12,7 +12,7 @@ using Gridify.EntityFramework;
 using Symero.Apart.Domain.Payments;
 using Microsoft.EntityFrameworkCore;
 using Entities;
-namespace Symero.Apart.Services.SuperAdminServices.Dashboard.Implementaions
+namespace Symero.Apart.Services.SuperAdminServices.Dashboard.Implementations
 {
     /// <summary>
     /// Dashboard queries for the super-admin area. Every read goes through TableNoTracking, so
@@ -38,7 +38,7 @@ namespace Symero.Apart.Services.SuperAdminServices.Dashboard.Implementaions
         {
             // Rows of the last seven days are loaded by date, and the loop below then counts them
             // per day.
-            var buidlings = await _buildingRepository.TableNoTracking.Where(p => p.CreatedAtUtc.Date > DateTime.UtcNow.AddDays(-7).Date).ToListAsync(cancellationToken);
+            var buildings = await _buildingRepository.TableNoTracking.Where(p => p.CreatedAtUtc.Date > DateTime.UtcNow.AddDays(-7).Date).ToListAsync(cancellationToken);
 
             var result = new DashboardGetLastWeekBuildingsServiceResponseModel();
 
@@ -48,7 +48,7 @@ namespace Symero.Apart.Services.SuperAdminServices.Dashboard.Implementaions
             {
                 // The key is the current UTC time shifted by i days, not midnight. The time of day
                 // in each key is whenever the loop ran.
-                result.Buildings.Add(DateTime.UtcNow.AddDays(i), buidlings.Count(p => p.CreatedAtUtc.Date == DateTime.UtcNow.AddDays(i).Date));
+                result.Buildings.Add(DateTime.UtcNow.AddDays(i), buildings.Count(p => p.CreatedAtUtc.Date == DateTime.UtcNow.AddDays(i).Date));
             }
 
             return result;

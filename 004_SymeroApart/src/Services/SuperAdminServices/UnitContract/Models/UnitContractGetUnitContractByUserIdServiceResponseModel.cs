@@ -3,9 +3,9 @@ namespace Symero.Apart.Services.SuperAdminServices.UnitContract.Models;
 /// <summary>
 /// Contracts tied to one user, as owner or resident, with the total count.
 /// </summary>
-public class UnitContractGetUnitContractByUserIdServiceReponseModel
+public class UnitContractGetUnitContractByUserIdServiceResponseModel
 {
-    public UnitContractGetUnitContractByUserIdServiceReponseModel()
+    public UnitContractGetUnitContractByUserIdServiceResponseModel()
     {
         Contracts = [];
     }

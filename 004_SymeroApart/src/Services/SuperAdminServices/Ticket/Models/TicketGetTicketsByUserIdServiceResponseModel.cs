@@ -5,9 +5,9 @@ namespace Symero.Apart.Services.SuperAdminServices.Ticket.Models;
 /// <summary>
 /// Per-user ticket list holding only building and unit names, not their ids.
 /// </summary>
-public class TicketGetTicketsByUserIdServiceResposeModel
+public class TicketGetTicketsByUserIdServiceResponseModel
 {
-    public TicketGetTicketsByUserIdServiceResposeModel()
+    public TicketGetTicketsByUserIdServiceResponseModel()
     {
         // Starts as an empty list, so callers can add items without a null check.
         Tickets = new List<Ticket>();
