@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 
 
-namespace  Symero.Apart.Services.Inax;
+namespace Symero.Apart.Services.Inax;
 
 
 /// <summary>

@@ -1,4 +1,4 @@
-namespace  Symero.Apart.Services.Inax;
+namespace Symero.Apart.Services.Inax;
 
 public class BuySimSharjePinInput
 {

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace  Symero.Apart.Services.Inax;
+namespace Symero.Apart.Services.Inax;
 
 /// <summary>
 /// Code 1 is the only value the response classes treat as success.
