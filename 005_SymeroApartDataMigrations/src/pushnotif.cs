@@ -5,11 +5,11 @@ namespace Symero.Apart.Data.Migrations
     using Microsoft.EntityFrameworkCore.Migrations;
 
     /// <inheritdoc />
-    public partial class pushnotif : global::Microsoft.EntityFrameworkCore.Migrations.Migration
+    public partial class pushnotif : Migration
     {
 
         /// <inheritdoc />
-        protected override void Down(global::Microsoft.EntityFrameworkCore.Migrations.MigrationBuilder migrationBuilder)
+        protected override void Down(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.DropTable(
                 name: "Devices");
