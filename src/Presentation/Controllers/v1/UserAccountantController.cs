@@ -109,7 +109,6 @@ public class UserAccountantController : BaseController
             throw new BadRequestException(Translate.invalid_city);
         }
 
-        // The final true argument is passed so the insert is persisted within this call.
         await _userAddressRepository.AddAsync(new AspNetUserAddress()
         {
             UserId = user.Id,
@@ -118,7 +117,7 @@ public class UserAccountantController : BaseController
             GeoLocation = model.GeoLocation,
             ProvinceId = model.ProvinceId,
             CityId = model.CityId
-        }, cancellationToken, true);
+        }, cancellationToken);
         return Ok();
     }
 
