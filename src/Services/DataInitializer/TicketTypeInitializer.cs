@@ -6,7 +6,7 @@ using Services.DataInitializer;
 using Symero.Apart.Data.Repositories;
 
 
-namespace  Symero.Apart.Services.DataInitializer;
+namespace Symero.Apart.Services.DataInitializer;
 
 /// <summary>
 /// Idempotent seeding: each support ticket category is added only if no row with the same title

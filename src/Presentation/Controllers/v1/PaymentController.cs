@@ -75,7 +75,6 @@ namespace Symero.Apart.Presentation.Controllers.v1
            
             if (requestResult.IsSucceed)
             {
-                requestResult.GatewayTransporter.TransportToGateway();
                 var redirectUrl = requestResult.GatewayTransporter.Descriptor.Url;
                 var htmlContent = $@"
 <html>
@@ -194,7 +193,6 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             if (requestResult.IsSucceed)
             {
-                requestResult.GatewayTransporter.TransportToGateway();
                 return Ok(requestResult.GatewayTransporter.Descriptor.Url);
             }
 
@@ -249,7 +247,6 @@ namespace Symero.Apart.Presentation.Controllers.v1
 
             if (requestResult.IsSucceed)
             {
-                requestResult.GatewayTransporter.TransportToGateway();
                 return Ok(requestResult.GatewayTransporter.Descriptor.Url);
             }
 

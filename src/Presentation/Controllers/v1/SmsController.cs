@@ -163,7 +163,6 @@ public class SmsController : WebFramework.Api.BaseController
                 IsDeleted = false
             };
             await _smsPurchaseRepository.AddAsync(model, cancellationToken);
-            long paymentDisplayId = 0;
             var userPayment = await _userPaymentRepository.AddAsync(new UserPayment()
             {
                 SmsPurchaseId = model.Id,
@@ -177,9 +176,7 @@ public class SmsController : WebFramework.Api.BaseController
                 DeadlineAtUtc = iranTime.AddMonths(product.Deadline)
             });
 
-            paymentDisplayId = userPayment.DisplayId;
-
-            var link = _shortLinkService.getShortLinkFromUserPayment(paymentDisplayId) ??
+            var link = _shortLinkService.getShortLinkFromUserPayment(userPayment.DisplayId) ??
                        string.Empty;
 
             var message = $"یک صورتحساب جدید به مبلغ {(int)product.Price} با عنوان خرید بسته پیامکی برای شما در ساختمان {building.Name} ثبت شده است .\n{link}";
